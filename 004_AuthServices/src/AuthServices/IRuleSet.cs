@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using ClusterManagement;
+
+namespace AuthServices
+{
+    internal interface IRuleSet
+    {
+        ISet<string> SupportedKinds { get; }
+
+        /// <summary>
+        /// replace chooses whether added replaces the current set or merges into it.
+        /// </summary>
+        void Apply(IEnumerable<VolumeRef> added, IEnumerable<VolumeRef> removed, bool replace);
+
+        /// <summary>
+        /// Takes a HashSet, so duplicate volumes are already gone.
+        /// </summary>
+        void HandleResourceUpdate(ClusterManager manager, ClusterManager.VirtualHost vhost, HashSet<VolumeRef> volumes);
+    }
+}
