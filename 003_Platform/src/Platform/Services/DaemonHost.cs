@@ -1,3 +1,5 @@
+global using LogSeverity = ObtaLio.DxComLogSeverity;
+
 namespace Platform.Services
 {
 	using System;
@@ -12,7 +14,7 @@ namespace Platform.Services
 
 	using Kerberos.Interop;
 
-	public class DaemonHost : IDisposable
+	public class DaemonHost : IDisposable, App.Networking.o
 	{
 		public string ServiceName;
 
@@ -135,7 +137,7 @@ namespace Platform.Services
 		{
 		}
 
-		private void Log(int eventId, LogSeverity severity, string format, params object[] args)
+		protected void Log(int eventId, LogSeverity severity, string format, params object[] args)
 		{
 			logHandler?.Invoke(eventId, severity, format, args);
 		}
@@ -241,6 +243,7 @@ namespace Platform.Services
 				}
 
 				OnConfigure(new string[0]);
+				OnStart();
 
 				if (!HostUtilities.SkipDBus)
 				{
@@ -262,8 +265,7 @@ namespace Platform.Services
 				while (!stopRequested)
 					Monitor.Wait(stopLock);
 
-				// OnStart runs only after a stop has been requested.
-				OnStart();
+				OnStop();
 
 				if (DbusConnection != null)
 				{
@@ -345,6 +347,11 @@ namespace Platform.Services
 		protected void ShowUsage()
 		{
 			Console.Write(Usage.Build((ISet<string>)null, null));
+		}
+
+		int App.Networking.o.a(string[] args)
+		{
+			return Execute(args);
 		}
 
 		public int Execute(string[] args)

@@ -1,0 +1,58 @@
+namespace Handlers
+{
+	using System;
+	using System.IO;
+	using System.Runtime.InteropServices;
+
+	using Platform.Services;
+
+	/// <summary>
+	/// The program's service: the daemon host that starts the parts of this node.
+	/// </summary>
+	public class q : DaemonHost
+	{
+		[DllImport("libc.so.6", EntryPoint = "syslog", CharSet = CharSet.Ansi)]
+		private static extern void syslog(int priority, string format, string text);
+
+		public q()
+		{
+			ServiceName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
+			IsDaemon = true;
+			AddLogHandler(WriteLog);
+		}
+
+		/// <summary>
+		/// With run-service -f the log goes to the console, otherwise to syslog.
+		/// </summary>
+		private static void WriteLog(int eventId, LogSeverity severity, string format, object[] args)
+		{
+			string text = args == null || args.Length == 0 ? format : string.Format(format, args);
+			if (LogSettings.WriteToConsole)
+				Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}", DateTime.Now, severity, eventId, text);
+			else
+				syslog(SyslogPriority(severity), "%s", text);
+		}
+
+		private static int SyslogPriority(LogSeverity severity)
+		{
+			switch (severity)
+			{
+				case LogSeverity.Critical: return 2;
+				case LogSeverity.Error: return 3;
+				case LogSeverity.Warning: return 4;
+				case LogSeverity.Debug: return 7;
+				default: return 6;
+			}
+		}
+
+		protected override void OnConfigure(string[] args)
+		{
+			Log(1000, LogSeverity.Information, "{0} started", ServiceName);
+		}
+
+		protected override void OnStop()
+		{
+			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
+		}
+	}
+}
