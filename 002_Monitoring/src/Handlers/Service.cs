@@ -2,6 +2,7 @@ namespace Handlers
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Runtime.InteropServices;
 
 	using Platform.Services;
@@ -19,6 +20,22 @@ namespace Handlers
 			ServiceName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
 			IsDaemon = true;
 			AddLogHandler(WriteLog);
+			Usage.AddCommand("Command-line tool", "config", "Modify the CLI configuration: set-value --key K --value V, export [--active-only], delete <target>");
+			Usage.AddCommand("Command-line tool", "documentation", "Create documentation for the CLI: create-markdown [--template T] [--folder F], create-json [--merge old.json]");
+		}
+
+		/// <summary>
+		/// config and documentation (after any [directive]) go to the command-line tool.
+		/// </summary>
+		protected override bool TryParseArgs(string[] args, ref int exitCode)
+		{
+			string command = args.SkipWhile(arg => arg.StartsWith("[") && arg.EndsWith("]")).FirstOrDefault();
+			if (command == "config" || command == "documentation")
+			{
+				exitCode = DxCmd.Builder.Invoke(args);
+				return true;
+			}
+			return base.TryParseArgs(args, ref exitCode);
 		}
 
 		/// <summary>

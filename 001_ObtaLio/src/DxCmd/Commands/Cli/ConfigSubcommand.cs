@@ -104,14 +104,12 @@ namespace DxCmd.Commands.Cli
 						goto complete;
 					case "active.dxlport":
 						bool tryPort = int.TryParse(value, out int port);
-						// Accepted range is 1 to 65534; 65535 itself is rejected even though the
-						// message says 1-65535.
-						if (tryPort && (port > 0 && port < 65535))
+						if (tryPort && (port > 0 && port <= 65535))
 						{
 							Context.Config.Active.DxlPort = port;
 							goto complete;
 						}
-						else if (tryPort && (port <= 0 || port >= 65535))
+						else if (tryPort && (port <= 0 || port > 65535))
 						{
 							Utils.WriteError("Port must be an integer between 1-65535");
 							return 1;

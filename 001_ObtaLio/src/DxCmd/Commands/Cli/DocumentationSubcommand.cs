@@ -14,6 +14,15 @@ namespace DxCmd.Commands.Cli
 {
 	internal class DocumentationSubcommand : Subcommand
 	{
+		internal DocumentationSubcommand() : base("documentation", "Create documentation for the CLI.")
+		{
+			AddRange(new Func<Subcommand>[]
+			{
+				CreateMarkdown,
+				CreateJson
+			});
+		}
+
 		#region create markdown
 
 		[Products(Product.All)]
@@ -331,9 +340,9 @@ namespace DxCmd.Commands.Cli
 			writer.Write(docWriterData.nl);
 
 			// Leaves are written after the table so their sections follow it on the page.
-			foreach (var subcommand in command.Subcommands.Where(s => s.GetType() == typeof(DxCommand) && s.IsHidden == false).Cast<Subcommand>())
+			foreach (var leaf in command.Subcommands.Where(s => s.GetType() == typeof(DxCommand) && s.IsHidden == false).Cast<Subcommand>())
 			{
-				WriteCommandInfo(subcommand, writer, ref docWriterData);
+				WriteCommandInfo(leaf, writer, ref docWriterData);
 			}
 
 
