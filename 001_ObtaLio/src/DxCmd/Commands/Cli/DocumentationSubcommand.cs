@@ -357,7 +357,7 @@ namespace DxCmd.Commands.Cli
 				writer.Write("|---|---|" + docWriterData.nl);
 				writer.Write("|\\[debug\\]|Runs commands with additional debug information for the CLI, such as operation duration, exit codes, and command parameters." + docWriterData.nl);
 				writer.Write("|\\[dxcli\\]|Returns the underlying DxCLI command(s) used by - or associated with - a DxCMD command.|" + docWriterData.nl);
-				writer.Write("|\\[parse\\]|Displays how the CLI will tokenize (parse) any given command-line input, including parsing errors.|" + docWriterData.br);
+				writer.Write("|\\[parse\\]|Displays how the CLI will tokenize (parse) any given command-line input, including parsing errors.|" + docWriterData.nl);
 				writer.Write("|\\[non-interactive\\]|Suppress most help output from DxCMD.|" + docWriterData.br);
 
 				writer.Write("**Examples**" + docWriterData.br);
