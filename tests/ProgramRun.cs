@@ -78,7 +78,9 @@ namespace Tests
 			Stopwatch watch = Stopwatch.StartNew();
 			while (!Output.Contains(text))
 			{
-				if (watch.ElapsedMilliseconds > timeoutMs || Process.HasExited && !Output.Contains(text))
+				if (Process.HasExited)
+					Process.WaitForExit();
+				if (watch.ElapsedMilliseconds > timeoutMs || Process.HasExited)
 					return Output.Contains(text);
 				Thread.Sleep(50);
 			}
