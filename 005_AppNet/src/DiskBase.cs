@@ -18,8 +18,6 @@ namespace App.Net
       IntPtr buffer;    //pointer to current buffer
       IntPtr allocation;   //pointer allocated by us
       uint bufferSectors; //size of buffer in sectors
-      [DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true)]
-      static extern bool ReadFile(IntPtr hFile, [Out] IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
       public uint BlockSize()
       {
          return sectorSize;
@@ -80,12 +78,11 @@ namespace App.Net
          }
          else if (file != null)
          {
-            // The raw handle reads from the stream's current position, so the seek must come
-            // first.
+            // The stream reads from its current position, so the seek must come first.
             file.Seek((long)lba * sectorSize, SeekOrigin.Begin);
-            uint r;
-            if (!ReadFile(file.SafeFileHandle.DangerousGetHandle(), buffer, nsectors * sectorSize, out r, IntPtr.Zero))
-               throw new Win32Exception();
+            byte[] data = new byte[nsectors * sectorSize];
+            file.ReadExactly(data, 0, data.Length);
+            Marshal.Copy(data, 0, buffer, data.Length);
          }
          // Recorded only after the read succeeds, so a failed read throws before the hit test can
          // see the new lba.

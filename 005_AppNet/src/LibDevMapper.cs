@@ -511,16 +511,8 @@ namespace App.Net
                 return false;
             for (int i = 0; i < featureCount; i++)
             {
-                token = NextToken(ref status);
-                // Of the feature words, only the one at index 1 is kept, as NextGroup. The others
-                // are read and dropped.
-                switch (i)
-                {
-                    case 1:
-                        if (!int.TryParse(token, out target.NextGroup))
-                            return false;
-                        break;
-                }
+                // The feature words (queue_io, pg_init_count) are read and dropped.
+                NextToken(ref status);
             }
             token = NextToken(ref status);
             if (!int.TryParse(token, out int handlerCount))
@@ -538,8 +530,9 @@ namespace App.Net
             if (groupCount > target.Groups.Length)
                 return false;
 
-            // One token after the group count is skipped unread.
-            NextToken(ref status);
+            // The number of the next path group follows the group count.
+            if (!int.TryParse(NextToken(ref status), out target.NextGroup))
+                return false;
 
             for (int i = 0; i < groupCount; i++)
             {
@@ -746,11 +739,11 @@ namespace App.Net
                 // The return value of TryParse is ignored here. A token that is not a device, such
                 // as a placeholder, leaves that slot at its default value, and GetDevices then
                 // skips any slot equal to Empty.
-                Devices.DeviceId.TryParse(token, out target.DataDevices[i]);
+                Devices.DeviceId.TryParse(token, out target.MetadataDevices[i]);
                 token = NextToken(ref text);
                 if (string.IsNullOrEmpty(token))
                     return null;
-                Devices.DeviceId.TryParse(token, out target.MetadataDevices[i]);
+                Devices.DeviceId.TryParse(token, out target.DataDevices[i]);
             }
             return target;
         }
@@ -818,13 +811,16 @@ namespace App.Net
         {
             public Devices.DeviceId Pool;
 
-            public Devices.DeviceId Device;
+            /// <summary>
+            /// The thin device's number inside its pool, not a block device.
+            /// </summary>
+            public ulong DevId;
 
             public Devices.DeviceId ExternalOrigin;
 
             public global::System.Collections.Generic.IEnumerable<TargetDevice> GetDevices()
             {
-                return new TargetDevice[] { new TargetDevice(Pool, 0), new TargetDevice(Device, 0), new TargetDevice(ExternalOrigin, 0) };
+                return new TargetDevice[] { new TargetDevice(Pool, 0), new TargetDevice(ExternalOrigin, 0) };
             }
         }
 
@@ -837,7 +833,7 @@ namespace App.Net
             ThinTarget target = new ThinTarget();
             string pool = NextToken(ref text);
             string device = NextToken(ref text);
-            if (!Devices.DeviceId.TryParse(pool, out target.Pool) || !Devices.DeviceId.TryParse(device, out target.Device))
+            if (!Devices.DeviceId.TryParse(pool, out target.Pool) || !ulong.TryParse(device, out target.DevId))
                 return null;
             string token = NextToken(ref text);
             if (!string.IsNullOrEmpty(token))
@@ -854,9 +850,9 @@ namespace App.Net
 
             public Devices.DeviceId DataDevice;
 
-            public ulong TransactionId;
-
             public ulong BlockSize;
+
+            public ulong LowWaterMark;
 
             public string[] Features;
 
@@ -878,7 +874,7 @@ namespace App.Net
         }
 
         /// <summary>
-        /// Metadata device, data device, transaction id and block size are required. The feature
+        /// Metadata device, data device, block size and low water mark are required. The feature
         /// count is optional, and when it is missing Features stays null.
         /// </summary>
         private static ThinPoolTarget? ParseThinPool(string text)
@@ -886,9 +882,9 @@ namespace App.Net
             ThinPoolTarget target = new ThinPoolTarget();
             string metadata = NextToken(ref text);
             string data = NextToken(ref text);
-            string transactionId = NextToken(ref text);
             string blockSize = NextToken(ref text);
-            if (!Devices.DeviceId.TryParse(metadata, out target.MetadataDevice) || !Devices.DeviceId.TryParse(data, out target.DataDevice) || !ulong.TryParse(transactionId, out target.TransactionId) || !ulong.TryParse(blockSize, out target.BlockSize))
+            string lowWaterMark = NextToken(ref text);
+            if (!Devices.DeviceId.TryParse(metadata, out target.MetadataDevice) || !Devices.DeviceId.TryParse(data, out target.DataDevice) || !ulong.TryParse(blockSize, out target.BlockSize) || !ulong.TryParse(lowWaterMark, out target.LowWaterMark))
                 return null;
             string token = NextToken(ref text);
             if (!string.IsNullOrEmpty(token))
@@ -1087,6 +1083,8 @@ namespace App.Net
         public static void SetTable(string name, DmTarget[] targets)
         {
             nint task = TaskCreate!(DmDeviceStatus);
+            if (task == 0)
+                throw new PartitionException();
             try
             {
                 TaskSetName!(task, name);
