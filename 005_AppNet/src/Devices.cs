@@ -43,10 +43,11 @@ namespace App.Net
             public static bool TryParse(string text, out DeviceId id)
             {
                 id = Empty;
-                if (text == null)
+                string[] parts = text == null ? new string[0] : text.Trim().Split(':');
+                if (parts.Length != 2 || !uint.TryParse(parts[0], out uint major) || !uint.TryParse(parts[1], out uint minor))
                     return false;
-                string[] parts = text.Trim().Split(':');
-                return parts.Length == 2 && uint.TryParse(parts[0], out id.Major) && uint.TryParse(parts[1], out id.Minor);
+                id = new DeviceId(major, minor);
+                return true;
             }
 
             /// <summary>
