@@ -66,7 +66,7 @@ namespace Tests
 				Assert.True(program.WaitForOutput("clusterd started"), program.Output);
 				Assert.Contains("com.obtalio.clusterd", bus.Call("ListNames"));
 				kill(program.Process.Id, 15);
-				Assert.True(program.Process.WaitForExit(30000), program.Output);
+				Assert.True(program.WaitForExit(30000), program.Output);
 				Assert.Equal(0, program.Process.ExitCode);
 				Assert.Contains("clusterd stopping", program.Output);
 			}
@@ -81,7 +81,7 @@ namespace Tests
 				program.Start(null, "run-service", "-f");
 				Assert.True(program.WaitForOutput("clusterd started"), program.Output);
 				kill(program.Process.Id, 15);
-				Assert.True(program.Process.WaitForExit(30000), program.Output);
+				Assert.True(program.WaitForExit(30000), program.Output);
 				Assert.Equal(0, program.Process.ExitCode);
 			}
 		}

@@ -73,6 +73,17 @@ namespace Tests
 			return Process.ExitCode;
 		}
 
+		/// <summary>
+		/// Waits for the end of the program and of its output.
+		/// </summary>
+		public bool WaitForExit(int timeoutMs)
+		{
+			if (!Process.WaitForExit(timeoutMs))
+				return false;
+			Process.WaitForExit();
+			return true;
+		}
+
 		public bool WaitForOutput(string text, int timeoutMs = 30000)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
