@@ -42,5 +42,8 @@ namespace AuthServices
         StateChanged = 8,
         [Value(typeof(Action<string>))]
         Message = 9,
+        A = 0, Startup = 0, Register = 0,
+        D = 6,
+        d = 7,
     }
 }

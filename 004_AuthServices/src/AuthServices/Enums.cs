@@ -13,6 +13,12 @@ namespace AuthServices
         Established = 4,
         Closing = 5,
         Closed = 6,
+        Acquiring = 1,
+        Active = 2,
+        Degraded = 3,
+        Denied = 4,
+        Failed = 5,
+        HardFailed = 6,
     }
 
     public enum SourceKind
@@ -21,6 +27,10 @@ namespace AuthServices
         Local = 1,
         Remote = 2,
         Cluster = 3,
+        Allowed = 0, Available = 0, Proceed = 0,
+        Warning = 1, Busy = 1,
+        Pending = 2, Blocked = 2,
+        Denied = 3, Unavailable = 3,
     }
 
     public enum Direction
@@ -28,6 +38,9 @@ namespace AuthServices
         None = 0,
         Inbound = 1,
         Outbound = 2,
+        A = 0,
+        Share = 1, a = 1,
+        Remote = 2, B = 2,
     }
 
     /// <summary>
@@ -41,5 +54,7 @@ namespace AuthServices
         /// Primary|Secondary combine to 3.
         /// </summary>
         Secondary = 2,
+        DiskGroups = 1,
+        Tunnel = 2,
     }
 }

@@ -71,5 +71,30 @@ namespace Hashing
         RuleRemoved = 25,
         [Value(typeof(ZoneChangedHandler))]
         ZoneStateChanged = 26,
+        // The names the hooks and dispatchers use, each at the member whose handler type its
+        // handlers and arguments have.
+        A = 0,
+        a = 1, MonitorStarted = 1,
+        B = 2,
+        b = 3,
+        C = 4,
+        c = 5,
+        D = 6,
+        d = 7, Refresh = 7,
+        E = 8,
+        CheckStart = 12,
+        BeforeVhostUpdate = 13,
+        AfterVhostUpdate = 14, VhostUpdated = 14,
+        UpdateVHost = 15,
+        BeforeNodeAdd = 16,
+        AfterNodeAdd = 17, HostsAdded = 17,
+        HostsRemoved = 19,
+        Rename = 20,
+        VhostRenamed = 21,
+        BeforeStart = 22, BeforeNodeStart = 22,
+        AfterStart = 23, AfterNodeStart = 23, VhostActivated = 23,
+        BeforeStop = 24, BeforeNodeStop = 24,
+        AfterStop = 25, AfterNodeStop = 25, VhostStateChanged = 25,
+        ValidateApplication = 26,
     }
 }
