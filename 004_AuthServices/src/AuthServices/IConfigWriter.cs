@@ -77,5 +77,33 @@ namespace AuthServices
         void Send(CommandMessage message, MessageOptions options = null);
 
         void Notify(string message);
+
+        /// <summary>
+        /// The node's rank and order from the settings.
+        /// </summary>
+        int H();
+
+        int g();
+
+        // The names CommandModule calls the members by.
+        string c() => NodeName;
+        string D() => ClusterName;
+        bool A(IEnumerable<Condition> conditions) => CheckConditions(conditions);
+        void a(IEnumerable<Condition> conditions) => SetConditions(conditions);
+        void h() => Reload();
+        IXmlSink e() => CreateXmlSink();
+        ClusterManager F() => GetClusterManager();
+        XmlDocument f() => GetConfiguration();
+        void A(ClusterCommand command, CommandContext context, ClusterCommand.MonitorCallback callback) => Execute(command, context, callback);
+        void A(ClusterCommand command, string target, CommandContext context) => Execute(command, target, context);
+        void A(ClusterCommand command) => Execute(command);
+        bool a(string name) => HasReader(name);
+        string B(string name) => ResolvePath(name);
+        void A(string target, CommandMessage message, ClusterCommand command, CommandContext context, bool wait) => Forward(target, message, command, context, wait);
+        void A(IXmlSink sink, XmlDocument document, string name, bool replace, object state) => WriteDocument(sink, document, name, replace, state);
+        void A(CommandMessage message, MessageOptions options) => Send(message, options);
+        void b(string message) => Notify(message);
+        void C(string name) => Remove(name);
+        void A(int eventId, Severity severity, string source, bool notify, string format, object[] args) => Log(eventId, severity, source, notify, format, args);
     }
 }

@@ -8,9 +8,9 @@ namespace AuthServices
 {
     internal interface IRuleQuery
     {
-        UnitState CurrentApplication { get; }
+        UnitState CurrentApplication();
 
-        bool SupportsSupergroup { get; }
+        bool SupportsSupergroup();
 
         IEnumerable<VolumeRef> GetPolicies(ClusterManager manager, ClusterManager.VirtualHost vhost, ClusterManager.Resource resource);
 

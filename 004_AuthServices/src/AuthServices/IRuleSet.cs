@@ -5,12 +5,12 @@ namespace AuthServices
 {
     internal interface IRuleSet
     {
-        ISet<string> SupportedKinds { get; }
+        ISet<string> A();
 
         /// <summary>
         /// replace chooses whether added replaces the current set or merges into it.
         /// </summary>
-        void Apply(IEnumerable<VolumeRef> added, IEnumerable<VolumeRef> removed, bool replace);
+        void A(IEnumerable<VolumeRef> added, IEnumerable<VolumeRef> removed, bool replace);
 
         /// <summary>
         /// Takes a HashSet, so duplicate volumes are already gone.

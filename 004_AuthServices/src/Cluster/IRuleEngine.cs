@@ -10,13 +10,13 @@ namespace Cluster
     /// </summary>
     internal interface IRuleEngine
     {
-        UnitState State { get; }
+        UnitState AppType();
 
-        string Kind { get; }
+        string Kind();
 
-        string Name { get; }
+        string Name();
 
-        bool IsEnabled { get; }
+        bool IsEnabled();
 
         ItemWrapper GetPermission(ClusterManager manager, ClusterManager.VirtualHost vhost, ClusterManager.Resource resource, ClusterManager.HostEntry host);
 

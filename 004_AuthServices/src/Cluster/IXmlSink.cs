@@ -1,3 +1,4 @@
+global using IConfigLockHandle = Cluster.IXmlSink;
 using System;
 using System.Xml;
 
@@ -22,5 +23,12 @@ namespace Cluster
         void Write(byte[] data);
 
         XmlWriter CreateWriter();
+
+        /// <summary>
+        /// Loads the stored document into the given one.
+        /// </summary>
+        void Load(XmlDocument document);
+
+        void A(XmlDocument document) => Load(document);
     }
 }

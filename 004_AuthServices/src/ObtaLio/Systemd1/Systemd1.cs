@@ -5,23 +5,19 @@ using Tmds.DBus;
 
 namespace ObtaLio.Systemd1
 {
-    /// <summary>
-    /// Synchronous members with no Task; Tmds.DBus proxies expect Task returns, so calls through
-    /// this interface may not be generated.
-    /// </summary>
     [DBusInterface("org.freedesktop.systemd1.Job")]
     public interface ISystemdJob : IDBusObject
     {
-        ObjectPath Start(string mode);
-        ObjectPath Stop(string mode);
-        ObjectPath Reload(string mode);
-        ObjectPath Restart(string mode);
-        ObjectPath TryRestart(string mode);
-        ObjectPath ReloadOrRestart(string mode);
-        ObjectPath ReloadOrTryRestart(string mode);
-        void Kill(string who, int signal);
-        void RestartFailed();
-        void SetProperties(bool runtime, PropertyValue[] properties);
+        Task<ObjectPath> StartAsync(string mode);
+        Task<ObjectPath> StopAsync(string mode);
+        Task<ObjectPath> ReloadAsync(string mode);
+        Task<ObjectPath> RestartAsync(string mode);
+        Task<ObjectPath> TryRestartAsync(string mode);
+        Task<ObjectPath> ReloadOrRestartAsync(string mode);
+        Task<ObjectPath> ReloadOrTryRestartAsync(string mode);
+        Task KillAsync(string who, int signal);
+        Task RestartFailedAsync();
+        Task SetPropertiesAsync(bool runtime, PropertyValue[] properties);
     }
 
     /// <summary>
@@ -59,10 +55,7 @@ namespace ObtaLio.Systemd1
         /// </summary>
         Task SubscribeAsync();
         Task UnsubscribeAsync();
-        /// <summary>
-        /// name is uint here, while RemoveSnapshotAsync takes a string.
-        /// </summary>
-        Task<ObjectPath> CreateSnapshotAsync(uint name, bool cleanup);
+        Task<ObjectPath> CreateSnapshotAsync(string name, bool cleanup);
         Task RemoveSnapshotAsync(string name);
         Task ReloadAsync();
         Task ReexecuteAsync();
@@ -74,7 +67,7 @@ namespace ObtaLio.Systemd1
         Task SwitchRootAsync(string new_root, string init);
         Task SetEnvironmentAsync(string[] names);
         Task UnsetEnvironmentAsync(string[] names);
-        Task UnsetAndSetEnvironmentAsync(string[] @set, string[] unset);
+        Task UnsetAndSetEnvironmentAsync(string[] unset, string[] @set);
         Task<UnitFileEntry[]> ListUnitFilesAsync();
         Task<string> GetUnitFileStateAsync(string unitfile);
         /// <summary>
@@ -88,7 +81,7 @@ namespace ObtaLio.Systemd1
         Task<EnableResult> PresetUnitFilesAsync(string[] files, bool runtime, bool force);
         Task<UnitFileInfo[]> MaskUnitFilesAsync(string[] files, bool runtime, bool force);
         Task<UnitFileInfo[]> UnmaskUnitFilesAsync(string[] files, bool runtime);
-        Task<UnitFileInfo[]> SetDefaultTargetAsync(string[] files);
+        Task<UnitFileInfo[]> SetDefaultTargetAsync(string name, bool force);
         Task<string> GetDefaultTargetAsync();
     }
 
