@@ -13,18 +13,14 @@ namespace E
     /// alike. A save goes to "path.tmp" and is renamed over the file: the file is the old one or the
     /// new one, never part of one.
     /// </summary>
-    public class LockedFile : IDisposable
+    public class LockedFile : Cluster.IXmlSink
     {
         public delegate void LockChangedHandler(LockedFile file);
-
-        public delegate void XmlSavedDelegate(LockedFile file);
-
-        public event LockChangedHandler LockChanged;
 
         /// <summary>
         /// Raised after each save.
         /// </summary>
-        public event XmlSavedDelegate XmlSaved;
+        public event LockChangedHandler LockChanged;
 
         private readonly string path;
 
@@ -86,12 +82,15 @@ namespace E
             return document;
         }
 
-        public bool IsEmpty
+        /// <summary>
+        /// True when the file is missing or empty.
+        /// </summary>
+        public bool A()
         {
-            get { return !File.Exists(path) || new FileInfo(path).Length == 0; }
+            return !File.Exists(path) || new FileInfo(path).Length == 0;
         }
 
-        public bool A() => IsEmpty;
+        public bool IsOpen => lockFile.CanRead;
 
         public void Load(XmlDocument document)
         {
@@ -108,19 +107,19 @@ namespace E
         /// <summary>
         /// The document written to the writer replaces the file when the writer is closed.
         /// </summary>
-        public XmlWriter StartWriting()
+        public XmlWriter CreateWriter()
         {
             return XmlWriter.Create(Begin(), new XmlWriterSettings { Indent = true, CloseOutput = true });
         }
 
-        public XmlWriter a() => StartWriting();
+        public XmlWriter a() => CreateWriter();
 
         /// <summary>
         /// A document that fails to write leaves the file as it was.
         /// </summary>
-        public void Save(XmlDocument document)
+        public void Write(XmlDocument document)
         {
-            XmlWriter writer = StartWriting();
+            XmlWriter writer = CreateWriter();
             document.Save(writer);
             writer.Dispose();
         }
@@ -132,7 +131,7 @@ namespace E
             stream.Dispose();
         }
 
-        public void Save(byte[] data) => Write(data);
+        void Cluster.IXmlSink.Append(XmlDocument document) => Write(document);
 
         private Pending Begin()
         {
@@ -185,8 +184,8 @@ namespace E
                 if (commit)
                 {
                     File.Move(file.path + ".tmp", file.path, true);
-                    if (file.XmlSaved != null)
-                        file.XmlSaved(file);
+                    if (file.LockChanged != null)
+                        file.LockChanged(file);
                 }
             }
         }
