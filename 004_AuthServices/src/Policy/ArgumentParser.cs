@@ -56,7 +56,8 @@ namespace Policy
         public static string b(string secret)
         {
             byte[] text = Encoding.UTF8.GetBytes(secret);
-            return Convert.ToBase64String(text.Concat(SHA256.HashData(text).Take(4)).ToArray());
+            // System.Convert: this class has Convert members of its own (004 SqlAgResource).
+            return System.Convert.ToBase64String(text.Concat(SHA256.HashData(text).Take(4)).ToArray());
         }
 
         /// <summary>
@@ -64,7 +65,7 @@ namespace Policy
         /// </summary>
         public static string C(string encoded)
         {
-            byte[] data = Convert.FromBase64String(encoded ?? "");
+            byte[] data = System.Convert.FromBase64String(encoded ?? "");
             byte[] text = data.Take(data.Length - 4).ToArray();
             if (data.Length < 4 || !SHA256.HashData(text).Take(4).SequenceEqual(data.Skip(text.Length)))
                 throw new FormatException("Not an encoded secret");
