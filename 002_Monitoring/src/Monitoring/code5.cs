@@ -6,14 +6,18 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using System.Linq;
+using N = Policy.AuthenticatorEntry;
+using AccessRule = Policy.AccessEntry;
+using AccessRuleSet = Policy.AccessList;
+using Principal = Policy.CommandContext;
 
-namespace Monitoring
+namespace Policy
 {
 	/// <summary>
 	/// An allow or deny entry for one user or group. The hash is computed once in the constructor,
 	/// which is valid only because every field is readonly.
 	/// </summary>
-	public class AccessRule
+	public partial class AccessEntry
 	{
 		private int cachedHash;
 
@@ -40,7 +44,7 @@ namespace Monitoring
 		}
 
 		#region Constructors
-		public AccessRule(string principalName,bool isGroup,L privileges,bool isDeny,bool appliesToSelf,bool inherits) {
+		public AccessEntry(string principalName,bool isGroup,L privileges,bool isDeny,bool appliesToSelf,bool inherits) {
 			// convert empty name to null
 			this.PrincipalName = String.IsNullOrEmpty(principalName) ? null : principalName;
 			this.IsGroup = isGroup;
@@ -51,7 +55,7 @@ namespace Monitoring
 			this.cachedHash = this.ComputeHashCode();
 		}
 
-		public AccessRule(string principalName,bool isGroup,string privs,bool deny,bool appliesToSelf,bool inherits) :
+		public AccessEntry(string principalName,bool isGroup,string privs,bool deny,bool appliesToSelf,bool inherits) :
 			this(principalName,isGroup,AccessRule.ParsePrivileges(privs),deny,appliesToSelf,inherits) {}
 	#endregion
 
@@ -239,7 +243,7 @@ namespace Monitoring
 			return String.Join(",",names);
 		}
 
-		static AccessRule()
+		static AccessEntry()
 		{
 			// Caches the display text for values 0 through 15. GetPrivilegeString returns "" for
 			// anything outside that range.
@@ -355,7 +359,7 @@ namespace Monitoring
 		#endregion
 	}
 
-	public class AccessRuleSet
+	public partial class AccessList
 	{
 		private int hash;
 		public readonly AccessRule[] Rules;
@@ -364,7 +368,7 @@ namespace Monitoring
 		/// Drops ineffective rules. When sorted, all denies come before all allows, with the order
 		/// within each kept. The parse methods pass false to keep the document order.
 		/// </summary>
-		public AccessRuleSet(IEnumerable<AccessRule> rules,bool sorted = true) {
+		public AccessList(IEnumerable<AccessRule> rules,bool sorted = true) {
 			if (rules!=null)
 			{
 				List<AccessRule> effective = new List<AccessRule>();
@@ -720,7 +724,7 @@ namespace Monitoring
 
 	#endregion
 	}
-	public class Principal
+	public partial class CommandContext
 	{
 		public readonly string Name;			// ID string, lowercased
 
@@ -728,7 +732,7 @@ namespace Monitoring
 		public readonly string[] GroupNames;								// original group names
 		public readonly HashSet<string> GroupLookup;														// set of GroupNames, lowercased
 
-		public Principal(string id,IEnumerable<string> groups) {
+		public CommandContext(string id,IEnumerable<string> groups) {
 			if (id == null)
 				throw new ArgumentNullException("id");
 

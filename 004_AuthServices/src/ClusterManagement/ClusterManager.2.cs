@@ -1137,7 +1137,7 @@ namespace ClusterManagement
         private bool IsSlotAssigned(Slot slot)
         {
             // Counts as assigned only when the slot entry exists and its A() is non-null.
-            return this.bov[(int)slot] != null && this.bov[(int)slot].A() != null;
+            return this.Slots[(int)slot] != null && this.Slots[(int)slot].A() != null;
         }
     }
 }

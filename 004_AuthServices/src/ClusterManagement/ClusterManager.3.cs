@@ -51,7 +51,7 @@ namespace ClusterManagement
 			if (obj is Resource resource)
 			{
 				AuthenticatorEntry parent;
-				if (!this.TryGetEntity(resource.IsActive(), out VirtualHost vhost))
+				if (!this.TryGetEntity(resource.IsActive, out VirtualHost vhost))
 					parent = this.GetSection(Slot.Slot1);
 				else
 				{
@@ -144,7 +144,7 @@ namespace ClusterManagement
 							switch (parts[0].ToLower())
 							{
 								case "app":
-									if (vhost.PostStartScript().TryGetValue(parts[1].ToUpper(), out Resource app))
+									if (vhost.PostStartScript.TryGetValue(parts[1].ToUpper(), out Resource app))
 										return app;
 									break;
 								case "tunnel":
@@ -560,7 +560,7 @@ namespace ClusterManagement
 			bool isTarget = true;
 			while (obj != null)
 			{
-				if (obj.GetAccessControl() != null && obj.GetAccessControl().Evaluate(context, !isTarget, ref granted, ref requested))
+				if (obj.Acl != null && obj.Acl.Evaluate(context, !isTarget, ref granted, ref requested))
 					break;
 				// A null parent ends the walk, and whatever has been granted so far is returned.
 				obj = this.GetParent(obj);
@@ -622,11 +622,11 @@ namespace ClusterManagement
 		{
 			get
 			{
-				return this.box;
+				return this.accessList;
 			}
 			set
 			{
-				this.box = value;
+				this.accessList = value;
 			}
 		}
 

@@ -153,12 +153,12 @@ namespace ClusterManagement {
         }
         public System.Collections.Generic.IEnumerable<System.ValueTuple<string, string, bool, Cluster.UnitState>> PrimaryBindings {
             get {
-                return PrimaryRules;
+                return MappingRules;
             }
         }
         public System.Collections.Generic.IEnumerable<System.ValueTuple<string, string, bool, Cluster.UnitState>> SecondaryBindings {
             get {
-                return SecondaryRules;
+                return ExtraRules;
             }
         }
         /// <summary>
@@ -212,7 +212,7 @@ namespace ClusterManagement {
         public ClusterManager.Resource FindByType(string v, string w) {
             string x = v.ToUpper();
             ClusterManager.Resource y;
-            foreach (ClusterManager.VirtualHost aa in this.Entities()) if (aa.PostStartScript().TryGetValue(x, out y) && this.HasLink(aa, w)) return y;
+            foreach (ClusterManager.VirtualHost aa in this.Entities()) if (aa.PostStartScript.TryGetValue(x, out y) && this.HasLink(aa, w)) return y;
             return null;
         }
         /// <summary>
@@ -242,8 +242,8 @@ namespace ClusterManagement {
         public ClusterManager.HostEntry FindLink(ClusterManager.VirtualHost v, string w) {
             ClusterManager.HostEntry x;
             if (v.TryGetPlainNode(w, out x)) return x; else {
-                if (v.PreStopScript()) {
-                    foreach (ClusterManager.HostEntry ac in v.PostStopScript()) {
+                if (v.PreStopScript) {
+                    foreach (ClusterManager.HostEntry ac in v.PostStopScript) {
                         ClusterManager.VirtualHost ad;
                         if (ac.Kind() == ClusterManager.ObjectKind.Complete && this.TryGetEntity(ac.Name(), out ad) && ad.TryGetPlainNode(w, out x)) return ac;
                     }
@@ -262,8 +262,8 @@ namespace ClusterManagement {
         public bool HasActiveLink(ClusterManager.VirtualHost v, string w) {
             ClusterManager.HostEntry x;
             if (v.TryGetPlainNode(w, out x) && !(x.Status() == Cluster.EventKind.Offline)) return true; else {
-                if (v.PreStopScript()) {
-                    foreach (ClusterManager.HostEntry ac in v.PostStopScript()) {
+                if (v.PreStopScript) {
+                    foreach (ClusterManager.HostEntry ac in v.PostStopScript) {
                         ClusterManager.VirtualHost ad;
                         if (ac.Kind() == ClusterManager.ObjectKind.Complete && ac.Status() != Cluster.EventKind.Offline && this.TryGetEntity(ac.Name(), out ad) && ad.TryGetPlainNode(w, out x) && (x.Status() == Cluster.EventKind.Online || x.Status() == Cluster.EventKind.Pending)) return true;
                     }
@@ -279,11 +279,11 @@ namespace ClusterManagement {
         /// TryGetEntity upper-cases.
         /// </summary>
         public ClusterManager.HostEntry ResolveLink(ClusterManager.VirtualHost v, ClusterManager.HostEntry w = null) {
-            if (w == null && v.PrimaryNode() != null && v.PrimaryNode().Status() == Cluster.EventKind.Online) w = v.PrimaryNode();
+            if (w == null && v.PrimaryNode != null && v.PrimaryNode.Status() == Cluster.EventKind.Online) w = v.PrimaryNode;
             if (w != null) {
                 if (w.Kind() == ClusterManager.ObjectKind.Partial) return w;
                 ClusterManager.VirtualHost z;
-                if (w.Kind() == ClusterManager.ObjectKind.Complete && w.Name() != ((ClusterManager.Item)v).Name() && this.TryGetEntity(w.Name(), out z) && z.PrimaryNode() != null && z.PrimaryNode().Status() == Cluster.EventKind.Online && z.PrimaryNode().Kind() == ClusterManager.ObjectKind.Partial) return z.PrimaryNode();
+                if (w.Kind() == ClusterManager.ObjectKind.Complete && w.Name() != ((ClusterManager.Item)v).Name && this.TryGetEntity(w.Name(), out z) && z.PrimaryNode != null && z.PrimaryNode.Status() == Cluster.EventKind.Online && z.PrimaryNode.Kind() == ClusterManager.ObjectKind.Partial) return z.PrimaryNode;
             }
             return null;
         }
@@ -292,11 +292,11 @@ namespace ClusterManagement {
         /// taken whatever its status, and the nested host's primary only needs to be Partial.
         /// </summary>
         public ClusterManager.HostEntry ResolveLinkLoose(ClusterManager.VirtualHost v, ClusterManager.HostEntry w = null) {
-            if (w == null && v.PrimaryNode() != null) w = v.PrimaryNode();
+            if (w == null && v.PrimaryNode != null) w = v.PrimaryNode;
             if (w != null) {
                 if (w.Kind() == ClusterManager.ObjectKind.Partial) return w;
                 ClusterManager.VirtualHost z;
-                if (w.Kind() == ClusterManager.ObjectKind.Complete && w.Name() != ((ClusterManager.Item)v).Name() && this.TryGetEntity(w.Name(), out z) && z.PrimaryNode() != null && z.PrimaryNode().Kind() == ClusterManager.ObjectKind.Partial) return z.PrimaryNode();
+                if (w.Kind() == ClusterManager.ObjectKind.Complete && w.Name() != ((ClusterManager.Item)v).Name && this.TryGetEntity(w.Name(), out z) && z.PrimaryNode != null && z.PrimaryNode.Kind() == ClusterManager.ObjectKind.Partial) return z.PrimaryNode;
             }
             return null;
         }
@@ -306,7 +306,7 @@ namespace ClusterManagement {
         /// </summary>
         public void Detach(ClusterManager.VirtualHost v) {
             ClusterManager.VirtualHost w;
-            foreach (ClusterManager.HostEntry y in v.PostStopScript()) if (y.Kind() == ClusterManager.ObjectKind.Complete && this.TryGetEntity(y.Name(), out w)) w.RemoveParent(v);
+            foreach (ClusterManager.HostEntry y in v.PostStopScript) if (y.Kind() == ClusterManager.ObjectKind.Complete && this.TryGetEntity(y.Name(), out w)) w.RemoveParent(v);
             v.ClearNodes();
         }
         /// <summary>
@@ -345,7 +345,7 @@ namespace ClusterManagement {
             // The key is the upper-cased name. Dictionary.Add throws ArgumentException when a host
             // with the same name, in any case, is already present. ToUpper follows the current
             // culture, and every host lookup here uses the same call, so adds and lookups agree.
-            MemberCache.Add(((ClusterManager.Item)v).Name().ToUpper(), v);
+            MemberCache.Add(((ClusterManager.Item)v).Name.ToUpper(), v);
         }
         public bool RemoveEntity(string v) {
             // Returns false for a name that is not registered.

@@ -269,7 +269,7 @@ namespace ClusterManagement
                                     // Within a section the first entry of a name is kept and later
                                     // ones are dropped. Names are stored upper-cased, so
                                     // duplicates match regardless of case.
-                                    addHost = !TryGetEntity(((Item)host).Name(), out existingHost);
+                                    addHost = !TryGetEntity(((Item)host).Name, out existingHost);
                                 }
                                 else
                                 {
@@ -277,7 +277,7 @@ namespace ClusterManagement
                                 }
 
                                 if (addHost)
-                                    MemberCache.Add(((Item)host).Name(), host);
+                                    MemberCache.Add(((Item)host).Name, host);
                                 break;
                             default:
                                 reader.Skip();
@@ -301,10 +301,10 @@ namespace ClusterManagement
                                 break;
                             case "contact":
                                 Contact contact;
-                                if (Contact.A(reader, out contact))
+                                if (Contact.TryRead(reader, out contact))
                                 {
                                     Contact existingContact;
-                                    addContact = !TryGetService(contact.bsc, out existingContact);
+                                    addContact = !TryGetService(contact.Email, out existingContact);
                                 }
                                 else
                                 {
@@ -312,7 +312,7 @@ namespace ClusterManagement
                                 }
 
                                 if (addContact)
-                                    FactoryRegistry.Add(contact.bsc.ToUpper(), contact);
+                                    FactoryRegistry.Add(contact.Email.ToUpper(), contact);
                                 break;
                             default:
                                 reader.Skip();
@@ -374,7 +374,7 @@ namespace ClusterManagement
                                 break;
                             case "witness":
                                 WitnessConfig witness;
-                                if (WitnessConfig.A(reader, out witness))
+                                if (WitnessConfig.TryRead(reader, out witness))
                                     Entries.Add(witness);
                                 break;
                             default:
@@ -399,10 +399,10 @@ namespace ClusterManagement
                                 break;
                             case "authenticator":
                                 AuthenticatorConfig authenticator;
-                                if (AuthenticatorConfig.A(reader, out authenticator))
+                                if (AuthenticatorConfig.TryRead(reader, out authenticator))
                                 {
                                     AuthenticatorConfig existingAuthenticator;
-                                    addAuthenticator = !FindAuthenticator(authenticator.brt, out existingAuthenticator);
+                                    addAuthenticator = !FindAuthenticator(authenticator.Name, out existingAuthenticator);
                                 }
                                 else
                                 {
@@ -410,7 +410,7 @@ namespace ClusterManagement
                                 }
 
                                 if (addAuthenticator)
-                                    AliasMap.Add(authenticator.brt.ToUpper(), authenticator);
+                                    AliasMap.Add(authenticator.Name.ToUpper(), authenticator);
                                 break;
                             default:
                                 reader.Skip();
@@ -422,7 +422,7 @@ namespace ClusterManagement
                     case "smtp":
                         // This has no repeat guard, so each smtp section that reads successfully
                         // replaces the one before it.
-                        if (SerializationContext.A(reader, out var smtp) && smtp != null)
+                        if (SerializationContext.TryRead(reader, out var smtp) && smtp != null)
                             Context = smtp;
                         break;
                     case "credentials":
@@ -996,7 +996,7 @@ namespace ClusterManagement
         public void SaveApplication(XmlWriter writer, Resource application, Policy.CommandContext context)
         {
             VirtualHost host;
-            if (!TryGetEntity(application.IsActive(), out host))
+            if (!TryGetEntity(application.IsActive, out host))
                 throw new ArgumentException("missing vhost for application");
             ConfigWriter configWriter = CreateContext(writer, context);
             configWriter.PrivilegesOf(Slot.Slot1);
@@ -1182,7 +1182,7 @@ namespace ClusterManagement
         }
 
         /// <summary>モニタポリシー情報を保持する</summary>
-        public class ResourceFilter : Policy.AuthenticatorEntry, IConfigItem
+        public partial class ResourceFilter : Policy.AuthenticatorEntry, IConfigItem
         {
             /// <summary>ポリシー識別情報</summary>
             private PolicyKey objectKey;
@@ -1305,6 +1305,7 @@ namespace ClusterManagement
             public Policy.AccessList Acl() => acl;
             /// <summary>内部使用の状態情報を設定する</summary>
             public void Acl(Policy.AccessList value) => acl = value;
+            Policy.AccessList Policy.AuthenticatorEntry.Acl { get => acl; set => acl = value; }
 
             /// <summary>コンストラクタ</summary>
             public ResourceFilter(PolicyKey key, string counter, Cluster.UnitState action, string objectName, string vhostName, bool enabled)
@@ -1468,7 +1469,7 @@ namespace ClusterManagement
                             if (found == null)
                             {
                                 found = component;
-                                vhostName = ((Item)host).Name();
+                                vhostName = ((Item)host).Name;
                             }
                         }
                     }

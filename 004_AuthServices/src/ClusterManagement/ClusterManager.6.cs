@@ -48,7 +48,7 @@ namespace ClusterManagement
 					Levels[p].Owner = ac;
 					// Children inherit from the parent's Secondary value, not from its Primary.
 					AccessFlags master_priv = Levels[p - 1].Secondary;
-					if (ac == null || ac.Permissions == null)
+					if (ac == null || ac.Acl == null)
 					{
 						Levels[p].Owner = null;
 						Levels[p].Primary = master_priv;
@@ -61,7 +61,7 @@ namespace ClusterManagement
 						AccessFlags unspec = AccessFlags.All;
 						AccessFlags aggregate_priv = AccessFlags.None;
 						AccessFlags aggregate_unspec = AccessFlags.All;
-						ac.Permissions.GetOutcome(Rules, ref priv, ref unspec, ref aggregate_priv, ref aggregate_unspec);
+						ac.Acl.GetOutcome(Rules, ref priv, ref unspec, ref aggregate_priv, ref aggregate_unspec);
 						// Flags that the node's list neither grants nor denies are inherited from
 						// the parent's aggregate. Example: if the parent passes Read and this list
 						// leaves Read unspecified, the node gets Read; if the list denies Read, it
@@ -145,7 +145,7 @@ namespace ClusterManagement
 			}
 		}
 
-		public abstract class Item : AuthenticatorEntry, IConfigItem
+		public abstract partial class Item : AuthenticatorEntry, IConfigItem
 		{
 			private string itemName;
 			private EventKind state;
@@ -158,7 +158,7 @@ namespace ClusterManagement
 			public string Name { get { return itemName; } }
 			public EventKind State { get { return state; } set { state = value; } }
 			public bool IsActive { get { return state == EventKind.Active; } }
-			public AccessList Permissions { get { return permissions; } set { permissions = value; } }
+			public AccessList Acl { get { return permissions; } set { permissions = value; } }
 
 			public ScriptBlock PreStartScript { get { return scripts[0]; } set { scripts[0] = value; } }
 			public ScriptBlock PostStartScript { get { return scripts[1]; } set { scripts[1] = value; } }
@@ -228,7 +228,7 @@ namespace ClusterManagement
 
 		}
 
-		public abstract class Resource : Item
+		public abstract partial class Resource : Item
 		{
 			private UnitState kind;
 			private string key;
@@ -381,7 +381,7 @@ namespace ClusterManagement
 			}
 		}
 
-		public class ServiceInstance : Resource
+		public partial class ServiceInstance : Resource
 		{
 			private Dictionary<string, int> valueTable;
 			private ResourceLimits scope;
@@ -503,10 +503,10 @@ namespace ClusterManagement
 				// version.
 				string key = base.State;
 				// Only the first enabled filter with a matching key sets a value.
-				foreach (ResourceFilter filter in manager.Metrics)
-					if (filter.Enabled && filter.StatusKey == key)
+				foreach (ResourceFilter filter in manager.Metrics())
+					if (filter.Enabled() && filter.StatusKey() == key)
 					{
-						SetValue(filter.PerfName, filter.MaxQos);
+						SetValue(filter.PerfName(), filter.MaxQos());
 						break;
 					}
 				return true;
@@ -538,7 +538,7 @@ namespace ClusterManagement
 			}
 		}
 
-		public class FileShare2 : Resource
+		public partial class FileShare2 : Resource
 		{
 			private string path;
 			private string comment;
@@ -676,7 +676,7 @@ namespace ClusterManagement
 			}
 		}
 
-		public struct VirtualIp
+		public partial struct VirtualIp
 		{
 			public IPAddress Address;
 			public bool Permitted;
@@ -838,16 +838,16 @@ namespace ClusterManagement
 				nodeList.Add(node);
 				// A duplicate Key throws ArgumentException.
 				nodeIndex.Add(node.Key, node);
-				if (node.Kind == ObjectKind.Complete)
+				if (node.Kind() == ObjectKind.Complete)
 					hasVip = true;
 				// Only the first Active or Pending node becomes primary. Later ones are demoted to
 				// Default, so at most one stays active or pending.
-				if (node.Status == EventKind.Active || node.Status == EventKind.Pending)
+				if (node.Status() == EventKind.Active || node.Status() == EventKind.Pending)
 				{
 					if (primaryNode == null)
 						primaryNode = node;
 					else
-						node.Status = EventKind.Default;
+						node.Status(EventKind.Default);
 				}
 			}
 
@@ -862,11 +862,11 @@ namespace ClusterManagement
 						primaryNode = null;
 					// hasVip is recomputed only when a Complete node leaves, since only those set
 					// it.
-					if (already.Kind == ObjectKind.Complete)
+					if (already.Kind() == ObjectKind.Complete)
 					{
 						hasVip = false;
 						foreach (var other in nodeList)
-							if (other.Kind == ObjectKind.Complete)
+							if (other.Kind() == ObjectKind.Complete)
 							{
 								hasVip = true;
 								break;
@@ -900,7 +900,7 @@ namespace ClusterManagement
 			public bool TryGetPlainNode(string name, out HostEntry node)
 			{
 				// Unlike TryFindNode, this throws on a null name. Only Partial nodes match.
-				if (TryFindNode(name.ToUpper(), out node) && node.Kind == ObjectKind.Partial)
+				if (TryFindNode(name.ToUpper(), out node) && node.Kind() == ObjectKind.Partial)
 					return true;
 				node = null;
 				return false;
@@ -1043,7 +1043,7 @@ namespace ClusterManagement
 									node = new HostEntry(node_name.Substring(6), ObjectKind.Complete);
 								else
 									node = new HostEntry(node_name, ObjectKind.Partial);
-								node.Status = ParseStatus(xr.GetAttribute("status"));
+								node.Status(ParseStatus(xr.GetAttribute("status")));
 								host.AddNode(node);
 								xr.Skip();
 								break;
@@ -1085,9 +1085,9 @@ namespace ClusterManagement
 				// read. Complete nodes naming an unknown host are dropped, and found hosts get
 				// this one as a parent.
 				foreach (HostEntry node in PostStopScript.ToArray())
-					if (node.Kind == ObjectKind.Complete)
+					if (node.Kind() == ObjectKind.Complete)
 					{
-						if (manager.TryGetEntity(node.Name, out vh))
+						if (manager.TryGetEntity(node.Name(), out vh))
 							vh.AddParent(this);
 						else
 						{

@@ -32,7 +32,7 @@ namespace ClusterManagement
                 if(v.CheckAccess(this, global::Policy.AccessFlags.a))
                     {
                     v.Writer.WriteStartElement("vhost");
-                    v.Writer.WriteAttributeString("name", base.Name());
+                    v.Writer.WriteAttributeString("name", base.Name);
                     // Without flag a only the name and WritePrivileges are written. The remaining
                     // attributes, the ACL, scripts, nodes and resources all need the flag.
                     bool x = v.AllowsPrivileges(global::Policy.AccessFlags.a);
@@ -40,18 +40,18 @@ namespace ClusterManagement
                         {
                         // A null Kind is written as an empty type attribute rather than left out.
                         v.Writer.WriteAttributeString("type", Kind==null ? "" : Kind);
-                        v.Writer.WriteAttributeString("priority", this.Priority().ToString());
+                        v.Writer.WriteAttributeString("priority", this.Priority.ToString());
                         // Status is omitted when the state is EventKind.a.
-                        if(base.State()!=global::Cluster.EventKind.a)
+                        if(base.State!=global::Cluster.EventKind.a)
                             {
-                            v.Writer.WriteAttributeString("status", FormatStatus(base.State()));
+                            v.Writer.WriteAttributeString("status", FormatStatus(base.State));
                         }
-                        v.Writer.WriteAttributeString("autofailback", this.Name() ? "True" : "False");
-                        v.Writer.WriteAttributeString("vip_active", this.IsActive() == null ? "" : this.IsActive().ToString());
-                        v.Writer.WriteElementString("vip", VirtualIp.Format(this.State()));
-                        if(this.PreStartScript()!=null && this.PreStartScript().Count>0)
+                        v.Writer.WriteAttributeString("autofailback", this.Name ? "True" : "False");
+                        v.Writer.WriteAttributeString("vip_active", this.IsActive == null ? "" : this.IsActive.ToString());
+                        v.Writer.WriteElementString("vip", VirtualIp.Format(this.State));
+                        if(this.PreStartScript!=null && this.PreStartScript.Count>0)
                             {
-                            v.Writer.WriteElementString("ilbport", string.Join(",", this.PreStartScript()));
+                            v.Writer.WriteElementString("ilbport", string.Join(",", this.PreStartScript));
                         }
                     }
                     v.WritePrivileges();
@@ -61,7 +61,7 @@ namespace ClusterManagement
                         this.WriteScripts(v.Writer);
                         // The nodes element is written even when the list is empty.
                         v.Writer.WriteStartElement("nodes");
-                        foreach(HostEntry ae in this.PostStopScript())
+                        foreach(HostEntry ae in this.PostStopScript)
                             {
                             v.Writer.WriteStartElement("node");
                             v.Writer.WriteAttributeString("name", ae.QualifiedName());
@@ -69,7 +69,7 @@ namespace ClusterManagement
                             v.Writer.WriteEndElement();
                         }
                         v.Writer.WriteEndElement();
-                        foreach(Resource ag in PostStartScript().Values)
+                        foreach(Resource ag in PostStartScript.Values)
                             {
                             ((Item)ag).Write(v);
                         }
@@ -86,7 +86,7 @@ namespace ClusterManagement
         /// A host reference by name, either Partial (the bare name) or Complete (written with a
         /// "VHOST:" prefix).
         /// </summary>
-        public class HostEntry
+        public partial class HostEntry
             {
             private string name;
             private global::Cluster.EventKind status;
@@ -99,6 +99,7 @@ namespace ClusterManagement
             public void Status(global::Cluster.EventKind v) { status=v; }
             [System.Runtime.CompilerServices.SpecialName]
             public ObjectKind Kind() { return kind; }
+            public string Key { get { return QualifiedName(); } }
             [System.Runtime.CompilerServices.SpecialName]
             public string QualifiedName()
                 {
@@ -224,6 +225,7 @@ namespace ClusterManagement
             public Policy.AccessList GetAccessControl() { return acl; }
             [System.Runtime.CompilerServices.SpecialName]
             public void SetAccessControl(Policy.AccessList v) { acl=v; }
+            public Policy.AccessList Acl { get { return acl; } set { acl=value; } }
             /// <summary>
             /// This is the inverse of the type names read in TryRead. Kinds without a name return
             /// null, and Write then omits the type attribute.
@@ -469,6 +471,7 @@ namespace ClusterManagement
             public Policy.AccessList GetAccessControl() { return acl; }
             [System.Runtime.CompilerServices.SpecialName]
             public void SetAccessControl(Policy.AccessList v) { acl=v; }
+            public Policy.AccessList Acl { get { return acl; } set { acl=value; } }
             } // class SerializationContext
         }
     public partial class ClusterManager:Policy.AuthenticatorEntry
@@ -514,7 +517,7 @@ namespace ClusterManagement
         }
     public partial class ClusterManager:Policy.AuthenticatorEntry
         {
-        public class Service:ClusterManager.Resource
+        public partial class Service:ClusterManager.Resource
             {
             private bool assumeVhostName;
             private string regKey;
@@ -556,7 +559,7 @@ namespace ClusterManagement
                 if(!string.IsNullOrEmpty(name))
                     {
                     name=name.ToUpper();
-                    ClusterManager.Service app1 = new ClusterManager.Service(name, ((Item)vh).Name());
+                    ClusterManager.Service app1 = new ClusterManager.Service(name, ((Item)vh).Name);
                     if(app1.ReadScript(xr))
                         {
                         app=app1;
@@ -590,7 +593,7 @@ namespace ClusterManagement
         }
     public partial class ClusterManager:Policy.AuthenticatorEntry
         {
-        public class DockerContainer:ClusterManager.Resource
+        public partial class DockerContainer:ClusterManager.Resource
             {
             public string Image;
             public string Os;
@@ -653,7 +656,7 @@ namespace ClusterManagement
                     // Same steps as Service.TryParse: the name is required and uppercased, and
                     // ReadScript decides.
                     name=name.ToUpper();
-                    ClusterManager.DockerContainer app1 = new ClusterManager.DockerContainer(name, ((Item)vh).Name());
+                    ClusterManager.DockerContainer app1 = new ClusterManager.DockerContainer(name, ((Item)vh).Name);
                     if(app1.ReadScript(xr))
                         {
                         app=app1;
@@ -710,7 +713,7 @@ namespace ClusterManagement
         /// <summary>
         /// One availability-group instance on a node. A TunnelPort of -1 means none was given.
         /// </summary>
-        public class AgsNode
+        public partial class AgsNode
             {
             public ClusterManager.HostEntry Node;
             public string InstanceName;
@@ -779,7 +782,7 @@ namespace ClusterManagement
         /// An availability-group resource. Instances the host resolves are held in one list;
         /// instances it does not match go in the additional list and are still written.
         /// </summary>
-        public class AgsService:ClusterManager.Resource
+        public partial class AgsService:ClusterManager.Resource
             {
             private List<AgsNode> instances;
             [System.Runtime.CompilerServices.SpecialName]
@@ -850,7 +853,7 @@ namespace ClusterManagement
                     // Same steps as Service.TryParse: the name is required and uppercased, and
                     // ReadScript decides.
                     name=name.ToUpper();
-                    ClusterManager.AgsService app1 = new ClusterManager.AgsService(name, ((Item)vh).Name());
+                    ClusterManager.AgsService app1 = new ClusterManager.AgsService(name, ((Item)vh).Name);
                     if(app1.ReadScript(xr))
                         {
                         app=app1;
@@ -968,7 +971,7 @@ namespace ClusterManagement
         /// <summary>
         /// One replication member on a node, with its service name and paths.
         /// </summary>
-        public class ReplicationNode
+        public partial class ReplicationNode
             {
             public ClusterManager.HostEntry Node;
             public string ServiceName;
@@ -1007,7 +1010,7 @@ namespace ClusterManagement
         }
     public partial class ClusterManager:Policy.AuthenticatorEntry
         {
-        public class PgsqlReplication:ClusterManager.Resource
+        public partial class PgsqlReplication:ClusterManager.Resource
             {
             private List<ReplicationNode> members;
             [System.Runtime.CompilerServices.SpecialName]
@@ -1073,7 +1076,7 @@ namespace ClusterManagement
                     // Same steps as Service.TryParse: the name is required and uppercased, and
                     // ReadScript decides.
                     name=name.ToUpper();
-                    ClusterManager.PgsqlReplication app1 = new ClusterManager.PgsqlReplication(name, ((Item)vh).Name());
+                    ClusterManager.PgsqlReplication app1 = new ClusterManager.PgsqlReplication(name, ((Item)vh).Name);
                     if(app1.ReadScript(xr))
                         {
                         app=app1;
@@ -1176,7 +1179,7 @@ namespace ClusterManagement
         /// <summary>
         /// A shared database resource with a single admin credential.
         /// </summary>
-        public class PgsqlSharedDatabase:ClusterManager.Resource
+        public partial class PgsqlSharedDatabase:ClusterManager.Resource
             {
             public string BinPath;
             public string DataPath;
@@ -1206,7 +1209,7 @@ namespace ClusterManagement
                     // Same steps as Service.TryParse: the name is required and uppercased, and
                     // ReadScript decides.
                     name=name.ToUpper();
-                    ClusterManager.PgsqlSharedDatabase app1 = new ClusterManager.PgsqlSharedDatabase(name, ((Item)vh).Name());
+                    ClusterManager.PgsqlSharedDatabase app1 = new ClusterManager.PgsqlSharedDatabase(name, ((Item)vh).Name);
                     if(app1.ReadScript(xr))
                         {
                         app=app1;
