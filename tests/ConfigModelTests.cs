@@ -104,5 +104,80 @@ namespace Tests
 			Assert.Equal(UnitState.Docker, ClusterManager.GetResourceKind("dck:web"));
 			Assert.Equal("Docker WEB", ClusterManager.DescribeResource("DCK:WEB"));
 		}
+		private static string Save(ClusterManager model, CommandContext context)
+		{
+			StringBuilder text = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+				model.Save(writer, context);
+			return text.ToString();
+		}
+
+		private static string Secured()
+		{
+			return Sample.Replace("<vhosts>", "<vhosts><acl><allow group='ops' privs='r,c'/></acl>")
+				.Replace("<vhost name='v1' status='active' autofailback='true' priority='2' type='sql'>", "<vhost name='v1' status='active' autofailback='true' priority='2' type='sql'><acl><deny id='carol' privs='r'/></acl>")
+				.Replace("<param name='-e' value='A=1'/>", "<param name='-e' value='A=1'/><param name='-p' value='" + ArgumentParser.b("secret") + "' encrypted='true'/>")
+				.Replace("<credentials>", "<credentials><acl><deny group='readers' privs='r'/></acl><credential name='svc' login='SvcUser' password='" + ArgumentParser.b("s3cret") + "'/>")
+				.Replace("<clients>", "<clients><acl><allow id='dave' privs='r'/></acl>")
+				.Replace("<tunnels>", "<tunnels><acl><allow id='erin' privs='r'/></acl>")
+				.Replace("<addressfilters>", "<addressfilters><acl><allow id='fred' privs='r'/></acl>")
+				.Replace("<sqlags>", "<sqlags><acl><allow id='gina' privs='r'/></acl>");
+		}
+
+		[Fact]
+		public void SaveThenLoadGivesTheSameModel()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Secured());
+			string saved = Save(model, null);
+			ClusterManager again = ClusterManager.FromXmlString(saved);
+			Assert.Equal(saved, Save(again, null));
+			// Each section keeps its own access list.
+			foreach (string[] section in new[] { new[] { "clients", "dave" }, new[] { "tunnels", "erin" }, new[] { "addressfilters", "fred" }, new[] { "sqlags", "gina" } })
+				Assert.Equal("a:u:" + section[1] + ":r", again.FindNode(section[0], true).Acl.ToString());
+			Assert.Null(again.FindNode("witnesses", true).Acl);
+			C.CredentialRecord stored = again.Connector.CredentialByName("svc");
+			Assert.Equal("s3cret", ArgumentParser.C(stored.B()));
+			Assert.Same(stored, again.GetCredentialIgnoringCase("svcuser", stored.B()));
+			Assert.NotSame(stored, again.GetCredential("svcuser", stored.B()));
+			Assert.Contains("<credentials><acl><deny group=\"readers\" privs=\"r\" /></acl>", saved);
+			Assert.Contains("<addressfilters><acl><allow id=\"fred\" privs=\"r\" /></acl><filter name=\"f1\">", saved);
+		}
+
+		[Fact]
+		public void DenyOverridesAnInheritedAllow()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Secured());
+			CommandContext carol = new CommandContext("carol", new[] { "readers" });
+			CommandContext dan = new CommandContext("dan", new[] { "Readers" });
+			Assert.False(model.HasPathPermissions("vhosts/vhost=v1", carol, AccessFlags.Read));
+			Assert.False(model.HasPathPermissions("vhosts/vhost=v1/docker=web", carol, AccessFlags.Read));
+			Assert.True(model.HasPathPermissions("vhosts/vhost=v2", carol, AccessFlags.Read));
+			Assert.True(model.HasPathPermissions("vhosts/vhost=v1/docker=web", dan, AccessFlags.Read));
+			Assert.False(model.HasPathPermissions("vhosts/vhost=v1", dan, AccessFlags.Write));
+			Assert.True(model.HasPathPermissions("vhosts/vhost=v1", new CommandContext("bob", new[] { "ops" }), AccessFlags.Control));
+			// The credentials section's own deny holds over the root's allow.
+			Assert.False(model.HasPathPermissions("credentials/cred=sa", dan, AccessFlags.Read));
+			Assert.False(model.HasPathPermissions("credentials", dan, AccessFlags.Read));
+			Assert.Equal(new[] { "vhosts", "vhost", "docker" }, ClusterManager.ParsePath("vhosts/vhost=v1/docker=web").Select(r => r.Value));
+			Assert.Throws<ClusterManager.InvalidAclPathException>(() => ClusterManager.ParsePath("nosuch"));
+		}
+
+		[Fact]
+		public void ReadersSeeMaskedSecretsAndAdministratorsSeeThem()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Secured());
+			string reader = Save(model, new CommandContext("dan", new[] { "readers" }));
+			string admin = Save(model, new CommandContext("admin", null));
+			Assert.Contains("<param name=\"-p\" value=\"xxx\" />", reader);
+			Assert.Contains("<param name=\"-p\" value=\"" + ArgumentParser.b("secret") + "\" encrypted=\"true\" />", admin);
+			Assert.DoesNotContain("<sqllogin>", reader);
+			Assert.Contains("<smtp server=\"127.0.0.1\" port=\"25\" user=\"\" pwd=\"\"", reader);
+			Assert.Contains("<smtp server=\"127.0.0.1\" port=\"25\" user=\"u\" pwd=\"p\"", admin);
+			Assert.Contains("<sqllogin>sa</sqllogin><sqlpass>pw</sqlpass>", admin);
+			Assert.DoesNotContain("login=\"sa\"", reader);
+			Assert.Contains("<credential name=\"SA\" login=\"sa\" password=\"pw\"", admin);
+			Assert.StartsWith("<rss privs=\"r\"><acl>", reader);
+			Assert.StartsWith("<rss><acl>", admin);
+		}
 	}
 }

@@ -225,7 +225,7 @@ namespace ClusterManagement
 						return Context;
 					break;
 				case "credentials":
-					node = this.GetSection(Slot.Slot7);
+					node = Connector;
 					if (segments.Count == 1)
 						return node;
 					else if (segments.Count == 2)

@@ -69,6 +69,7 @@ namespace ClusterManagement {
             v.Add(typeof(ClusterManager.ResourceFilter), ClusterManager.Slot.Slot3);
             v.Add(typeof(ClusterManager.WitnessConfig), ClusterManager.Slot.Slot4);
             v.Add(typeof(ClusterManager.AuthenticatorConfig), ClusterManager.Slot.Slot5);
+            v.Add(typeof(ClusterManager.SerializationContext), ClusterManager.Slot.Slot0);
             v.Add(typeof(ClusterManager.UserEntry), ClusterManager.Slot.Slot8);
             v.Add(typeof(ClusterManager.GroupEntry), ClusterManager.Slot.Slot8);
             v.Add(typeof(ClusterManager.Tunnel), ClusterManager.Slot.Slot9);

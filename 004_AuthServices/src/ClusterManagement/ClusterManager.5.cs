@@ -500,7 +500,7 @@ namespace ClusterManagement
                             switch (child)
                             {
                             case "acl":
-                                LoadSection(reader, Slot.Slot4);
+                                LoadSection(reader, Slot.Slot8);
                                 break;
                             case "client":
                                 UserEntry client;
@@ -550,7 +550,7 @@ namespace ClusterManagement
                             switch (child)
                             {
                             case "acl":
-                                LoadSection(reader, Slot.Slot4);
+                                LoadSection(reader, Slot.Slot9);
                                 break;
                             case "tunnel":
                                 Tunnel tunnel;
@@ -585,7 +585,7 @@ namespace ClusterManagement
                             switch (child)
                             {
                             case "acl":
-                                LoadSection(reader, Slot.Slot4);
+                                LoadSection(reader, Slot.Slot10);
                                 break;
                             case "filter":
                                 Policy.AddressFilter filter;
@@ -620,7 +620,7 @@ namespace ClusterManagement
                             switch (child)
                             {
                             case "acl":
-                                LoadSection(reader, Slot.Slot4);
+                                LoadSection(reader, Slot.Slot11);
                                 break;
                             case "sqlag":
                                 SqlAgConfig sqlag;
@@ -870,7 +870,7 @@ namespace ClusterManagement
             writer.WritePrivileges();
             if (allowed)
             {
-                WriteAcl(writer.Writer, Connector);
+                WriteAcl(writer.Writer, Slot.Slot10);
                 foreach (Policy.AddressFilter filter in ResolverMap.Values)
                     filter.A(writer.Writer);
             }

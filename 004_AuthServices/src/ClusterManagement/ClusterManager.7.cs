@@ -448,7 +448,7 @@ namespace ClusterManagement
                         // Credentials directly.
                         v.Owner.TryReadCredentials(Credentials, this, v.Rules, out z, out aa);
                         v.Writer.WriteAttributeString("user", z);
-                        v.Writer.WriteAttributeString("password", aa);
+                        v.Writer.WriteAttributeString("pwd", aa);
                         v.Writer.WriteAttributeString("email", this.Email);
                         if(!string.IsNullOrEmpty(this.Protocol))
                             {
