@@ -179,5 +179,148 @@ namespace Tests
 			Assert.StartsWith("<rss privs=\"r\"><acl>", reader);
 			Assert.StartsWith("<rss><acl>", admin);
 		}
+		private static bool Run(ClusterManager model, string verb, params string[] args)
+		{
+			return ClusterManager.ExecuteCommand(verb, args, model);
+		}
+
+		[Fact]
+		public void VhostVerbsChangeTheModelAndSurviveAReload()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(Run(model, "add-vhost", "v3", "10.0.0.3|*10.0.0.4", "n1,n2", "autofailback", "5"));
+			Assert.True(Run(model, "update-vhost-vips", "v3", "10.0.0.5"));
+			Assert.True(Run(model, "rename-vhost", "v2", "v4"));
+			Assert.True(Run(model, "remove-vhost", "v4"));
+			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
+			Assert.True(again.TryGetEntity("V3", out ClusterManager.VirtualHost v3));
+			Assert.Equal("10.0.0.5", ClusterManager.VirtualIp.Format(v3.State));
+			Assert.Equal(new[] { "N1", "N2" }, v3.PostStopScript.Select(n => n.Name()));
+			Assert.True(v3.Name);
+			Assert.Equal(5, v3.Priority);
+			Assert.Equal(EventKind.Disabled, ((ClusterManager.Item)v3).State);
+			Assert.False(again.TryGetEntity("V2", out _));
+			// The renamed vhost's entry in v1 followed the rename; removing it left a dangling entry
+			// that the reload drops.
+			Assert.True(model.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
+			Assert.Equal("VHOST:V4", v1.PostStopScript[2].QualifiedName());
+			Assert.True(again.TryGetEntity("V1", out v1));
+			Assert.Equal(2, v1.PostStopScript.Count);
+		}
+
+		[Fact]
+		public void NodeVerbsMoveTheActiveNode()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(model.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
+			Assert.True(Run(model, "freeze-node", "n2"));
+			Assert.Equal(EventKind.Frozen, v1.PrimaryNode.Status());
+			Assert.True(Run(model, "unfreeze-vhost", "v1"));
+			Assert.True(Run(model, "add-node", "v1", "n5,n1"));
+			Assert.Equal(4, v1.PostStopScript.Count);
+			Assert.True(Run(model, "stop-node", "v1"));
+			Assert.Null(v1.PrimaryNode);
+			Assert.True(Run(model, "disable-node", "n5"));
+			Assert.False(Run(model, "start-node", "v1", "n5"));
+			Assert.True(Run(model, "enable-node", "n5"));
+			Assert.True(Run(model, "start-node", "v1", "n5"));
+			Assert.Equal("N5", v1.PrimaryNode.Name());
+			Assert.True(Run(model, "remove-node", "v1", "n1"));
+			Assert.Equal(new[] { "N2", "VHOST:V2", "N5" }, v1.PostStopScript.Select(n => n.QualifiedName()));
+		}
+
+		[Fact]
+		public void ApplicationVerbsAddMoveAndStopApplications()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(Run(model, "add-vhost", "v3", "10.0.0.3", "n1,n2"));
+			Assert.True(Run(model, "start-node", "v3", "n1"));
+			Assert.True(Run(model, "add-docker", "v3", "web2", "-image|nginx", "-e|X%3D1", "--name|web2"));
+			Assert.True(Run(model, "add-service", "v3", "svc2", "the service", "true", "key", "path"));
+			Assert.True(Run(model, "add-instance", "v3\\sql2", "1444", "/data", "/log"));
+			Assert.True(Run(model, "add-share", "v3", "docs=/srv/docs", "/users:5", "/grant:everyone,full"));
+			Assert.True(Run(model, "rehost-docker", "v3\\web2", "V1\\web2"));
+			Assert.True(Run(model, "stop-service", "v3", "svc2", "disabled"));
+			Assert.True(Run(model, "remove-instance", "v3\\sql2"));
+			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
+			Assert.True(again.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
+			Assert.True(v1.TryFindService("web2", out ClusterManager.DockerContainer web2));
+			Assert.Equal("nginx", web2.Image);
+			Assert.Equal(new[] { "-e=X=1" }, web2.Parameters.Select(p => p.Item1 + "=" + p.Item2));
+			Assert.True(again.TryGetEntity("V3", out ClusterManager.VirtualHost v3));
+			Assert.Equal(new[] { "SVC:SVC2", "VFS:DOCS" }, v3.PostStartScript.Keys.OrderBy(k => k));
+			Assert.True(v3.TryFindService("svc2", out ClusterManager.Service svc2));
+			Assert.Equal(EventKind.Disabled, ((ClusterManager.Item)svc2).State);
+			Assert.True(svc2.Name());
+			Assert.True(v3.TryFindService("docs", out ClusterManager.FileShare2 docs));
+			Assert.Equal(5, docs.PreStartScript);
+			Assert.Equal(new[] { "everyone,FULL" }, docs.PostStopScript);
+		}
+
+		[Fact]
+		public void AgsVerbsSetReplicas()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(Run(model, "add-vhost", "v3", "10.0.0.3", "n1,n2"));
+			Assert.True(Run(model, "add-ags", "v3", "ag1", "n1|sql1|sa|pw|10.0.0.1:5022|SYNC", "n2|sql1|sa|pw|5022|ASYNC|18001"));
+			Assert.True(Run(model, "set-ags-node-availability-mode", "v3", "ag1", "n2", "SYNC"));
+			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
+			Assert.True(again.TryGetEntity("V3", out ClusterManager.VirtualHost v3));
+			Assert.True(v3.TryFindService("ag1", out ClusterManager.AgsService ag));
+			Assert.Equal(new[] { "N1:SQL1:5022:SYNC:-1:10.0.0.1", "N2:SQL1:5022:SYNC:18001:" }, ag.Name().Select(n => string.Join(":", n.NodeName(), n.InstanceName, n.Port, n.AvailabilityMode, n.TunnelPort, n.DbmAddress)));
+			Assert.Equal("sa", ag.Name()[0].Credentials.a());
+		}
+
+		[Fact]
+		public void TunnelVerbsAddUpdateAndRemoveTunnels()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(Run(model, "add-tunnel", "v2", "true", "n3", "127.0.0.1:1433", "n1/127.0.0.1:11433|n2/127.0.0.1:11434/f1", "v1"));
+			Assert.True(Run(model, "update-tunnel", "v2", "false", "", "", ""));
+			Assert.True(Run(model, "update-addressfilter", "<filters><filter name='f2'><allow addr='10.0.0.0/8'/></filter><filter name='f1'/></filters>"));
+			Assert.True(Run(model, "remove-tunnel", "t1"));
+			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
+			Assert.False(again.TryGetInstance("t1", out _));
+			Assert.True(again.TryGetInstance("V2", out ClusterManager.Tunnel tunnel));
+			Assert.False(tunnel.IsEnabled());
+			Assert.Equal("N3", tunnel.DestNode);
+			Assert.True(again.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
+			Assert.Same(v1, tunnel.Group);
+			Assert.Equal(new[] { "N1 127.0.0.1:11433 ", "N2 127.0.0.1:11434 f1" }, tunnel.Origins.Select(o => o.Address + " " + o.EndPoint + " " + o.VirtualHostName));
+			Assert.Equal(new[] { "F2" }, again.SettingRecords().Select(f => f.Key.ToUpper()));
+		}
+
+		[Fact]
+		public void VerbsWithTooFewArgumentsChangeNothing()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			string before = Save(model, null);
+			foreach (string verb in new[] { "add-vhost", "remove-vhost", "rename-vhost", "update-vhost-vips", "add-node", "start-node", "stop-node", "freeze-vhost", "add-instance", "add-share", "add-service", "add-docker", "add-ags", "add-pgsql-shared", "add-pgsql-replication", "set-ags-nodeparam", "add-tunnel", "remove-tunnel", "rename-vhost-tunnels", "update-addressfilter", "rehost-docker", "start-service" })
+				Assert.False(Run(model, verb), verb);
+			Assert.False(Run(model, "add-vhost", "v3", "10.0.0.3"));
+			Assert.False(Run(model, "add-tunnel", "v1", "true", "n3"));
+			Assert.False(Run(model, "add-ags", "v1", "ag1", "n1|sql1|sa|pw|5022|SYNC"));
+			Assert.Equal(before, Save(model, null));
+		}
+
+		[Fact]
+		public void NestedVhostLinksResolveThroughTheInnerVhost()
+		{
+			ClusterManager model = ClusterManager.FromXmlString(Sample);
+			Assert.True(model.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
+			Assert.True(model.TryGetEntity("V2", out ClusterManager.VirtualHost v2));
+			ClusterManager.HostEntry link = model.FindLink(v1, "n3");
+			Assert.Equal("VHOST:V2", link.QualifiedName());
+			Assert.True(model.HasActiveLink(v1, "n3"));
+			Assert.Equal("N3", model.ResolveLink(v1, link).Name());
+			Assert.Null(model.FindLink(v2, "n1"));
+			Assert.Equal("SQL1", ((ClusterManager.Item)model.FindByKind(UnitState.Instance, "sql1", "n2")).Name);
+			Assert.Null(model.FindByKind(UnitState.Instance, "sql1", "n9"));
+			Assert.NotNull(model.FindByType<ClusterManager.DockerContainer>("web", "n3"));
+			// Detaching v1 clears its nodes and v2's link back to it.
+			model.Detach(v1);
+			Assert.Empty(v2.Parents);
+			Assert.Empty(v1.PostStopScript);
+		}
 	}
 }

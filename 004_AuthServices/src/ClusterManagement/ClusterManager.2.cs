@@ -654,15 +654,13 @@ namespace ClusterManagement
                                     {
                                         vhostKey = new AgsService(vhostName, vhostVip);
                                         vhostKey.A(EventKind.B);
-                                        vhost.A((Resource)vhostKey);
                                         // The number of node arguments read equals the vhost's
                                         // host count: with 3 hosts, args[2] to args[4] are read,
                                         // so at least 5 arguments are needed.
                                         nodesStart = vhost.d().Count;
-                                        // This check runs after the new resource has already been
-                                        // added at the line above.
                                         if (nodesStart > args.Length - 2)
                                             return false;
+                                        vhost.A((Resource)vhostKey);
                                     }
                                     break;
                                 case "add-ags-node":
