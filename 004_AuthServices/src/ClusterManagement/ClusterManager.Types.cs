@@ -146,10 +146,6 @@ namespace ClusterManagement
 		{
 			public InvalidAclPathException() : base("Invalid ACL path") { }
 		}
-
-		public struct ResourceLimits
-		{
-		}
 		/// <summary>
 		/// A tunnel: destination node and address, the origins that listen for it, and the clients
 		/// and groups given a listener of their own. Enabled is status 1, disabled 3.
