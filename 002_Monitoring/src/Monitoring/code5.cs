@@ -9,7 +9,7 @@ using System.Linq;
 using N = Policy.AuthenticatorEntry;
 using AccessRule = Policy.AccessEntry;
 using AccessRuleSet = Policy.AccessList;
-using Principal = Policy.CommandContext;
+using Principal = Monitoring.Principal;
 
 namespace Policy
 {
@@ -724,7 +724,10 @@ namespace Policy
 
 	#endregion
 	}
-	public partial class CommandContext
+}
+namespace Monitoring
+{
+	public class Principal
 	{
 		public readonly string Name;			// ID string, lowercased
 
@@ -732,7 +735,7 @@ namespace Policy
 		public readonly string[] GroupNames;								// original group names
 		public readonly HashSet<string> GroupLookup;														// set of GroupNames, lowercased
 
-		public CommandContext(string id,IEnumerable<string> groups) {
+		public Principal(string id,IEnumerable<string> groups) {
 			if (id == null)
 				throw new ArgumentNullException("id");
 
