@@ -114,7 +114,7 @@ namespace Tests
 
 		private static string Secured()
 		{
-			return Sample.Replace("<vhosts>", "<vhosts><acl><allow group='ops' privs='r,c'/></acl>")
+			return Sample.Replace("<vhosts>", "<vhosts><acl><allow group='ops' privs='r,c'/><allow id='hank' privs='w' inherit='n'/><allow id='ivy' privs='r' inherit='t'/></acl>")
 				.Replace("<vhost name='v1' status='active' autofailback='true' priority='2' type='sql'>", "<vhost name='v1' status='active' autofailback='true' priority='2' type='sql'><acl><deny id='carol' privs='r'/></acl>")
 				.Replace("<param name='-e' value='A=1'/>", "<param name='-e' value='A=1'/><param name='-p' value='" + ArgumentParser.b("secret") + "' encrypted='true'/>")
 				.Replace("<credentials>", "<credentials><acl><deny group='readers' privs='r'/></acl><credential name='svc' login='SvcUser' password='" + ArgumentParser.b("s3cret") + "'/>")
@@ -155,6 +155,11 @@ namespace Tests
 			Assert.True(model.HasPathPermissions("vhosts/vhost=v1/docker=web", dan, AccessFlags.Read));
 			Assert.False(model.HasPathPermissions("vhosts/vhost=v1", dan, AccessFlags.Write));
 			Assert.True(model.HasPathPermissions("vhosts/vhost=v1", new CommandContext("bob", new[] { "ops" }), AccessFlags.Control));
+			// inherit='n' holds on the section only, inherit='t' on what is below it only.
+			Assert.True(model.HasPathPermissions("vhosts", new CommandContext("hank", null), AccessFlags.Write));
+			Assert.False(model.HasPathPermissions("vhosts/vhost=v2", new CommandContext("hank", null), AccessFlags.Write));
+			Assert.False(model.HasPathPermissions("vhosts", new CommandContext("ivy", null), AccessFlags.Read));
+			Assert.True(model.HasPathPermissions("vhosts/vhost=v2", new CommandContext("ivy", null), AccessFlags.Read));
 			// The credentials section's own deny holds over the root's allow.
 			Assert.False(model.HasPathPermissions("credentials/cred=sa", dan, AccessFlags.Read));
 			Assert.False(model.HasPathPermissions("credentials", dan, AccessFlags.Read));
