@@ -36,6 +36,7 @@ namespace Tests
     <policy type='perf' id='mem2' counter='instance-working-set' objectname='nosuch'/>
   </policies>
   <witnesses><witness path='/tmp/w' user='u' password='p'/></witnesses>
+  <authenticators><authenticator name='obs' type='simple' user='observer' password='pbkdf2:10000:c2FsdA==:aGFzaA=='/><authenticator name='dir' type='ldap' server='127.0.0.1' binddn='cn=x' bindpassword='p'/></authenticators>
   <smtp server='127.0.0.1' port='25' user='u' pwd='p' email='x@y'/>
   <credentials><credential name='sa' login='sa' password='pw'/></credentials>
   <globalsettings><setting name='interval.disk' value='60'/><setting name='quorum.size' value='2'/></globalsettings>
@@ -84,6 +85,9 @@ namespace Tests
 			Assert.Equal(UnitState.Instance, model.FindMetricByName("perf:mem1").Action());
 			Assert.Equal(UnitState.None, model.FindMetricByName("mem2").Action());
 			Assert.Equal(1, model.ServiceCount());
+			Assert.Equal(2, model.AlertCount());
+			Assert.True(model.FindAuthenticator("OBS", out ClusterManager.AuthenticatorConfig obs));
+			Assert.Equal(ClusterManager.AuthenticatorKind.Full, obs.Kind);
 			Assert.Single(model.Entries);
 			Assert.Equal("127.0.0.1", model.Context.Server);
 			Assert.Equal(60, model.Intervals["disk"]);
@@ -287,7 +291,7 @@ namespace Tests
 			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
 			Assert.False(again.TryGetInstance("t1", out _));
 			Assert.True(again.TryGetInstance("V2", out ClusterManager.Tunnel tunnel));
-			Assert.False(tunnel.IsEnabled());
+			Assert.Equal(EventKind.Disabled, tunnel.State);
 			Assert.Equal("N3", tunnel.DestNode);
 			Assert.True(again.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
 			Assert.Same(v1, tunnel.Group);

@@ -169,7 +169,6 @@ namespace ClusterManagement
 			public string btk { get => DestNode; set => DestNode = value; }
 			public string B { get => DestAddress; set => DestAddress = value; }
 			public List<TunnelEntry> btl { get => Origins; set => Origins = value; }
-			public bool IsEnabled() => State != EventKind.b;
 			public AccessList Acl { get; set; }
 
 			public static bool ReadTunnel(XmlReader reader, out Tunnel tunnel)

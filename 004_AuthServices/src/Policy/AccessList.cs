@@ -7,7 +7,6 @@ namespace Policy
     /// </summary>
     public partial class AccessList
     {
-        public AccessEntry[] wo => Rules;
         public static bool TryRead(XmlReader reader, out AccessList set) => TryParseXmlReader(reader, out set);
         public static void A(XmlReader reader, AuthenticatorEntry target) => ApplyFromXmlReader(reader, target);
         public static void ParseAcl(XmlReader reader, AuthenticatorEntry target) => ApplyFromXmlReader(reader, target);

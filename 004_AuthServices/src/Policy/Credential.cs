@@ -1,25 +1,16 @@
 using System;
-using System.Security.Cryptography;
 
 namespace Policy
 {
     /// <summary>
-    /// A password verifier: a salted PBKDF2 hash, written as "pbkdf2:iterations:salt:hash".
+    /// A password verifier: a salted PBKDF2-SHA256 hash, stored as "pbkdf2:iterations:salt:hash"
+    /// (salt and hash in base64). The model only reads, compares and writes it back.
     /// </summary>
     public class Credential
     {
         private readonly byte[] salt;
         private readonly byte[] hash;
         private readonly int iterations;
-
-        public Credential(string password, byte[] salt, int? iterations)
-        {
-            if (password == null)
-                return;
-            this.salt = salt ?? RandomNumberGenerator.GetBytes(16);
-            this.iterations = iterations ?? 10000;
-            hash = Rfc2898DeriveBytes.Pbkdf2(password, this.salt, this.iterations, HashAlgorithmName.SHA256, 32);
-        }
 
         private Credential(byte[] salt, byte[] hash, int iterations)
         {
@@ -43,15 +34,12 @@ namespace Policy
             catch (FormatException)
             {
             }
-            credential = new Credential(null, null, null);
+            credential = new Credential(null, null, 0);
             return false;
         }
 
         /// <summary>True when there is no password.</summary>
         public bool A() => hash == null;
-
-        /// <summary>Checks a password against the hash.</summary>
-        public bool A(string password) => hash != null && password != null && CryptographicOperations.FixedTimeEquals(hash, Rfc2898DeriveBytes.Pbkdf2(password, salt, iterations, HashAlgorithmName.SHA256, hash.Length));
 
         public override bool Equals(object obj) => obj is Credential other && ToString() == other.ToString();
 
