@@ -353,6 +353,30 @@ namespace Monitoring
 {
 	public class HostInfo : Platform.Services.HostUtilities
 	{
+		/// <summary>
+		/// The index of the network interface that holds the address (0: none, or Any).
+		/// </summary>
+		public static int GetAddressId(System.Net.IPAddress address)
+		{
+			foreach (System.Net.NetworkInformation.NetworkInterface adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+			{
+				System.Net.NetworkInformation.IPInterfaceProperties properties = adapter.GetIPProperties();
+				foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicast in properties.UnicastAddresses)
+				{
+					if (!unicast.Address.Equals(address)) continue;
+					return address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? properties.GetIPv6Properties().Index : properties.GetIPv4Properties().Index;
+				}
+			}
+			return 0;
+		}
+
+		/// <summary>
+		/// Whether both ends of a connection are on this host (the same address).
+		/// </summary>
+		public static bool A(System.Net.IPEndPoint local, System.Net.IPEndPoint remote)
+		{
+			return ProtocolHost.NormalizeAddress(local.Address).Equals(ProtocolHost.NormalizeAddress(remote.Address));
+		}
 	}
 }
 
