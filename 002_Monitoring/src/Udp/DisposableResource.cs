@@ -55,11 +55,12 @@ namespace Udp
 			{
 				lock (socket) socket.Send(data);
 			}
-			catch (Exception error) when (error is SocketException || error is ObjectDisposedException)
+			catch (SocketException error)
 			{
 				OnClosed(error);
-				throw new SessionClosedException(error);
+				throw;
 			}
+			catch (ObjectDisposedException error) { throw new SessionClosedException(error); }
 		}
 
 		public override bool A()

@@ -1,3 +1,4 @@
+global using N = Policy.AuthenticatorEntry;
 namespace Policy
 {
     /// <summary>
