@@ -654,15 +654,13 @@ namespace ClusterManagement
                                     {
                                         vhostKey = new AgsService(vhostName, vhostVip);
                                         vhostKey.A(EventKind.B);
-                                        vhost.A((Resource)vhostKey);
                                         // The number of node arguments read equals the vhost's
                                         // host count: with 3 hosts, args[2] to args[4] are read,
                                         // so at least 5 arguments are needed.
                                         nodesStart = vhost.d().Count;
-                                        // This check runs after the new resource has already been
-                                        // added at the line above.
                                         if (nodesStart > args.Length - 2)
                                             return false;
+                                        vhost.A((Resource)vhostKey);
                                     }
                                     break;
                                 case "add-ags-node":
@@ -1137,7 +1135,7 @@ namespace ClusterManagement
         private bool IsSlotAssigned(Slot slot)
         {
             // Counts as assigned only when the slot entry exists and its A() is non-null.
-            return this.bov[(int)slot] != null && this.bov[(int)slot].A() != null;
+            return this.Slots[(int)slot] != null && this.Slots[(int)slot].A() != null;
         }
     }
 }

@@ -1,4 +1,3 @@
-global using N = Policy.AuthenticatorEntry;
 namespace Policy
 {
     /// <summary>
