@@ -37,9 +37,9 @@ namespace Platform.Linux
 		private const int DtLnk      = 0x000A;
 		private const int DtSock     = 0x000C;
 		
-		/* from /usr/include/sys/syscall.h */
+		/* from /usr/include/asm/unistd.h: getdents64 is 217 on x86-64 and 61 on arm64, which lacks getdents (78) */
 		
-		private const int SysGetdents                = 78; /* ulong __NR_getdents */
+		private static readonly int SysGetdents = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 61 : 217;
 		
 		private const string LibC = "libc.so.6";
 		
@@ -329,8 +329,8 @@ namespace Platform.Linux
 					continue;
 
 				record.Snapshot.CpuTime = userTime+kernelTime;
-				// Both values are multiplied by 4096, assuming 4096-byte pages.
-				record.Snapshot.PeakWorkingSet *= 4096;
+				// The virtual size is in bytes; the resident pages are multiplied by 4096, assuming
+				// 4096-byte pages.
 				record.Snapshot.WorkingSet = (ulong)(rss*4096);
 
 				records.Add(record.ProcessId,record);
@@ -462,9 +462,10 @@ namespace Platform.Linux
 					// went down wraps as ulong.
 					bytes += (current.Value-previous);
 				}
-				// Converts bytes per CPU-tick interval into bytes per second. For example, 10000
-				// bytes over 200 ticks at 100 ticks per second gives 5000.
-				sample.bhm = bytes*base.TickRate/this.CpuTicksDelta;
+				// Converts bytes per CPU-tick interval into bytes per second; the ticks are summed
+				// over all processors. For example, 10000 bytes over 200 ticks of one processor at
+				// 100 ticks per second gives 5000.
+				sample.bhm = bytes*base.TickRate*CounterProvider.ProcessorCount/this.CpuTicksDelta;
 			}
 			
 			return sample;
@@ -513,8 +514,8 @@ namespace Platform.Linux
 			Queue<DirEntry> pending = null;
 			/// <summary>
 			/// Fills the queue from one getdents call and returns false when the directory is
-			/// exhausted. Each record is laid out as d_ino and d_off (pointer-sized each), then a
-			/// 16-bit reclen, then the name, with d_type in the record's last byte.
+			/// exhausted. Each getdents64 record is laid out as d_ino and d_off (8 bytes each), then a
+			/// 16-bit reclen, then the d_type byte, then the name.
 			/// </summary>
 			bool ReadEntries() {
 				byte[] buffer = new byte[4096];
@@ -537,8 +538,8 @@ namespace Platform.Linux
 						// data.
 						if (recordLength < headerSize || offset+recordLength > length)
 							throw new Exception("Invalid data returned by getdents()");
-						entry.Name = Marshal.PtrToStringAnsi(IntPtr.Add(address,offset+headerSize-2));
-						entry.EntryType = Marshal.ReadByte(address,offset+recordLength-1);
+						entry.Name = Marshal.PtrToStringAnsi(IntPtr.Add(address,offset+headerSize-1));
+						entry.EntryType = Marshal.ReadByte(address,offset+headerSize-2);
 						this.pending.Enqueue(entry);
 						offset += recordLength;
 					}
