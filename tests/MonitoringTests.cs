@@ -87,5 +87,39 @@ namespace Tests
 					Directory.Delete(Path.GetDirectoryName(cgroup));
 			}
 		}
+
+		private static EndpointHelper Cpu(double percent)
+		{
+			return new EndpointHelper { CpuPercent = percent, WorkingSetKb = (uint)percent };
+		}
+
+		/// <summary>
+		/// Windows of 3 and 2 samples over one buffer; the second joins when four samples are stored.
+		/// </summary>
+		[Fact]
+		public void WindowsAverageTheirLastSamples()
+		{
+			RingBuffer buffer = new RingBuffer(new string[0]);
+			SampleWindow three = new SampleWindow { WindowSize = 3 };
+			buffer.Subscribe(three);
+			buffer.Push(Cpu(10));
+			buffer.Push(Cpu(20));
+			Assert.False(three.IsFull);
+			Assert.Equal(15, three.Average.CpuPercent);
+			buffer.Push(Cpu(30));
+			buffer.Push(Cpu(40));
+			Assert.True(three.IsFull);
+			Assert.Equal(30, three.Average.CpuPercent);
+
+			SampleWindow two = new SampleWindow { WindowSize = 2 };
+			buffer.Subscribe(two);
+			Assert.True(two.IsFull);
+			Assert.Equal(35, two.Average.CpuPercent);
+			buffer.Push(Cpu(50));
+			buffer.Push(Cpu(60));
+			Assert.Equal(55, two.Average.CpuPercent);
+			Assert.Equal(55u, two.Average.WorkingSetKb);
+			Assert.Equal(50, three.Average.CpuPercent);
+		}
 	}
 }

@@ -108,8 +108,8 @@ namespace Monitoring
             // full at once.
             int population = Count() >= window.WindowSize ? window.WindowSize : Count();
 
-            // Sum up the stored data
-            for (int i = 1; i <= population; i++)
+            // Sum up the stored data; GetSample(0) is the newest
+            for (int i = 0; i < population; i++)
                 window.RunningSum += GetSample(i);
 
             // Calculate any average iff nonempty array
