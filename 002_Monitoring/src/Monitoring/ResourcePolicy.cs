@@ -152,19 +152,19 @@ namespace Monitoring
 
         protected ResourcePolicy(global::Config.ClusterConfig.Policy policy)
         {
-            Init(policy.Id, policy.Instance, policy.Kind, policy.ObjectName, policy.Enabled);
+            Init(policy.Id(), policy.Category(), policy.Kind(), policy.ObjectName(), policy.Enabled());
             // Convert.ToInt32 throws on a non-numeric attribute.
-            if (policy.Attributes.ContainsKey("interval"))
-                _interval = Convert.ToInt32(policy.Attributes["interval"]);
-            if (policy.Attributes.ContainsKey("warnthreshold"))
-                _warnThreshold = Convert.ToInt32(policy.Attributes["warnthreshold"]);
+            if (policy.Attributes().ContainsKey("interval"))
+                _interval = Convert.ToInt32(policy.Attributes()["interval"]);
+            if (policy.Attributes().ContainsKey("warnthreshold"))
+                _warnThreshold = Convert.ToInt32(policy.Attributes()["warnthreshold"]);
 
             //
             // Internal state
             //
 
-            Label = policy.Threshold;
-            ProcessBound = policy.Disabled;
+            Label = policy.Threshold();
+            ProcessBound = policy.Disabled();
         }
 
         ~ResourcePolicy()
@@ -188,14 +188,14 @@ namespace Monitoring
         internal static double ParseCpuThreshold(global::Config.ClusterConfig.Policy policy)
         {
             // The "threshold" attribute must exist. Example: "75%" gives 75.
-            String x = policy.Attributes["threshold"];
+            String x = policy.Attributes()["threshold"];
             if (!x.EndsWith("%"))
                 throw new Exception("Threshold for CPU policy must be a percentage");
             return Convert.ToDouble(x.Substring(0, x.Length - 1));
         }
         internal static int ParseMemoryThreshold(global::Config.ClusterConfig.Policy policy)
         {
-            String x = policy.Attributes["threshold"];
+            String x = policy.Attributes()["threshold"];
             // Example: "50%" with 8,192 MB total gives 4,096 MB. Without "%", the value is taken
             // as MB.
             if (x.EndsWith("%"))
@@ -205,7 +205,7 @@ namespace Monitoring
         }
         internal static int ParseCountThreshold(global::Config.ClusterConfig.Policy policy)
         {
-            String x = policy.Attributes["threshold"];
+            String x = policy.Attributes()["threshold"];
             return Convert.ToInt32(x);
         }
 

@@ -8,7 +8,7 @@ namespace PolicyGroups
 		/// <summary>
 		/// The category is always Service.
 		/// </summary>
-		public ServicePolicy(string name) : base(App.Networking.PolicyCategory.Service, name)
+		public ServicePolicy(string name) : base(PolicyCategory.Service, name)
 		{
 		}
 
@@ -16,7 +16,7 @@ namespace PolicyGroups
 		{
 			Monitoring.SampleWindow window = new();
 			// Each sample window covers only this policy's own service, never others.
-			window.ServiceNames = new string[] { GetServiceName() };
+			window.ServiceNames = new string[] { GetTarget() };
 			window.WindowSize = windowSize;
 			return window;
 		}
