@@ -251,7 +251,7 @@ namespace Monitoring
 
         public static string[] ToServiceNames(string path)
         {
-            return new string[] { HostInfo.Parse(path).Name };
+            return new string[] { System.IO.Path.GetFileName(path) };
         }
 
         public static SampleWindow CreateWindowFor(string path)
