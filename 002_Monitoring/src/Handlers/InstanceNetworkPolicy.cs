@@ -1,6 +1,6 @@
 using System;
 using Monitoring;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 
 
@@ -8,7 +8,7 @@ namespace Handlers {
   public class InstanceNetworkPolicy : ResourcePolicy {
     private double threshold;
 
-    public InstanceNetworkPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public InstanceNetworkPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 

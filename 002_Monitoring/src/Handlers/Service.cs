@@ -62,14 +62,27 @@ namespace Handlers
 			}
 		}
 
+		private Monitoring.PolicyManager policies;
+
+		/// <summary>
+		/// Samples this node against the performance and allocation policies of its loaded
+		/// configuration, whose node names are upper case, and logs each policy event.
+		/// </summary>
 		protected override void OnConfigure(string[] args)
 		{
 			Log(1000, LogSeverity.Information, "{0} started", ServiceName);
+			policies = new Monitoring.PolicyManager(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
+			policies.AddFilter((id, format, values) => Log(id, LogSeverity.Error, format, values));
+			policies.AddErrorHandler(ex => Log(1002, LogSeverity.Error, "Policy error: {0}", ex.Message));
+			policies.AddSampleHandler((prefix, target, sample) => { }); // group samples: no reader yet
+			policies.AddEventHandler((type, id, target, level, text) => Log(1003, level == 2 ? LogSeverity.Critical : level == 1 ? LogSeverity.Warning : LogSeverity.Information, "{0} policy {1} on {2}: level {3}: {4}", type, id, target, level, text));
+			policies.LoadConfiguration();
 		}
 
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
+			policies.Dispose();
 		}
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 using Monitoring;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 
 
@@ -8,7 +8,7 @@ namespace Handlers {
   public class ServiceNetworkPolicy : ResourcePolicy {
     private double threshold;
 
-    public ServiceNetworkPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public ServiceNetworkPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 

@@ -1,13 +1,13 @@
 using System;
 using Monitoring;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 
 namespace Handlers {
   public class SystemProcessorPolicy : ResourcePolicy {
     private double threshold;
 
-    public SystemProcessorPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public SystemProcessorPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCpuThreshold(policy);
     }
 

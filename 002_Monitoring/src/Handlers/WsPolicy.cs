@@ -1,5 +1,6 @@
 using System;
 using Monitoring;
+using ClusterConfig = ClusterManagement.ClusterManager;
 
 namespace Handlers
 {
@@ -10,7 +11,7 @@ namespace Handlers
     public class FreeMemoryPolicy : global::Monitoring.ResourcePolicy  // system wide free memory
     {
         private int _threshold;
-        public FreeMemoryPolicy(global::Config.ClusterConfig.Policy policy) : base(policy) {
+        public FreeMemoryPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
             _threshold = global::Monitoring.ResourcePolicy.ParseMemoryThreshold(policy);
         }
         public override void Evaluate()
@@ -50,7 +51,7 @@ namespace Handlers
     public class SqlInstanceMemoryPolicy : global::Monitoring.ResourcePolicy
     {
         private int _threshold;
-        public SqlInstanceMemoryPolicy(global::Config.ClusterConfig.Policy policy) : base(policy) {
+        public SqlInstanceMemoryPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
             _threshold = global::Monitoring.ResourcePolicy.ParseMemoryThreshold(policy);
         }
         public override void Evaluate()
@@ -91,7 +92,7 @@ namespace Handlers
     public class ServiceMemoryPolicy : global::Monitoring.ResourcePolicy  
     {
         private int _threshold;
-        public ServiceMemoryPolicy(global::Config.ClusterConfig.Policy policy) : base(policy) {
+        public ServiceMemoryPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
             _threshold = global::Monitoring.ResourcePolicy.ParseMemoryThreshold(policy);
         }
         public override void Evaluate()
@@ -130,7 +131,7 @@ namespace Handlers
     public class SqlInstanceCpuPolicy : global::Monitoring.ResourcePolicy
     {
         private double _threshold;
-        public SqlInstanceCpuPolicy(global::Config.ClusterConfig.Policy policy) : base(policy) {
+        public SqlInstanceCpuPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
             _threshold = global::Monitoring.ResourcePolicy.ParseCpuThreshold(policy);
         }
         public override void Evaluate()
@@ -167,7 +168,7 @@ namespace Handlers
     public class ServiceCpuPolicy : global::Monitoring.ResourcePolicy
     {
         private double _threshold;
-        public ServiceCpuPolicy(global::Config.ClusterConfig.Policy policy) : base(policy) {
+        public ServiceCpuPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
             _threshold = global::Monitoring.ResourcePolicy.ParseCpuThreshold(policy);
         }
         public override void Evaluate()

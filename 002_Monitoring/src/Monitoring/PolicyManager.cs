@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Handlers;
 using Platform.Linux;
 using PolicyGroups;
@@ -39,7 +39,7 @@ namespace Monitoring {
     #region Constructors
     /// <summary>
     /// Keys are the counter names used in configuration. Every class listed must have a constructor
-    /// taking ClusterConfig.Policy, since CreatePolicy finds it by reflection.
+    /// taking ClusterConfig.ResourceFilter, since CreatePolicy finds it by reflection.
     /// </summary>
     static PolicyManager() {
       perfTypes = new Dictionary<string, Type>();
@@ -70,7 +70,7 @@ namespace Monitoring {
     /// Throws for an unknown category, an unknown counter, or a class without the expected
     /// constructor. ApplyConfiguration skips such policies.
     /// </summary>
-    public static ResourcePolicy CreatePolicy(ClusterConfig.Policy policy) {
+    public static ResourcePolicy CreatePolicy(ClusterConfig.ResourceFilter policy) {
       ResourcePolicy created = null;
 
       switch (policy.Category()) {
@@ -89,7 +89,7 @@ namespace Monitoring {
       }
 
       var type = (policy.Category() == "PERF") ? perfTypes[policy.Counter()] : allocTypes[policy.Counter()];
-      var ctor = type.GetConstructor(new Type[1] { typeof(ClusterConfig.Policy) });
+      var ctor = type.GetConstructor(new Type[1] { typeof(ClusterConfig.ResourceFilter) });
       if (ctor == null) throw new Exception("Invalid policy class");
       created = (ResourcePolicy)ctor.Invoke(new object[1] { policy });
       return created;
@@ -331,10 +331,10 @@ namespace Monitoring {
       // Every application on this node gets a key, even with no policies, so its group survives
       // the stale check below.
       foreach (var vhost in config.Vhosts()) {
-        ClusterConfig.VhostNode node;
+        ClusterConfig.HostEntry node;
 
         if (!vhost.TryGetNode(this.nodeName, out node)) continue; // skip unrelated groups
-        foreach (var app in vhost.PostStartScript().Values) {
+        foreach (var app in vhost.PostStartScript.Values) {
           if (!byInstance.ContainsKey(app.Status())) {
             byInstance.Add(app.Status(), new List<ResourcePolicy>());
           }
@@ -352,8 +352,8 @@ namespace Monitoring {
           continue; // ignore monitors
         }
 
-        ClusterConfig.Vhost vhost;
-        ClusterConfig.VhostNode node;
+        ClusterConfig.VirtualHost vhost;
+        ClusterConfig.HostEntry node;
 
         // A policy with no vhost applies everywhere. One naming a vhost needs that vhost to exist
         // and include this node.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using App.Networking;
+using ClusterConfig = ClusterManagement.ClusterManager;
 
 namespace Monitoring
 {
@@ -61,7 +62,7 @@ namespace Monitoring
         [global::System.Runtime.CompilerServices.SpecialName]
         public String GetKey()
         {
-            return string.Concat(global::Config.ClusterConfig.GetTargetPrefix(_kind), ":", _target);
+            return string.Concat(ClusterConfig.GetTargetPrefix(_kind), ":", _target);
         }
 
         [global::System.Runtime.CompilerServices.SpecialName]
@@ -150,7 +151,7 @@ namespace Monitoring
             Init(name, instance, kind, target, true);
         }
 
-        protected ResourcePolicy(global::Config.ClusterConfig.Policy policy)
+        protected ResourcePolicy(ClusterConfig.ResourceFilter policy)
         {
             Init(policy.Id(), policy.Category(), policy.Kind(), policy.ObjectName(), policy.Enabled());
             // Convert.ToInt32 throws on a non-numeric attribute.
@@ -185,7 +186,7 @@ namespace Monitoring
         // Static methods that parse definitions of policies
         //
 
-        internal static double ParseCpuThreshold(global::Config.ClusterConfig.Policy policy)
+        internal static double ParseCpuThreshold(ClusterConfig.ResourceFilter policy)
         {
             // The "threshold" attribute must exist. Example: "75%" gives 75.
             String x = policy.Attributes()["threshold"];
@@ -193,7 +194,7 @@ namespace Monitoring
                 throw new Exception("Threshold for CPU policy must be a percentage");
             return Convert.ToDouble(x.Substring(0, x.Length - 1));
         }
-        internal static int ParseMemoryThreshold(global::Config.ClusterConfig.Policy policy)
+        internal static int ParseMemoryThreshold(ClusterConfig.ResourceFilter policy)
         {
             String x = policy.Attributes()["threshold"];
             // Example: "50%" with 8,192 MB total gives 4,096 MB. Without "%", the value is taken
@@ -203,7 +204,7 @@ namespace Monitoring
             else
                 return Convert.ToInt32(x);
         }
-        internal static int ParseCountThreshold(global::Config.ClusterConfig.Policy policy)
+        internal static int ParseCountThreshold(ClusterConfig.ResourceFilter policy)
         {
             String x = policy.Attributes()["threshold"];
             return Convert.ToInt32(x);

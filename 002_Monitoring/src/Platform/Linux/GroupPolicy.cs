@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 using Monitoring;
 

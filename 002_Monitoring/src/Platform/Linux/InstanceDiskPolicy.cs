@@ -1,5 +1,5 @@
 using System;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 using Monitoring;
 
@@ -8,7 +8,7 @@ namespace Platform.Linux {
   public class InstanceDiskPolicy : ResourcePolicy {
     private double threshold;
 
-    public InstanceDiskPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public InstanceDiskPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 

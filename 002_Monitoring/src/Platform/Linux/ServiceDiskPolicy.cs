@@ -1,5 +1,5 @@
 using System;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 using Monitoring;
 
@@ -7,7 +7,7 @@ namespace Platform.Linux {
   public class ServiceDiskPolicy : ResourcePolicy {
     private double threshold;
 
-    public ServiceDiskPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public ServiceDiskPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 

@@ -1,5 +1,5 @@
 using System;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 using Monitoring;
 
@@ -7,7 +7,7 @@ namespace Platform.Linux {
   public class SystemDiskPolicy : ResourcePolicy {
     private double threshold;
 
-    public SystemDiskPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public SystemDiskPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 

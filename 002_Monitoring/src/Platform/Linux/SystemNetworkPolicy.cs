@@ -1,5 +1,5 @@
 using System;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using App.Networking;
 using Monitoring;
 
@@ -7,7 +7,7 @@ namespace Platform.Linux {
   public class SystemNetworkPolicy : ResourcePolicy {
     private double threshold;
 
-    public SystemNetworkPolicy(ClusterConfig.Policy policy) : base(policy) {
+    public SystemNetworkPolicy(ClusterConfig.ResourceFilter policy) : base(policy) {
       this.threshold = ResourcePolicy.ParseCountThreshold(policy);
     }
 
