@@ -121,5 +121,137 @@ namespace Tests
 			Assert.Equal(55u, two.Average.WorkingSetKb);
 			Assert.Equal(50, three.Average.CpuPercent);
 		}
+
+		/// <summary>
+		/// The machine as PolicyManager's sampler sees it: the processor busy for the percentage of the
+		/// last Step, all of it in process 1, which every service's cgroup lists. The sampler's thread
+		/// takes one sample per step instead of one a second.
+		/// </summary>
+		public class ScriptedCounters : CounterProvider
+		{
+			public static readonly Queue<double> Steps = new Queue<double>();
+			private ulong time, idle, used;
+			private double busy;
+
+			public override DateTime GetCurrentTime() { return DateTime.Now; }
+			public override Dictionary<string, uint[]> MapProcessIds(IEnumerable<string> names) { return names.ToDictionary(n => n, n => new uint[] { 1 }); }
+			public override Dictionary<uint, ThreadStat> ReadThreadStats(HashSet<uint> processIds) { return new Dictionary<uint, ThreadStat>(); }
+			public override EndpointHelper ReadSystemSample() { return default(EndpointHelper); }
+			public override SampleSink OpenHandle(string name, uint processId) { return null; }
+			protected override void ReleaseResources(bool disposing) { }
+
+			public override Dictionary<uint, ProcessRecord> ReadCounters(out ulong now)
+			{
+				time += 1000;
+				idle += (ulong)(1000 - busy * 10);
+				used += (ulong)(busy * 10);
+				now = time;
+				return new Dictionary<uint, ProcessRecord> {
+					{ 0, new ProcessRecord { Snapshot = new ProcessSnapshot { CpuTime = idle } } },
+					{ 1, new ProcessRecord { ProcessId = 1, Snapshot = new ProcessSnapshot { CpuTime = used } } } };
+			}
+
+			public override bool WaitForPulse(object syncRoot, int timeout)
+			{
+				while (!Monitor.Wait(syncRoot, 10))
+					lock (Steps)
+						if (Steps.Count > 0)
+						{
+							busy = Steps.Dequeue();
+							return false;
+						}
+				return true;
+			}
+		}
+
+		/// <summary>
+		/// Hands the sampler one sample and returns once the policies have seen it.
+		/// </summary>
+		private static void Step(PolicyManager manager, double busy)
+		{
+			lock (ScriptedCounters.Steps)
+				ScriptedCounters.Steps.Enqueue(busy);
+			while (true)
+			{
+				lock (ScriptedCounters.Steps)
+					if (ScriptedCounters.Steps.Count == 0)
+						break;
+				Thread.Sleep(5);
+			}
+			lock (manager.GetState()) { }
+		}
+
+		private const string Policies = "<dxvhost><vhosts><vhost name='v1'><nodes><node name='node1'/></nodes><service name='web'/></vhost></vhosts><policies>" +
+			"<policy type='PERF' id='cpu' counter='processor-consumption' objectname='node1' threshold='{0}%' interval='2' />" +
+			"<policy type='PERF' id='cpu-half' counter='processor-consumption' objectname='node1' threshold='80%' warnthreshold='50' interval='1' />" +
+			"<policy type='PERF' id='cpu-other' counter='processor-consumption' objectname='node2' threshold='1%' interval='1' />" +
+			"<policy type='ALLOC' id='web-cpu' counter='alloc-service-processor' objectname='web' vhost='v1' threshold='50%' interval='1' />" +
+			"</policies></dxvhost>";
+
+		private static ClusterManagement.ClusterManager Config(int threshold)
+		{
+			return ClusterManagement.ClusterManager.FromXmlString(string.Format(Policies, threshold));
+		}
+
+		/// <summary>
+		/// Node-wide processor policies over scripted samples: a 2-sample average against 80% with the
+		/// default warning factor (from 64%), one sample against 80% warning from 50%, and one for
+		/// another node that never reports; then a raised threshold on reload gives the one return to
+		/// Normal. The ALLOC policy of a service reports only while its application runs here, and
+		/// the service's group gives its sample.
+		/// </summary>
+		[Fact]
+		public void PolicyLevelsFollowAveragedSamplesAndWarnThreshold()
+		{
+			List<string> events = new List<string>();
+			Type provider = PerformanceSampler.CounterProviderType;
+			PerformanceSampler.CounterProviderType = typeof(ScriptedCounters);
+			try
+			{
+				using (PolicyManager manager = new PolicyManager("NODE1"))
+				{
+					manager.AddEventHandler((type, id, target, level, message) => { lock (events) events.Add(type + " " + id + " " + target + " " + level); });
+					manager.AddErrorHandler(ex => { lock (events) events.Add(ex.ToString()); });
+					manager.AddSampleHandler((prefix, target, sample) => { });
+					manager.LoadConfiguration(Config(80));
+					Step(manager, 40);
+					Step(manager, 40);
+					Step(manager, 55);  // cpu averages 47.5; 55 is over 50% of 80
+					Step(manager, 85);  // 70: warning; 85: critical
+					Step(manager, 85);  // 85: critical, reported again
+					Step(manager, 30);  // 57.5 and 30: normal, reported once
+					Step(manager, 30);
+					Assert.Equal(new[] {
+						"PERF cpu-half NODE1 1",
+						"PERF cpu NODE1 1", "PERF cpu-half NODE1 2",
+						"PERF cpu NODE1 2", "PERF cpu-half NODE1 2",
+						"PERF cpu NODE1 0", "PERF cpu-half NODE1 0" }, events);
+
+					events.Clear();
+					manager.LoadConfiguration(Config(60));
+					Step(manager, 70);  // the window keeps the last 30: 50 is over 80% of 60
+					Step(manager, 70);
+					Assert.Equal(new[] { "PERF cpu NODE1 1", "PERF cpu NODE1 2" }, events.Where(e => e.StartsWith("PERF cpu ")));
+					events.Clear();
+					manager.LoadConfiguration(Config(100));
+					Step(manager, 70);  // under 80% of 100
+					Step(manager, 70);
+					Assert.Equal(new[] { "PERF cpu NODE1 0" }, events.Where(e => e.StartsWith("PERF cpu ")));
+
+					events.Clear();
+					manager.EnableApplication("SVC:WEB");
+					Step(manager, 45);
+					Assert.Equal(45, manager.GetSample("SVC:WEB", "memory").CpuPercent);
+					Assert.Equal(new[] { "ALLOC web-cpu WEB 1" }, events.Where(e => e.StartsWith("ALLOC")));
+					manager.DisableApplication("SVC:WEB");
+					Step(manager, 45);
+					Assert.Equal(new[] { "ALLOC web-cpu WEB 1", "ALLOC web-cpu WEB 0" }, events.Where(e => e.StartsWith("ALLOC")));
+				}
+			}
+			finally
+			{
+				PerformanceSampler.CounterProviderType = provider;
+			}
+		}
 	}
 }
