@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Threading;
 using App.Networking;
 using Monitoring;
@@ -251,6 +252,34 @@ namespace Tests
 			finally
 			{
 				PerformanceSampler.CounterProviderType = provider;
+			}
+		}
+
+		[DllImport("libc.so.6")]
+		private static extern int kill(int pid, int signal);
+
+		/// <summary>
+		/// run-service -f on a configuration with two node-wide free-memory policies: all of memory
+		/// (this machine is below it) and 1 MB (it is above).
+		/// </summary>
+		[Fact]
+		public void RunServiceLogsThePolicyThisNodeIsOver()
+		{
+			using (ProgramRun program = new ProgramRun("useDbus", "false", "nodeName", "node1"))
+			{
+				Directory.CreateDirectory(Path.Combine(program.Folder, "config"));
+				File.WriteAllText(Path.Combine(program.Folder, "config", "DxVhost.xml"), "<dxvhost><policies>" +
+					"<policy type='PERF' id='mem-over' counter='system-free-memory' objectname='node1' threshold='100%' />" +
+					"<policy type='PERF' id='mem-under' counter='system-free-memory' objectname='node1' threshold='1' />" +
+					"</policies></dxvhost>");
+				program.Start(null, "run-service", "-f");
+				Assert.True(program.WaitForOutput("PERF policy mem-over on NODE1: level 2: Free memory: "), program.Output);
+				Thread.Sleep(1500);
+				kill(program.Process.Id, 15);
+				Assert.True(program.Process.WaitForExit(30000), program.Output);
+				Assert.Equal(0, program.Process.ExitCode);
+				Assert.DoesNotContain("mem-under", program.Output);
+				Assert.DoesNotContain("Error", program.Output);
 			}
 		}
 	}
