@@ -420,7 +420,6 @@ namespace Udp
 		private void OnReceiveCompleted(object sender, SocketAsyncEventArgs args)		// async receive completion
 		{
 			bool reenter = false, cannotRestart = false;
-			int received = 0;
 			lock (syncRoot)
 			{
 				// A null receiveArgs means the completion ran synchronously from BeginReceive or
@@ -442,9 +441,7 @@ namespace Udp
 				{
 					receiveBuffer.Offset = 0;
 					receiveBuffer.Count = args.BytesTransferred;
-					// Receives 'received', which is still 0 here, so the check counts only bytes
-					// already waiting on the socket.
-					if (BufferOverflow != null) CheckBufferOverflow(received);
+					if (BufferOverflow != null) CheckBufferOverflow(args.BytesTransferred);
 					ProcessReceived(receiveBuffer, remoteSource);
 				}
 				lock (syncRoot) { if (receiving && !cannotRestart && isOpen) BeginReceive(); }
