@@ -107,6 +107,7 @@ namespace Tests
 			Assert.False(ClusterManager.IsValidName(new string('x', 33)));
 			Assert.Equal(UnitState.Docker, ClusterManager.GetResourceKind("dck:web"));
 			Assert.Equal("Docker WEB", ClusterManager.DescribeResource("DCK:WEB"));
+			Assert.Equal("Application AB", ClusterManager.DescribeResource("AB"));
 		}
 		private static string Save(ClusterManager model, CommandContext context)
 		{
@@ -251,13 +252,17 @@ namespace Tests
 			Assert.True(Run(model, "rehost-docker", "v3\\web2", "V1\\web2"));
 			Assert.True(Run(model, "stop-service", "v3", "svc2", "disabled"));
 			Assert.True(Run(model, "remove-instance", "v3\\sql2"));
+			Assert.True(Run(model, "add-pgsql-replication", "v3", "pr1", "au", "ap", "ru", "rp", "5432", "", "n1|/bin|pg|/data|sync", "n2|/bin|pg|/data|async"));
+			Assert.True(Run(model, "set-pgsql-replication-nodeparam", "v3", "pr1", "n9|/bin|pg|/data|async"));
 			ClusterManager again = ClusterManager.FromXmlString(Save(model, null));
 			Assert.True(again.TryGetEntity("V1", out ClusterManager.VirtualHost v1));
 			Assert.True(v1.TryFindService("web2", out ClusterManager.DockerContainer web2));
 			Assert.Equal("nginx", web2.Image);
 			Assert.Equal(new[] { "-e=X=1" }, web2.Parameters.Select(p => p.Item1 + "=" + p.Item2));
 			Assert.True(again.TryGetEntity("V3", out ClusterManager.VirtualHost v3));
-			Assert.Equal(new[] { "SVC:SVC2", "VFS:DOCS" }, v3.PostStartScript.Keys.OrderBy(k => k));
+			Assert.Equal(new[] { "PGR:PR1", "SVC:SVC2", "VFS:DOCS" }, v3.PostStartScript.Keys.OrderBy(k => k));
+			Assert.True(v3.TryFindService("pr1", out ClusterManager.PgsqlReplication pr1));
+			Assert.Equal(new[] { "N9" }, pr1.State().Select(n => n.Node.Name()));
 			Assert.True(v3.TryFindService("svc2", out ClusterManager.Service svc2));
 			Assert.Equal(EventKind.Disabled, ((ClusterManager.Item)svc2).State);
 			Assert.True(svc2.Name());

@@ -635,7 +635,7 @@ namespace ClusterManagement
 			UnitState kind = GetResourceKind(name);
 			// Drops the three-character code and its ':'. The default case shows the full name
 			// instead.
-			string suffix = name.Substring(4);
+			string suffix = name.Length > 4 ? name.Substring(4) : name;
 			switch (kind)
 			{
 				case UnitState.DX_APPTYPE_SQL:

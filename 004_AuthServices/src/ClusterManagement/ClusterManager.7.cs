@@ -1128,6 +1128,7 @@ namespace ClusterManagement
                     instances.Add(val);
                 }
                 this.members=instances;
+                this.additionalMembers=additional_instances;
                 return true;
             }
             protected override void WriteAttributes(ClusterManager.ConfigWriter v)
@@ -1159,7 +1160,7 @@ namespace ClusterManagement
                     v.Writer.WriteAttributeString("pass", p);
                     v.Writer.WriteEndElement();
                 }
-                foreach(ReplicationNode val in this.Name())
+                foreach(ReplicationNode val in System.Linq.Enumerable.Concat(this.Name(), this.State()))
                     {
                     v.Writer.WriteStartElement("member");
                     v.Writer.WriteAttributeString("name", val.Node.QualifiedName());

@@ -150,6 +150,9 @@ namespace ClusterManagement
 		public partial struct VirtualIp
 		{
 			public static List<VirtualIp> A(string spec) => Parse(spec);
+			public static string A(IEnumerable<VirtualIp> spec) => Format(spec);
+			public System.Net.IPAddress bgu => Address;
+			public bool bgv => Permitted;
 		}
 	}
 }
