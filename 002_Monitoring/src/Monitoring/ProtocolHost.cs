@@ -19,12 +19,14 @@ namespace Monitoring
 
         public delegate void jy(ProtocolHost host);
 
+        public delegate void mw(Exception exception);
+
         /// <summary>
         /// Gets exceptions no one else catches (accept and receive threads).
         /// </summary>
-        public static Action<Exception> aiw;
+        public static mw aiw;
 
-        public static Action<Exception> bcc { get => aiw; set => aiw = value; }
+        public static mw bcc { get => aiw; set => aiw = value; }
 
         protected readonly object syncRoot = new object();
         protected bool isOpen;
