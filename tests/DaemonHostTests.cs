@@ -64,6 +64,9 @@ namespace Tests
 				program.BusAddress = bus.Address;
 				program.Start(null, "run-service", "-f");
 				Assert.True(program.WaitForOutput("clusterd started"), program.Output);
+				// The bus name is taken after the start is logged.
+				for (int i = 0; i < 100 && !bus.Call("ListNames").Contains("com.obtalio.clusterd"); i++)
+					Thread.Sleep(100);
 				Assert.Contains("com.obtalio.clusterd", bus.Call("ListNames"));
 				kill(program.Process.Id, 15);
 				Assert.True(program.WaitForExit(30000), program.Output);
