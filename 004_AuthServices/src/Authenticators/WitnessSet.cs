@@ -186,6 +186,11 @@ namespace Authenticators
         }
 
         /// <summary>
+        /// EnsureWitness under the name ConfigCommandHandler's test-witness calls.
+        /// </summary>
+        public void B(SharePath config) => EnsureWitness(config);
+
+        /// <summary>
         /// Witnesses matching a new config are kept; all that remain in the old list are disposed
         /// after the lock is released. Null configs are skipped.
         /// </summary>
