@@ -236,9 +236,10 @@ namespace Authenticators
                 {
                     this.ReportErrorMessage(e);
 
-                    // This native error code is the one case reported as Denied; every other error
-                    // is Failed.
-                    if (e is Win32Exception && ((Win32Exception)e).NativeErrorCode == 32)
+                    // A sharing violation is the one case reported as Denied; every other error is
+                    // Failed. On Linux it is the IOException of flock's EWOULDBLOCK (HResult 11).
+                    if ((e is Win32Exception && ((Win32Exception)e).NativeErrorCode == 32) ||
+                        (e is IOException && e.HResult == 11))
                     {
                         this.SetState(ConnectionPhase.Denied,
                             "Access denied to witness file");
