@@ -79,8 +79,8 @@ namespace Cluster
         {
             for (int i = 0; i < bytes.Length; i++)
             {
-                // High nibble first, then low nibble: the byte 0x3C becomes "3C", so a 256-byte
-                // public key gives a 512-character name.
+                // High nibble first, then low nibble: the byte 0x3C becomes "3C", so a 32-byte
+                // public key hash gives a 64-character name.
                 buffer.Append(CharactersForFilename[(bytes[i] >> 4) & 0x0F]);
                 buffer.Append(CharactersForFilename[bytes[i] & 0x0F]);
             }
