@@ -58,13 +58,7 @@ namespace Tests
 				Assert.Equal(cert.GetRSAPublicKey().ExportParameters(false).Modulus, key.ExportParameters(false).Modulus);
 			}
 
-			ProcessStartInfo start = new ProcessStartInfo("openssl", "x509 -in " + certFile + " -noout -subject -dates") { RedirectStandardOutput = true };
-			string[] lines;
-			using (Process openssl = Process.Start(start))
-			{
-				lines = openssl.StandardOutput.ReadToEnd().Split('\n');
-				openssl.WaitForExit();
-			}
+			string[] lines = Run("openssl", "x509 -in " + certFile + " -noout -subject -dates").Split('\n');
 			Assert.Equal("subject=CN = node1.example", lines[0]);
 			Assert.Equal(cert.NotBefore.ToUniversalTime().ToString("MMM d HH:mm:ss yyyy"), Date(lines[1], "notBefore="));
 			Assert.Equal(cert.NotAfter.ToUniversalTime().ToString("MMM d HH:mm:ss yyyy"), Date(lines[2], "notAfter="));
