@@ -82,6 +82,8 @@ namespace E
             return document;
         }
 
+        public static XmlDocument Load(string path, int ms) => A(path, ms);
+
         /// <summary>
         /// True when the file is missing or empty.
         /// </summary>

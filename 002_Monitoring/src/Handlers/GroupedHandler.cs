@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Monitoring;
 
 namespace Handlers
@@ -29,7 +29,7 @@ namespace Handlers
          }
       }
 
-      private class ReverseValueComparer : IComparer<ClusterConfig.Vhost> // sorts by descending value
+      private class ReverseValueComparer : IComparer<ClusterConfig.VirtualHost> // sorts by descending value
       {
          private string key;
 
@@ -39,7 +39,7 @@ namespace Handlers
             this.key = key;
          }
 
-         public int Compare(ClusterConfig.Vhost x, ClusterConfig.Vhost y)
+         public int Compare(ClusterConfig.VirtualHost x, ClusterConfig.VirtualHost y)
          {
             IComparable left = x.Status2().GetValue(key);
             IComparable right = y.Status2().GetValue(key);
@@ -68,33 +68,33 @@ namespace Handlers
       }
 
       // returns the vhosts active on the local node that have other active nodes, sorted for processing
-      private List<ClusterConfig.Vhost> SelectCandidates(IEnumerable<ClusterConfig.Vhost> vhosts, HashSet<string> activeNodes, string localNode, string groupKey)
+      private List<ClusterConfig.VirtualHost> SelectCandidates(IEnumerable<ClusterConfig.VirtualHost> vhosts, HashSet<string> activeNodes, string localNode, string groupKey)
       {
-         List<ClusterConfig.Vhost> candidates = new List<ClusterConfig.Vhost>();
-         foreach (ClusterConfig.Vhost vhost in vhosts)
+         List<ClusterConfig.VirtualHost> candidates = new List<ClusterConfig.VirtualHost>();
+         foreach (ClusterConfig.VirtualHost vhost in vhosts)
          {
             // Only vhosts running on this node can be moved away from it.
             if (vhost.ActiveNode() == null || vhost.ActiveNode().Name() != localNode)
                continue; // not active on the local node
             int otherNodes = 0;
-            foreach (ClusterConfig.VhostNode node in vhost.PostStopScript())
-               if (node.Kind() == ClusterConfig.VhostNodeKind.Node && node.Name() != localNode && activeNodes.Contains(node.Name()))
+            foreach (ClusterConfig.HostEntry node in vhost.PostStopScript)
+               if (node.Kind() == ClusterConfig.ObjectKind.Partial && node.Name() != localNode && activeNodes.Contains(node.Name()))
                   otherNodes++;
             // Without another active node listed for the vhost there is nowhere to fail over to.
             if (otherNodes == 0)
                continue; // no other active node to move to
-            List<ClusterConfig.Application> inactive = new List<ClusterConfig.Application>();
+            List<ClusterConfig.Resource> inactive = new List<ClusterConfig.Resource>();
             List<EndpointHelper> endpoints = new List<EndpointHelper>();
-            foreach (ClusterConfig.Application app in vhost.PostStartScript().Values)
+            foreach (ClusterConfig.Resource app in vhost.PostStartScript.Values)
             {
-               if (!((ClusterConfig.ConfigNode)app).IsActive())
+               if (!((ClusterConfig.Item)app).IsActive)
                   inactive.Add(app);
                else
                   endpoints.Add(monitor.lookupProvider(app.Status(), groupKey));
             }
             // Inactive applications are removed from the vhost object itself, so this changes the
             // config it was given.
-            foreach (ClusterConfig.Application app in inactive)
+            foreach (ClusterConfig.Resource app in inactive)
                vhost.RemoveApplication(app);
             // Vhosts with no active application are left out of the candidates.
             if (endpoints.Any())
@@ -128,10 +128,10 @@ namespace Handlers
          string localNode = monitor.localNode;
          ClusterConfig config = monitor.GetConfig();
          HashSet<string> activeNodes = monitor.GetActiveNodes();
-         List<ClusterConfig.Vhost> candidates = SelectCandidates(config.Vhosts(), activeNodes, localNode, entry.GetDueTime());
+         List<ClusterConfig.VirtualHost> candidates = SelectCandidates(config.Vhosts(), activeNodes, localNode, entry.GetDueTime());
          // Only the top candidate is reported per run.
          if (candidates.Count > 0)
-            monitor.RaiseNotify(((ClusterConfig.ConfigNode)candidates.First()).Name());
+            monitor.RaiseNotify(((ClusterConfig.Item)candidates.First()).Name);
       }
 
       // timer callback
@@ -156,7 +156,7 @@ namespace Handlers
          }
       }
 
-      private void AddEntry(ClusterConfig.Policy policy)
+      private void AddEntry(ClusterConfig.ResourceFilter policy)
       {
          GroupEntry entry;
          // Disabled policies sharing a Threshold value share one group timer.
@@ -173,7 +173,7 @@ namespace Handlers
          ScheduleEntry(entry, true);
       }
 
-      public override void OnAdded(Alert alert, ClusterConfig.Policy policy)
+      public override void OnAdded(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          // Disabled policies are grouped for failover; others only report the status of the
          // matching application.
@@ -183,13 +183,13 @@ namespace Handlers
          }
          else
          {
-            ClusterConfig.Application app = monitor.settings.FindAppOfType(policy.Description(), alert.Host);
+            ClusterConfig.Resource app = monitor.settings.FindAppOfType(policy.Description(), alert.Host);
             if (app != null)
-               monitor.Report(app.IsActive(), app.Status());
+               monitor.Report(app.IsActive, app.Status());
          }
       }
 
-      public override void OnRemoved(Alert alert, ClusterConfig.Policy policy)
+      public override void OnRemoved(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          if (policy.Disabled())
          {
@@ -212,7 +212,7 @@ namespace Handlers
       }
 
       // not used by this handler
-      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.Policy policy) { }
+      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.ResourceFilter policy) { }
 
       // nothing to flush
       public override void Flush() { }

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Monitoring;
 
 namespace Handlers
@@ -34,7 +34,7 @@ namespace Handlers
       }
 
       // execution delegate
-      public delegate void QueuedCallback(List<QueuedEntry> entries, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action);
+      public delegate void QueuedCallback(List<QueuedEntry> entries, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action);
       // execution condition delegate
       public delegate bool QueueFilter(Alert alert, bool added);
 
@@ -148,7 +148,7 @@ namespace Handlers
          while(true)
          {
             QueueItem item = null;
-            ClusterConfig.Policy policy = null;
+            ClusterConfig.ResourceFilter policy = null;
             lock (monitor.syncLock)
             {
                // Reset at the start of each pass: the previous item's callback has returned by
@@ -192,7 +192,7 @@ namespace Handlers
          while (true)
          {
             QueueItem item = null;
-            ClusterConfig.Policy policy = null;
+            ClusterConfig.ResourceFilter policy = null;
             lock (monitor.syncLock)
             {
                if (processing) // wait until the timer thread has finished its callback
@@ -218,7 +218,7 @@ namespace Handlers
       }
 
       // adds an event to the queue item of the policy
-      private void Enqueue(object payload, DateTime added, ClusterConfig.Policy policy)
+      private void Enqueue(object payload, DateTime added, ClusterConfig.ResourceFilter policy)
       {
          QueueItem item = null;
          if (items.ContainsKey(policy.Key()))
@@ -253,21 +253,21 @@ namespace Handlers
          timer.Schedule(GetDelay());
       }
 
-      public override void OnAdded(Alert alert, ClusterConfig.Policy policy)
+      public override void OnAdded(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          if (Filter != null && !Filter(alert, true))
             return;
          Enqueue(alert, alert.Time, policy);
       }
 
-      public override void OnRemoved(Alert alert, ClusterConfig.Policy policy)
+      public override void OnRemoved(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          if (Filter != null && !Filter(alert, false))
             return;
          Enqueue(alert, alert.Time, policy);
       }
 
-      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.Policy policy)
+      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.ResourceFilter policy)
       {
          Enqueue(entry, DateTime.Now, policy);
       }

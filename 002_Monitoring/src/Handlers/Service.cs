@@ -76,6 +76,7 @@ namespace Handlers
 			policies.AddErrorHandler(ex => Log(1002, LogSeverity.Error, "Policy error: {0}", ex.Message));
 			policies.AddSampleHandler((prefix, target, sample) => { }); // group samples: no reader yet
 			policies.AddEventHandler((type, id, target, level, text) => Log(1003, level == 2 ? LogSeverity.Critical : level == 1 ? LogSeverity.Warning : LogSeverity.Information, "{0} policy {1} on {2}: level {3}: {4}", type, id, target, level, text));
+			StartAlerts(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
 			policies.LoadConfiguration();
 		}
 
@@ -83,6 +84,25 @@ namespace Handlers
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
 			policies.Dispose();
+			alerts.Dispose();
+		}
+
+		private Monitoring.AlertMonitor alerts;
+
+		/// <summary>
+		/// The alert actions (mail, script, qos, FILTER digests) on the loaded configuration: each
+		/// policy event of this node and each entry the policies log reach them.
+		/// </summary>
+		private void StartAlerts(string node)
+		{
+			alerts = new Monitoring.AlertMonitor(node);
+			alerts.LogMessage += (id, level, format, values) => Log(id, level, format, values);
+			alerts.Notify += vhost => Log(1004, LogSeverity.Warning, "QoS: vhost {0} is to move to another node", vhost);
+			alerts.Reported += (vhost, app) => Log(1004, LogSeverity.Information, "QoS: {1} of vhost {0} reported", vhost, app);
+			alerts.lookupProvider = policies.GetSample;
+			alerts.Reload();
+			policies.AddEventHandler((type, id, target, level, text) => alerts.ProcessAlert(new App.Networking.Alert(node, type, id, level, text)));
+			policies.AddFilter((id, format, values) => alerts.ProcessLogEntry(new App.Networking.LogCategoryNames { Level = LogSeverity.Error, Time = DateTime.Now, Source = "policies", Text = values == null || values.Length == 0 ? format : string.Format(format, values) }));
 		}
 	}
 }

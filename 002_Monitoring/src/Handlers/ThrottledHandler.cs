@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Monitoring;
 
 namespace Handlers
@@ -24,7 +24,7 @@ namespace Handlers
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       private ThrottledCallback callback; // function to be executed
 
-      public delegate void ThrottledCallback(Alert alert, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action);
+      public delegate void ThrottledCallback(Alert alert, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action);
 
       public void AddCallback(ThrottledCallback value)
       {
@@ -122,7 +122,7 @@ namespace Handlers
          {
             Alert alert;
             ClusterConfig.PolicyKey key;
-            ClusterConfig.Policy policy;
+            ClusterConfig.ResourceFilter policy;
             lock (monitor.syncLock)
             {
                if (!dueTimes.Any())
@@ -149,7 +149,7 @@ namespace Handlers
          }
       }
 
-      public override void OnAdded(Alert alert, ClusterConfig.Policy policy)
+      public override void OnAdded(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          // A policy already waiting keeps its first due time, so repeated alerts do not push it
          // back.
@@ -160,14 +160,14 @@ namespace Handlers
          timer.Schedule(GetDelay());
       }
 
-      public override void OnRemoved(Alert alert, ClusterConfig.Policy policy)
+      public override void OnRemoved(Alert alert, ClusterConfig.ResourceFilter policy)
       {
          if (dueTimes.ContainsKey(policy.Key()))
             dueTimes.Remove(policy.Key());
       }
 
       // not used by this handler
-      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.Policy policy) { }
+      public override void OnStatEvent(LogCategoryNames entry, ClusterConfig.ResourceFilter policy) { }
 
       // nothing to flush
       public override void Flush() { }

@@ -5,8 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Handlers;
+using LogLevel = ObtaLio.DxComLogSeverity;
+using XmlFileLoader = E.LockedFile;
 
 namespace Monitoring
 {
@@ -142,7 +144,7 @@ namespace Monitoring
 		private class FilterRule
 		{
 			public ClusterConfig.PolicyKey Key;
-			public ClusterConfig.Policy policy;
+			public ClusterConfig.ResourceFilter policy;
 			public List<List<IFilterCondition>> conditionGroups;
 		}
 
@@ -150,7 +152,7 @@ namespace Monitoring
 
 		#region Internal methods
 
-		private void SendPolicyMail(Alert alert, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void SendPolicyMail(Alert alert, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			try
 			{
@@ -204,7 +206,7 @@ namespace Monitoring
 			}
 		}
 
-		private void SendAllocationMail(Alert alert, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void SendAllocationMail(Alert alert, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			try
 			{
@@ -256,7 +258,7 @@ namespace Monitoring
 			}
 		}
 
-		private void SendSystemMail(Alert alert, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void SendSystemMail(Alert alert, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			try
 			{
@@ -340,7 +342,7 @@ namespace Monitoring
 			                     entry.Text.Replace("\r", "").Replace('\n', ' '));
 		}
 
-		private void SendEventMail(List<QueuedHandler.QueuedEntry> entries, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void SendEventMail(List<QueuedHandler.QueuedEntry> entries, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			if (!entries.Any())
 				return;
@@ -426,7 +428,7 @@ namespace Monitoring
 			return description;
 		}
 
-		private void OnScriptExited(Alert alert, Process process, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void OnScriptExited(Alert alert, Process process, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			LogInfo(8103,
 			                                "Script \"{0}\" for policy {1} terminated with exit code {2}",
@@ -440,10 +442,10 @@ namespace Monitoring
 			private AlertMonitor monitor;
 			private Process process;
 			private Alert alert;
-			private ClusterConfig.Policy policy;
-			private ClusterConfig.ActionSetting action;
+			private ClusterConfig.ResourceFilter policy;
+			private ClusterConfig.NameValue action;
 
-			public ScriptExitWatcher(AlertMonitor monitor, Process process, Alert alert, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+			public ScriptExitWatcher(AlertMonitor monitor, Process process, Alert alert, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 			{
 				this.monitor = monitor;
 				this.process = process;
@@ -463,7 +465,7 @@ namespace Monitoring
 			}
 		}
 
-		private void RunScript(Alert alert, ClusterConfig config, ClusterConfig.Policy policy, ClusterConfig.ActionSetting action)
+		private void RunScript(Alert alert, ClusterConfig config, ClusterConfig.ResourceFilter policy, ClusterConfig.NameValue action)
 		{
 			Process process = null;
 
@@ -588,7 +590,7 @@ namespace Monitoring
 					tagSet.Add2("policy", alert.Id);
 
 					ClusterConfig.PolicyKey key = new ClusterConfig.PolicyKey(alert.Type, alert.Id);
-					ClusterConfig.Policy policy;
+					ClusterConfig.ResourceFilter policy;
 
 					if (settings.TryGetPolicy(key, out policy))
 					{
@@ -598,7 +600,7 @@ namespace Monitoring
 						{
 							// The app and vhost tags are added only when an application of the
 							// policy's type exists for the alert's host.
-							ClusterConfig.Application application = settings.FindAppOfType(policy.Description(), alert.Host);
+							ClusterConfig.Resource application = settings.FindAppOfType(policy.Description(), alert.Host);
 
 							if (application != null)
 							{
@@ -607,7 +609,7 @@ namespace Monitoring
 								if (policy.Kind() == PolicyCategory.Instance)
 									tagSet.Add2("instance", policy.ObjectName());
 
-								tagSet.Add2("vhost", application.IsActive());
+								tagSet.Add2("vhost", application.IsActive);
 							}
 						}
 					}
@@ -658,13 +660,13 @@ namespace Monitoring
 
 							if (config != null && parts.Length == 2)
 							{
-								ClusterConfig.Application found;
-								ClusterConfig.Application match = null;
+								ClusterConfig.Resource found;
+								ClusterConfig.Resource match = null;
 
 								// The vhost tag is set only when exactly one vhost has the
 								// application; finding a second match clears the result and stops
 								// the search.
-								foreach (ClusterConfig.Vhost vhost in config.Vhosts())
+								foreach (ClusterConfig.VirtualHost vhost in config.Vhosts())
 									if (vhost.TryFindApplication(kind, parts[1], out found))
 									{
 										if (match != null)
@@ -677,7 +679,7 @@ namespace Monitoring
 									}
 
 								if (match != null)
-									tagSet.Add2("vhost", match.IsActive());
+									tagSet.Add2("vhost", match.IsActive);
 							}
 						}
 					}
@@ -991,33 +993,33 @@ namespace Monitoring
 		/// An action whose type has no handler in the policy's category is skipped without a
 		/// message.
 		/// </summary>
-		private void DispatchAlertRaised(Alert alert, ClusterConfig.Policy policy,
-		                   IEnumerable<ClusterConfig.ActionSetting> actions = null)
+		private void DispatchAlertRaised(Alert alert, ClusterConfig.ResourceFilter policy,
+		                   IEnumerable<ClusterConfig.NameValue> actions = null)
 		{
 			if (actions == null)
 				actions = policy.Actions().Values;
 
-			foreach (ClusterConfig.ActionSetting action in actions)
+			foreach (ClusterConfig.NameValue action in actions)
 				if (handlersByCategory.ContainsKey(policy.Category()) &&
 				    handlersByCategory[policy.Category()].ContainsKey(action.Type()))
 					handlersByCategory[policy.Category()][action.Type()].OnAdded(alert, policy);
 		} //DispatchAlertRaised
 
-		private void DispatchAlertResolved(Alert alert, ClusterConfig.Policy policy,
-		                     IEnumerable<ClusterConfig.ActionSetting> actions = null)
+		private void DispatchAlertResolved(Alert alert, ClusterConfig.ResourceFilter policy,
+		                     IEnumerable<ClusterConfig.NameValue> actions = null)
 		{
 			if (actions == null)
 				actions = policy.Actions().Values;
 
-			foreach (ClusterConfig.ActionSetting action in actions)
+			foreach (ClusterConfig.NameValue action in actions)
 				if (handlersByCategory.ContainsKey(policy.Category()) &&
 				    handlersByCategory[policy.Category()].ContainsKey(action.Type()))
 					handlersByCategory[policy.Category()][action.Type()].OnRemoved(alert, policy);
 		} //DispatchAlertResolved
 
-		private void DispatchLogMessage(LogCategoryNames entry, ClusterConfig.Policy policy)
+		private void DispatchLogMessage(LogCategoryNames entry, ClusterConfig.ResourceFilter policy)
 		{
-			foreach (ClusterConfig.ActionSetting action in policy.Actions().Values)
+			foreach (ClusterConfig.NameValue action in policy.Actions().Values)
 				if (handlersByCategory.ContainsKey(policy.Category()) &&
 				    handlersByCategory[policy.Category()].ContainsKey(action.Type()))
 					handlersByCategory[policy.Category()][action.Type()].OnStatEvent(entry, policy);
@@ -1027,13 +1029,13 @@ namespace Monitoring
 		/// Returns the actions of policy whose type does not appear in other; a null other returns
 		/// all of policy's actions.
 		/// </summary>
-		private static IEnumerable<ClusterConfig.ActionSetting> GetReducedActions(ClusterConfig.Policy policy, ClusterConfig.Policy other)
+		private static IEnumerable<ClusterConfig.NameValue> GetReducedActions(ClusterConfig.ResourceFilter policy, ClusterConfig.ResourceFilter other)
 		{
-			Dictionary<string, ClusterConfig.ActionSetting> actions = new Dictionary<string, ClusterConfig.ActionSetting>(policy.Actions());
+			Dictionary<string, ClusterConfig.NameValue> actions = new Dictionary<string, ClusterConfig.NameValue>(policy.Actions());
 
 			if (other != null)
 			{
-				foreach (ClusterConfig.ActionSetting action in other.Actions().Values)
+				foreach (ClusterConfig.NameValue action in other.Actions().Values)
 					if (actions.ContainsKey(action.Type()))
 						actions.Remove(action.Type());
 			}
@@ -1041,7 +1043,7 @@ namespace Monitoring
 			return actions.Values;
 		} //GetReducedGates
 
-		private void DispatchAlertDelta(Alert alert, ClusterConfig.Policy oldPolicy, ClusterConfig.Policy newPolicy)
+		private void DispatchAlertDelta(Alert alert, ClusterConfig.ResourceFilter oldPolicy, ClusterConfig.ResourceFilter newPolicy)
 		{
 			// A disabled policy is handled as if it were absent, so disabling a policy resolves
 			// its alert and enabling one raises it.
@@ -1097,7 +1099,7 @@ namespace Monitoring
 			foreach (FilterRule rule in filterRules)
 				oldKeys.Add(rule.Key);
 
-			foreach (ClusterConfig.Policy policy in settings.Policies())
+			foreach (ClusterConfig.ResourceFilter policy in settings.Policies())
 				if (policy.Category() == "FILTER" &&
 				    policy.Enabled())
 				{
@@ -1153,8 +1155,8 @@ namespace Monitoring
 			{
 				ClusterConfig.PolicyKey key = entry.Key;
 				Alert alert = entry.Value;
-				ClusterConfig.Policy oldPolicy = null;
-				ClusterConfig.Policy newPolicy = null;
+				ClusterConfig.ResourceFilter oldPolicy = null;
+				ClusterConfig.ResourceFilter newPolicy = null;
 
 				// oldConfig is the previous settings value; on the very first Reload it is null if
 				// nothing has set settings before.
@@ -1215,7 +1217,7 @@ namespace Monitoring
 		public void ProcessAlert(Alert alert)
 		{
 			ClusterConfig.PolicyKey key = new ClusterConfig.PolicyKey(alert.Type, alert.Id);
-			ClusterConfig.Policy policy = null;
+			ClusterConfig.ResourceFilter policy = null;
 			// Severity 2 and above counts as raised; anything lower (including 0 and 1) is treated
 			// as a clear for the local alert store and for filter dispatch.
 			bool raised = alert.Severity >= 2;
@@ -1306,7 +1308,7 @@ namespace Monitoring
 				if (tagSet == null)
 					return;
 
-				ClusterConfig.Policy policy;
+				ClusterConfig.ResourceFilter policy;
 
 				foreach (FilterRule rule in filterRules)
 					if (MatchesRule(tagSet, rule) &&

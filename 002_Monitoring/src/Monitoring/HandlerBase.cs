@@ -1,6 +1,6 @@
 using System;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 
 namespace Monitoring
 {
@@ -10,12 +10,12 @@ namespace Monitoring
    public abstract class HandlerBase : IDisposable
    {
       // called when an alert is added for a policy
-      public abstract void OnAdded(Alert alert, ClusterConfig.Policy policy);
+      public abstract void OnAdded(Alert alert, ClusterConfig.ResourceFilter policy);
 
       // called when an alert is removed for a policy
-      public abstract void OnRemoved(Alert alert, ClusterConfig.Policy policy);
+      public abstract void OnRemoved(Alert alert, ClusterConfig.ResourceFilter policy);
 
-      public abstract void OnStatEvent(LogCategoryNames entry, ClusterConfig.Policy policy);
+      public abstract void OnStatEvent(LogCategoryNames entry, ClusterConfig.ResourceFilter policy);
 
       /// <summary>
       /// Runs any work still waiting, ahead of its schedule.

@@ -1093,7 +1093,7 @@ namespace ClusterManagement
         }
 
         /// <summary>アクション情報を保持する</summary>
-        public class NameValue
+        public partial class NameValue
         {
             /// <summary>アクションのタイプ</summary>
             private string name;

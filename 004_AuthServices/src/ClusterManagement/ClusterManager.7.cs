@@ -382,7 +382,7 @@ namespace ClusterManagement
         /// <summary>
         /// The mail gateway settings with their own ACL. Server is required on read.
         /// </summary>
-        public class SerializationContext:Policy.AuthenticatorEntry, ClusterManager.IConfigItem
+        public partial class SerializationContext:Policy.AuthenticatorEntry, ClusterManager.IConfigItem
             {
             public string Server;
             public int Port;

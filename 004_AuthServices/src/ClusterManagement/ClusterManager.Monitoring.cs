@@ -16,10 +16,27 @@ namespace ClusterManagement
 		public IEnumerable<ResourceFilter> Policies() => Metrics();
 		public Dictionary<string, string> globalSettingValues => NameMappings;
 		public Dictionary<string, int> intervalSeconds => Intervals;
+		public SerializationContext smtp => Context;
+		public bool TryGetPolicy(PolicyKey key, out ResourceFilter policy) => TryGetMetric(key, out policy);
+		public Resource FindAppOfType(string key, string node) => FindByType(key, node);
+		public string GetPolicyDescription(PolicyKey key) => DescribeAlert(key);
+		public static UnitState GetTargetKindByPrefix(string name) => GetKindByCode(name);
+		public static UnitState GetTargetKind(string name) => GetResourceKind(name);
+		public static string GetTargetDisplayName(UnitState kind) => GetKindLabel(kind);
 
 		public partial class VirtualHost
 		{
 			public bool TryGetNode(string name, out HostEntry node) => TryFindNode(name, out node);
+			public void RemoveApplication(Resource app) => RemoveComponent(app);
+			public bool TryFindApplication(UnitState kind, string name, out Resource app) => TryGetComponent(kind, name, out app);
+
+			/// <summary>The node this vhost is active on (its primary node while Active), else null.</summary>
+			public HostEntry ActiveNode() => PrimaryNode != null && PrimaryNode.Status() == EventKind.Active ? PrimaryNode : null;
+
+			/// <summary>The summed sample of the vhost's active applications, as the alert actions' qos adds it up.</summary>
+			private App.Networking.EndpointHelper sample;
+			public App.Networking.EndpointHelper Status2() => sample;
+			public void SetStatus(App.Networking.EndpointHelper value) => sample = value;
 		}
 
 		public abstract partial class Resource
@@ -34,6 +51,20 @@ namespace ClusterManagement
 			public string Vhost() => VhostName();
 			public string Threshold() => PerfName();
 			public bool Disabled() => IsBuiltIn();
+			public string Description() => StatusKey();
+		}
+
+		public partial class NameValue
+		{
+			public string Type() => Name();
+			public string Target() => Value();
+		}
+
+		public partial class SerializationContext
+		{
+			public string User => Credentials?.a();
+			public string Password => Credentials?.B();
+			public string Sender => Email;
 		}
 	}
 }

@@ -377,6 +377,18 @@ namespace Monitoring
 		{
 			return ProtocolHost.NormalizeAddress(local.Address).Equals(ProtocolHost.NormalizeAddress(remote.Address));
 		}
+
+		/// <summary>
+		/// Splits an object name "PREFIX:NAME" (such as "SQL:DB1") at its first colon; false when it
+		/// has no prefix or no name.
+		/// </summary>
+		public static bool TryParseObjectName(string text, out string prefix, out string name)
+		{
+			int colon = text.IndexOf(':');
+			prefix = colon > 0 ? text.Substring(0, colon) : null;
+			name = colon > 0 && colon < text.Length - 1 ? text.Substring(colon + 1) : null;
+			return name != null;
+		}
 	}
 }
 
