@@ -22,13 +22,20 @@ namespace Handlers
 			AddLogHandler(WriteLog);
 			Usage.AddCommand("Command-line tool", "config", "Modify the CLI configuration: set-value --key K --value V, export [--active-only], delete <target>");
 			Usage.AddCommand("Command-line tool", "documentation", "Create documentation for the CLI: create-markdown [--template T] [--folder F], create-json [--merge old.json]");
+			Usage.AddCommand("Node workers", "vhost", "Edit this node's vhosts (DxVhost.xml): add-vhost V vips nodes [autofailback] [priority] [ilbports],\nremove-vhost V, rename-vhost V new, update-vhost V nodes, update-vhost-vips V vips, set-vhost-priority V n,\nset-failback V bool, set-vhost-ilbports V ports, add-node V nodes, remove-node V nodes, start-node V node,\nstop-node V, enable-/disable-/freeze-/unfreeze-node node, freeze-/unfreeze-vhost V, add-ip vips, remove-ip vips");
 		}
 
 		/// <summary>
-		/// config and documentation (after any [directive]) go to the command-line tool.
+		/// config and documentation (after any [directive]) go to the command-line tool; an element
+		/// with a worker ("vhost add-vhost ...") runs that worker's command.
 		/// </summary>
 		protected override bool TryParseArgs(string[] args, ref int exitCode)
 		{
+			if (args.Length > 0 && D.VhostWorkerBase.b(args[0]) != null)
+			{
+				exitCode = D.VhostWorkerBase.Run(args);
+				return true;
+			}
 			string command = args.SkipWhile(arg => arg.StartsWith("[") && arg.EndsWith("]")).FirstOrDefault();
 			if (command == "config" || command == "documentation")
 			{

@@ -12,6 +12,7 @@ using Kerberos.Interop;
 using Platform.Services;
 using c;
 using D;
+using VirtualAddress = ClusterManagement.ClusterManager.VirtualIp;
 
 namespace ClusterManagement
 {
@@ -137,12 +138,10 @@ namespace ClusterManagement
 
 					this.LoadConfiguration(doc);
 
-					// Vhost names are stored upper-case, so lookups upper-case the input. Lookups
-					// that skip this (SetVhostPriority, SetVhostIlbPorts, AddNode, RemoveNode,
-					// FreezeVhost) only match names that are already upper-case.
+					// Vhost names are stored upper-case, so lookups upper-case the input.
 					var existing = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + this.bhc.ToUpper() + "\"]");
 					if (existing != null)
-						throw new CommandException(4156, "[{0}] already exists.", this.bhc.ToUpper());
+						throw new CommandException(4156, string.Format("[{0}] already exists.", this.bhc.ToUpper()));
 
 					// A node disabled in any vhost starts out Disabled in the new vhost, so a
 					// disabled node stays disabled cluster-wide.
@@ -292,13 +291,13 @@ namespace ClusterManagement
 					if (vhosts != null)
 						vhost = (XmlElement)vhosts.SelectSingleNode("vhost[@name = \"" + this.bhc.ToUpper() + "\"]");
 					if (vhost == null)
-						throw new CommandException(4156, "[{0}] does not exist.", this.bhc.ToUpper());
+						throw new CommandException(4156, string.Format("[{0}] does not exist.", this.bhc.ToUpper()));
 
 					// The rename is refused when the new name is taken, and also when any node of
 					// the vhost is frozen.
 					XmlElement existing = (XmlElement)vhosts.SelectSingleNode("vhost[@name = \"" + this.bhg.ToUpper() + "\"]");
 					if (existing != null)
-						throw new CommandException(4156, "[{0}] already exists.", this.bhg.ToUpper());
+						throw new CommandException(4156, string.Format("[{0}] already exists.", this.bhg.ToUpper()));
 
 					var frozen = vhost.SelectSingleNode("nodes/node[@status = \"Frozen\"]");
 					if (frozen != null)
@@ -328,9 +327,7 @@ namespace ClusterManagement
 							continue;
 
 						var otherName = other.GetAttribute("name").ToUpper();
-						// otherName is upper-cased but bhc may not be, so this self-skip only
-						// matches when bhc is already upper-case.
-						if (otherName == this.bhc)
+						if (otherName == this.bhc.ToUpper())
 							continue;
 
 						var otherNodes = (XmlElement)other.SelectSingleNode("nodes");
@@ -419,7 +416,7 @@ namespace ClusterManagement
 		[Command("update-vhost")]
 		internal void UpdateVhostCommand(IList<string> args)
 		{
-			base.A(args, 1);
+			base.A(args, 2);
 			base.C(args[0]);
 			this.NodeNames = args[1];
 			this.UpdateVhost();
@@ -619,7 +616,7 @@ namespace ClusterManagement
 
 					this.LoadConfiguration(doc);
 
-					var vhost = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + this.bhc + "\"]");
+					var vhost = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + this.bhc.ToUpper() + "\"]");
 					if (vhost == null)
 						throw new Exception("Vhost " + this.bhc + " was not found in the configuration");
 
@@ -743,7 +740,7 @@ namespace ClusterManagement
 					file.A(doc);
 
 					this.LoadConfiguration(doc);
-					var vhost = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" + this.bhc + "\"]");
+					var vhost = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" + this.bhc.ToUpper() + "\"]");
 
 					if (vhost != null)
 					{
@@ -846,7 +843,7 @@ namespace ClusterManagement
 							disabledNodes.Add(name);
 					}
 
-					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc)) as XmlElement;
+					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc.ToUpper())) as XmlElement;
 					if (vhost == null)
 						throw new CommandException("Vhost does not exist");
 
@@ -981,7 +978,7 @@ namespace ClusterManagement
 
 					this.LoadConfiguration(doc);
 
-					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc)) as XmlElement;
+					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc.ToUpper())) as XmlElement;
 					if (vhost == null)
 						throw new CommandException("Vhost does not exist");
 
@@ -1874,7 +1871,7 @@ namespace ClusterManagement
 
 					this.LoadConfiguration(doc);
 
-					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc)) as XmlElement;
+					var vhost = doc.DocumentElement.SelectSingleNode(string.Format("vhosts/vhost[@name=\"{0}\"]", this.bhc.ToUpper())) as XmlElement;
 					if (vhost == null)
 						throw new Exception("Vhost " + this.bhc + " does not exist");
 

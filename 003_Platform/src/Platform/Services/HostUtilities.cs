@@ -2,6 +2,7 @@ namespace Platform.Services
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Linq;
 	using System.Configuration;
 	using System.Globalization;
 	using System.IO;
@@ -338,6 +339,36 @@ namespace Platform.Services
 				|| initgroups(user, gid) != 0 || setgid(gid) != 0 || setuid(uid) != 0)
 				throw new ErrnoException();
 		}
+
+		/// <summary>
+		/// The interface index of the adapter that holds the address (existingOnly), or of an up
+		/// adapter with the address in its subnet; -1 when there is none.
+		/// </summary>
+		public static int A(IPAddress address, bool existingOnly)
+		{
+			foreach (global::c.NetworkAdapter adapter in global::c.NetworkAdapter.a())
+				if (adapter.Find(address, true) != null || (!existingOnly && adapter.A() && adapter.Find(address, false) != null))
+					return adapter.Index;
+			return -1;
+		}
+
+		public static IPAddress A(string address) => IPAddress.Parse(address);
+
+		/// <summary>
+		/// The mask of the local subnet that holds the address (all ones when none does).
+		/// </summary>
+		public static IPAddress D(IPAddress address)
+		{
+			global::c.NetworkAdapter adapter = global::c.NetworkAdapter.a(address);
+			System.Net.NetworkInformation.UnicastIPAddressInformation unicast = adapter == null ? null : adapter.Find(address, true) ?? adapter.Find(address, false);
+			byte[] ones = Enumerable.Repeat((byte)0xFF, address.GetAddressBytes().Length).ToArray();
+			return global::c.NetworkAdapter.Masked(new IPAddress(ones), unicast == null ? ones.Length * 8 : unicast.PrefixLength);
+		}
+
+		/// <summary>
+		/// The prefix length of a mask.
+		/// </summary>
+		public static byte c(IPAddress mask) => (byte)mask.GetAddressBytes().Sum(part => System.Numerics.BitOperations.PopCount(part));
 	}
 
 	public static class LogSettings
