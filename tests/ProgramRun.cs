@@ -20,6 +20,11 @@ namespace Tests
 
 		public string BusAddress;
 
+		/// <summary>
+		/// A command the program is started through, such as "ip netns exec NS".
+		/// </summary>
+		public string[] Prefix = new string[0];
+
 		public ProgramRun(params string[] settings)
 		{
 			Folder = Path.Combine(Path.GetTempPath(), "clusterd-" + Guid.NewGuid().ToString("N"));
@@ -44,7 +49,9 @@ namespace Tests
 		/// </summary>
 		public ProgramRun Start(string input, params string[] args)
 		{
-			ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+			ProcessStartInfo start = new ProcessStartInfo(Prefix.Length > 0 ? Prefix[0] : "dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+			for (int i = 1; i <= Prefix.Length; i++)
+				start.ArgumentList.Add(i < Prefix.Length ? Prefix[i] : "dotnet");
 			start.ArgumentList.Add(Path.Combine(Folder, "clusterd.dll"));
 			if (BusAddress != null)
 				start.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = BusAddress;
