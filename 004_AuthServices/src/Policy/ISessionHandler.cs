@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using SessionState = ObtaLio.DxComEventHandler;
 
 namespace Policy
 {
