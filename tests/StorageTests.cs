@@ -19,13 +19,21 @@ namespace Tests
 
 		public readonly long Size;
 
-		public LoopDisk(int sectorSize, long size = 32 << 20)
+		private readonly int number = -1;
+
+		/// <summary>
+		/// fresh: on a loop device number that does not exist yet, which losetup makes (the kernel
+		/// sends "add"), removed through /dev/loop-control on Dispose (the kernel sends "remove").
+		/// </summary>
+		public LoopDisk(int sectorSize, long size = 32 << 20, bool fresh = false)
 		{
 			File = Path.Combine(Path.GetTempPath(), "disk-" + Guid.NewGuid().ToString("N") + ".img");
 			Size = size;
 			using (FileStream stream = new FileStream(File, FileMode.CreateNew))
 				stream.SetLength(size);
-			Device = Run("losetup", "-f --show --sector-size " + sectorSize + " " + File).Trim();
+			while (fresh && (number < 0 || Directory.Exists("/sys/block/loop" + number)))
+				number = Random.Shared.Next(1000, 100000);
+			Device = Run("losetup", (fresh ? "/dev/loop" + number : "-f") + " --show --sector-size " + sectorSize + " " + File).Trim();
 		}
 
 		/// <summary>
@@ -61,6 +69,11 @@ namespace Tests
 		{
 			Run("losetup", "-d " + Device);
 			System.IO.File.Delete(File);
+			if (number < 0)
+				return;
+			int control = NativeDisk.Open("/dev/loop-control", 2);
+			Assert.Equal(0, NativeDisk.Ioctl(control, 0x4C81, (IntPtr)number)); // LOOP_CTL_REMOVE
+			NativeDisk.Close(control);
 		}
 	}
 

@@ -77,12 +77,36 @@ namespace Handlers
 			policies.AddSampleHandler((prefix, target, sample) => { }); // group samples: no reader yet
 			policies.AddEventHandler((type, id, target, level, text) => Log(1003, level == 2 ? LogSeverity.Critical : level == 1 ? LogSeverity.Warning : LogSeverity.Information, "{0} policy {1} on {2}: level {3}: {4}", type, id, target, level, text));
 			policies.LoadConfiguration();
+			StartDiskWatcher();
+		}
+
+		private App.Net.UdevMonitor disks;
+
+		/// <summary>
+		/// With the global setting diskwatcher.enable on (its default), watches the block devices and
+		/// SCSI disks through udev and logs each change of each batch it sends.
+		/// </summary>
+		private void StartDiskWatcher()
+		{
+			string enable;
+			if (ClusterManagement.ClusterManager.LoadDefault().NameMappings.TryGetValue("diskwatcher.enable", out enable) && !string.IsNullOrEmpty(enable) && !HostUtilities.C(enable))
+				return;
+			disks = new App.Net.UdevMonitor();
+			disks.LogHandler += (message, level) => Log(1005, LogSeverity.Critical, "Device monitor: {0}", message);
+			disks.DeviceChanged += change =>
+			{
+				Log(1004, LogSeverity.Information, "Device change: kind {0} {1} {2}{3}", change.Kind, change.Class, change.Path, change.Code == null ? "" : " " + change.Code);
+				return 0;
+			};
+			disks.EnableClass(App.Net.DeviceClass.ScsiDisk);
+			disks.EnableClass(App.Net.DeviceClass.Block);
 		}
 
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
 			policies.Dispose();
+			disks?.Dispose();
 		}
 	}
 }
