@@ -7,7 +7,8 @@ namespace Cluster
     /// <summary>
     /// One thread that runs the callbacks queued on it, one at a time, in order (ExternalProcess
     /// hands it its output and exit; the coordinator its own work). A() starts the thread; Dispose
-    /// lets it run what is queued, then ends it.
+    /// lets it run what is queued, then ends it. A RetryTimer armed on it with A(timer, ms) queues
+    /// its callback here once the time is up; A(timer) disarms it.
     /// </summary>
     public class ProcessDispatcher : IDisposable
     {
@@ -48,6 +49,47 @@ namespace Cluster
                 }
                 item.Item1(item.Item2);
             }
+        }
+
+        /// <summary>
+        /// Arms the timer: after ms milliseconds (0: at once) its callback is queued here with its
+        /// state. An armed timer is moved to the new time.
+        /// </summary>
+        public void A(RetryTimer timer, int ms)
+        {
+            lock (sync)
+            {
+                if (stopping) return;
+                if (timer.timer != null) timer.timer.Dispose();
+                timer.owner = this;
+                timer.timer = new Timer(Fire, timer, Math.Max(ms, 0), Timeout.Infinite);
+            }
+        }
+
+        /// <summary>
+        /// Disarms the timer; true when it was armed and had not fired yet.
+        /// </summary>
+        public bool A(RetryTimer timer)
+        {
+            lock (sync)
+            {
+                if (timer == null || timer.timer == null || timer.owner != this) return false;
+                timer.timer.Dispose();
+                timer.timer = null;
+                return true;
+            }
+        }
+
+        private void Fire(object state)
+        {
+            RetryTimer timer = (RetryTimer)state;
+            lock (sync)
+            {
+                if (timer.owner != this || timer.timer == null) return;
+                timer.timer.Dispose();
+                timer.timer = null;
+            }
+            if (timer.A != null) A(timer.A, timer.cez);
         }
 
         public void Dispose()
