@@ -210,12 +210,59 @@ namespace Monitoring
 
     /// <summary>
     /// Polls its clients on the calling thread: receives what is waiting and flushes what could
-    /// not be sent, until every client has closed.
+    /// not be sent, until every client has closed; runs the timers that fall due meanwhile.
     /// </summary>
     public class TimerService
     {
         private readonly object syncRoot = new object();
         private readonly List<ITimerClient> clients = new List<ITimerClient>();
+        private readonly List<TimerHandle> timers = new List<TimerHandle>();
+
+        public delegate void TimerCallback(TimerService service, TimerHandle handle);
+
+        /// <summary>
+        /// A timer of this service: armed by A(handle, ms), stopped by A(handle).
+        /// </summary>
+        public class TimerHandle
+        {
+            internal readonly TimerCallback Callback;
+            internal long Due;
+
+            public TimerHandle(TimerCallback callback) { Callback = callback; }
+        }
+
+        /// <summary>
+        /// Arms the timer to run once, ms from now; an armed timer is moved.
+        /// </summary>
+        public void A(TimerHandle handle, int ms)
+        {
+            lock (syncRoot)
+            {
+                handle.Due = Environment.TickCount64 + ms;
+                if (!timers.Contains(handle)) timers.Add(handle);
+            }
+        }
+
+        public void A(TimerHandle handle)
+        {
+            lock (syncRoot) timers.Remove(handle);
+        }
+
+        private void RunDueTimers()
+        {
+            List<TimerHandle> due;
+            long now = Environment.TickCount64;
+            lock (syncRoot)
+            {
+                due = timers.FindAll(timer => timer.Due <= now);
+                timers.RemoveAll(timer => timer.Due <= now);
+            }
+            foreach (TimerHandle timer in due)
+            {
+                try { timer.Callback(this, timer); }
+                catch (Exception ex) { if (ProtocolHost.aiw != null) ProtocolHost.aiw(ex); }
+            }
+        }
 
         public void Add(ITimerClient client)
         {
@@ -255,6 +302,7 @@ namespace Monitoring
                 try { if (readable.Count > 0) Socket.Select(readable, null, null, 20000); }
                 catch (SocketException) { }
                 catch (ObjectDisposedException) { }
+                RunDueTimers();
             }
         }
     }

@@ -350,7 +350,7 @@ namespace Udp
 
 		public override void Run()
 		{
-			TimerService timer = new TimerService();
+			TimerService timer = dispatcher ?? new TimerService();
 			timer.Add(this);
 			try { timer.Run(); }
 			finally { Shutdown(); }
