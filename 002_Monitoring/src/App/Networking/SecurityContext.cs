@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Policy;
 
 namespace App.Networking
 {
@@ -241,8 +242,8 @@ namespace App.Networking
         {
             ssl = Native.SSL_new(options.Handle());
             if (ssl == IntPtr.Zero) throw new CryptographicException(Native.LastError("SSL_new"));
-            rbio = Native.BIO_new(Native.BIO_s_mem());
-            wbio = Native.BIO_new(Native.BIO_s_mem());
+            rbio = NativeCryptoApi.BIO_new(NativeCryptoApi.BIO_s_mem());
+            wbio = NativeCryptoApi.BIO_new(NativeCryptoApi.BIO_s_mem());
             Native.SSL_set_bio(ssl, rbio, wbio);
             self = GCHandle.Alloc(this);
             Native.SSL_set_ex_data(ssl, 0, GCHandle.ToIntPtr(self));
@@ -383,7 +384,7 @@ namespace App.Networking
         }
 
         /// <summary>
-        /// The private key of a certificate: its own, else the key store's.
+        /// The private key of a certificate: its own, else the key store's (the cluster certificate).
         /// </summary>
         public class ContextKeyProvider
         {
@@ -399,7 +400,7 @@ namespace App.Networking
             /// </summary>
             internal byte[] A(X509Certificate2 certificate)
             {
-                if (!certificate.HasPrivateKey) return null;
+                if (!certificate.HasPrivateKey) return Cluster.CertificateKeyStore.ReadCertificateKey(certificate, name);
                 AsymmetricAlgorithm key = (AsymmetricAlgorithm)certificate.GetRSAPrivateKey() ?? certificate.GetECDsaPrivateKey();
                 return Encoding.ASCII.GetBytes(key.ExportPkcs8PrivateKeyPem());
             }
@@ -462,15 +463,13 @@ namespace App.Networking
                     x509 = Native.d2i_X509(IntPtr.Zero, &cursor, der.Length);
                 }
                 int used = Native.SSL_CTX_use_certificate(ctx, x509);
-                Native.X509_free(x509);
+                NativeCryptoApi.X509_free(x509);
                 if (used != 1) throw new CryptographicException(Native.LastError("Certificate " + certificate.Subject));
                 byte[] pem = keys == null ? null : keys.A(certificate);
                 if (pem == null) throw new CryptographicException("No private key for certificate " + certificate.Subject);
-                IntPtr bio = Native.BIO_new_mem_buf(pem, pem.Length);
-                IntPtr key = Native.PEM_read_bio_PrivateKey(bio, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-                Native.BIO_free(bio);
+                IntPtr key = NativeCryptoApi.ReadPrivateKey(pem, null, IntPtr.Zero);
                 used = key == IntPtr.Zero ? 0 : Native.SSL_CTX_use_PrivateKey(ctx, key);
-                if (key != IntPtr.Zero) Native.EVP_PKEY_free(key);
+                if (key != IntPtr.Zero) NativeCryptoApi.EVP_PKEY_free(key);
                 if (used != 1 || Native.SSL_CTX_check_private_key(ctx) != 1)
                     throw new CryptographicException(Native.LastError("Private key of " + certificate.Subject));
             }
@@ -486,7 +485,7 @@ namespace App.Networking
         }
 
         /// <summary>
-        /// The libssl and libcrypto functions the contexts use.
+        /// The libssl functions the contexts use, and those of libcrypto NativeCryptoApi lacks.
         /// </summary>
         private static unsafe class Native
         {
@@ -519,18 +518,11 @@ namespace App.Networking
             [DllImport(Ssl)] public static extern int SSL_get_error(IntPtr ssl, int result);
             [DllImport(Ssl)] public static extern int SSL_shutdown(IntPtr ssl);
             [DllImport(Ssl)] public static extern nuint DTLS_get_data_mtu(IntPtr ssl);
-            [DllImport(Crypto)] public static extern IntPtr BIO_s_mem();
-            [DllImport(Crypto)] public static extern IntPtr BIO_new(IntPtr method);
-            [DllImport(Crypto)] public static extern IntPtr BIO_new_mem_buf(byte[] data, int length);
-            [DllImport(Crypto)] public static extern int BIO_free(IntPtr bio);
             [DllImport(Crypto)] public static extern int BIO_read(IntPtr bio, void* buffer, int count);
             [DllImport(Crypto)] public static extern int BIO_write(IntPtr bio, void* buffer, int count);
             [DllImport(Crypto)] public static extern nuint BIO_ctrl_pending(IntPtr bio);
-            [DllImport(Crypto)] public static extern IntPtr PEM_read_bio_PrivateKey(IntPtr bio, IntPtr key, IntPtr callback, IntPtr arg);
-            [DllImport(Crypto)] public static extern void EVP_PKEY_free(IntPtr key);
             [DllImport(Crypto)] public static extern IntPtr d2i_X509(IntPtr x509, byte** input, long length);
             [DllImport(Crypto)] public static extern int i2d_X509(IntPtr x509, byte** output);
-            [DllImport(Crypto)] public static extern void X509_free(IntPtr x509);
             [DllImport(Crypto)] public static extern IntPtr X509_STORE_CTX_get_ex_data(IntPtr store, int index);
             [DllImport(Crypto)] public static extern IntPtr X509_STORE_CTX_get0_cert(IntPtr store);
             [DllImport(Crypto)] public static extern void X509_STORE_CTX_set_error(IntPtr store, int error);
