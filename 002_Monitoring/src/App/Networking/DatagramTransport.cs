@@ -20,7 +20,7 @@ namespace App.Networking
         /// <summary>
         /// Milliseconds between the datagrams of one handshake flight; 0 sends them at once.
         /// </summary>
-        public static int bcc = 10;
+        public static new int bcc = 10;
 
         /// <summary>
         /// Sees every packet sent and received through the Connections.
