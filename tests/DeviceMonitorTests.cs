@@ -14,6 +14,7 @@ namespace Tests
 	/// The device monitor (005 UdevMonitor) on the kernel's uevents for loop devices, which the
 	/// udevd stand-in (stubs/udevd, built beside the tests) passes on to libudev's monitor group.
 	/// </summary>
+	[Collection("loop devices")]
 	public sealed class DeviceMonitorTests : IDisposable
 	{
 		private readonly Process udevd;

@@ -77,6 +77,7 @@ namespace Tests
 		}
 	}
 
+	[Collection("loop devices")]
 	public class StorageTests
 	{
 		private static readonly Guid LinuxData = new Guid("0FC63DAF-8483-4772-8E79-3D69D8477DE4");
