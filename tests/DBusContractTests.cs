@@ -15,7 +15,9 @@ namespace Tests
 			using (PrivateBus bus = new PrivateBus())
 			using (Connection client = new Connection(bus.Address))
 			{
-				SystemdStandIn standIn = await SystemdStandIn.StartAsync(bus.Address);
+				string units = System.IO.Directory.CreateTempSubdirectory("units-").FullName;
+				System.IO.File.WriteAllText(System.IO.Path.Combine(units, "clusterd-test.service"), "[Service]\n");
+				SystemdStandIn standIn = await SystemdStandIn.StartAsync(bus.Address, units);
 				await client.ConnectAsync();
 				ObjectPath root = new ObjectPath("/org/freedesktop/systemd1");
 				// Every contract must give a proxy; one with a member Tmds.DBus cannot carry throws here.

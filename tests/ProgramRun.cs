@@ -20,6 +20,8 @@ namespace Tests
 
 		public string BusAddress;
 
+		public readonly System.Collections.Generic.Dictionary<string, string> Environment = new System.Collections.Generic.Dictionary<string, string>();
+
 		/// <summary>
 		/// A command the program is started through, such as "ip netns exec NS".
 		/// </summary>
@@ -55,6 +57,8 @@ namespace Tests
 			start.ArgumentList.Add(Path.Combine(Folder, "clusterd.dll"));
 			if (BusAddress != null)
 				start.Environment["DBUS_SYSTEM_BUS_ADDRESS"] = BusAddress;
+			foreach (var variable in Environment)
+				start.Environment[variable.Key] = variable.Value;
 			foreach (string arg in args)
 				start.ArgumentList.Add(arg);
 			Process = Process.Start(start);

@@ -168,7 +168,7 @@ public class FileShareInstance : VhostWorkerBase
 		if (parms.HasAttribute("cache"))
 			cacheMode = parms.GetAttribute("cache");
 		writable = parms.HasAttribute("writable") && parms.GetAttribute("writable").Equals("true", StringComparison.OrdinalIgnoreCase);
-		if (writable)
+		if (writable && !grants.Contains("everyone,FULL"))
 		{
 			grants.Add("everyone,FULL");
 		}
@@ -323,7 +323,7 @@ public class FileShareInstance : VhostWorkerBase
 
 	private void psinfo()
 	{
-		throw new CommandException(4414, "[{0}] File share is not supported on {1}", Name, HostUtilities.DataRoot());
+		throw new CommandException(4414, string.Format("[{0}] File share is not supported on {1}", Name, HostUtilities.DataRoot()));
 	}
 
 	public override void OnNodeAdded(bool enabled)

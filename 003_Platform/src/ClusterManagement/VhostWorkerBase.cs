@@ -23,6 +23,8 @@ namespace D
 	public enum ConfigOperations
 	{
 		Edit,
+		Add,
+		Remove,
 	}
 
 	public enum NodeStatus
@@ -42,7 +44,7 @@ namespace D
 	/// "Operation Finished". N is also the process's exit code. Log lines go to stdout too (errors
 	/// to stderr), none of them starting like a protocol line.
 	/// </summary>
-	public abstract class VhostWorkerBase : IDisposable
+	public abstract partial class VhostWorkerBase : IDisposable
 	{
 		[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 		public sealed class CommandAttribute : Attribute
@@ -70,6 +72,10 @@ namespace D
 		private static readonly Kind[] kinds =
 		{
 			new Kind { Element = "vhost", Mnemonic = "VH", Create = () => new VhostWorker() },
+			new Kind { Element = "service", Mnemonic = "SVC", bjc = true, Create = () => new ClusterService() },
+			new Kind { Element = "docker", Mnemonic = "DCK", bjc = true, Create = () => new DockerInstance() },
+			new Kind { Element = "fileshare", Mnemonic = "VFS", bjc = true, Create = () => new FileShareInstance() },
+			new Kind { Element = "share", Mnemonic = "VFS", bjc = true, Create = () => new FileShareInstance() },
 		};
 
 		private readonly string mnemonic;
@@ -112,15 +118,17 @@ namespace D
 
 		/// <summary>
 		/// The program's start for "element command args...": runs the element's [Command] handler
-		/// and prints its result; returns the status.
+		/// and prints its result; returns the status. An application's add, remove, start and stop are
+		/// named after its element ("add-service").
 		/// </summary>
 		public static int Run(string[] args)
 		{
-			using (VhostWorkerBase worker = b(args[0]).Create())
+			Kind kind = b(args[0]);
+			using (VhostWorkerBase worker = kind.Create())
 			{
 				string name = args.Length > 1 ? args[1] : "";
 				MethodInfo handler = worker.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-					.FirstOrDefault(method => method.GetCustomAttributes<CommandAttribute>().Any(command => command.Name == name));
+					.FirstOrDefault(method => method.GetCustomAttributes<CommandAttribute>().Any(command => command.Name == name || kind.bjc && command.Name + "-" + kind.Element == name));
 				try
 				{
 					if (handler == null)
@@ -202,6 +210,8 @@ namespace D
 				active = target == null ? "" : ActiveNode(target);
 			}
 			bhl = active.Equals(O(), StringComparison.OrdinalIgnoreCase);
+			activeNode = active;
+			participatesInVirtualHost = bhl || vhost.SelectSingleNode("nodes/node[@name = \"" + O().ToUpper() + "\"]") != null;
 		}
 
 		private static string ActiveNode(XmlElement vhost)
@@ -294,14 +304,14 @@ namespace D
 			}
 		}
 
-		protected virtual void LoadSettings()
-		{
-		}
+		protected virtual void LoadSettings() => ReadSettings();
 
-		protected virtual void LoadSettings(XmlElement element)
+		protected virtual void LoadSettings(XmlElement element) => ReadConfig(element);
+
+		protected virtual void ReadConfig(XmlElement element)
 		{
 			if (element.HasAttribute("name"))
-				resourceName = element.GetAttribute("name");
+				Name = element.GetAttribute("name");
 			if (element.HasAttribute("status"))
 				bhe = element.GetAttribute("status");
 		}
@@ -398,9 +408,7 @@ namespace D
 		{
 		}
 
-		public virtual void b(bool localNodeAdded)
-		{
-		}
+		public virtual void b(bool localNodeAdded) => PrepareOnNewNode(localNodeAdded);
 
 		/// <summary>
 		/// Nodes removed from its vhost: the element before the save, A(nodes, local) after it.
@@ -416,13 +424,9 @@ namespace D
 		/// <summary>
 		/// Its vhost starts (H) or stops (A, with the vhost's status) on this node.
 		/// </summary>
-		public virtual void H()
-		{
-		}
+		public virtual void H() => Start();
 
-		public virtual void A(string status)
-		{
-		}
+		public virtual void A(string status) => Stop();
 
 		/// <summary>
 		/// A node of its vhost is enabled (C) or disabled (c); the flag tells this node from others.
@@ -443,16 +447,12 @@ namespace D
 		{
 		}
 
-		public virtual void a(bool localNode)
-		{
-		}
+		public virtual void a(bool localNode) => HandleFailureStop(localNode);
 
 		public virtual void B(XmlElement element, bool localNode)
 		{
 		}
 
-		public virtual void B(bool localNode)
-		{
-		}
+		public virtual void B(bool localNode) => HandleFailureStart(localNode);
 	}
 }
