@@ -375,8 +375,9 @@ namespace D
 		{
 		}
 
-		// What a vhost command asks of each application on the vhost. An application kind
-		// overrides those it takes part in; the others leave it as it is.
+		// What a vhost command asks of each application on the vhost. Start (H), stop (A), a node
+		// added (b), freeze (a) and unfreeze (B) reach the application's hooks (VhostWorkerBase.
+		// Applications.cs); no application kind here takes part in the others.
 
 		/// <summary>
 		/// Rename of its vhost: the element before the save, c() after it.
