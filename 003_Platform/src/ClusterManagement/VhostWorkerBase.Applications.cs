@@ -257,8 +257,12 @@ namespace D
 			return HostUtilities.Execute(file, arguments, timeoutMs, line => a(0, "{0}", line), line => { a(0, "{0}", line); errors.Add(line); });
 		}
 
-		// PENDING issue 18: the firewall port helper
-		protected void ControlFwUrl(bool open, int port, string name) => A(0, "firewall {0} {1} {2}", open, port, name);
+		/// <summary>
+		/// Opens (open) or closes the container's published port in the firewall. The firewall port
+		/// helper it hands on to (HostUtilities.A(bool, string, bool, int[]), 006's `i`) is not built
+		/// yet (issue 18): until then the step is only logged.
+		/// </summary>
+		protected void ControlFwUrl(bool open, int port, string name) => A(0, "[{0}] firewall port {1} {2} (no firewall helper yet)", name, port, open ? "to open" : "to close");
 
 		protected void infostart() => A(0, "[{0}] {1} started", Name, elementName);
 
