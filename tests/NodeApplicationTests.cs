@@ -14,8 +14,11 @@ namespace Tests
 	/// <summary>
 	/// The applications of a vhost (003 ClusterService, DockerInstance, FileShareInstance) run from
 	/// the program's start against the systemd and docker stand-ins. The node N1 runs V1 (no
-	/// addresses to bind) and is a passive node of V2.
+	/// addresses to bind) and is a passive node of V2. Not beside NodeWorkerTests: their blocking
+	/// runs delay ExternalProcess's output events past the child's exit, which it then handles with
+	/// no Status line seen (a race of ExternalProcess, not mended here).
 	/// </summary>
+	[Collection("node workers")]
 	public class NodeApplicationTests
 	{
 		private static ProgramRun Node()

@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Tests
 {
+	[Collection("node workers")]
 	public class NodeWorkerTests
 	{
 		private static XmlDocument Vhosts(ProgramRun run)
