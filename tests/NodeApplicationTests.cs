@@ -18,7 +18,6 @@ namespace Tests
 	/// runs delay ExternalProcess's output events past the child's exit, which it then handles with
 	/// no Status line seen (a race of ExternalProcess, not mended here).
 	/// </summary>
-	[Collection("node workers")]
 	public class NodeApplicationTests
 	{
 		private static ProgramRun Node()

@@ -9,7 +9,6 @@ using Xunit;
 
 namespace Tests
 {
-	[Collection("node workers")]
 	public class NodeWorkerTests
 	{
 		private static XmlDocument Vhosts(ProgramRun run)
@@ -136,7 +135,7 @@ namespace Tests
 			using (Cluster.ProcessDispatcher dispatcher = new Cluster.ProcessDispatcher())
 			{
 				dispatcher.A();
-				ExternalProcess process = new ExternalProcess(new Logger(), dispatcher, null, "sh", "-c \"sleep 60 & echo $! > " + pidFile + "; echo Status: 0\"");
+				ExternalProcess process = new ExternalProcess(new Logger(), dispatcher, null, "sh", "-c \"sleep 60 >/dev/null & echo $! > " + pidFile + "; echo Status: 0\"");
 				process.JobHandle = new Cluster.JobHandle();
 				process.CaptureOutput = true;
 				process.Start();

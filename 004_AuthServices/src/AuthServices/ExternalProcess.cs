@@ -290,6 +290,8 @@ namespace AuthServices
 
         private void OnExited(object sender, EventArgs e)
         {
+            // Exited can come before the last output lines: the end of the output is awaited first.
+            ((System.Diagnostics.Process)sender).WaitForExit();
             lock (sync)
             {
                 // The exit is only flagged here. Pump handles it after every queued line, so
