@@ -18,7 +18,7 @@ namespace Tests
 			return doc;
 		}
 
-		private static string Sh(string command)
+		internal static string Sh(string command)
 		{
 			using (Process process = Process.Start(new ProcessStartInfo("sh", "-c \"" + command + "\"") { RedirectStandardOutput = true }))
 			{

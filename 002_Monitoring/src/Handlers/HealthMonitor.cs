@@ -9,8 +9,15 @@ using System.Data;
 using System.Linq;
 using Npgsql;
 using App.Networking;
-using Config;
+using ClusterConfig = ClusterManagement.ClusterManager;
 using Monitoring;
+using LogLevel = ObtaLio.DxComLogSeverity;
+using PostgresConnection = AuthServices.PostgresConnection;
+using ResourceTarget = AuthServices.ConnectionSettings2;
+using SqlConnectionWrapper = AuthServices.SqlSession;
+using ServiceChecker = c.ServiceManagerConnection;
+using NetworkAdapter = c.NetworkAdapter;
+using NetworkInterface = c.NetworkAdapter;
 
 namespace Handlers
 {
@@ -629,6 +636,7 @@ namespace Handlers
                     }
                     sleep();
                 }
+                m_Connection?.Dispose();
             }
             catch (Exception exc)
             {
@@ -646,6 +654,13 @@ namespace Handlers
         {
             IEnumerable<string> standbynodeNameMatch = StandbyNodes;
             Dictionary<string, string> pgsqlNodeList = new Dictionary<string, string>();
+            // The connection to the local server is made (again) whenever it is not open.
+            if (m_Connection == null || m_Connection.State != ConnectionState.Open)
+            {
+                m_Connection?.Dispose();
+                m_Connection = new PostgresConnection(this);
+                m_Connection.OpenWithRetry(Target);
+            }
             string query = string.Format(@"select application_name, state, sync_state from pg_stat_replication");
             using (NpgsqlCommand npgsqlCommand = new NpgsqlCommand(query, (NpgsqlConnection)this.m_Connection))
             {

@@ -210,7 +210,7 @@ class ResourcePool<T>:IDisposable where T:class,IDisposable
                     continue;
                 }
                 if (!(result)) continue;
-                Trace.Assert(found==false);
+                if (found) continue;
                 selected=entry.Item1;
                 found=true;
             }

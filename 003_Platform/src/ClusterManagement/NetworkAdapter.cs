@@ -145,6 +145,20 @@ namespace c
 		}
 
 		public string C() => nic.Name;
+
+		// 002's names (HealthMonitor calls the class NetworkAdapter and NetworkInterface).
+		public static IEnumerable<NetworkAdapter> GetAdapters() => a();
+
+		public bool IsUp => A();
+
+		public bool IsLoopback => nic.NetworkInterfaceType == NetworkInterfaceType.Loopback;
+
+		public IEnumerable<AdapterAddress> GetAddresses() => e().Select(address => new AdapterAddress { Address = address.ToString() }).ToList();
+
+		public sealed class AdapterAddress
+		{
+			public string Address;
+		}
 	}
 
 	public static class AddressBinding

@@ -54,15 +54,42 @@ namespace c
 		private void Run(Task<ObjectPath> job, bool start)
 		{
 			job.GetAwaiter().GetResult();
-			ISystemdUnit proxy = GetConnection().CreateProxy<ISystemdUnit>(Systemd, Manager.LoadUnitAsync(Unit).GetAwaiter().GetResult());
 			for (int i = 0; ; i++)
 			{
-				string state = (string)proxy.GetAsync("ActiveState").GetAwaiter().GetResult();
+				string state = ActiveState();
 				if (start ? state == "active" : state == "inactive" || state == "failed")
 					return;
 				if (i == 300 || start && state == "failed")
 					throw new FormattedException("Unit {0} is {1}", Unit, state);
 				Thread.Sleep(100);
+			}
+		}
+
+		private string ActiveState() => (string)GetConnection().CreateProxy<ISystemdUnit>(Systemd, Manager.LoadUnitAsync(Unit).GetAwaiter().GetResult()).GetAsync("ActiveState").GetAwaiter().GetResult();
+
+		public enum ServiceStatus
+		{
+			Stopped,
+			Running,
+		}
+
+		/// <summary>
+		/// Running while systemd has the unit active.
+		/// </summary>
+		public ServiceStatus GetState() => ActiveState() == "active" ? ServiceStatus.Running : ServiceStatus.Stopped;
+
+		/// <summary>
+		/// Whether systemd's manager is on the system bus (it is not in a container, for example).
+		/// </summary>
+		public static bool IsSupported()
+		{
+			try
+			{
+				return GetConnection().IsServiceActiveAsync(Systemd).GetAwaiter().GetResult();
+			}
+			catch (Exception)
+			{
+				return false;
 			}
 		}
 

@@ -18,6 +18,10 @@ namespace AuthServices
         public CredentialRecord Credential;
         public string Description;
         public int TimeoutSeconds;
+        /// <summary>The service (systemd unit) of the resource on this node (002's ResourceTarget).</summary>
+        public string ServiceName;
+        /// <summary>SQL Server's client encryption mode, the global setting sql.encrypt.</summary>
+        public string Encrypt = "off";
 
         public ConnectionSettings2()
         {
@@ -33,6 +37,8 @@ namespace AuthServices
                 // A missing or non-numeric timeout.sql value keeps the 45-second default.
                 if (lookup("timeout.sql", out string t) && int.TryParse(t, out int timeout))
                     TimeoutSeconds = timeout;
+                if (lookup("sql.encrypt", out string encrypt) && !string.IsNullOrEmpty(encrypt))
+                    Encrypt = encrypt;
             }
         }
 

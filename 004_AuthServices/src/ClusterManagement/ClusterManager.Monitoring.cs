@@ -24,6 +24,14 @@ namespace ClusterManagement
 		public static UnitState GetTargetKind(string name) => GetResourceKind(name);
 		public static string GetTargetDisplayName(UnitState kind) => GetKindLabel(kind);
 
+		/// <summary>An address of a vhost's virtual IP list (VirtualIp.Parse), as text.</summary>
+		public class AddressRule
+		{
+			public string Address;
+
+			public static List<AddressRule> Parse(string vips) => VirtualIp.Parse(vips).ConvertAll(vip => new AddressRule { Address = vip.Address.ToString() });
+		}
+
 		public partial class VirtualHost
 		{
 			public bool TryGetNode(string name, out HostEntry node) => TryFindNode(name, out node);

@@ -23,6 +23,7 @@ namespace ClusterManagement
 		public IEnumerable<Tunnel> H() => Instances();
 		public void A(AddressFilter filter) => AddSettingRecord(filter);
 		private bool HasSlot(Slot slot) => IsSlotAssigned(slot);
+		public Dictionary<string, string> Settings => NameMappings;
 
 		public partial class VirtualHost
 		{
@@ -109,6 +110,7 @@ namespace ClusterManagement
 
 		public partial class PgsqlReplication
 		{
+			public C.CredentialRecord Credential => AdminCredential;
 			public List<ReplicationNode> a() => Name();
 			public new List<ReplicationNode> B() => State();
 			public C.CredentialRecord bsx { get => AdminCredential; set => AdminCredential = value; }

@@ -28,6 +28,9 @@ namespace C
 
         public AccessList Acl { get; set; }
 
+        public ListenMode Mode => akm;
+        public string[] Values => akn;
+
         public string a() => akm == ListenMode.Disabled ? "" : akn[0];
 
         public string B() => akm == ListenMode.Disabled ? akn[0] : akn[1];

@@ -384,6 +384,8 @@ namespace Monitoring
 {
 	public class HostInfo : Platform.Services.HostUtilities
 	{
+		public static System.Net.IPAddress ParseAddress(string address) => A(address);
+
 		/// <summary>
 		/// The index of the network interface that holds the address (0: none, or Any).
 		/// </summary>

@@ -1,0 +1,71 @@
+using System;
+using System.Data;
+using C;
+using Microsoft.Data.SqlClient;
+using Policy;
+
+namespace AuthServices
+{
+    /// <summary>
+    /// A connection to a SQL Server instance of this host (002 calls it SqlConnectionWrapper): the
+    /// instance's port and login from ConnectionSettings2, its timeout.sql as the connect timeout,
+    /// and the client encryption mode of the global setting sql.encrypt ("off" and "optional": not
+    /// required, "mandatory", "strict"). A credential that is not a login uses integrated security.
+    /// </summary>
+    internal sealed class SqlSession : IDisposable
+    {
+        private readonly ConnectionSettings2 settings;
+        private SqlConnection connection;
+
+        public SqlSession(object owner, ConnectionSettings2 settings)
+        {
+            this.settings = settings;
+        }
+
+        public SqlConnection Connection => connection;
+
+        public ConnectionState State => connection == null ? ConnectionState.Closed : connection.State;
+
+        public static implicit operator SqlConnection(SqlSession session) => session.connection;
+
+        /// <summary>
+        /// Opens the connection to the instance this session was made for (the group's instance).
+        /// </summary>
+        public void Open(Handlers.AvailabilityGroupConfig group) => Connect(settings);
+
+        public void Connect(ConnectionSettings2 settings)
+        {
+            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+            builder.DataSource = settings.Port != 0 ? settings.Host + "," + settings.Port : settings.Host;
+            builder.ConnectTimeout = settings.TimeoutSeconds;
+            switch (settings.Encrypt.ToLowerInvariant())
+            {
+                case "mandatory": builder.Encrypt = SqlConnectionEncryptOption.Mandatory; break;
+                case "strict": builder.Encrypt = SqlConnectionEncryptOption.Strict; break;
+                default: builder.Encrypt = SqlConnectionEncryptOption.Optional; break;
+            }
+            if (settings.Credential != null && settings.Credential.Mode == ListenMode.Enabled)
+            {
+                string password = settings.Credential.Values[1];
+                try
+                {
+                    // As PostgresConnection: a stored password that does not decode is used as it is.
+                    password = ArgumentParser.Decipher(password);
+                }
+                catch { }
+                builder.UserID = settings.Credential.Values[0];
+                builder.Password = password;
+            }
+            else
+                builder.IntegratedSecurity = true;
+            connection?.Dispose();
+            connection = new SqlConnection(builder.ConnectionString);
+            connection.Open();
+        }
+
+        public void Dispose()
+        {
+            connection?.Dispose();
+        }
+    }
+}

@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AuthServices;
+using C;
+using Handlers;
+using Microsoft.Data.SqlClient;
+using Policy;
+using Stubs;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// A private system bus with the systemd stand-in (units web and pgtest), which the program's
+	/// DBusClient reaches through DBUS_SYSTEM_BUS_ADDRESS: one per test process, as DBusClient keeps
+	/// its first connection.
+	/// </summary>
+	public sealed class SystemdFixture : IDisposable
+	{
+		public readonly PrivateBus Bus = new PrivateBus();
+		public readonly SystemdStandIn Manager;
+		private readonly string units = Directory.CreateTempSubdirectory("units-").FullName;
+
+		public SystemdFixture()
+		{
+			foreach (string unit in new[] { "web", "pgtest" })
+				File.WriteAllText(Path.Combine(units, unit + ".service"), "[Service]\nExecStart=/bin/true\n");
+			Manager = SystemdStandIn.StartAsync(Bus.Address, units).Result;
+			Manager.StartUnitAsync("pgtest.service", "replace").Wait();
+			Environment.SetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS", Bus.Address);
+		}
+
+		public void Dispose()
+		{
+			Bus.Dispose();
+			Directory.Delete(units, true);
+		}
+	}
+
+	/// <summary>
+	/// 002's HealthMonitor, each check kind run as the node's health monitor runs it, against the
+	/// systemd and docker stand-ins, this machine's PostgreSQL (Debian's cluster on 127.0.0.1:5432,
+	/// user postgres, password postgres, as .ci/run sets it up) and the SQL Server stand-in.
+	/// </summary>
+	public class HealthMonitorTests : IClassFixture<SystemdFixture>
+	{
+		private readonly SystemdFixture systemd;
+
+		public HealthMonitorTests(SystemdFixture systemd)
+		{
+			this.systemd = systemd;
+		}
+
+		/// <summary>
+		/// A monitor polling every second; its status changes, logged warnings and errors go to the list.
+		/// </summary>
+		private static HealthMonitor Checker(string spec, List<string> events, params string[] settings)
+		{
+			var values = new Dictionary<string, string>();
+			for (int i = 0; i + 1 < settings.Length; i += 2)
+				values[settings[i]] = settings[i + 1];
+			var monitor = new HealthMonitor { CheckSpec = spec, CheckIntervalSeconds = 1, Settings = values };
+			monitor.StatusChanged += (target, level, source, reason) => { lock (events) events.Add(target + "|" + level + "|" + reason); };
+			monitor.LogMessage += (code, level, format, args) => { if (level >= ObtaLio.DxComLogSeverity.Warning) lock (events) events.Add("log|" + code); };
+			monitor.UnhandledError += error => { lock (events) events.Add("error|" + error.GetType().Name + "|" + error.Message); };
+			return monitor;
+		}
+
+		private static void WaitFor(List<string> events, string entry, int timeoutMs = 20000)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (!Has(events, entry))
+			{
+				Assert.True(watch.ElapsedMilliseconds < timeoutMs, entry + " not in:\n" + string.Join("\n", events));
+				Thread.Sleep(100);
+			}
+		}
+
+		private static bool Has(List<string> events, string entry)
+		{
+			lock (events) return events.Contains(entry);
+		}
+
+		private static CredentialRecord Login(string user, string password) => new CredentialRecord("", ListenMode.Enabled, new[] { user, password });
+
+		private static int FreePort()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		[Fact]
+		public void ServiceIsHealthyWhileItsUnitRunsAndFailsAfterTheConsecutiveFailCount()
+		{
+			var events = new List<string>();
+			systemd.Manager.StartUnitAsync("web.service", "replace").Wait();
+			HealthMonitor monitor = Checker("SVC:WEB", events, "svc.consecutivefailcount", "2");
+			monitor.Start();
+			WaitFor(events, "|0|Service is running");
+			systemd.Manager.StopUnitAsync("web.service", "replace").Wait();
+			WaitFor(events, "|3|Service is not running");
+			monitor.Stop();
+			lock (events)
+			{
+				// The first failed check only warns; the second reports the service down.
+				Assert.True(events.IndexOf("log|8027") < events.IndexOf("|3|Service is not running"));
+				Assert.Contains("error|UnresponsiveApplicationException|SVC:WEB: Service is not running", events);
+				Assert.Equal("|0|Monitor stopped", events.Last());
+			}
+		}
+
+		[Fact]
+		public void ContainerIsHealthyWhileItRunsAndReportedWhenRemoved()
+		{
+			string state = Directory.CreateTempSubdirectory("docker-").FullName;
+			string docker = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/docker"));
+			Directory.CreateDirectory(Path.Combine(state, "images"));
+			File.WriteAllText(Path.Combine(state, "images", "0123456789ab.json"), "{\"Repository\": \"web\", \"Cmd\": [\"sleep\", \"600\"]}");
+			Environment.SetEnvironmentVariable("DOCKER_STANDIN_DIR", state);
+			Environment.SetEnvironmentVariable("PATH", docker + ":" + Environment.GetEnvironmentVariable("PATH"));
+			var events = new List<string>();
+			HealthMonitor monitor = Checker("DCK:WEB1", events);
+			try
+			{
+				NodeWorkerTests.Sh("docker run -d --name WEB1 0123456789ab");
+				monitor.Start();
+				WaitFor(events, "|0|Container is running");
+				lock (DockerContainers.ContainerIds)
+					Assert.Equal(64, DockerContainers.ContainerIds["WEB1"].Length);
+				NodeWorkerTests.Sh("docker rm -f WEB1");
+				WaitFor(events, "|3|Container has shut down");
+			}
+			finally
+			{
+				monitor.Stop();
+				NodeWorkerTests.Sh("docker rm -f WEB1");
+				Directory.Delete(state, true);
+			}
+		}
+
+		[Fact]
+		public void PostgresConnectionFailsAtOnceOnAWrongPasswordAndRetriesAClosedPortUntilItsTimeout()
+		{
+			using (var connection = new PostgresConnection())
+			{
+				var error = Assert.Throws<Npgsql.PostgresException>(() => connection.OpenWithRetry(new ConnectionSettings2 { Port = 5432, Credential = Login("postgres", "wrong") }));
+				Assert.Equal("28P01", error.SqlState);
+			}
+			using (var connection = new PostgresConnection())
+			{
+				Stopwatch watch = Stopwatch.StartNew();
+				Assert.ThrowsAny<Npgsql.NpgsqlException>(() => connection.OpenWithRetry(new ConnectionSettings2 { Port = FreePort(), TimeoutSeconds = 1 }));
+				Assert.InRange(watch.ElapsedMilliseconds, 1500, 5000);
+			}
+		}
+
+		[Fact]
+		public void ReplicationListsTheStandbyAndReportsItWhenStopped()
+		{
+			string bin = Directory.GetDirectories("/usr/lib/postgresql").Max() + "/bin";
+			string data = Path.Combine("/tmp", "standby-" + Guid.NewGuid().ToString("N"));
+			NodeWorkerTests.Sh("su postgres -c 'PGPASSWORD=postgres " + bin + "/pg_basebackup -h 127.0.0.1 -p 5432 -U postgres -D " + data + " -R'");
+			File.WriteAllText(data + "/postgresql.conf", "port = " + FreePort() + "\nlisten_addresses = ''\nunix_socket_directories = '" + data + "'\ncluster_name = 'n2'\n");
+			File.WriteAllText(data + "/pg_hba.conf", "local all all trust\n");
+			NodeWorkerTests.Sh("chown postgres " + data + "/*.conf && su postgres -c '" + bin + "/pg_ctl -D " + data + " -l " + data + "/log -w start'");
+			var events = new List<string>();
+			HealthMonitor monitor = Checker("PGR:PG1", events);
+			monitor.Target = new ConnectionSettings2 { Port = 5432, Credential = Login("postgres", "postgres"), ServiceName = "pgtest" };
+			monitor.StandbyNodes = new[] { "N2" };
+			try
+			{
+				monitor.Start();
+				WaitFor(events, "|0|Database replication is running");
+				WaitFor(events, "N2|0|PG1 is healthy");
+				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m fast -w stop'");
+				WaitFor(events, "N2|2|A standby node of PgsqlReplication [PG1] is disconnected");
+			}
+			finally
+			{
+				monitor.Stop();
+				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m immediate -w stop'; rm -rf " + data);
+			}
+		}
+
+		/// <summary>
+		/// The SQL Server stand-in on a free port with the facts given; killed on Dispose.
+		/// </summary>
+		private sealed class SqlServer : IDisposable
+		{
+			public readonly string Facts = Path.GetTempFileName();
+			public readonly Process Process;
+			public readonly int Port;
+
+			public SqlServer(string facts)
+			{
+				File.WriteAllText(Facts, facts);
+				Process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "sqlserver", "SqlServerStandIn.dll"), Facts, "0" }, RedirectStandardOutput = true });
+				Port = int.Parse(Process.StandardOutput.ReadLine().Split(':').Last());
+			}
+
+			public ConnectionSettings2 Target => new ConnectionSettings2 { Port = Port, Credential = Login("sa", "Secret-1"), TimeoutSeconds = 5 };
+
+			public void Dispose()
+			{
+				if (!Process.HasExited)
+					Process.Kill();
+				Process.WaitForExit();
+				File.Delete(Facts);
+			}
+		}
+
+		private const string Facts = "{\"serverName\": \"NODE1\", \"productVersion\": \"16.0.4135.4\", \"logins\": [{\"name\": \"sa\", \"password\": \"Secret-1\", \"sysadmin\": true}], \"databases\": [{\"name\": \"db1\"}], \"availabilityGroups\": [{\"name\": \"AG1\", \"writeLease\": true, \"databases\": [\"db1\"], \"replicas\": [REPLICAS]}]}";
+
+		private static HealthMonitor AgMonitor(string spec, List<string> events, ConnectionSettings2 target, params string[] replicas)
+		{
+			HealthMonitor monitor = Checker(spec, events);
+			monitor.Target = target;
+			monitor.AvailabilityGroup = new AvailabilityGroupConfig { Host = "NODE1", SqlInstance = "INST1", LeaseTimeout = 10 };
+			monitor.Replicas = replicas.Select(name => new ReplicaInfo { Name = name, AvailabilityMode = name == "NODE3" ? "ASYNCHRONOUS_COMMIT" : "SYNCHRONOUS_COMMIT" });
+			return monitor;
+		}
+
+		[Fact]
+		public void SqlAgsAndWriteLeaseChecksShareTheInstanceAndAStoppedServerIsReported()
+		{
+			var events = new List<string>();
+			using (var server = new SqlServer(Facts.Replace("REPLICAS", "{\"server\": \"NODE1\", \"role\": \"PRIMARY\"}, {\"server\": \"NODE2\", \"health\": \"NOT_HEALTHY\"}")))
+			{
+				HealthMonitor sql = Checker("SQL:INST1", events);
+				sql.Target = server.Target;
+				HealthMonitor ags = AgMonitor("AGS:AG1", events, null, "NODE1", "NODE2");
+				HealthMonitor lease = AgMonitor("WLV:AG1", events, null, "NODE1", "NODE2");
+				try
+				{
+					foreach (HealthMonitor monitor in new[] { sql, ags, lease })
+						monitor.Start();
+					WaitFor(events, "|0|SQL Server instance [INST1] is running");
+					WaitFor(events, "NODE2|3|A database of Availability Group [AG1] is not healthy");
+					WaitFor(events, "NODE1|0|AG1 is healthy");
+					// The validity is one check interval and two lease timeouts, plus 2 s.
+					Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(server.Facts).Contains("\"writeLeaseValidity\": 23"), 10000));
+					server.Process.Kill();
+					WaitFor(events, "|3|SQL Server instance [INST1] is not responding");
+					Assert.Contains("error|UnresponsiveApplicationException|SQL:INST1: SQL Server instance [INST1] is not responding", events);
+				}
+				finally
+				{
+					foreach (HealthMonitor monitor in new[] { sql, ags, lease })
+						monitor.Stop();
+				}
+			}
+		}
+
+		/// <summary>
+		/// The AGS levels fed directly: an unhealthy synchronous secondary is level 3; an unhealthy
+		/// asynchronous replica, an unhealthy primary whose database is online and a disconnected
+		/// replica are level 2, as are missing and unexpected replicas, reported on the primary.
+		/// The write lease is set from major version 15 on only.
+		/// </summary>
+		[Fact]
+		public void AgsLevelsFollowReplicaRoleModeAndStateAndTheWriteLeaseNeedsVersion15()
+		{
+			var events = new List<string>();
+			string replicas = "{\"server\": \"NODE1\", \"role\": \"PRIMARY\", \"health\": \"NOT_HEALTHY\"}, {\"server\": \"NODE2\", \"health\": \"NOT_HEALTHY\"}, "
+				+ "{\"server\": \"NODE3\", \"availabilityMode\": \"ASYNCHRONOUS_COMMIT\", \"health\": \"NOT_HEALTHY\"}, {\"server\": \"NODE4\", \"connected\": \"DISCONNECTED\"}, {\"server\": \"NODE6\"}";
+			using (var server = new SqlServer(Facts.Replace("REPLICAS", replicas)))
+			using (var session = new SqlSession(null, server.Target))
+			{
+				HealthMonitor ags = AgMonitor("AGS:AG1", events, null, "NODE1", "NODE2", "NODE3", "NODE4", "NODE5");
+				Assert.True(ags.CheckAgsHealth(session, 0, false));
+				Assert.Contains("NODE1|2|A database of Availability Group [AG1] is not healthy\nMissing replicas: NODE5\nUnexpected replicas: NODE6", events);
+				Assert.Contains("NODE2|3|A database of Availability Group [AG1] is not healthy", events);
+				Assert.Contains("NODE3|2|A database of Availability Group [AG1] is not healthy", events);
+				Assert.Contains("NODE4|2|Replica is disconnected", events);
+				Assert.Contains("NODE6|0|AG1 is healthy", events);
+
+				Assert.True(AgMonitor("WLV:AG1", events, null).UpdateWriteLease(session, 0, false));
+				Assert.Contains("\"writeLeaseValidity\": 23", File.ReadAllText(server.Facts));
+				File.WriteAllText(server.Facts, File.ReadAllText(server.Facts).Replace("16.0.4135.4", "14.0.3456.2").Replace("\"writeLeaseValidity\": 23", "\"writeLeaseValidity\": 5"));
+				SqlConnection.ClearAllPools();
+				session.Connect(server.Target);
+				Assert.True(AgMonitor("WLV:AG1", events, null).UpdateWriteLease(session, 0, false));
+				Assert.Contains("\"writeLeaseValidity\": 5", File.ReadAllText(server.Facts));
+			}
+		}
+	}
+}
