@@ -98,6 +98,17 @@ namespace Tests
 			return port;
 		}
 
+		/// <summary>
+		/// With sql.connectionredundancy 2, both connections may succeed in one retry pass; the first is
+		/// taken (an assertion there ended the process).
+		/// </summary>
+		[Fact]
+		public void RetryPassTakesOneOfTwoConnectionsThatBothSucceed()
+		{
+			using (var pool = new Monitoring.ResourcePool<MemoryStream>(2, () => new MemoryStream()))
+				Assert.True(pool.ProcessSecondAsync((stream, index, retry) => true).Result);
+		}
+
 		[Fact]
 		public void ServiceIsHealthyWhileItsUnitRunsAndFailsAfterTheConsecutiveFailCount()
 		{
