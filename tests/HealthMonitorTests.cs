@@ -198,7 +198,50 @@ namespace Tests
 			finally
 			{
 				monitor.Stop();
-				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m immediate -w stop'; rm -rf " + data);
+				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m immediate -w stop' 2>/dev/null; rm -rf " + data);
+			}
+		}
+
+		/// <summary>
+		/// From the program's start, in a network namespace: the service runs, and start-node of a
+		/// vhost with a virtual IP, a load-balancer port and a service application turns on their
+		/// checks in the service's health monitor; the port answers. Without the address, and with the
+		/// unit stopped in the stand-in, both are reported in the service's log.
+		/// </summary>
+		[Fact]
+		public void StartNodeTurnsOnTheVhostAndServiceChecksInTheRunningService()
+		{
+			string ns = "clusterd-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			NodeWorkerTests.Sh("ip netns add " + ns + " && ip netns exec " + ns + " sh -c 'ip link set lo up && ip link add va type veth peer name vb && ip link set va up && ip link set vb up && ip addr add 10.78.0.1/24 dev va'");
+			Process service = null;
+			try
+			{
+				using (ProgramRun run = new ProgramRun("nodeName", "N1"))
+				{
+					run.Prefix = new[] { "ip", "netns", "exec", ns };
+					run.BusAddress = systemd.Bus.Address;
+					service = run.Start(null, "run-service", "-f").Process;
+					Assert.True(run.WaitForOutput("clusterd started"));
+					Assert.Equal(0, run.Run(null, "vhost", "add-vhost", "V1", "10.78.0.50", "N1", "false", "1", "5999"));
+					Assert.Equal(0, run.Run(null, "service", "add-service", "V1", "web", "Web server", "false"));
+					Assert.Equal(0, run.Run(null, "vhost", "start-node", "V1", "N1"));
+					run.Process = service;
+					Assert.True(run.WaitForOutput("Health check SVC:WEB: level 0: Service is running"), run.Output);
+					Assert.True(run.WaitForOutput("Health check VH:V1: level 0: Vhost is active"), run.Output);
+					Assert.True(run.WaitForOutput("opened ILB listening port 5999"), run.Output);
+					Assert.Equal("", NodeWorkerTests.Sh("ip netns exec " + ns + " bash -c 'exec 3<>/dev/tcp/10.78.0.50/5999' 2>&1"));
+
+					NodeWorkerTests.Sh("ip netns exec " + ns + " ip addr del 10.78.0.50/24 dev va");
+					systemd.Manager.StopUnitAsync("web.service", "replace").Wait();
+					Assert.True(run.WaitForOutput("Health check VH:V1: level 3: Virtual IP 10.78.0.50 for vhost [V1] is not bound"), run.Output);
+					Assert.True(run.WaitForOutput("Health check SVC:WEB: level 3: Service is not running"), run.Output);
+				}
+			}
+			finally
+			{
+				if (service != null && !service.HasExited)
+					service.Kill(true);
+				NodeWorkerTests.Sh("ip netns del " + ns);
 			}
 		}
 

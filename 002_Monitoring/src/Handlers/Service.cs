@@ -10,7 +10,7 @@ namespace Handlers
 	/// <summary>
 	/// The program's service: the daemon host that starts the parts of this node.
 	/// </summary>
-	public class q : DaemonHost
+	public partial class q : DaemonHost
 	{
 		[DllImport("libc.so.6", EntryPoint = "syslog", CharSet = CharSet.Ansi)]
 		private static extern void syslog(int priority, string format, string text);
@@ -86,6 +86,7 @@ namespace Handlers
 			StartAlerts(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
 			policies.LoadConfiguration();
 			StartDiskWatcher();
+			StartHealthMonitor();
 		}
 
 		private App.Net.UdevMonitor disks;
@@ -113,6 +114,7 @@ namespace Handlers
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
+			StopHealthMonitors();
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();

@@ -273,11 +273,28 @@ namespace D
 		private string MonitorKey(string key) => key ?? mnemonic + ":" + (operation ?? resourceName ?? bhc);
 
 		/// <summary>
-		/// Starts (H) and stops (h) the node's health check of the key, this operation's when null.
+		/// Starts (H) and stops (h) the node's health check of the key, this operation's when null,
+		/// in the running service's health monitor (HealthMonitorConnection). A worker run where
+		/// the service does not run (or without the bus) only logs that it could not reach it.
 		/// </summary>
-		protected void H(string key) => A(4090, "Health monitor on: {0}", MonitorKey(key));
+		protected void H(string key) => Health(4090, "on", MonitorKey(key), true);
 
-		protected void h(string key) => A(4091, "Health monitor off: {0}", MonitorKey(key));
+		protected void h(string key) => Health(4091, "off", MonitorKey(key), false);
+
+		private void Health(int id, string state, string spec, bool on)
+		{
+			A(id, "Health monitor {0}: {1}", state, spec);
+			try
+			{
+				if (HostUtilities.SkipDBus)
+					throw new Exception("useDbus is off");
+				HealthMonitorConnection.Set(spec, on);
+			}
+			catch (Exception ex)
+			{
+				B(4092, "The node's health monitor was not reached: {0}", ErrorFormatter.A(ex));
+			}
+		}
 
 		/// <summary>
 		/// A global setting of the configuration last loaded.
