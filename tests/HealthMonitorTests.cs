@@ -17,9 +17,9 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// A private system bus with the systemd stand-in (units web and pgtest), which the program's
-	/// DBusClient reaches through DBUS_SYSTEM_BUS_ADDRESS: one per test process, as DBusClient keeps
-	/// its first connection.
+	/// A private system bus with the systemd stand-in (units web and pgtest). The program's DBusClient
+	/// keeps the connection it makes first: it is made here, to this bus, while
+	/// DBUS_SYSTEM_BUS_ADDRESS names it (for this fixture only: other tests' programs must not reach it).
 	/// </summary>
 	public sealed class SystemdFixture : IDisposable
 	{
@@ -33,7 +33,10 @@ namespace Tests
 				File.WriteAllText(Path.Combine(units, unit + ".service"), "[Service]\nExecStart=/bin/true\n");
 			Manager = SystemdStandIn.StartAsync(Bus.Address, units).Result;
 			Manager.StartUnitAsync("pgtest.service", "replace").Wait();
+			string address = Environment.GetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS");
 			Environment.SetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS", Bus.Address);
+			Assert.True(c.ServiceManagerConnection.IsSupported());
+			Environment.SetEnvironmentVariable("DBUS_SYSTEM_BUS_ADDRESS", address);
 		}
 
 		public void Dispose()
@@ -136,8 +139,9 @@ namespace Tests
 			string docker = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/docker"));
 			Directory.CreateDirectory(Path.Combine(state, "images"));
 			File.WriteAllText(Path.Combine(state, "images", "0123456789ab.json"), "{\"Repository\": \"web\", \"Cmd\": [\"sleep\", \"600\"]}");
+			string path = Environment.GetEnvironmentVariable("PATH");
 			Environment.SetEnvironmentVariable("DOCKER_STANDIN_DIR", state);
-			Environment.SetEnvironmentVariable("PATH", docker + ":" + Environment.GetEnvironmentVariable("PATH"));
+			Environment.SetEnvironmentVariable("PATH", docker + ":" + path);
 			var events = new List<string>();
 			HealthMonitor monitor = Checker("DCK:WEB1", events);
 			try
@@ -154,6 +158,8 @@ namespace Tests
 			{
 				monitor.Stop();
 				NodeWorkerTests.Sh("docker rm -f WEB1");
+				Environment.SetEnvironmentVariable("PATH", path);
+				Environment.SetEnvironmentVariable("DOCKER_STANDIN_DIR", null);
 				Directory.Delete(state, true);
 			}
 		}
