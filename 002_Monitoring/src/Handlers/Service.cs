@@ -10,7 +10,7 @@ namespace Handlers
 	/// <summary>
 	/// The program's service: the daemon host that starts the parts of this node.
 	/// </summary>
-	public partial class q : DaemonHost
+	public class q : DaemonHost
 	{
 		[DllImport("libc.so.6", EntryPoint = "syslog", CharSet = CharSet.Ansi)]
 		private static extern void syslog(int priority, string format, string text);
@@ -86,8 +86,12 @@ namespace Handlers
 			StartAlerts(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
 			policies.LoadConfiguration();
 			StartDiskWatcher();
-			StartHealthMonitor();
+			// The node's health monitor, which the node workers reach on the bus.
+			health = new NodeHealthMonitor((id, level, format, values) => Log(id, level, format, values), alerts);
+			DbusConnection?.RegisterObjectAsync(health).Wait();
 		}
+
+		private NodeHealthMonitor health;
 
 		private App.Net.UdevMonitor disks;
 
@@ -114,7 +118,7 @@ namespace Handlers
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
-			StopHealthMonitors();
+			health.Dispose();
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();
