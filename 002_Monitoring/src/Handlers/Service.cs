@@ -8,18 +8,13 @@ namespace Handlers
 	using Platform.Services;
 
 	/// <summary>
-	/// The program's service: the daemon host that starts the parts of this node.
+	/// The program's service: the cluster monitor's daemon (its name, log and monitor come from
+	/// DxClusterMonitorService) that starts the parts of this node.
 	/// </summary>
-	public class q : DaemonHost
+	public class q : DxCluster.Monitor.DxClusterMonitorService
 	{
-		[DllImport("libc.so.6", EntryPoint = "syslog", CharSet = CharSet.Ansi)]
-		private static extern void syslog(int priority, string format, string text);
-
 		public q()
 		{
-			ServiceName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
-			IsDaemon = true;
-			AddLogHandler(WriteLog);
 			Usage.AddCommand("Command-line tool", "config", "Modify the CLI configuration: set-value --key K --value V, export [--active-only], delete <target>");
 			Usage.AddCommand("Command-line tool", "documentation", "Create documentation for the CLI: create-markdown [--template T] [--folder F], create-json [--merge old.json]");
 			Usage.AddCommand("Node workers", "vhost", "Edit this node's vhosts (DxVhost.xml): add-vhost V vips nodes [autofailback] [priority] [ilbports],\nremove-vhost V, rename-vhost V new, update-vhost V nodes, update-vhost-vips V vips, set-vhost-priority V n,\nset-failback V bool, set-vhost-ilbports V ports, add-node V nodes, remove-node V nodes, start-node V node,\nstop-node V, enable-/disable-/freeze-/unfreeze-node node, freeze-/unfreeze-vhost V, add-ip vips, remove-ip vips");
@@ -45,30 +40,6 @@ namespace Handlers
 			return base.TryParseArgs(args, ref exitCode);
 		}
 
-		/// <summary>
-		/// With run-service -f the log goes to the console, otherwise to syslog.
-		/// </summary>
-		private static void WriteLog(int eventId, LogSeverity severity, string format, object[] args)
-		{
-			string text = args == null || args.Length == 0 ? format : string.Format(format, args);
-			if (LogSettings.WriteToConsole)
-				Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}", DateTime.Now, severity, eventId, text);
-			else
-				syslog(SyslogPriority(severity), "%s", text);
-		}
-
-		private static int SyslogPriority(LogSeverity severity)
-		{
-			switch (severity)
-			{
-				case LogSeverity.Critical: return 2;
-				case LogSeverity.Error: return 3;
-				case LogSeverity.Warning: return 4;
-				case LogSeverity.Debug: return 7;
-				default: return 6;
-			}
-		}
-
 		private Monitoring.PolicyManager policies;
 
 		/// <summary>
@@ -78,6 +49,7 @@ namespace Handlers
 		protected override void OnConfigure(string[] args)
 		{
 			Log(1000, LogSeverity.Information, "{0} started", ServiceName);
+			base.OnConfigure(args);
 			policies = new Monitoring.PolicyManager(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
 			policies.AddFilter((id, format, values) => Log(id, LogSeverity.Error, format, values));
 			policies.AddErrorHandler(ex => Log(1002, LogSeverity.Error, "Policy error: {0}", ex.Message));
@@ -116,6 +88,7 @@ namespace Handlers
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();
+			base.OnStop();
 		}
 
 		private Monitoring.AlertMonitor alerts;

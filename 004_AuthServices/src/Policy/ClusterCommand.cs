@@ -22,6 +22,10 @@ namespace Policy
         /// The last reply.
         /// </summary>
         public CommandMessage ant;
+        /// <summary>
+        /// The monitor's session the request came in on.
+        /// </summary>
+        public App.Clustering.ClientSession bbo;
         private readonly object syncRoot = new object();
         private bool completed;
         private Thread owner;

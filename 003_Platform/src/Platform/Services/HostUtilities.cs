@@ -425,7 +425,7 @@ namespace Monitoring
 
 namespace App.Clustering
 {
-	public class i : Platform.Services.HostUtilities
+	public partial class i : Platform.Services.HostUtilities
 	{
 	}
 }

@@ -20,7 +20,7 @@ namespace App.Clustering
 
 		private static class ComparatorCache
 		{
-			public static Comparison<Command> Comparer;
+			public static Comparison<Command> Comparison;
 		}
 
 		private sealed partial class PendingState

@@ -196,8 +196,8 @@ namespace DxCluster.Monitor
 		private void ResetFirewall ()
 		{
 			try {
+				global::App.Clustering.i.A (true, bzj, false, new int[1]);
 				global::App.Clustering.i.A (false, bzj, false, new int[1]);
-				global::App.Clustering.i.A (false, bzj, true, new int[1]);
 			} catch (global::App.Tunnels.C) {
 			} catch (Exception e) {
 				WriteAdminLog (e);
@@ -274,7 +274,12 @@ namespace DxCluster.Monitor
 				Message m = l;
 				m.A (c.B ());
 
-				using (SocketHelper w = global::D.y.A (IPAddress.Broadcast, 7980, c.C ())) {
+				// The log address comes from the settings (logAddress, host[:port]; by default the
+				// broadcast address and the monitor's TCP port).
+				IPEndPoint logTarget;
+				if (!global::App.Clustering.i.TryParse (ConfigurationManager.AppSettings ["logAddress"] ?? IPAddress.Broadcast.ToString (), out logTarget, c.xq))
+					return;
+				using (SocketHelper w = global::D.y.A (logTarget.Address, logTarget.Port, c.C ())) {
 					w.A (m);
 				}
 

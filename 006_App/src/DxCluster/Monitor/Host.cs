@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+using Platform.Services;
+
+namespace a
+{
+	/// <summary>
+	/// 006's name for the daemon host: bzj is the service name, bzk the daemon flag, A(qb) adds a
+	/// log handler and OnStart2 is OnConfigure.
+	/// </summary>
+	public class e : DaemonHost
+	{
+		public delegate void qb(int eventId, Severity level, string format, object[] args);
+
+		public string bzj { get => ServiceName; set => ServiceName = value; }
+
+		public bool bzk { get => IsDaemon; set => IsDaemon = value; }
+
+		public void A(qb handler) => AddLogHandler(new LogHandler(handler));
+
+		protected override void OnConfigure(string[] args) => OnStart2(args);
+
+		protected virtual void OnStart2(string[] args)
+		{
+		}
+	}
+
+	/// <summary>
+	/// The kind of an event-log entry.
+	/// </summary>
+	public enum B
+	{
+		A,	// information
+		a,	// warning
+		B,	// error
+	}
+
+	public static class a
+	{
+		/// <summary>
+		/// Verbose: the log goes to the console (run-service -f).
+		/// </summary>
+		public static bool bvr => LogSettings.WriteToConsole;
+	}
+
+	/// <summary>
+	/// Runs posted work one item at a time, in order, on a thread of its own.
+	/// </summary>
+	public class O : IDisposable
+	{
+		public delegate void rs(object state);
+
+		private readonly Queue<KeyValuePair<rs, object>> work = new Queue<KeyValuePair<rs, object>>();
+		private readonly Thread thread;
+		private bool stopped;
+
+		/// <summary>
+		/// Gets what a work item throws.
+		/// </summary>
+		public Action<Exception> ErrorHandler;
+
+		public O(string name)
+		{
+			thread = new Thread(Run) { IsBackground = true, Name = name };
+			thread.Start();
+		}
+
+		public void A(rs handler, object state)
+		{
+			lock (work)
+			{
+				if (stopped) return;
+				work.Enqueue(new KeyValuePair<rs, object>(handler, state));
+				Monitor.Pulse(work);
+			}
+		}
+
+		public bool IsCurrent => Thread.CurrentThread == thread;
+
+		private void Run()
+		{
+			while (true)
+			{
+				KeyValuePair<rs, object> item;
+				lock (work)
+				{
+					while (work.Count == 0 && !stopped) Monitor.Wait(work);
+					if (work.Count == 0) return;
+					item = work.Dequeue();
+				}
+				try { item.Key(item.Value); }
+				catch (Exception ex) { if (ErrorHandler != null) ErrorHandler(ex); }
+			}
+		}
+
+		/// <summary>
+		/// Runs what is queued, then ends the thread.
+		/// </summary>
+		public void Dispose()
+		{
+			lock (work)
+			{
+				stopped = true;
+				Monitor.Pulse(work);
+			}
+			if (!IsCurrent) thread.Join(5000);
+		}
+	}
+}
+
+namespace App.Tunnels
+{
+	/// <summary>
+	/// The monitor's event log: the console with run-service -f, else syslog.
+	/// </summary>
+	public class b
+	{
+		[DllImport("libc.so.6", EntryPoint = "syslog", CharSet = CharSet.Ansi)]
+		private static extern void syslog(int priority, string format, string text);
+
+		private string name;
+
+		public void bvv(string logName) => name = logName;
+
+		public void A(string text, global::a.B type, int eventId)
+		{
+			if (LogSettings.WriteToConsole)
+				Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}", DateTime.Now, type == global::a.B.B ? "Error" : type == global::a.B.a ? "Warning" : "Information", eventId, text);
+			else
+				syslog(type == global::a.B.B ? 3 : type == global::a.B.a ? 4 : 6, "%s", text);
+		}
+	}
+
+	/// <summary>
+	/// What ended a connection: the error of its close, if any.
+	/// </summary>
+	public class pq
+	{
+		protected string disconnectTrace;
+
+		public string i() => disconnectTrace;
+	}
+
+	/// <summary>
+	/// The firewall is not there to ask (no firewalld on the system bus).
+	/// </summary>
+	public class C : Exception
+	{
+		public C(string message, Exception inner) : base(message, inner)
+		{
+		}
+	}
+}
+
+namespace D
+{
+	/// <summary>
+	/// The security context handed to a certificate check; the plain datagram layer has none.
+	/// </summary>
+	public class M
+	{
+	}
+
+	public static class y
+	{
+		/// <summary>
+		/// A datagram sender to address:port from the local address.
+		/// </summary>
+		public static SocketHelper A(IPAddress address, int port, IPAddress local)
+		{
+			return Udp.UdpChannel.CreateForRemote(local, address, port, false);
+		}
+	}
+}
