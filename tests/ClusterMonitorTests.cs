@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using App.Clustering;
 using Cluster;
+using Stubs;
 using Monitoring;
 using Policy;
 using Xunit;
@@ -142,6 +147,242 @@ namespace Tests
 				Assert.True(nodeB.WaitForOutput("Node B was removed from cluster c1: restarting out of it"), nodeB.Output);
 				WaitFor(() => Ask(b, null, "status").d().SequenceEqual(new[] { "c1", "B", "0", "B/active" }), "B alone");
 				Assert.True(File.Exists(Path.Combine(nodeB.Folder, "DxCluster.xml.1")));
+			}
+		}
+		private static string LogText(UdpClient log)
+		{
+			IPEndPoint from = null;
+			byte[] data = log.Receive(ref from);
+			return new CommandMessage(CommandMessage.Decode(data, data.Length, 0, null, out int used)).d()[2];
+		}
+
+		[Fact]
+		public async Task RunServiceOpensItsPortsInTheFirewallLogsToTheLogAddressAndClosesThemOnStop()
+		{
+			using (PrivateBus bus = new PrivateBus())
+			using (UdpClient log = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+			{
+				FirewallDStandIn firewall = await FirewallDStandIn.StartAsync(bus.Address);
+				log.Client.ReceiveTimeout = 30000;
+				int port = FreePort();
+				using (ProgramRun run = new ProgramRun("useDtls", "false", "nodeName", "A", "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1", "logAddress", "127.0.0.1:" + ((IPEndPoint)log.Client.LocalEndPoint).Port) { BusAddress = bus.Address })
+				{
+					run.Start(null, "run-service", "-f");
+					Assert.Equal("clusterd started.", LogText(log));
+					Assert.Equal(new[] { port + "/tcp", port + 1 + "/udp" }, firewall.RuntimePorts("public").OrderBy(p => p));
+					Assert.Contains("<node name=\"A\"", File.ReadAllText(Path.Combine(run.Folder, "DxCluster.xml")));
+					kill(run.Process.Id, 15);
+					Assert.Equal("clusterd is stopping.", LogText(log));
+					Assert.True(run.WaitForExit(30000), run.Output);
+					Assert.Empty(firewall.RuntimePorts("public"));
+				}
+			}
+		}
+
+		private const string Cluster2 = "<cluster id=\"6f1d1c52-38cb-4b8b-9a4c-0d4f2e1b7a10\" name=\"c1\" version=\"5\"><nodes>{0}</nodes></cluster>";
+
+		private static string NodeXml(string name, int tcp, int udp) => string.Format("<node name=\"{0}\" address=\"127.0.0.1\" tcpPort=\"{1}\" udpPort=\"{2}\" status=\"active\" />", name, tcp, udp);
+
+		[Fact]
+		public void DxClusterXmlThatDoesNotLoadIsRestoredFromItsNewestBackupAndKept()
+		{
+			int port = FreePort();
+			using (ProgramRun run = new ProgramRun("useDbus", "false", "useDtls", "false", "nodeName", "A", "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1"))
+			{
+				string file = Path.Combine(run.Folder, "DxCluster.xml");
+				string backup = string.Format(Cluster2, NodeXml("A", port, port + 1) + NodeXml("B", 1, 1));
+				File.WriteAllText(file, "<cluster");
+				File.WriteAllText(file + ".1", backup);
+				run.Start(null, "run-service", "-f");
+				Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
+				Assert.Contains("Restoring backup DxCluster file", run.Output);
+				Assert.Equal(new[] { "c1", "A", "0", "A/active" }, Ask(port, null, "status").d().Take(4));
+				// The save that follows keeps what it replaced as the newest backup.
+				Assert.Equal("<cluster", File.ReadAllText(file + ".1"));
+				Assert.Equal(backup, File.ReadAllText(file + ".2"));
+				Assert.Contains("version=\"5\"", File.ReadAllText(file));
+			}
+		}
+
+		/// <summary>
+		/// A coordinator played by the test on a UDP socket of its own: it says hello with the
+		/// cluster's certificate and answers what it is asked.
+		/// </summary>
+		private sealed class FakePeer : IDisposable
+		{
+			private readonly UdpClient socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			private readonly BlockingCollection<CommandMessage> received = new BlockingCollection<CommandMessage>();
+			private readonly string name;
+			private readonly byte[] certificate;
+			public IPEndPoint Target;
+			public volatile bool Hello = true;
+			private volatile bool stopped;
+
+			public FakePeer(string name, byte[] certificate)
+			{
+				this.name = name;
+				this.certificate = certificate;
+				new Thread(() =>
+				{
+					while (!stopped)
+					{
+						try
+						{
+							IPEndPoint from = null;
+							byte[] data = socket.Receive(ref from);
+							CommandMessage message = new CommandMessage(CommandMessage.Decode(data, data.Length, 0, null, out int used));
+							if (message.c() != "hello" && message.c() != "ack") received.Add(message);
+						}
+						catch (Exception) { }
+					}
+				}) { IsBackground = true }.Start();
+				new Thread(() =>
+				{
+					while (!stopped)
+					{
+						if (Hello && Target != null)
+						{
+							CommandMessage hello = Message("hello", name, "6f1d1c52-38cb-4b8b-9a4c-0d4f2e1b7a10", "5", "1", Port.ToString(), "");
+							hello.SetBlobs(new List<byte[]> { certificate });
+							try { Send(hello); } catch (ObjectDisposedException) { return; }
+						}
+						Thread.Sleep(200);
+					}
+				}) { IsBackground = true }.Start();
+			}
+
+			public int Port => ((IPEndPoint)socket.Client.LocalEndPoint).Port;
+
+			public static CommandMessage Message(string name, params string[] args)
+			{
+				CommandMessage message = new CommandMessage(LogLevel.Data);
+				message.A(name);
+				message.A(Guid.NewGuid());
+				message.d().AddRange(args);
+				return message;
+			}
+
+			public void Send(CommandMessage message)
+			{
+				byte[] data = message.H();
+				lock (socket) socket.Send(data, data.Length, Target);
+			}
+
+			public void Reply(CommandMessage request, params string[] args)
+			{
+				CommandMessage reply = request.B(true);
+				reply.d().AddRange(args);
+				Send(reply);
+			}
+
+			/// <summary>
+			/// The next count commands and relays (other messages skipped), in their order.
+			/// </summary>
+			public List<CommandMessage> Replay(int count)
+			{
+				List<CommandMessage> list = new List<CommandMessage>();
+				CommandMessage message;
+				DateTime end = DateTime.Now.AddSeconds(15);
+				while (list.Count < count && DateTime.Now < end && received.TryTake(out message, 1000))
+					if (message.c() == "relay" || message.c() == "ihave") list.Add(message);
+				return list;
+			}
+
+			public CommandMessage Next(string name)
+			{
+				CommandMessage message;
+				DateTime end = DateTime.Now.AddSeconds(15);
+				while (DateTime.Now < end)
+					if (received.TryTake(out message, 1000) && message.c() == name) return message;
+				throw new TimeoutException("no " + name + " from the monitor");
+			}
+
+			public void Dispose()
+			{
+				stopped = true;
+				socket.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// The relay engine's ordering rules, fed directly by coordinators the test plays: after a
+		/// move to a new coordinator the node replays its commands in its order (with "ihave" for
+		/// the one it runs), takes their new sequence numbers and puts them in that order once the
+		/// sync id is committed; back with the committed id, the committed sequences come back.
+		/// </summary>
+		[Fact]
+		public void ReplayAndResequencingFollowTheCoordinatorsSyncIds()
+		{
+			byte[] certificate = new ClusterKey(Encoding.UTF8.GetBytes("secret"), "c1").Certificate.RawData;
+			int port = FreePort();
+			using (FakePeer first = new FakePeer("A", certificate))
+			using (FakePeer second = new FakePeer("A2", certificate))
+			using (ProgramRun run = new ProgramRun("useDbus", "false", "useDtls", "false", "nodeName", "B", "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1"))
+			{
+				File.WriteAllText(Path.Combine(run.Folder, "DxCluster.xml"), string.Format(Cluster2, NodeXml("A", 1, first.Port) + NodeXml("A2", 1, second.Port) + NodeXml("B", port, port + 1)));
+				first.Target = second.Target = new IPEndPoint(IPAddress.Loopback, port + 1);
+				run.Start(null, "run-service", "-f");
+				first.Reply(first.Next("sync"), "E1");
+				first.Next("ready");
+				first.Send(FakePeer.Message("commit", "E1"));
+
+				ClusterConnection member = new ClusterConnection("app", "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
+				Task joined = Task.Run(member.F);
+				first.Reply(first.Next("join-group"));
+				Assert.True(joined.Wait(15000));
+				first.Send(FakePeer.Message("group", "app", "s1", "B/0", "B"));
+				CommandMessage deliver = FakePeer.Message("deliver", "app", "A", "B", "", "7", "s1", "work");
+				first.Send(deliver);
+				Assert.Equal("work", member.NextCommand(15000).ann.c());
+
+				using (Udp.DisposableResource client = Udp.DisposableResource.Connect(new IPEndPoint(IPAddress.Loopback, port)))
+				{
+					List<Guid> ids = new List<Guid>();
+					for (int i = 0; i < 3; i++)
+					{
+						CommandMessage relay = new CommandMessage();
+						relay.A("relay");
+						relay.A(Guid.NewGuid());
+						relay.d().AddRange(new[] { "app", "", "*", "", "0", "", "job" + i });
+						ids.Add(relay.G());
+						client.A(relay);
+						Assert.Equal(relay.G(), first.Next("relay").G());
+					}
+
+					// A leaves: A2 coordinates, with a new sync id.
+					first.Hello = false;
+					first.Send(FakePeer.Message("bye"));
+					CommandMessage sync = second.Next("sync");
+					Assert.Equal("E1", sync.d()[0]);
+					second.Reply(sync, "E2");
+					// In the node's order: the command it runs (ihave, started), then its own relays.
+					List<CommandMessage> replayed = second.Replay(4);
+					Assert.Equal(new[] { "ihave", "relay", "relay", "relay" }, replayed.Select(r => r.c()));
+					Assert.Equal(new[] { deliver.G() }.Concat(ids), replayed.Select(r => r.G()));
+					Assert.EndsWith("t", replayed[0].d()[3]);
+					// A new sync id clears the sequences.
+					Assert.Equal("0", replayed[0].d()[4]);
+					second.Next("ready");
+					string[] sequences = { "3", "1", "2" };
+					for (int i = 0; i < 3; i++)
+					{
+						CommandMessage seq = FakePeer.Message("seq", sequences[i]);
+						seq.A(ids[i]);
+						second.Send(seq);
+					}
+					second.Send(FakePeer.Message("commit", "E2"));
+
+					// A is back (first in the list) and answers with the committed sync id.
+					Thread.Sleep(500);
+					first.Hello = true;
+					sync = first.Next("sync");
+					Assert.Equal("E2", sync.d()[0]);
+					first.Reply(sync, "E2");
+					replayed = first.Replay(4);
+					Assert.Equal(new[] { deliver.G(), ids[1], ids[2], ids[0] }, replayed.Select(r => r.G()));
+					// With the committed sync id the committed sequence is back.
+					Assert.Equal("7", replayed[0].d()[4]);
+				}
 			}
 		}
 	}

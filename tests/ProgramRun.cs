@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -32,6 +33,9 @@ namespace Tests
 			string built = Path.GetDirectoryName(typeof(Handlers.q).Assembly.Location);
 			foreach (string file in Directory.GetFiles(built))
 				File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+			// The cluster monitor's ports: free ones unless the test names them.
+			if (Array.IndexOf(settings, "tcpPort") < 0)
+				settings = settings.Concat(new[] { "tcpPort", ClusterMonitorTests.FreePort().ToString(), "udpPort", "0" }).ToArray();
 			StringBuilder config = new StringBuilder("<?xml version=\"1.0\"?>\n<configuration>\n  <appSettings>\n");
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 				config.AppendFormat("    <add key=\"{0}\" value=\"{1}\" />\n", settings[i], settings[i + 1]);

@@ -574,7 +574,9 @@ namespace App.Clustering
 					try { peer.Submit(request); }
 					catch (SocketException) { target.QueueEntry = null; command.AssignedTargetCount--; }
 				}
-				if (command.Origin != null && command.Targets().All(t => !t.IsMember || t.IsComplete)) FinishCommand(command);
+				// Complete here means its final response came back to this role (on this node's own
+				// target the target role marks it complete before that).
+				if (command.Origin != null && command.Targets().All(t => !t.IsMember || (t.IsComplete && t.QueueEntry == null))) FinishCommand(command);
 			}
 			command.IsSettled = true;
 			if (command.CanDispose()) DisposeCommand(command);

@@ -50,7 +50,7 @@ namespace App.Clustering
 		public bool CanDispose()
 		{
 			if (IsDisposed || Origin != null || Subscriber != null || Context != null) return false;
-			if (LocalTarget != null && LocalTarget.QueueEntry != null) return false;
+			if (LocalTarget != null && LocalTarget.LocalEntry != null) return false;
 			if (RequiresAck)
 				foreach (CommandTarget target in Targets())
 					if (target.IsMember && !target.IsRemoved && target.Acked >= 0 && (target.IsStarted || target.Sent > 0 || target == LocalTarget)) return false;
