@@ -135,7 +135,7 @@ namespace Tests
 			using (Cluster.ProcessDispatcher dispatcher = new Cluster.ProcessDispatcher())
 			{
 				dispatcher.A();
-				ExternalProcess process = new ExternalProcess(new Logger(), dispatcher, null, "sh", "-c \"sleep 60 & echo $! > " + pidFile + "; echo Status: 0\"");
+				ExternalProcess process = new ExternalProcess(new Logger(), dispatcher, null, "sh", "-c \"sleep 60 >/dev/null & echo $! > " + pidFile + "; echo Status: 0\"");
 				process.JobHandle = new Cluster.JobHandle();
 				process.CaptureOutput = true;
 				process.Start();
