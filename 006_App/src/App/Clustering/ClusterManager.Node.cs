@@ -168,7 +168,8 @@ namespace App.Clustering
 			{
 				if (running) return;
 				running = true;
-				localNodeId = i.a();
+				// Node names are upper case, as in DxVhost.xml.
+				localNodeId = i.a().ToUpperInvariant();
 				isDebugEnabled = i.C(ConfigurationManager.AppSettings["debug"]);
 				selfPeer = new IdentityContext(localNodeId) { Session = new LoopbackSession(this), LastSeen = DateTime.MaxValue };
 				we = new global::a.O("cluster monitor") { ErrorHandler = A };
@@ -288,16 +289,18 @@ namespace App.Clustering
 			}
 			XmlElement root = document == null ? null : document.DocumentElement;
 			nodes = new List<NodeInfo>();
-			if (root != null && Guid.TryParse(root.GetAttribute("id"), out clusterId))
+			if (root != null)
 			{
+				if (!Guid.TryParse(root.GetAttribute("id"), out clusterId)) clusterId = Guid.NewGuid();
 				clusterName = root.GetAttribute("name");
-				int.TryParse(root.GetAttribute("version"), out configVersion);
+				if (clusterName == "") clusterName = ConfigurationManager.AppSettings["clusterName"] ?? "cluster";
+				if (!int.TryParse(root.GetAttribute("version"), out configVersion)) configVersion = 1;
 				foreach (XmlElement node in root.SelectNodes("nodes/node"))
 				{
 					int tcp, udp;
 					int.TryParse(node.GetAttribute("tcpPort"), out tcp);
 					int.TryParse(node.GetAttribute("udpPort"), out udp);
-					nodes.Add(new NodeInfo { Name = node.GetAttribute("name"), Address = node.GetAttribute("address"), TcpPort = tcp, UdpPort = udp, Active = node.GetAttribute("status") == "active" });
+					nodes.Add(new NodeInfo { Name = node.GetAttribute("name"), Address = node.GetAttribute("address"), TcpPort = tcp, UdpPort = udp, Active = node.GetAttribute("status").Equals("active", StringComparison.OrdinalIgnoreCase) });
 				}
 			}
 			else
@@ -500,7 +503,7 @@ namespace App.Clustering
 			OpenListeners();
 			if (useDtls)
 			{
-				Log(6074, Severity.Error, "Secure datagrams between monitors (useDtls) are not built yet: set useDtls to false; this node runs without peers", null);
+				Log(6074, Severity.Warning, "Secure datagrams between monitors (useDtls) are not built yet: set useDtls to false; this node runs without peers", null);
 				return;
 			}
 			try

@@ -218,7 +218,7 @@ namespace App.Clustering
 		{
 			switch (level)
 			{
-				case Severity.Critical:
+				case Severity.Critical: return global::a.B.C;
 				case Severity.Error: return global::a.B.B;
 				case Severity.Warning: return global::a.B.a;
 				default: return global::a.B.A;

@@ -37,6 +37,7 @@ namespace a
 		A,	// information
 		a,	// warning
 		B,	// error
+		C,	// critical
 	}
 
 	public static class a
@@ -129,9 +130,9 @@ namespace App.Tunnels
 		public void A(string text, global::a.B type, int eventId)
 		{
 			if (LogSettings.WriteToConsole)
-				Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}", DateTime.Now, type == global::a.B.B ? "Error" : type == global::a.B.a ? "Warning" : "Information", eventId, text);
+				Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}", DateTime.Now, type == global::a.B.C ? "Critical" : type == global::a.B.B ? "Error" : type == global::a.B.a ? "Warning" : "Information", eventId, text);
 			else
-				syslog(type == global::a.B.B ? 3 : type == global::a.B.a ? 4 : 6, "%s", text);
+				syslog(type == global::a.B.C ? 2 : type == global::a.B.B ? 3 : type == global::a.B.a ? 4 : 6, "%s", text);
 		}
 	}
 
