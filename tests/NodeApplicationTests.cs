@@ -87,8 +87,10 @@ namespace Tests
 		}
 
 		[Fact]
-		public void DockerContainerGetsItsDecodedParameterAndItsLogIsKeptWhenStoppedAndAMissingImageFails()
+		public async Task DockerContainerGetsItsDecodedParameterAndPortAndItsLogIsKeptWhenStoppedAndAMissingImageFails()
 		{
+			using PrivateBus bus = new PrivateBus();
+			FirewallDStandIn firewall = await FirewallDStandIn.StartAsync(bus.Address);
 			string docker = Directory.CreateTempSubdirectory("docker-").FullName;
 			Directory.CreateDirectory(Path.Combine(docker, "images"));
 			File.WriteAllText(Path.Combine(docker, "images", "0123456789ab.json"), "{\"Repository\": \"web\", \"Tag\": \"1\", \"Cmd\": [\"sh\", \"-c\", \"echo started $X; exec sleep 600\"]}");
@@ -99,6 +101,7 @@ namespace Tests
 			{
 				run.Environment["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
 				run.Environment["DOCKER_STANDIN_DIR"] = docker;
+				run.BusAddress = bus.Address;
 				string config = Path.Combine(run.Folder, "config", "DxVhost.xml");
 				File.WriteAllText(config, File.ReadAllText(config).Replace("</rss>", "<globalsettings><setting name='timeout.docker' value='1'/></globalsettings></rss>"));
 
@@ -109,9 +112,11 @@ namespace Tests
 				Assert.True(Directory.Exists(mount));
 				Assert.Contains("\"Running\": true", File.ReadAllText(Path.Combine(docker, "containers", "WEB1.json")));
 				Assert.Equal("true", Element(run, "docker[@name='WEB1']/param[@name='-e']").GetAttribute("encrypted"));
+				Assert.Equal(new[] { "8080/tcp" }, firewall.RuntimePorts("public"));
 
 				Assert.Equal(0, Run(run, "docker", "stop-docker", "V1", "web1").Item1);
 				Assert.False(File.Exists(Path.Combine(docker, "containers", "WEB1.json")));
+				Assert.Empty(firewall.RuntimePorts("public"));
 				Assert.Contains(Directory.GetFiles(Path.Combine(run.Folder, "config"), "docker_WEB1_*.log"), log => File.ReadAllText(log) == "started s3cret\n");
 
 				(code, output) = Run(run, "docker", "set-docker-image", "V1", "web1", "web:2@fedcba987654");

@@ -262,7 +262,15 @@ namespace D
 		/// helper it hands on to (HostUtilities.A(bool, string, bool, int[]), 006's `i`) is not built
 		/// yet (issue 18): until then the step is only logged.
 		/// </summary>
-		protected void ControlFwUrl(bool open, int port, string name) => A(0, "[{0}] firewall port {1} {2} (no firewall helper yet)", name, port, open ? "to open" : "to close");
+		/// <summary>
+		/// Opens or closes the application's TCP port in the firewall; without firewalld it is
+		/// left as it is, as the monitor does.
+		/// </summary>
+		protected void ControlFwUrl(bool open, int port, string name)
+		{
+			try { App.Clustering.i.A(true, port, open); }
+			catch (App.Tunnels.C e) { B(0, "[{0}] firewall port {1} left as it is: {2}", name, port, e.Message); }
+		}
 
 		protected void infostart() => A(0, "[{0}] {1} started", Name, elementName);
 

@@ -25,6 +25,31 @@ namespace App.Clustering
 			int[] opened;
 			lock (openPorts)
 				if (!openPorts.TryGetValue(key, out opened)) opened = new int[0];
+			Change(zone =>
+			{
+				Hashing.PortInfo[] existing = zone.getPortsAsync().Result;
+				foreach (int port in opened.Except(wanted))
+					zone.removePortAsync(port.ToString(), protocol).Wait();
+				foreach (int port in wanted)
+					if (!existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol))
+						zone.addPortAsync(port.ToString(), protocol).Wait();
+			});
+			lock (openPorts) openPorts[key] = wanted;
+		}
+
+		/// <summary>
+		/// Opens or closes one port of a node's application (DockerInstance): the worker process
+		/// that closes it is not the one that opened it.
+		/// </summary>
+		public static void A(bool tcp, int port, bool open)
+		{
+			if (avz) return;
+			string protocol = tcp ? "tcp" : "udp";
+			Change(zone => (open ? zone.addPortAsync(port.ToString(), protocol) : zone.removePortAsync(port.ToString(), protocol)).Wait());
+		}
+
+		private static void Change(Action<Zone> change)
+		{
 			try
 			{
 				using (Connection bus = new Connection(Address.System))
@@ -32,12 +57,7 @@ namespace App.Clustering
 					bus.ConnectAsync().Wait();
 					Config config = bus.CreateProxy<Config>("org.fedoraproject.FirewallD1", "/org/fedoraproject/FirewallD1/config");
 					Zone zone = bus.CreateProxy<Zone>("org.fedoraproject.FirewallD1", config.getZoneByNameAsync("public").Result);
-					Hashing.PortInfo[] existing = zone.getPortsAsync().Result;
-					foreach (int port in opened.Except(wanted))
-						zone.removePortAsync(port.ToString(), protocol).Wait();
-					foreach (int port in wanted)
-						if (!existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol))
-							zone.addPortAsync(port.ToString(), protocol).Wait();
+					change(zone);
 					bus.CreateProxy<Intf>("org.fedoraproject.FirewallD1", "/org/fedoraproject/FirewallD1").reloadAsync().Wait();
 				}
 			}
@@ -45,7 +65,6 @@ namespace App.Clustering
 			{
 				throw new App.Tunnels.C("firewalld is not on the system bus", ex.InnerException);
 			}
-			lock (openPorts) openPorts[key] = wanted;
 		}
 	}
 }
