@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Threading.Tasks;
 using Platform.Services;
 using Tmds.DBus;
@@ -8,7 +7,7 @@ namespace c
 {
 	/// <summary>
 	/// The node's health monitor, which the running service (Handlers.q) serves on the system bus
-	/// under its own name, "com.obtalio." and the program's name: a check ("TYPE:NAME") is added
+	/// under its own name ("com.obtalio." and the service's name): a check ("TYPE:NAME") is added
 	/// (started) or removed (stopped).
 	/// </summary>
 	[DBusInterface("com.obtalio.HealthMonitor")]
@@ -26,7 +25,17 @@ namespace c
 	{
 		public static readonly ObjectPath Path = new ObjectPath("/com/obtalio/HealthMonitor");
 
-		public static string ServiceName => "com.obtalio." + System.IO.Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
+		/// <summary>
+		/// The service's bus name: its name is the LogName setting, else the program's.
+		/// </summary>
+		public static string ServiceName
+		{
+			get
+			{
+				string name = System.Configuration.ConfigurationManager.AppSettings["LogName"];
+				return "com.obtalio." + (string.IsNullOrEmpty(name) ? System.IO.Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName) : name);
+			}
+		}
 
 		public static void Set(string spec, bool on)
 		{
