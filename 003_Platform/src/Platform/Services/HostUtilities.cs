@@ -384,6 +384,8 @@ namespace Monitoring
 {
 	public class HostInfo : Platform.Services.HostUtilities
 	{
+		public static System.Net.IPAddress ParseAddress(string address) => A(address);
+
 		/// <summary>
 		/// The index of the network interface that holds the address (0: none, or Any).
 		/// </summary>
@@ -425,7 +427,7 @@ namespace Monitoring
 
 namespace App.Clustering
 {
-	public class i : Platform.Services.HostUtilities
+	public partial class i : Platform.Services.HostUtilities
 	{
 	}
 }
