@@ -61,7 +61,10 @@ namespace Handlers
 			// The node's health monitor, which the node workers reach on the bus.
 			health = new NodeHealthMonitor((id, level, format, values) => Log(id, level, format, values), alerts);
 			DbusConnection?.RegisterObjectAsync(health).Wait();
+			coordinator = Cluster.CoordinatorHost.Start((id, level, format, values) => Log(id, level, format, values), alerts.ProcessAlert);
 		}
+
+		private Cluster.CoordinatorHost coordinator;
 
 		private NodeHealthMonitor health;
 
@@ -94,6 +97,7 @@ namespace Handlers
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();
+			coordinator.Stop();
 			base.OnStop();
 		}
 

@@ -116,6 +116,30 @@ namespace D
 			return kinds.FirstOrDefault(kind => kind.Element.Equals(elementName, StringComparison.OrdinalIgnoreCase));
 		}
 
+		private static Dictionary<string, Kind> commandKinds;
+
+		/// <summary>
+		/// The element whose worker has the command (as the coordinator's node jobs name it).
+		/// </summary>
+		public static Kind FindCommand(string command)
+		{
+			if (commandKinds == null)
+			{
+				Dictionary<string, Kind> found = new Dictionary<string, Kind>();
+				foreach (Kind kind in kinds)
+				{
+					using (VhostWorkerBase worker = kind.Create())
+					{
+						foreach (MethodInfo method in worker.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+							foreach (CommandAttribute attribute in method.GetCustomAttributes<CommandAttribute>())
+								found.TryAdd(attribute.Name, kind);
+					}
+				}
+				commandKinds = found;
+			}
+			return commandKinds.TryGetValue(command, out Kind result) ? result : null;
+		}
+
 		/// <summary>
 		/// The program's start for "element command args...": runs the element's [Command] handler
 		/// and prints its result; returns the status. An application's add, remove, start and stop are

@@ -79,7 +79,7 @@ namespace AuthServices
         void Notify(string message);
 
         /// <summary>
-        /// The node's rank and order from the settings.
+        /// The node's rank (its memory in MB) and order (its processors).
         /// </summary>
         int H();
 

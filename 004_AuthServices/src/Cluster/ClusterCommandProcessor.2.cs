@@ -201,7 +201,7 @@ namespace Cluster
                 if (job.Endpoint.Start(CachedDelegates.Predicate ?? (CachedDelegates.Predicate = new CommandJob.AbortPredicate(CompleteCollection))) == false)
                 {
                     /* dispatch completed with an error */
-                    CompleteCollection(job.Endpoint, job.Endpoint.GetCommand().Reply);
+                    CompleteCollection(job.Endpoint, job.Endpoint.GetCommand().Response);
                 }
                 else
                 {
@@ -296,12 +296,12 @@ namespace Cluster
             // The command must have completed. A null reply means the cluster monitor connection
             // was lost.
             Trace.Assert(command.IsCompleted() /* completed */ );
-            if (command.Reply == null) throw new CommandException("Command failed: cluster monitor disconnected");
-            if (command.Reply.GetStatus() != 0 /* failure */ )
+            if (command.Response == null) throw new CommandException("Command failed: cluster monitor disconnected");
+            if (command.Response.GetStatus() != 0 /* failure */ )
             {
                 // The reply is cloned, so prefixing the context does not change the stored reply.
                 // Argument 0 holds the error text.
-                CommandMessage reply = command.Reply.Clone();
+                CommandMessage reply = command.Response.Clone();
                 if (!String.IsNullOrEmpty(context))
                 {
                     reply.GetArguments()[0] = String.Format("{0}: {1}", context, reply.GetArguments()[0]);

@@ -818,6 +818,7 @@ namespace Cluster
 
 		private void SetQuorum(bool enabled)
 		{
+			LogMessage("Cluster quorum {0} ({1} members, {2} needed)", enabled ? "acquired" : "lost", nodesByName.Count, minNodeCount);
 			if (connection.GetCoordinator()==null) return;
 			CommandMessage message=new CommandMessage();
 			message.SetName("set-quorum");

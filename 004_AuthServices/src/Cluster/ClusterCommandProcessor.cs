@@ -342,15 +342,24 @@ namespace Cluster
                 sessionName = name;
             }
 
+            isClosing = false;
             connection.F();
         }
 
 
         public void Disconnect()
         {
+            isClosing = true;
             connection.f();
 
-            activeSession.A(sessionCallback);
+            if (activeSession != null) activeSession.A(sessionCallback);
+            if (activeSession != null) activeSession.A(statusCallback);
+            lock (syncLock)
+            {
+                commandDispatcher = null;
+                if (clusterMonitor != null) clusterMonitor.Dispose();
+                clusterMonitor = null;
+            }
 
             if (ownsSession && activeSession != null)
             {
@@ -367,7 +376,7 @@ namespace Cluster
             // other fields.
             localNode.IsStrict = false;
             localNode.Group = "Nostorage";
-            localNode.Version = nodeName;
+            localNode.Version = Platform.Services.HostUtilities.J();
             try
             {
                 localNode.Rank = clusterSettings.H();

@@ -6,6 +6,8 @@ using System.Threading;
 using Monitoring;
 using Platform.Services;
 using Policy;
+using System.Text;
+using System.Xml;
 
 namespace Cluster
 {
@@ -17,7 +19,7 @@ namespace Cluster
 	/// replies come to the ClusterCommand. Membership changes reach the change callbacks. The
 	/// protocol is in the README ("Cluster monitor") and in monitor-protocol.md.
 	/// </summary>
-	public class ClusterConnection : IDisposable
+	public partial class ClusterConnection : IDisposable
 	{
 		public delegate void ConnectionCallback(ClusterConnection connection);
 
@@ -93,6 +95,8 @@ namespace Cluster
 		/// </summary>
 		public void F()
 		{
+			MessageOptions options = aii == null ? null : aii(this);
+			if (options != null) EndPoint = new IPEndPoint(options.Address, options.Port);
 			Udp.DisposableResource opened = Udp.DisposableResource.Connect(EndPoint);
 			opened.A(new ProtocolHost.jw(OnPacket));
 			opened.A(new ProtocolHost.jy(OnClosed));
@@ -108,6 +112,7 @@ namespace Cluster
 				throw new Exception(string.Format("Can't join group {0}: {1}", group, request.ant == null ? "no answer" : string.Join(" ", request.ant.d())));
 			}
 			lock (syncRoot) joined = true;
+			if (connected != null) connected(this);
 			ApplyMembers(request.ant.d());
 			if (aij != null) new Thread(() => aij(this)) { IsBackground = true, Name = "command loop " + group }.Start();
 		}
@@ -117,6 +122,7 @@ namespace Cluster
 		/// </summary>
 		public void f()
 		{
+			if (aiq != null) aiq(this);
 			Udp.DisposableResource open;
 			lock (syncRoot) open = connection;
 			if (open == null) return;
@@ -208,7 +214,7 @@ namespace Cluster
 					payload.d().AddRange(args.Skip(7));
 					payload.A(message.G());
 					payload.SetBlobs(message.Blobs());
-					ClusterCommand delivered = new ClusterCommand(payload);
+					Delivery delivered = new Delivery(payload) { Source = args[1], Destination = args[2] };
 					delivered.SetResponseHandler((c, response) => Reply(message, response));
 					lock (received)
 					{
@@ -261,6 +267,16 @@ namespace Cluster
 			change.ajs = change.A.Contains(node);
 			ChangeCallback handlers = changeHandlers;
 			if (handlers != null) handlers(change);
+			Raise(() =>
+			{
+				if (ain != null)
+				{
+					foreach (string lost in change.a) ain(this, lost, false);
+				}
+				if (air != null && change.Coordinator != coordinatorSeen) air(this, coordinatorSeen = change.Coordinator);
+				if (statusHandlers != null && change.SyncId != syncIdSeen) statusHandlers(this, syncIdSeen = change.SyncId);
+				if (synchronized != null) synchronized(this);
+			});
 		}
 
 		private void OnClosed(ProtocolHost host)
@@ -276,6 +292,11 @@ namespace Cluster
 			lock (received) Monitor.PulseAll(received);
 			ChangeCallback handlers = changeHandlers;
 			if (handlers != null) handlers(new ClusterMembersChangedArgs { ajt = false });
+			Raise(() =>
+			{
+				if (stopped != null) stopped(this);
+				if (disconnected != null) disconnected(this);
+			});
 		}
 
 		private static void Fail(ClusterCommand command, string reason)
@@ -285,6 +306,380 @@ namespace Cluster
 			failure.A(1);
 			failure.d().Add(reason);
 			command.a(failure);
+		}
+	}
+
+	public partial class ClusterConnection
+	{
+		public delegate MessageOptions SessionCallback(ClusterConnection connection);
+
+		public delegate void NodeEventCallback(ClusterConnection connection, string node, bool present);
+
+		public delegate void GroupCallback(ClusterConnection connection, string coordinator);
+
+		public delegate void ErrorCallback(Exception error);
+
+		public delegate void StatusCallback(ClusterConnection connection, string syncId);
+
+		/// <summary>
+		/// A command relayed to this member: the node that sent it (Source) and where it was sent
+		/// (Destination: ".COORD" the group's coordinator, "*" every member, or node names).
+		/// </summary>
+		public class Delivery : ClusterCommand
+		{
+			public string Source, Destination;
+
+			public Delivery(CommandMessage message) : base(message) { }
+		}
+
+		/// <summary>
+		/// A member whose vhost document is read, by its node name (A).
+		/// </summary>
+		public class VhostDescriptor
+		{
+			public string A;
+		}
+
+		/// <summary>
+		/// aii gives the monitor's address before connecting (null: the default), ain hears of each
+		/// member lost, aiq that the group is being left, air of each new coordinator, ail what the
+		/// callbacks throw.
+		/// </summary>
+		public SessionCallback aii;
+		public NodeEventCallback ain;
+		public ConnectionCallback aiq;
+		public GroupCallback air;
+		public ErrorCallback ail;
+		private ConnectionCallback connected, disconnected, stopped, synchronized;
+		private StatusCallback statusHandlers;
+		private readonly ClusterConfig config = new ClusterConfig();
+		private readonly Dictionary<Guid, CommandJob> jobs = new Dictionary<Guid, CommandJob>();
+		private string session, coordinatorSeen, syncIdSeen;
+		private ProcessDispatcher events;
+
+		/// <summary>
+		/// The callbacks of membership and connection events run one at a time, in order, on a
+		/// thread of their own, not on the one that receives from the monitor (they may wait for
+		/// requests whose replies come there).
+		/// </summary>
+		private void Raise(Action callback)
+		{
+			lock (syncRoot)
+			{
+				if (events == null)
+				{
+					events = new ProcessDispatcher();
+					events.A();
+				}
+			}
+			events.A(state =>
+			{
+				try
+				{
+					callback();
+				}
+				catch (Exception error)
+				{
+					if (ail != null) ail(error);
+				}
+			}, null);
+		}
+
+		/// <summary>
+		/// Joined the group.
+		/// </summary>
+		public void A(ConnectionCallback handler) => connected += handler;
+
+		/// <summary>
+		/// The connection closed.
+		/// </summary>
+		public void B(ConnectionCallback handler) => disconnected += handler;
+
+		/// <summary>
+		/// The group's session ended (before disconnected).
+		/// </summary>
+		public void C(ConnectionCallback handler) => stopped += handler;
+
+		/// <summary>
+		/// The group's membership is known again (after each change).
+		/// </summary>
+		public void D(ConnectionCallback handler) => synchronized += handler;
+
+		/// <summary>
+		/// The group's sync id changed.
+		/// </summary>
+		public void A(StatusCallback handler) => statusHandlers += handler;
+
+		/// <summary>
+		/// The alerts and configuration changes of this node.
+		/// </summary>
+		public ClusterConfig e() => config;
+
+		/// <summary>
+		/// The address this end of the connection has.
+		/// </summary>
+		public string a()
+		{
+			lock (syncRoot) return connection == null ? null : connection.J() == null ? null : connection.J().Address.ToString();
+		}
+
+		/// <summary>
+		/// The node's data folder.
+		/// </summary>
+		public string c() => HostUtilities.DataRoot();
+
+		/// <summary>
+		/// Joins a named session: the group is joined under that name.
+		/// </summary>
+		public void a(string name) => session = name;
+
+		/// <summary>
+		/// Joins the group again (name: another session's, null: this one's); the request ends
+		/// when the monitor has answered.
+		/// </summary>
+		public ClusterCommand c(string name)
+		{
+			CommandMessage join = new CommandMessage();
+			join.A("join-group");
+			join.d().Add(name ?? session ?? group);
+			return Send(new ClusterCommand(join));
+		}
+
+		/// <summary>
+		/// Relays a request to one member; its reply comes to command (without the responder's
+		/// name and sequence).
+		/// </summary>
+		public void A(ClusterCommand command, string host, bool acknowledged)
+		{
+			ClusterCommand relay = Relay(host, command.ann, acknowledged ? "a" : "");
+			relay.TryRegisterCallback((r, reply) => command.a(reply));
+		}
+
+		/// <summary>
+		/// Sends a node request of the coordinator: a multicast to its targets, each target's
+		/// answer going to the job; targets that never answer count as lost once it ends.
+		/// </summary>
+		public void Send(CommandJob job)
+		{
+			Guid id = job.GetMessage().G();
+			lock (jobs) jobs[id] = job;
+			ClusterCommand relay = Relay(string.Join(",", job.Targets), job.GetMessage(), "m");
+			if (!relay.TryRegisterCallback((r, reply) => OnJobReply(job, reply))) OnJobReply(job, relay.ant);
+		}
+
+		private void OnJobReply(CommandJob job, CommandMessage reply)
+		{
+			List<string> args = reply.d();
+			if (!reply.IsFinal() && args.Count >= 2)
+			{
+				CommandMessage answer = reply.Clone();
+				answer.d().RemoveRange(args.Count - 2, 2);
+				answer.a(true);
+				job.Receive(args[args.Count - 2], answer);
+				return;
+			}
+			if (!reply.IsFinal()) return;
+			lock (jobs) jobs.Remove(job.GetMessage().G());
+			foreach (string target in job.Targets) job.Lost(target);
+		}
+
+		/// <summary>
+		/// A node request still running, by its id.
+		/// </summary>
+		public CommandJob FindJob(Guid id)
+		{
+			lock (jobs) return jobs.TryGetValue(id, out CommandJob job) ? job : null;
+		}
+
+		/// <summary>
+		/// Hands a request to the group's coordinator; its replies come to command.
+		/// </summary>
+		public void Execute(ClusterCommand command)
+		{
+			ClusterCommand relay = Relay(".COORD", command.ann);
+			relay.TryRegisterCallback((r, reply) =>
+			{
+				CommandMessage answer = reply;
+				if (!reply.IsFinal() && reply.d().Count > 0)
+				{
+					answer = reply.Clone();
+					answer.d().RemoveAt(answer.d().Count - 1);
+				}
+				command.a(answer);
+			});
+		}
+
+		public void Post(ClusterCommand command) => Execute(command);
+
+		/// <summary>
+		/// Tells every member (their answers are not awaited).
+		/// </summary>
+		public void Broadcast(CommandMessage message) => Relay("*", message, "m");
+
+		/// <summary>
+		/// Sends a control request to the monitor.
+		/// </summary>
+		public ClusterCommand SendControl(string text)
+		{
+			CommandMessage control = new CommandMessage();
+			control.A("control");
+			control.d().Add(text);
+			return Send(new ClusterCommand(control));
+		}
+
+		/// <summary>
+		/// Waits up to ms for the group to be joined; false if it is not.
+		/// </summary>
+		public bool WaitForSync(int ms)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(ms);
+			while (!B())
+			{
+				if (ms >= 0 && DateTime.Now >= end) return false;
+				Thread.Sleep(50);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Asks the monitor to make a node the group's coordinator.
+		/// </summary>
+		public ClusterCommand RequestCoordinator(string name)
+		{
+			CommandMessage request = new CommandMessage();
+			request.A("set-coordinator");
+			request.d().Add(group);
+			request.d().Add(name);
+			return Send(new ClusterCommand(request));
+		}
+
+		/// <summary>
+		/// The group's members as the monitor last gave them.
+		/// </summary>
+		public ClusterMembers GetMembers()
+		{
+			lock (syncRoot) return new ClusterMembers(syncId, members, coordinator);
+		}
+
+		public ClusterMembers P() => GetMembers();
+
+		public ClusterMembers o() => GetMembers();
+
+		/// <summary>
+		/// The connection's state, as text and as XML.
+		/// </summary>
+		public string j()
+		{
+			lock (syncRoot) return string.Format("  group {0} on {1}: {2}, sync id {3}, coordinator {4}, members {5}", group, EndPoint, joined ? "joined" : "not joined", syncId, coordinator, string.Join(",", members));
+		}
+
+		public string K()
+		{
+			StringBuilder xml = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+			{
+				lock (syncRoot)
+				{
+					writer.WriteStartElement("group");
+					writer.WriteAttributeString("name", group);
+					writer.WriteAttributeString("joined", joined ? "true" : "false");
+					writer.WriteAttributeString("syncid", syncId ?? "");
+					writer.WriteAttributeString("coordinator", coordinator ?? "");
+					foreach (string member in members) writer.WriteElementString("member", member);
+					writer.WriteEndElement();
+				}
+			}
+			return xml.ToString();
+		}
+
+		/// <summary>
+		/// The rights the session a request came in on has at the monitor; false when the monitor
+		/// gave none.
+		/// </summary>
+		public static bool TryGetPermissions(ClusterCommand command, out bool admin, out bool operate, out bool write)
+		{
+			admin = operate = write = false;
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// The group's members: its sync id (as Id), the members and its coordinator; ale is the
+	/// catalogue of the settings the cluster keeps for every node, Settings their values.
+	/// </summary>
+	public class ClusterMembers
+	{
+		public class Member
+		{
+			public string Name;
+		}
+
+		public static readonly IEnumerable<ConfigSetting> ale = new ConfigSetting[0];
+
+		public Guid Id;
+		public List<string> Nodes;
+		public List<Member> Members;
+		public string Coordinator;
+		public Dictionary<string, string> Settings = new Dictionary<string, string>();
+
+		public ClusterMembers(string syncId, IEnumerable<string> names, string coordinator)
+		{
+			Guid.TryParse(syncId, out Id);
+			Nodes = names.ToList();
+			Members = Nodes.Select(name => new Member { Name = name }).ToList();
+			Coordinator = coordinator;
+		}
+	}
+
+	/// <summary>
+	/// The alerts the coordinator raises on this node, by their owner, and the configuration
+	/// changes: Post hands an alert to the handlers (the service's alert actions and log), Clear
+	/// withdraws an owner's alerts; Changed tells the change handlers the node's configuration
+	/// section changed.
+	/// </summary>
+	public class ClusterConfig
+	{
+		public delegate void ConfigChangeHandler(string section, object state);
+
+		public delegate void AlertHandler(AlertMessage alert, bool raised);
+
+		private readonly Dictionary<object, List<AlertMessage>> alerts = new Dictionary<object, List<AlertMessage>>();
+		private ConfigChangeHandler changeHandlers;
+		private AlertHandler alertHandlers;
+
+		public void A(ConfigChangeHandler handler) => changeHandlers += handler;
+
+		public void A(AlertHandler handler) => alertHandlers += handler;
+
+		public void Post(AlertMessage alert, object owner)
+		{
+			lock (alerts)
+			{
+				if (!alerts.TryGetValue(owner, out List<AlertMessage> list)) alerts.Add(owner, list = new List<AlertMessage>());
+				list.Add(alert);
+			}
+			if (alertHandlers != null) alertHandlers(alert, true);
+		}
+
+		public void Clear(object owner)
+		{
+			List<AlertMessage> list;
+			lock (alerts)
+			{
+				if (!alerts.TryGetValue(owner, out list)) return;
+				alerts.Remove(owner);
+			}
+			foreach (AlertMessage alert in list) if (alertHandlers != null) alertHandlers(alert, false);
+		}
+
+		public IEnumerable<AlertMessage> GetAlerts()
+		{
+			lock (alerts) return alerts.Values.SelectMany(list => list).ToList();
+		}
+
+		public void Changed(string section, object state)
+		{
+			if (changeHandlers != null) changeHandlers(section, state);
 		}
 	}
 }

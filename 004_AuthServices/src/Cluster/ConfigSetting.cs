@@ -16,5 +16,8 @@ namespace Cluster
         public string Description { get; init; }
         public string Editions { get; init; }
         public bool Advanced { get; init; }
+        public string but => Key;
+        public string buu => Name;
+        public string E => Component;
     }
 }

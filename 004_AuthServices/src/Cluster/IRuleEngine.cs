@@ -12,6 +12,8 @@ namespace Cluster
     {
         UnitState AppType();
 
+        UnitState c() => AppType();
+
         string Kind();
 
         string Name();

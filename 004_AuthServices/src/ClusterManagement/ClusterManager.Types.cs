@@ -22,7 +22,7 @@ namespace ClusterManagement
 		public enum Slot { Slot0, Slot1, Slot2, Slot3, Slot4, Slot5, Slot6, Slot7, Slot8, Slot9, Slot10, Slot11, Slot12, Slot13 }
 
 		/// <summary>A vhost node is a plain node (Partial) or another vhost (Complete).</summary>
-		public enum ObjectKind { Partial = 0, a = 0, Complete = 1, B = 1 }
+		public enum ObjectKind { Partial = 0, a = 0, Node = 0, Complete = 1, B = 1, Subgroup = 1, VirtualHost = 1 }
 
 		public enum AuthenticatorKind { None, Basic, Full }
 
@@ -150,7 +150,7 @@ namespace ClusterManagement
 		/// A tunnel: destination node and address, the origins that listen for it, and the clients
 		/// and groups given a listener of their own. Enabled is status 1, disabled 3.
 		/// </summary>
-		public class Tunnel : AuthenticatorEntry, IConfigItem
+		public partial class Tunnel : AuthenticatorEntry, IConfigItem
 		{
 			public string Name;
 			public VirtualHost Group;

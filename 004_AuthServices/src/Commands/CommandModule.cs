@@ -601,7 +601,9 @@ namespace AuthServices {
   public event ReceiveHandler Received;
   public event CompletedHandler Completed;
   public ChildSelectorFunc ChildSelector;
-  public bool HasError => Error != null;
+  public bool HasError() => Error != null;
+  public void AddCompleted(CompletedHandler handler) => Completed += handler;
+  public void AddReceived(ReceiveHandler handler) => Received += handler;
   public Job(CommandMessage message) {
    Message = message;
    Command = null;

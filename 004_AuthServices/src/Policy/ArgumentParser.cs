@@ -21,6 +21,11 @@ namespace Policy
 
         public static string J() => HostUtilities.a();
 
+        /// <summary>
+        /// The session a coordinator joins by name when none is given: the node's own.
+        /// </summary>
+        public static string a() => J();
+
         public static string ConfigDirectory() => HostUtilities.ConfigDirectory();
 
         public static string GetUserDataDirectory() => HostUtilities.GetUserDataDirectory();

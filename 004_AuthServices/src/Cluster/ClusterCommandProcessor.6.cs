@@ -1,0 +1,601 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using AuthServices;
+using Authenticators;
+using ClusterManagement;
+using Commands;
+using Hashing;
+using Policy;
+
+namespace Cluster
+{
+    /// <summary>
+    /// The coordinator's life with its monitor: joining group "app", the members, the group's
+    /// coordinator, quorum, and the command loop that runs what the monitor hands this member.
+    /// </summary>
+    public sealed partial class ClusterCommandProcessor : ILogger
+    {
+        /// <summary>
+        /// The commands the coordinator runs itself, registered as a component's.
+        /// </summary>
+        private sealed class CoordinatorCommands : ComponentBase
+        {
+            public CoordinatorCommands(ClusterCommandProcessor processor) : base(processor) { }
+
+            [Command("refresh")]
+            private void Refresh(CommandGroup group) => Coordinator.RunRefresh(group);
+
+            [Command("add-vhost")]
+            private void AddVhost(CommandGroup group) => Coordinator.AddVhost(group);
+
+            [Command("remove-vhost")]
+            [Command("update-vhost")]
+            private void UpdateVhost(CommandGroup group) => Coordinator.StartVhostUpdate(group);
+
+            [Command("freeze-vhost")]
+            [Command("unfreeze-vhost")]
+            [Command("freeze-node")]
+            [Command("unfreeze-node")]
+            private void Freeze(CommandGroup group) => Coordinator.DispatchVhostCommand(group);
+        }
+
+        /// <summary>
+        /// Joined the group: this node's own entry.
+        /// </summary>
+        private void c(ClusterConnection client)
+        {
+            LoadNodeInfo();
+            lock (syncLock)
+            {
+                localNode.Name = nodeName;
+                if (commandDispatcher == null) commandDispatcher = new Dispatcher(null, LogException);
+                if (clusterMonitor == null)
+                {
+                    clusterMonitor = new ProcessDispatcher();
+                    clusterMonitor.A();
+                }
+                localNode.IsLocked = true;
+                nodesByName[nodeName] = localNode;
+            }
+            LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
+            activeSession.A(statusCallback, pollIntervalMs);
+        }
+
+        /// <summary>
+        /// The connection to the monitor closed: no members, no coordinator role, no quorum.
+        /// </summary>
+        private void D(ClusterConnection client)
+        {
+            bool joined;
+            lock (syncLock)
+            {
+                joined = nodesByName.Count > 0;
+                isReady = false;
+                isLeader = false;
+                nodesByName.Clear();
+            }
+            if (!joined) return;
+            LogMessage("Left group {0} of the cluster monitor", client.A());
+            ProcessDispatcher pump = activeSession;
+            if (pump != null && !isClosing) pump.A(sessionCallback, 2000);
+        }
+
+        /// <summary>
+        /// The group is being left: no new request is taken.
+        /// </summary>
+        private void b(ClusterConnection client)
+        {
+            lock (syncLock) isReady = false;
+        }
+
+        /// <summary>
+        /// A member was lost: the node requests it had not answered end for it.
+        /// </summary>
+        private void A(ClusterConnection client, string node, bool present)
+        {
+            if (present) return;
+            LogMessage("Member {0} left group {1}", node, client.A());
+        }
+
+        /// <summary>
+        /// The group's coordinator changed: this node takes requests while it is the coordinator.
+        /// </summary>
+        private void A(ClusterConnection client, string coordinator)
+        {
+            bool leader = string.Equals(coordinator, nodeName, StringComparison.OrdinalIgnoreCase);
+            lock (syncLock)
+            {
+                if (leader == isLeader) return;
+                isLeader = leader;
+                isReady = leader && isGroupSynchronized;
+            }
+            if (leader) LogMessage("This node is the coordinator of group {0}", client.A());
+        }
+
+        /// <summary>
+        /// The group's sync id changed.
+        /// </summary>
+        private void a(ClusterConnection client, string syncId)
+        {
+            LogDebug(3100, "Group {0} sync id {1}", client.A(), syncId);
+        }
+
+        /// <summary>
+        /// The members changed: one manifest per member (other members run this program too, so
+        /// they take this node's version and kind), and the largest membership seen.
+        /// </summary>
+        private void A(ClusterConnection.ClusterMembersChangedArgs args)
+        {
+            lock (syncLock)
+            {
+                connectionState = args;
+                if (!args.Connected) return;
+                foreach (string name in args.A)
+                {
+                    if (nodesByName.ContainsKey(name)) continue;
+                    PluginManifest node = new PluginManifest(name);
+                    node.CopyFrom(localNode);
+                    node.IsLocked = true;
+                    nodesByName.Add(name, node);
+                }
+                foreach (string name in nodesByName.Keys.Where(name => !args.A.Contains(name)).ToArray()) nodesByName.Remove(name);
+                if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
+                isReady = isLeader;
+            }
+        }
+
+        /// <summary>
+        /// This node's configuration changed (a section of DxVhost.xml): it is read again.
+        /// </summary>
+        private void A(string section, object state)
+        {
+            CommandMessage refresh = new CommandMessage(LogLevel.Verbose);
+            refresh.SetName("refresh");
+            refresh.GetArguments().Add("dxvhost");
+            refresh.GetArguments().Add(section ?? "");
+            ExecuteCommand(refresh, null, state);
+        }
+
+        /// <summary>
+        /// The quorum the settings ask for, out of total members: quorum.size as a count of alive
+        /// members ("2"), a share of them ("75%") or the members that may be down ("-1"); none
+        /// when it is 0 or unset.
+        /// </summary>
+        private void AdjustQuorum(int current, int total)
+        {
+            lock (syncLock)
+            {
+                maxQuorum = total;
+                string size = (quorumSize ?? "").Trim();
+                int required = 0;
+                if (size.EndsWith("%") && double.TryParse(size.TrimEnd('%'), out double share)) required = (int)Math.Ceiling(total * share / 100);
+                else if (int.TryParse(size, out int count)) required = count < 0 ? total + count : count;
+                if (Math.Max(0, required) != minNodeCount) LogMessage("Quorum: {0} members needed (quorum.size {1})", Math.Max(0, required), size);
+                minNodeCount = Math.Max(0, required);
+            }
+        }
+
+        private void A(int current, int total) => AdjustQuorum(current, total);
+
+        /// <summary>
+        /// Whether the cluster has quorum: enough members, and the witnesses' majority where
+        /// witnesses are set.
+        /// </summary>
+        private bool Y()
+        {
+            lock (syncLock)
+            {
+                if (nodesByName.Count < minNodeCount) return false;
+                if (storage == null) return true;
+            }
+            ConnectionPhase state = storage.GetState();
+            return state == ConnectionPhase.Active || state == ConnectionPhase.Degraded;
+        }
+
+        /// <summary>
+        /// After the group synchronized: capabilities, and quorum regained.
+        /// </summary>
+        private void V()
+        {
+            try
+            {
+                UpdateCapabilities();
+            }
+            catch (Exception ex)
+            {
+                LogException(ex);
+            }
+            bool regained = false;
+            lock (syncLock)
+            {
+                if (!hasDeferredSync && Y())
+                {
+                    hasDeferredSync = true;
+                    regained = true;
+                }
+                isReady = isLeader;
+            }
+            if (regained) SetQuorum(true);
+        }
+
+        /// <summary>
+        /// Leaving maintenance mode: the vhosts' placement is looked at again.
+        /// </summary>
+        private void b(bool immediate)
+        {
+            RequestReevaluation();
+        }
+
+        /// <summary>
+        /// Forgets what this node knew of another cluster (its members' failures and, with
+        /// settings, the mirrored cluster settings); owner's alerts are withdrawn.
+        /// </summary>
+        private void ResetState(bool keepNodes, object owner, bool settings, bool keepAlerts)
+        {
+            failures.Clear();
+            if (settings) localSettings.Clear();
+            if (!keepAlerts) GetConfig().Clear(owner ?? syncLock);
+        }
+
+        /// <summary>
+        /// The witnesses of the configuration (the witnesses element, else the witness.path
+        /// setting); quorum is looked at again when their state changes.
+        /// </summary>
+        private void UpdateWitnesses(ClusterManager manager)
+        {
+            List<SharePath> shares = (manager.Entries ?? new List<ClusterManager.WitnessConfig>()).Select(witness => new SharePath(witness.Path, witness.Credentials)).ToList();
+            if (shares.Count == 0 && manager.bom.TryGetValue("witness.path", out string paths) && !string.IsNullOrEmpty(paths))
+            {
+                manager.bom.TryGetValue("witness.user", out string user);
+                manager.bom.TryGetValue("witness.password", out string password);
+                C.CredentialRecord credential = string.IsNullOrEmpty(user) ? null : manager.GetCredential(user, password);
+                shares = paths.Split(',').Select(path => new SharePath(path.Trim(), credential)).ToList();
+            }
+            WitnessSet witnesses;
+            lock (syncLock)
+            {
+                if (shares.Count == 0)
+                {
+                    if (storage != null) storage.Dispose();
+                    storage = null;
+                    return;
+                }
+                if (storage == null)
+                {
+                    storage = new WitnessSet(OnWitnessChanged, OnWitnessLog);
+                    storage.SetId(clusterId);
+                }
+                witnesses = storage;
+            }
+            if (manager.bom.TryGetValue("witness.interval", out string interval) && int.TryParse(interval, out int seconds)) witnesses.SetTimeout(seconds);
+            witnesses.SetWitnesses(shares);
+        }
+    
+        private void OnWitnessChanged(Witness sender, ConnectionPhase state, string message)
+        {
+            LogMessage("Witness: {0} {1}", state, message);
+            if (activeSession != null) activeSession.A(statusCallback, 0);
+        }
+
+        private void OnWitnessLog(int code, Severity severity, string format, object[] args) => Log(code, severity, null, false, format, args);
+
+        /// <summary>
+        /// Joins the group again after the connection to the monitor was lost.
+        /// </summary>
+        private void B(object state)
+        {
+            if (connection == null || connection.C()) return;
+            try
+            {
+                connection.F();
+            }
+            catch (Exception ex)
+            {
+                LogDebug(3101, "Joining group {0} again failed: {1}", connection.A(), ex.Message);
+                if (activeSession != null) activeSession.A(sessionCallback, 2000);
+            }
+        }
+
+        /// <summary>
+        /// Every poll interval, and when a witness changes: a lost connection is joined again,
+        /// and quorum is looked at.
+        /// </summary>
+        private void a(object state)
+        {
+            if (connection == null) return;
+            if (!connection.C()) activeSession.A(sessionCallback, 0);
+            else
+            {
+                bool lost = false;
+                lock (syncLock)
+                {
+                    if (hasDeferredSync && !Y())
+                    {
+                        hasDeferredSync = false;
+                        lost = true;
+                    }
+                }
+                if (lost) SetQuorum(false);
+                else V();
+            }
+            activeSession.A(statusCallback, pollIntervalMs);
+        }
+
+        /// <summary>
+        /// On the coordinator: the vhosts whose placement was asked for (RefreshVhost) start on
+        /// their best host if they are down, or move where the allocator puts them.
+        /// </summary>
+        private void A(object state)
+        {
+            HashSet<string> requested;
+            lock (syncLock)
+            {
+                if (!isLeader || !isReady) return;
+                requested = new HashSet<string>(knownVhosts);
+                knownVhosts.Clear();
+            }
+            try
+            {
+                ClusterManager config = GetClusterManager();
+                RequestContext context = new RequestContext(this, null, this, nodeName) { Description = "placement", InitiatedBy = "system" };
+                ClusterSnapshot snapshot = BuildSnapshot(context, config);
+                HashSet<string> forced = new HashSet<string>(requested.Where(name => config.TryGetVirtualHost(name, out ClusterManager.VirtualHost vhost) && vhost.GetCurrentHost() == null && vhost.GetState() != EventKind.Disabled));
+                ComputePlacements(snapshot, forced);
+                foreach (KeyValuePair<string, string> move in snapshot.Moves.Where(move => requested.Contains(move.Key)))
+                {
+                    if (!config.TryGetVirtualHost(move.Key, out ClusterManager.VirtualHost vhost)) continue;
+                    ClusterManager.HostEntry target = null;
+                    if (move.Value != null && !vhost.TryGetHostEntry(move.Value, out target)) continue;
+                    CreateRelocationCommand(context, config, vhost, target, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogException(ex);
+            }
+        }
+
+        /// <summary>
+        /// The vhost's placement is to be looked at again.
+        /// </summary>
+        private void RefreshVhost(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return;
+            lock (syncLock) knownVhosts.Add(name.ToUpper());
+            RequestReevaluation();
+        }
+
+        private void RequestReevaluation()
+        {
+            ProcessDispatcher pump = activeSession;
+            if (pump != null) pump.A(nodeCallback, 0);
+        }
+
+        internal void KeepLocks(IEnumerable<Condition> locks)
+        {
+            Dispatcher dispatcher = commandDispatcher;
+            if (dispatcher != null) dispatcher.Keep(locks);
+        }
+
+        /// <summary>
+        /// Relays a command to a member (its reply to reply, else to the command itself).
+        /// </summary>
+        internal void SendTo(ClusterCommand command, string target, ClusterCommand reply = null)
+        {
+            connection.A(command, target, false);
+            if (reply != null) command.TryRegisterCallback((c, message) => reply.a(message));
+        }
+
+        internal void Broadcast(CommandMessage message) => TrySend(message);
+
+        /// <summary>
+        /// Sends a node request to its targets through the monitor.
+        /// </summary>
+        private void SendRequest(CommandJob job)
+        {
+            connection.Send(job);
+        }
+
+        /// <summary>
+        /// State repair on the coordinator: the members' vhost documents are read; vhosts the
+        /// newest of them shows active on a node that is no longer a member are deactivated on
+        /// every member.
+        /// </summary>
+        private void A(IEnumerable<ClusterConnection.VhostDescriptor> hosts, ClusterConnection source)
+        {
+            List<string> members;
+            lock (syncLock)
+            {
+                if (!isLeader) return;
+                members = nodesByName.Keys.ToList();
+            }
+            if (hosts == null) hosts = members.Select(name => new ClusterConnection.VhostDescriptor { A = name }).ToList();
+            Dictionary<string, XmlDocument> documents = new Dictionary<string, XmlDocument>();
+            QueryVirtualHosts(hosts, documents);
+            XmlDocument newest = null;
+            long newestSequence = -1;
+            foreach (XmlDocument document in documents.Values)
+            {
+                XmlNode sequence = document.DocumentElement == null ? null : document.DocumentElement.SelectSingleNode("seq");
+                long value = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
+                if (value > newestSequence)
+                {
+                    newest = document;
+                    newestSequence = value;
+                }
+            }
+            if (newest == null) return;
+            HashSet<string> alive = new HashSet<string>(members.Select(name => name.ToUpper()));
+            if (!DeactivateStaleVhosts(newest, alive)) return;
+            XmlNode vhosts = newest.DocumentElement.SelectSingleNode("vhosts");
+            CommandMessage update = BuildUpdateMessageFromArray("<replace-contents select=\"vhosts\">" + (vhosts == null ? "" : vhosts.InnerXml) + "</replace-contents>");
+            CommandJob job = CreateRequest(update, 0, members);
+            if (job.Start(null)) SendRequest(job);
+        }
+
+        private class SyncContext
+        {
+            public ClusterCommandProcessor Coordinator;
+            public Dictionary<string, XmlDocument> Documents;
+        }
+
+        /// <summary>
+        /// Keeps each member's vhost document as its get-vhosts reply brings it.
+        /// </summary>
+        private class SyncHandler
+        {
+            public SyncContext State;
+            public object SyncRoot;
+
+            public void LoadDocument(ClusterCommand command, CommandMessage reply, object tag)
+            {
+                if (reply == null || !reply.IsFinal() || reply.GetStatus() != 0 || reply.GetArguments().Count < 1) return;
+                XmlDocument document = new XmlDocument();
+                try
+                {
+                    document.LoadXml(reply.GetArguments()[0]);
+                }
+                catch (XmlException)
+                {
+                    return;
+                }
+                lock (SyncRoot) State.Documents[(string)tag] = document;
+            }
+        }
+
+        /// <summary>
+        /// The command loop: what the monitor hands this member, until the connection closes. A
+        /// request for the group's coordinator (a client's) runs a coordinator command, a
+        /// component's [Command] or a client command; a request from the coordinator to the
+        /// members runs a member command, a local or client command, or the node worker that has
+        /// the command. Each runs under its locks on the dispatcher; an unknown one is refused.
+        /// </summary>
+        private void RunCommandLoop(ClusterConnection source)
+        {
+            ClusterCommand command;
+            while ((command = source.NextCommand(-1)) != null)
+            {
+                try
+                {
+                    Run(command, source);
+                }
+                catch (CommandException refused)
+                {
+                    if (command.IsPending()) command.SendError(refused.GetResponse());
+                }
+                catch (Exception ex)
+                {
+                    LogException(ex);
+                    if (command.IsPending()) command.SendResponse(1, ErrorFormatter.Format(ex));
+                }
+            }
+        }
+
+        private void Run(ClusterCommand command, ClusterConnection source)
+        {
+            CommandMessage message = command.Message;
+            string name = message.GetName() ?? "";
+            ClusterConnection.Delivery delivery = command as ClusterConnection.Delivery;
+            RequestContext context = new RequestContext(this, command, this, delivery == null ? nodeName : delivery.Source);
+            CommandGroup group = new CommandGroup(command, context);
+            Dispatcher dispatcher = commandDispatcher;
+            if (dispatcher == null) throw new CancelledException();
+            if (delivery == null || delivery.Destination == ".COORD")
+            {
+                ComponentBase.CommandHandler handler;
+                CommandModule.CommandInfo info;
+                if ((info = ComponentBase.FindCommand(name)) != null) handler = ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info);
+                else if ((info = CommandModule.FindClientCommand(name)) != null)
+                {
+                    dispatcher.Enqueue(command, group, (c, state, d) => RunClientCommand(info, c, context, name));
+                    return;
+                }
+                else throw new CommandException("Unknown command: {0}", name);
+                dispatcher.Enqueue(command, group, (c, state, d) => handler((CommandGroup)state));
+                return;
+            }
+            switch (name)
+            {
+                case "refresh":
+                    DispatchCommand(message, false, source);
+                    command.SendResponse(0);
+                    return;
+                case "set-quorum":
+                    bool quorum = message.GetArguments().Count > 0 && message.GetArguments()[0] == "1";
+                    bool changed;
+                    lock (syncLock)
+                    {
+                        changed = hasDeferredSync != quorum;
+                        hasDeferredSync = quorum;
+                    }
+                    if (changed) LogMessage("Cluster quorum {0} (set by {1})", quorum ? "acquired" : "lost", context.dmk);
+                    command.SendResponse(0);
+                    return;
+                case "set-capabilities":
+                    Capabilities granted = ParseCapabilities(message.GetArguments().Count > 0 ? message.GetArguments()[0] : "");
+                    lock (syncLock) capabilities = granted;
+                    command.SendResponse(0);
+                    return;
+                case "set-memberstate":
+                    lock (syncLock)
+                    {
+                        for (int i = 0; i + 1 < message.GetArguments().Count; i += 2)
+                        {
+                            if (nodesByName.TryGetValue(message.GetArguments()[i], out PluginManifest member)) member.Group = message.GetArguments()[i + 1];
+                        }
+                    }
+                    command.SendResponse(0);
+                    return;
+            }
+            CommandModule.CommandInfo local = CommandModule.FindLocalCommand(name) ?? CommandModule.FindClientCommand(name);
+            if (local != null)
+            {
+                CommandModule module = agents.Resolve(local.OwnerType);
+                CommandModule.NamedHandler handler = CommandModule.CreateNamedHandler(module, local, name);
+                dispatcher.Enqueue(command, group, (c, state, d) => handler(c, name, context.User));
+            }
+            else if (global::D.VhostWorkerBase.FindCommand(name) != null) dispatcher.Enqueue(command, group, (c, state, d) => clusterSettings.Execute(c, context.User, null));
+            else if (agents.TryExecuteRaw(message)) command.SendResponse(0);
+            else throw new CommandException("Unknown command: {0}", name);
+        }
+
+        private void RunClientCommand(CommandModule.CommandInfo info, ClusterCommand command, RequestContext context, string name)
+        {
+            CommandModule module = agents.Resolve(info.OwnerType);
+            CommandModule.FullHandler handler = info.Factory != null ? info.Factory(module, info) : CommandModule.CreateHandler(module, info, name);
+            handler(command, context.User, true);
+        }
+
+        /// <summary>
+        /// A client's refresh: every member reads its configuration again (arguments: scope and
+        /// section, as NotifyRefresh sends them).
+        /// </summary>
+        private void RunRefresh(CommandGroup group)
+        {
+            List<string> args = group.Connection.Message.GetArguments();
+            NotifyRefresh(args.Count > 0 ? args[0] : "", args.Count > 1 ? args[1] : "");
+            group.Connection.SendResponse(0, "Refresh sent to every member by " + nodeName);
+        }
+
+        /// <summary>
+        /// add-vhost: the request on every node, which needs the right to configure vhosts.
+        /// </summary>
+        private void AddVhost(CommandGroup group)
+        {
+            PluginInfo info = new PluginInfo();
+            info.IsBuiltIn = true;
+            info.Formats = new[] { Tuple.Create("vhosts", AccessFlags.Configure) };
+            ExecuteAction(group, info, false);
+        }
+
+        void ILogger.A(int code, Tier tier, string format, params object[] args) => Log(code, LogCategoryMapper.A(tier), null, false, format, args);
+        void ILogger.A(string format, params object[] args) => LogMessage(format, args);
+        void ILogger.A(int code, string format, params object[] args) => LogDebug(code, format, args);
+        void ILogger.a(int code, string format, params object[] args) => Log(code, Severity.Warning, null, false, format, args);
+        void ILogger.B(int code, string format, params object[] args) => Log(code, Severity.Error, null, false, format, args);
+        void ILogger.A(Exception error) => LogException(error);
+    }
+}

@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using AuthServices;
+using Commands;
+using Policy;
+
+namespace Cluster
+{
+    public sealed partial class ClusterCommandProcessor
+    {
+        /// <summary>
+        /// The base of the coordinator's components. A component's [Command("name")] methods,
+        /// void Name(CommandGroup group), run on the coordinator when a request of that name comes
+        /// in; the helpers below reach the coordinator's own members under the names the
+        /// components use.
+        /// </summary>
+        internal abstract class ComponentBase : CommandModule
+        {
+            [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+            public new class CommandAttribute : Attribute
+            {
+                public string Name;
+
+                public CommandAttribute(string name)
+                {
+                    Name = name;
+                }
+            }
+
+            public delegate void CommandHandler(CommandGroup group);
+
+            private static readonly Dictionary<string, CommandInfo> commands = new Dictionary<string, CommandInfo>();
+
+            static ComponentBase()
+            {
+                RunOrQueue(RegisterCommands);
+            }
+
+            /// <summary>
+            /// Finds the [Command] methods of every component, as CommandModule finds its own
+            /// attributes: from the component's type up, the most derived method first.
+            /// </summary>
+            private static void RegisterCommands()
+            {
+                foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
+                {
+                    if (type.IsAbstract || !type.IsSubclassOf(typeof(ComponentBase))) continue;
+                    for (Type current = type; current != typeof(CommandModule); current = current.BaseType)
+                    {
+                        foreach (MethodInfo method in current.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        {
+                            foreach (CommandAttribute command in method.GetCustomAttributes<CommandAttribute>())
+                            {
+                                if (!TryRegister(command.Name, new CommandInfo(type, method)) && current == type) throw new Exception(string.Format("Command {0} defined multiple times in type {1}", command.Name, type.Name));
+                            }
+                        }
+                    }
+                }
+            }
+
+            /// <summary>
+            /// Adds a coordinator command; false when the name is taken.
+            /// </summary>
+            protected static bool TryRegister(string name, CommandInfo info)
+            {
+                lock (commands)
+                {
+                    if (commands.ContainsKey(name)) return false;
+                    commands.Add(name, info);
+                    return true;
+                }
+            }
+
+            internal static CommandInfo FindCommand(string name)
+            {
+                lock (commands) return commands.TryGetValue(name, out CommandInfo info) ? info : null;
+            }
+
+            internal static CommandHandler CreateCommandHandler(CommandModule module, CommandInfo info)
+            {
+                return (CommandHandler)info.Method.CreateDelegate(typeof(CommandHandler), module);
+            }
+
+            public ClusterCommandProcessor Coordinator;
+
+            protected ComponentBase(ClusterCommandProcessor processor) : base(processor == null ? null : processor.clusterSettings)
+            {
+                Coordinator = processor;
+            }
+
+            /// <summary>
+            /// The command that undoes a job of this component that ran in a chain that failed.
+            /// </summary>
+            protected virtual void ConfigureNode(Job job, ref CommandMessage compensation, ref bool flush) { }
+
+            internal void Compensate(Job job, ref CommandMessage compensation, ref bool flush) => ConfigureNode(job, ref compensation, ref flush);
+
+            /// <summary>
+            /// A node-side command of this component (registered with TryAddLocalCommand).
+            /// </summary>
+            protected virtual void ProcessCommand(ClusterCommand command, string node, CommandContext context) { }
+
+            /// <summary>
+            /// The plan of a request, as a component reads it from its message; null when it has none.
+            /// </summary>
+            protected virtual PluginInfo CreateResult(CommandMessage message, bool strict = false) => null;
+
+            protected virtual void OnNodeCreated(Job job) { }
+
+            /// <summary>
+            /// Takes the locks for the group's command (each argument a Condition or a list of
+            /// them). False when another command holds one: the command then runs again from the
+            /// start once they are free, and the caller returns.
+            /// </summary>
+            protected bool Invoke(CommandGroup group, params object[] locks)
+            {
+                List<Condition> conditions = new List<Condition>();
+                foreach (object item in locks)
+                {
+                    if (item is Condition condition) conditions.Add(condition);
+                    else if (item is IEnumerable<Condition> list) conditions.AddRange(list);
+                }
+                return Coordinator.TryAcquireLocks(conditions.ToArray());
+            }
+
+            protected void Notify(CommandGroup group) => Coordinator.StartRequest(group);
+
+            protected Job CreateNode(CommandMessage message, bool sent, IEnumerable<string> targets)
+            {
+                Job job = Coordinator.CreateCommand(message, sent, targets);
+                OnNodeCreated(job);
+                return job;
+            }
+
+            protected Job CreateNodeWith(CommandMessage message, IEnumerable<string> targets) => Coordinator.CreateInternalCommand(message, targets);
+
+            protected Job CreateNodeAsync(Func<Job, Task> action) => Coordinator.CreateAsyncCommand(action);
+
+            protected Job CreateNodeFromMessage(CommandGroup group) => Coordinator.CreateCommandFromRequest(group);
+
+            protected static IEnumerable<Job> ExpandNodesWith(Job job, IEnumerable<Job> children, CommandHook hook) => RunCommandHookChain(job, children, hook);
+
+            protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
+        }
+    }
+}
