@@ -576,7 +576,7 @@ namespace App.Clustering
 				}
 				// Complete here means its final response came back to this role (on this node's own
 				// target the target role marks it complete before that).
-				if (command.Origin != null && command.Targets().All(t => !t.IsMember || (t.IsComplete && t.QueueEntry == null))) FinishCommand(command);
+				if ((command.Origin != null || command.Context != null) && command.Targets().All(t => !t.IsMember || (t.IsComplete && t.QueueEntry == null))) FinishCommand(command);
 			}
 			command.IsSettled = true;
 			if (command.CanDispose()) DisposeCommand(command);
