@@ -77,7 +77,8 @@ namespace Tests
 
 		private static ClusterConnection Member(string node, int port)
 		{
-			ClusterConnection member = new ClusterConnection("app", node) { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
+			// Group app has the coordinator of each instance as its member; these join a group of their own.
+			ClusterConnection member = new ClusterConnection("test", node) { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
 			member.aij = connection =>
 			{
 				ClusterCommand command;
@@ -114,7 +115,7 @@ namespace Tests
 				using (ClusterConnection memberB = Member("B", b))
 				using (ClusterConnection memberC = Member("C", c))
 				{
-					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group app on every node");
+					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group test on every node");
 					Assert.Equal("A", memberC.GetCoordinator());
 
 					List<string> responders = new List<string>();
@@ -129,15 +130,16 @@ namespace Tests
 					foreach (int port in new[] { a, b, c })
 						WaitFor(() => Ask(port, null, "status").d()[2] == "0", "acks on " + port);
 
-					// An admin command at C goes to the coordinator of group app (A's member).
-					CommandMessage reply = Ask(c, null, "get-info", "x");
-					Assert.Equal(new[] { "done", "A" }, reply.d());
+					// An admin command at C goes to the coordinator of group app (A's).
+					WaitFor(() => Ask(c, null, "members", "app").d()[2].Split(',').Count(member => member.EndsWith("/0")) == 3, "group app on C");
+					CommandMessage reply = Ask(c, null, "refresh");
+					Assert.Equal(new[] { "Refresh sent to every member by A" }, reply.d());
 
 					List<ClusterConnection.ClusterMembersChangedArgs> changes = new List<ClusterConnection.ClusterMembersChangedArgs>();
 					memberA.A(change => { lock (changes) changes.Add(change); });
 					kill(nodeC.Process.Id, 15);
 					Assert.True(nodeC.WaitForExit(30000), nodeC.Output);
-					WaitFor(() => memberA.GetMemberNames().SequenceEqual(new[] { "A", "B" }), "C leaves group app");
+					WaitFor(() => memberA.GetMemberNames().SequenceEqual(new[] { "A", "B" }), "C leaves group test");
 					lock (changes) Assert.Contains(changes, change => change.a.Contains("C"));
 					WaitFor(() => Ask(a, null, "status").d().Contains("C/lost"), "C lost");
 				}
