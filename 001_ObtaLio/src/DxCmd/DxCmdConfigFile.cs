@@ -5,6 +5,8 @@ using System.Configuration;
 using System.IO;
 using System.Threading.Tasks;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AdminClient")]
+
 namespace DxCmd
 {
 	/// <summary>
