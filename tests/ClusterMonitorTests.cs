@@ -44,8 +44,15 @@ namespace Tests
 		/// </summary>
 		internal static ProgramRun Node(string name, int port, string passkey = "secret", params string[] more)
 		{
-			ProgramRun run = new ProgramRun(new[] { "useDbus", "false", "useDtls", "false", "nodeName", name, "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", passkey, "clusterName", "c1" }.Concat(more).ToArray());
-			return run.Start(null, "run-service", "-f");
+			return Settings(name, port, passkey, new[] { "useDtls", "false" }.Concat(more).ToArray()).Start(null, "run-service", "-f");
+		}
+
+		/// <summary>
+		/// The instance's folder and settings, not started; useDtls unset.
+		/// </summary>
+		internal static ProgramRun Settings(string name, int port, string passkey = "secret", params string[] more)
+		{
+			return new ProgramRun(new[] { "useDbus", "false", "nodeName", name, "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", passkey, "clusterName", "c1" }.Concat(more).ToArray());
 		}
 
 		/// <summary>
@@ -149,6 +156,48 @@ namespace Tests
 				Assert.True(File.Exists(Path.Combine(nodeB.Folder, "DxCluster.xml.1")));
 			}
 		}
+
+		[Fact]
+		public void WithDtlsByDefaultThreeInstancesJoinAndRelayAndAPeerWithAnotherCertificateFailsItsHandshake()
+		{
+			int a = FreePort(), b = FreePort(), c = FreePort(), d = FreePort();
+			using (ProgramRun nodeA = Settings("A", a).Start(null, "run-service", "-f"))
+			using (ProgramRun nodeB = Settings("B", b).Start(null, "run-service", "-f"))
+			using (ProgramRun nodeC = Settings("C", c).Start(null, "run-service", "-f"))
+			using (ProgramRun nodeD = Settings("D", d, "other"))
+			{
+				// D, of another passkey, has A in its list: it says hello to A.
+				File.WriteAllText(Path.Combine(nodeD.Folder, "DxCluster.xml"), string.Format(Cluster2, NodeXml("D", d, d + 1) + NodeXml("A", a, a + 1)));
+				nodeD.Start(null, "run-service", "-f");
+				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
+					Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
+				Assert.Equal("Join successful", Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
+				Assert.Equal("Join successful", Ask(c, null, "join", "127.0.0.1:" + b).d()[0]);
+				foreach (int port in new[] { a, b, c })
+					WaitFor(() => Ask(port, null, "status").d().SequenceEqual(new[] { "c1", "A", "0", "A/active", "B/active", "C/active" }), "membership on " + port);
+
+				using (ClusterConnection memberA = Member("A", a))
+				using (ClusterConnection memberB = Member("B", b))
+				using (ClusterConnection memberC = Member("C", c))
+				{
+					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group app on every node");
+					List<string> responders = new List<string>();
+					CommandMessage ping = new CommandMessage();
+					ping.A("ping");
+					ClusterCommand relay = memberC.Relay("*", ping, "a");
+					relay.TryRegisterCallback((command, response) => { if (!response.IsFinal()) lock (responders) responders.Add(response.d()[1] + "@" + response.d()[2]); });
+					Assert.True(relay.Wait(20000));
+					Assert.Equal(new[] { "A@A", "B@B", "C@C" }, responders.OrderBy(r => r));
+					Assert.Equal(new[] { "done", "A" }, Ask(c, null, "get-info", "x").d());
+				}
+
+				// The handshake between D and A fails on both sides, each logging OpenSSL's error.
+				Assert.True(nodeD.WaitForOutput("certificate verify failed"), nodeD.Output);
+				Assert.True(nodeA.WaitForOutput("R:127.0.0.1:" + (d + 1) + " failed: error:"), nodeA.Output);
+				Assert.DoesNotContain("Peer A is up", nodeD.Output);
+			}
+		}
+
 		private static string LogText(UdpClient log)
 		{
 			IPEndPoint from = null;

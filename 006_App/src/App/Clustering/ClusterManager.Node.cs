@@ -101,7 +101,7 @@ namespace App.Clustering
 		public void Dispose() => F();
 
 		/// <summary>
-		/// true: peers talk plain UDP (useDtls false); the secure datagram layer is not built yet.
+		/// true: peers talk plain UDP (useDtls false); else DTLS (002 Connection).
 		/// </summary>
 		public void yk(bool plain)
 		{
@@ -501,17 +501,27 @@ namespace App.Clustering
 		private void OpenPorts()
 		{
 			OpenListeners();
-			if (useDtls)
-			{
-				Log(6074, Severity.Warning, "Secure datagrams between monitors (useDtls) are not built yet: set useDtls to false; this node runs without peers", null);
-				return;
-			}
 			try
 			{
-				channel = new PeerChannel(IPAddress.Any, xr);
+				channel = new PeerChannel(IPAddress.Any, xr, useDtls);
 				channel.ErrorHandler = A;
-				channel.Received += (packet, source, from) => Post(() => HandleDatagram(packet, from));
-				channel.Start();
+				if (useDtls)
+				{
+					// Each peer's datagrams go through a DTLS connection with the cluster
+					// certificate; the handshake checks the peer's against the pin.
+					channel.ConnectionFactory = (endpoint, tag) => new global::D.M(channel, endpoint, tag, certificate)
+					{
+						Validator = (connection, cert, chain) => thumbprint != null && new CertificateValidator { Pin = new CertificatePinContext { Target = new ClusterPeer { payload = thumbprint } } }.ValidateServerCertificate(connection, cert, chain),
+						Received = (connection, packet) => Post(() => HandleDatagram(packet, connection.RemoteEndPoint())),
+					};
+					channel.Logger = line => Post(() => LogDatagramLine(line));
+					new Thread(channel.Run) { IsBackground = true, Name = "monitor datagrams" }.Start();
+				}
+				else
+				{
+					channel.Received += (packet, source, from) => Post(() => HandleDatagram(packet, from));
+					channel.Start();
+				}
 			}
 			catch (Exception ex) { A(ex); }
 		}
@@ -547,7 +557,7 @@ namespace App.Clustering
 				}
 				catch (SocketException ex) { Log(6075, Severity.Error, "Can't listen on {0}:{1}: {2}", new object[] { address, xq, ex.Message }); }
 			}
-			if (xn != null) xn(new ib { A = new[] { xq }, a = useDtls ? new int[0] : new[] { xr } });
+			if (xn != null) xn(new ib { A = new[] { xq }, a = new[] { xr } });
 		}
 
 		private void AcceptLoop(Socket listener)
@@ -598,10 +608,11 @@ namespace App.Clustering
 		{
 			if (channel == null || certificate == null) return;
 			Message hello = NewMessage("hello", localNodeId, clusterId.ToString(), configVersion.ToString(), xq.ToString(), xr.ToString(), string.Join(",", selfPeer.Groups));
-			hello.SetBlobs(new List<byte[]> { certificate.RawData });
+			// With DTLS the handshake has shown the certificate.
+			if (!useDtls) hello.SetBlobs(new List<byte[]> { certificate.RawData });
 			foreach (IdentityContext peer in peers.Values)
 				if (peer != selfPeer && peer.EndPoint != null)
-					channel.SendTo(hello, peer.EndPoint);
+					channel.SendTo(hello, peer.EndPoint, LossMs / HelloMs);
 		}
 
 		/// <summary>
@@ -636,6 +647,21 @@ namespace App.Clustering
 			return false;
 		}
 
+		/// <summary>
+		/// A line of the secure datagram layer: a failed handshake (a refused certificate) is a
+		/// warning, logged once a minute for each, the rest debug.
+		/// </summary>
+		private void LogDatagramLine(string line)
+		{
+			DateTime last;
+			if (!line.StartsWith("Handshake of")) LogDebug("{0}", new object[] { line });
+			else if (!refusedPeers.TryGetValue(line, out last) || (DateTime.Now - last).TotalSeconds > 60)
+			{
+				refusedPeers[line] = DateTime.Now;
+				LogWarning(6074, "{0}", new object[] { line });
+			}
+		}
+
 		private void HandleDatagram(Message packet, IPEndPoint source)
 		{
 			if (!running) return;
@@ -653,7 +679,7 @@ namespace App.Clustering
 			List<string> args = hello.Arguments();
 			if (args.Count < 6) return;
 			string name = args[0];
-			if (name == localNodeId || !CheckPeerCertificate(name, source, hello.Blobs() == null ? null : hello.Blobs().FirstOrDefault())) return;
+			if (name == localNodeId || (!useDtls && !CheckPeerCertificate(name, source, hello.Blobs() == null ? null : hello.Blobs().FirstOrDefault()))) return;
 			Guid id;
 			int version;
 			Guid.TryParse(args[1], out id);

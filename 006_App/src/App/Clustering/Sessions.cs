@@ -179,18 +179,34 @@ namespace App.Clustering
 	}
 
 	/// <summary>
-	/// The monitor's UDP socket; sends each message to the peer's endpoint.
+	/// The monitor's UDP socket; sends each message to the peer's endpoint: plain, or when Secure
+	/// (useDtls) through the secure datagram connection to it (D.M, made by ConnectionFactory);
+	/// plain datagrams then go unheard (Received is not listened to).
 	/// </summary>
-	public class PeerChannel : Udp.UdpChannel
+	public class PeerChannel : App.Networking.DatagramTransport
 	{
-		public PeerChannel(IPAddress address, int port) : base(CreateBoundSocket(address, port))
+		public readonly bool Secure;
+
+		public PeerChannel(IPAddress address, int port, bool secure = false) : base(CreateBoundSocket(address, port))
 		{
+			Secure = secure;
 		}
 
-		public void SendTo(Message message, IPEndPoint target)
+		public void SendTo(Message message, IPEndPoint target, int maxRetries = 0)
 		{
+			if (Secure)
+			{
+				global::D.M connection = Connect(target, 0) as global::D.M;
+				if (connection != null) connection.A(message, maxRetries);
+				return;
+			}
 			byte[] data = message.H();
 			lock (this) QueueSend(data, target);
+		}
+
+		protected override void OnMessageReceived(IPEndPoint source, byte[] data, int offset, int length, byte flags)
+		{
+			if (Secure) base.OnMessageReceived(source, data, offset, length, flags);
 		}
 	}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 
 using Platform.Services;
@@ -160,10 +161,53 @@ namespace App.Tunnels
 namespace D
 {
 	/// <summary>
-	/// The security context handed to a certificate check; the plain datagram layer has none.
+	/// The secure datagram connection (002 Connection) to a peer monitor, handed to the
+	/// certificate check: the cluster certificate on both sides, the peer's checked by Validator
+	/// (the monitor's pin), its messages to Received. What is sent before its handshake is done
+	/// waits for it (up to 64 messages).
 	/// </summary>
-	public class M
+	public class M : App.Networking.Connection
 	{
+		public Func<M, X509Certificate2, X509Chain, bool> Validator;
+		public Action<M, Message> Received;
+		private readonly Queue<Message> waiting = new Queue<Message>();
+
+		public M(App.Networking.DatagramTransport transport, IPEndPoint endpoint, int tag, X509Certificate2 certificate) : base(transport, endpoint, tag)
+		{
+			retransmitEnabled = true;
+			SetCertificates(certificate, certificate);
+		}
+
+		/// <summary>
+		/// Sends the message after those waiting. With maxRetries, the association is dropped as
+		/// stale once that many such sends have had nothing back on it (the peer restarted), and a
+		/// new handshake follows.
+		/// </summary>
+		public void A(Message message, int maxRetries = 0)
+		{
+			// The connection's own lock, which its handshake holds when it calls back.
+			lock (syncRoot)
+			{
+				SendWaiting();
+				if (waiting.Count == 0 && Send(message, true, maxRetries)) return;
+				if (waiting.Count < 64) waiting.Enqueue(message);
+			}
+		}
+
+		private void SendWaiting()
+		{
+			lock (syncRoot)
+				while (waiting.Count > 0 && Send(waiting.Peek())) waiting.Dequeue();
+		}
+
+		protected override void OnContextChanged(bool notify) => SendWaiting();
+
+		protected override bool ValidateRemoteCertificate(X509Certificate2 certificate, X509Chain chain, bool isServer) => Validator != null && Validator(this, certificate, chain);
+
+		protected override void OnMessageReceived(Message packet, bool isServer)
+		{
+			if (Received != null) Received(this, packet);
+		}
 	}
 
 	public static class y
