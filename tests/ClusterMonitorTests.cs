@@ -69,7 +69,7 @@ namespace Tests
 			}
 		}
 
-		private static void WaitFor(Func<bool> condition, string what)
+		internal static void WaitFor(Func<bool> condition, string what)
 		{
 			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(100);
 			Assert.True(condition(), what);

@@ -201,6 +201,7 @@ namespace App.Clustering
 				foreach (Socket listener in listeners) listener.Dispose();
 				listeners.Clear();
 				foreach (TcpSession session in sessions.ToList()) session.Close();
+				foreach (TunnelRecord record in tunnels.Values) StopTunnel(record);
 				if (channel != null) channel.Dispose();
 				dispatcher = we;
 			}
@@ -559,8 +560,9 @@ namespace App.Clustering
 				catch (Exception) { return; }
 				Udp.DisposableResource connection = new Udp.DisposableResource(socket, null, Guid.NewGuid());
 				TcpSession session = new TcpSession(connection);
-				connection.A(new ProtocolHost.jw((packet, host) => Post(() => HandleSessionMessage(session, packet))));
-				connection.A(new ProtocolHost.jy(host => Post(() => HandleSessionClosed(session))));
+				// A tunnel's channel (opened with "channel") gets its session's messages itself.
+				connection.A(new ProtocolHost.jw((packet, host) => { if (session.Channel != null) session.Channel.Receive(packet); else Post(() => HandleSessionMessage(session, packet)); }));
+				connection.A(new ProtocolHost.jy(host => { if (session.Channel != null) session.Channel.C(); Post(() => HandleSessionClosed(session)); }));
 				lock (syncLock)
 				{
 					if (!running) { connection.C(); return; }
@@ -793,6 +795,10 @@ namespace App.Clustering
 						break;
 					case "status": request.A(0, StatusReply()); break;
 					case "relay": HandleClientRelay(request); break;
+					case "set-tunnel":
+					case "get-tunnels":
+					case "get-tunnel-status":
+					case "channel": HandleTunnelRequest(request, false); break;
 					default: HandleAdminCommand(request); break;
 				}
 			}

@@ -95,6 +95,8 @@ namespace App.Clustering
 						PeerLost(from);
 					}
 					break;
+				case "set-tunnel":
+				case "get-tunnel-status": HandleTunnelRequest(from.Session.Incoming(message), true); break;
 				case "log":
 					if (args.Count >= 3) LogWarning(6085, "[{0} on {1}] {2}", new object[] { args[0], from.Name, args[2] });
 					break;

@@ -121,6 +121,11 @@ namespace App.Clustering
 	{
 		public readonly Udp.DisposableResource Connection;
 
+		/// <summary>
+		/// The tunnel channel this connection carries, once opened.
+		/// </summary>
+		public volatile global::B.ChannelLink Channel;
+
 		public TcpSession(Udp.DisposableResource connection)
 		{
 			Connection = connection;

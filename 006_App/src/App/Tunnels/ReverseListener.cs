@@ -156,7 +156,7 @@ using System.Threading.Tasks;
                     }
                     catch (System.Exception ex)
                     {
-                        if (App.Clustering.SocketHelper.bcc != null) App.Clustering.SocketHelper.bcc.Invoke(ex);
+                        if (SocketHelper.bcc != null) SocketHelper.bcc.Invoke(ex);
                     }
                 }
                 // Cleared while bxw is still held, so a later Resume can start a fresh loop.
@@ -316,7 +316,7 @@ using System.Threading.Tasks;
                 }
                 catch (System.Exception ex)
                 {
-                    if (App.Clustering.SocketHelper.bcc != null) App.Clustering.SocketHelper.bcc.Invoke(ex);
+                    if (SocketHelper.bcc != null) SocketHelper.bcc.Invoke(ex);
                 }
 
                 return false;
