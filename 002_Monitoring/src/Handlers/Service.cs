@@ -58,7 +58,12 @@ namespace Handlers
 			StartAlerts(Monitoring.HostInfo.GetLocalNodeName().ToUpper());
 			policies.LoadConfiguration();
 			StartDiskWatcher();
+			// The node's health monitor, which the node workers reach on the bus.
+			health = new NodeHealthMonitor((id, level, format, values) => Log(id, level, format, values), alerts);
+			DbusConnection?.RegisterObjectAsync(health).Wait();
 		}
+
+		private NodeHealthMonitor health;
 
 		private App.Net.UdevMonitor disks;
 
@@ -85,6 +90,7 @@ namespace Handlers
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
+			health.Dispose();
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();
