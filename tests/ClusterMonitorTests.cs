@@ -182,7 +182,7 @@ namespace Tests
 				using (ClusterConnection memberB = Member("B", b))
 				using (ClusterConnection memberC = Member("C", c))
 				{
-					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group app on every node");
+					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group test on every node");
 					List<string> responders = new List<string>();
 					CommandMessage ping = new CommandMessage();
 					ping.A("ping");
@@ -190,7 +190,8 @@ namespace Tests
 					relay.TryRegisterCallback((command, response) => { if (!response.IsFinal()) lock (responders) responders.Add(response.d()[1] + "@" + response.d()[2]); });
 					Assert.True(relay.Wait(20000));
 					Assert.Equal(new[] { "A@A", "B@B", "C@C" }, responders.OrderBy(r => r));
-					Assert.Equal(new[] { "done", "A" }, Ask(c, null, "get-info", "x").d());
+					WaitFor(() => Ask(c, null, "members", "app").d()[2].Split(',').Count(member => member.EndsWith("/0")) == 3, "group app on C");
+					Assert.Equal(new[] { "Refresh sent to every member by A" }, Ask(c, null, "refresh").d());
 				}
 
 				// The handshake between D and A fails on both sides, each logging OpenSSL's error.
