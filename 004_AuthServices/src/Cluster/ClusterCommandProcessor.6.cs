@@ -196,10 +196,12 @@ namespace Cluster
         }
 
         /// <summary>
-        /// After the group synchronized: capabilities, and quorum regained.
+        /// After the group synchronized, on the coordinator: capabilities, and quorum regained (the
+        /// members follow its set-capabilities and set-quorum).
         /// </summary>
         private void V()
         {
+            if (!isLeader) return;
             try
             {
                 UpdateCapabilities();
