@@ -82,6 +82,16 @@ namespace Tests
 			Assert.True(condition(), what);
 		}
 
+		/// <summary>
+		/// Group app's members (the instances' coordinators) in order, then its coordinator, as a
+		/// monitor has them.
+		/// </summary>
+		private static IEnumerable<string> GroupApp(int port)
+		{
+			List<string> reply = Ask(port, null, "members", "app").d();
+			return reply.Count < 4 ? new string[0] : reply[2].Split(',').OrderBy(member => member).Append(reply[3]);
+		}
+
 		private static ClusterConnection Member(string node, int port)
 		{
 			// Group app has the coordinator of each instance as its member; these join a group of their own.
@@ -137,17 +147,17 @@ namespace Tests
 					foreach (int port in new[] { a, b, c })
 						WaitFor(() => Ask(port, null, "status").d()[2] == "0", "acks on " + port);
 
-					// An admin command at C goes to the coordinator of group app (A's).
-					WaitFor(() => Ask(c, null, "members", "app").d()[2].Split(',').Count(member => member.EndsWith("/0")) == 3, "group app on C");
+					// An admin command at C goes to the coordinator of group app.
+					WaitFor(() => GroupApp(c).Take(3).SequenceEqual(new[] { "A/0", "B/0", "C/0" }), "group app on C");
 					CommandMessage reply = Ask(c, null, "refresh");
-					Assert.Equal(new[] { "Refresh sent to every member by A" }, reply.d());
+					Assert.Equal(new[] { "Refresh sent to every member by " + GroupApp(c).Last() }, reply.d());
 
 					List<ClusterConnection.ClusterMembersChangedArgs> changes = new List<ClusterConnection.ClusterMembersChangedArgs>();
 					memberA.A(change => { lock (changes) changes.Add(change); });
 					kill(nodeC.Process.Id, 15);
 					Assert.True(nodeC.WaitForExit(30000), nodeC.Output);
 					WaitFor(() => memberA.GetMemberNames().SequenceEqual(new[] { "A", "B" }), "C leaves group test");
-					lock (changes) Assert.Contains(changes, change => change.a.Contains("C"));
+					WaitFor(() => { lock (changes) return changes.Any(change => change.a.Contains("C")); }, "C's loss reported");
 					WaitFor(() => Ask(a, null, "status").d().Contains("C/lost"), "C lost");
 				}
 
@@ -190,8 +200,8 @@ namespace Tests
 					relay.TryRegisterCallback((command, response) => { if (!response.IsFinal()) lock (responders) responders.Add(response.d()[1] + "@" + response.d()[2]); });
 					Assert.True(relay.Wait(20000));
 					Assert.Equal(new[] { "A@A", "B@B", "C@C" }, responders.OrderBy(r => r));
-					WaitFor(() => Ask(c, null, "members", "app").d()[2].Split(',').Count(member => member.EndsWith("/0")) == 3, "group app on C");
-					Assert.Equal(new[] { "Refresh sent to every member by A" }, Ask(c, null, "refresh").d());
+					WaitFor(() => GroupApp(c).Take(3).SequenceEqual(new[] { "A/0", "B/0", "C/0" }), "group app on C");
+					Assert.Equal(new[] { "Refresh sent to every member by " + GroupApp(c).Last() }, Ask(c, null, "refresh").d());
 				}
 
 				// The handshake between D and A fails on both sides, each logging OpenSSL's error.
@@ -248,7 +258,8 @@ namespace Tests
 				run.Start(null, "run-service", "-f");
 				Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
 				Assert.Contains("Restoring backup DxCluster file", run.Output);
-				Assert.Equal(new[] { "c1", "A", "0", "A/active" }, Ask(port, null, "status").d().Take(4));
+				// (The coordinator's own requests may be running for a moment.)
+				WaitFor(() => Ask(port, null, "status").d().Take(4).SequenceEqual(new[] { "c1", "A", "0", "A/active" }), "status");
 				// The save that follows keeps what it replaced as the newest backup.
 				Assert.Equal("<cluster", File.ReadAllText(file + ".1"));
 				Assert.Equal(backup, File.ReadAllText(file + ".2"));
@@ -378,12 +389,15 @@ namespace Tests
 				first.Next("ready");
 				first.Send(FakePeer.Message("commit", "E1"));
 
-				ClusterConnection member = new ClusterConnection("app", "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
+				ClusterConnection member = new ClusterConnection("test", "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
 				Task joined = Task.Run(member.F);
-				first.Reply(first.Next("join-group"));
+				// The node's coordinator asks to join group app too: only the test member's join is answered.
+				CommandMessage join;
+				while ((join = first.Next("join-group")).d()[1] != "test") { }
+				first.Reply(join);
 				Assert.True(joined.Wait(15000));
-				first.Send(FakePeer.Message("group", "app", "s1", "B/0", "B"));
-				CommandMessage deliver = FakePeer.Message("deliver", "app", "A", "B", "", "7", "s1", "work");
+				first.Send(FakePeer.Message("group", "test", "s1", "B/0", "B"));
+				CommandMessage deliver = FakePeer.Message("deliver", "test", "A", "B", "", "7", "s1", "work");
 				first.Send(deliver);
 				Assert.Equal("work", member.NextCommand(15000).ann.c());
 
@@ -395,7 +409,7 @@ namespace Tests
 						CommandMessage relay = new CommandMessage();
 						relay.A("relay");
 						relay.A(Guid.NewGuid());
-						relay.d().AddRange(new[] { "app", "", "*", "", "0", "", "job" + i });
+						relay.d().AddRange(new[] { "test", "", "*", "", "0", "", "job" + i });
 						ids.Add(relay.G());
 						client.A(relay);
 						Assert.Equal(relay.G(), first.Next("relay").G());

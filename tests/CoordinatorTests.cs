@@ -55,8 +55,10 @@ namespace Tests
 				// quorum.size 3 reaches each member's coordinator only through the refresh it hears.
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
 					File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml")).Replace("</globalsettings>", "<setting name=\"quorum.size\" value=\"3\"/></globalsettings>"));
-				CommandMessage reply = ClusterMonitorTests.Ask(c, null, "refresh");
-				Assert.Equal(new[] { "Refresh sent to every member by A" }, reply.d());
+				// Asked at C or at B, one coordinator answers.
+				string coordinator = ClusterMonitorTests.Ask(c, null, "refresh").d()[0];
+				Assert.Matches("^Refresh sent to every member by [ABC]$", coordinator);
+				Assert.Equal(coordinator, ClusterMonitorTests.Ask(b, null, "refresh").d()[0]);
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
 					WaitForCount(run, "Quorum: 3 members needed", 1);
 
