@@ -82,9 +82,20 @@ namespace Tests
 			Assert.True(condition(), what);
 		}
 
+		/// <summary>
+		/// Group app's members (the instances' coordinators) in order, then its coordinator, as a
+		/// monitor has them.
+		/// </summary>
+		private static IEnumerable<string> GroupApp(int port)
+		{
+			List<string> reply = Ask(port, null, "members", "app").d();
+			return reply.Count < 4 ? new string[0] : reply[2].Split(',').OrderBy(member => member).Append(reply[3]);
+		}
+
 		private static ClusterConnection Member(string node, int port)
 		{
-			ClusterConnection member = new ClusterConnection("app", node) { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
+			// Group app has the coordinator of each instance as its member; these join a group of their own.
+			ClusterConnection member = new ClusterConnection("test", node) { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
 			member.aij = connection =>
 			{
 				ClusterCommand command;
@@ -121,7 +132,7 @@ namespace Tests
 				using (ClusterConnection memberB = Member("B", b))
 				using (ClusterConnection memberC = Member("C", c))
 				{
-					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group app on every node");
+					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group test on every node");
 					Assert.Equal("A", memberC.GetCoordinator());
 
 					List<string> responders = new List<string>();
@@ -136,16 +147,17 @@ namespace Tests
 					foreach (int port in new[] { a, b, c })
 						WaitFor(() => Ask(port, null, "status").d()[2] == "0", "acks on " + port);
 
-					// An admin command at C goes to the coordinator of group app (A's member).
-					CommandMessage reply = Ask(c, null, "get-info", "x");
-					Assert.Equal(new[] { "done", "A" }, reply.d());
+					// An admin command at C goes to the coordinator of group app.
+					WaitFor(() => GroupApp(c).Take(3).SequenceEqual(new[] { "A/0", "B/0", "C/0" }), "group app on C");
+					CommandMessage reply = Ask(c, null, "refresh");
+					Assert.Equal(new[] { "Refresh sent to every member by " + GroupApp(c).Last() }, reply.d());
 
 					List<ClusterConnection.ClusterMembersChangedArgs> changes = new List<ClusterConnection.ClusterMembersChangedArgs>();
 					memberA.A(change => { lock (changes) changes.Add(change); });
 					kill(nodeC.Process.Id, 15);
 					Assert.True(nodeC.WaitForExit(30000), nodeC.Output);
-					WaitFor(() => memberA.GetMemberNames().SequenceEqual(new[] { "A", "B" }), "C leaves group app");
-					lock (changes) Assert.Contains(changes, change => change.a.Contains("C"));
+					WaitFor(() => memberA.GetMemberNames().SequenceEqual(new[] { "A", "B" }), "C leaves group test");
+					WaitFor(() => { lock (changes) return changes.Any(change => change.a.Contains("C")); }, "C's loss reported");
 					WaitFor(() => Ask(a, null, "status").d().Contains("C/lost"), "C lost");
 				}
 
@@ -180,7 +192,7 @@ namespace Tests
 				using (ClusterConnection memberB = Member("B", b))
 				using (ClusterConnection memberC = Member("C", c))
 				{
-					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group app on every node");
+					WaitFor(() => memberB.GetMemberNames().Count == 3 && memberC.GetMemberNames().Count == 3, "group test on every node");
 					List<string> responders = new List<string>();
 					CommandMessage ping = new CommandMessage();
 					ping.A("ping");
@@ -188,7 +200,8 @@ namespace Tests
 					relay.TryRegisterCallback((command, response) => { if (!response.IsFinal()) lock (responders) responders.Add(response.d()[1] + "@" + response.d()[2]); });
 					Assert.True(relay.Wait(20000));
 					Assert.Equal(new[] { "A@A", "B@B", "C@C" }, responders.OrderBy(r => r));
-					Assert.Equal(new[] { "done", "A" }, Ask(c, null, "get-info", "x").d());
+					WaitFor(() => GroupApp(c).Take(3).SequenceEqual(new[] { "A/0", "B/0", "C/0" }), "group app on C");
+					Assert.Equal(new[] { "Refresh sent to every member by " + GroupApp(c).Last() }, Ask(c, null, "refresh").d());
 				}
 
 				// The handshake between D and A fails on both sides, each logging OpenSSL's error.
@@ -245,7 +258,8 @@ namespace Tests
 				run.Start(null, "run-service", "-f");
 				Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
 				Assert.Contains("Restoring backup DxCluster file", run.Output);
-				Assert.Equal(new[] { "c1", "A", "0", "A/active" }, Ask(port, null, "status").d().Take(4));
+				// (The coordinator's own requests may be running for a moment.)
+				WaitFor(() => Ask(port, null, "status").d().Take(4).SequenceEqual(new[] { "c1", "A", "0", "A/active" }), "status");
 				// The save that follows keeps what it replaced as the newest backup.
 				Assert.Equal("<cluster", File.ReadAllText(file + ".1"));
 				Assert.Equal(backup, File.ReadAllText(file + ".2"));
@@ -375,12 +389,15 @@ namespace Tests
 				first.Next("ready");
 				first.Send(FakePeer.Message("commit", "E1"));
 
-				ClusterConnection member = new ClusterConnection("app", "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
+				ClusterConnection member = new ClusterConnection("test", "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, port) };
 				Task joined = Task.Run(member.F);
-				first.Reply(first.Next("join-group"));
+				// The node's coordinator asks to join group app too: only the test member's join is answered.
+				CommandMessage join;
+				while ((join = first.Next("join-group")).d()[1] != "test") { }
+				first.Reply(join);
 				Assert.True(joined.Wait(15000));
-				first.Send(FakePeer.Message("group", "app", "s1", "B/0", "B"));
-				CommandMessage deliver = FakePeer.Message("deliver", "app", "A", "B", "", "7", "s1", "work");
+				first.Send(FakePeer.Message("group", "test", "s1", "B/0", "B"));
+				CommandMessage deliver = FakePeer.Message("deliver", "test", "A", "B", "", "7", "s1", "work");
 				first.Send(deliver);
 				Assert.Equal("work", member.NextCommand(15000).ann.c());
 
@@ -392,7 +409,7 @@ namespace Tests
 						CommandMessage relay = new CommandMessage();
 						relay.A("relay");
 						relay.A(Guid.NewGuid());
-						relay.d().AddRange(new[] { "app", "", "*", "", "0", "", "job" + i });
+						relay.d().AddRange(new[] { "test", "", "*", "", "0", "", "job" + i });
 						ids.Add(relay.G());
 						client.A(relay);
 						Assert.Equal(relay.G(), first.Next("relay").G());
