@@ -260,9 +260,11 @@ namespace Tests
 				Assert.Contains("Restoring backup DxCluster file", run.Output);
 				// (The coordinator's own requests may be running for a moment.)
 				WaitFor(() => Ask(port, null, "status").d().Take(4).SequenceEqual(new[] { "c1", "A", "0", "A/active" }), "status");
-				// The save that follows keeps what it replaced as the newest backup.
-				Assert.Equal("<cluster", File.ReadAllText(file + ".1"));
-				Assert.Equal(backup, File.ReadAllText(file + ".2"));
+				// The save that follows keeps what it replaced as the newest backup (later saves push both on).
+				List<string> backups = Enumerable.Range(1, 10).Select(i => file + "." + i).Where(File.Exists).Select(File.ReadAllText).ToList();
+				int bad = backups.IndexOf("<cluster");
+				Assert.True(bad >= 0 && bad + 1 < backups.Count, string.Join("\n", backups));
+				Assert.Equal(backup, backups[bad + 1]);
 				Assert.Contains("version=\"5\"", File.ReadAllText(file));
 			}
 		}
