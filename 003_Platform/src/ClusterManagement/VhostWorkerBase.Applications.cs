@@ -130,6 +130,35 @@ namespace D
 			Completed("Stop");
 		}
 
+		/// <summary>
+		/// Rehost ("V1\NAME" "V2\NAME"): the application stops where it ran, its element moves to
+		/// the other vhost, and it starts on that vhost's node.
+		/// </summary>
+		[Command("rehost")]
+		internal void RehostCommand(IList<string> args)
+		{
+			A(args, 2);
+			if (!Policy.ArgumentParser.A(args[0], out string from, out string name) || !Policy.ArgumentParser.A(args[1], out string to, out _))
+				throw new CommandException("Invalid application identifier");
+			Select(new[] { from, name });
+			Stop();
+			if (l() != 0)
+				return;
+			using (var file = new ConfigFile(bhd, false, 30000))
+			{
+				var doc = new XmlDocument();
+				file.A(doc);
+				XmlElement element = Element(Vhost(doc), true);
+				C(to);
+				XmlElement vhost = Vhost(doc);
+				vhost.AppendChild(Element(vhost, false) ?? element);
+				A(doc, null, vhost);
+				A(file, doc, true);
+			}
+			Start();
+			Completed("Rehost");
+		}
+
 		private void Select(IList<string> args)
 		{
 			A(args, 2);

@@ -132,7 +132,10 @@ namespace D
 					{
 						foreach (MethodInfo method in worker.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
 							foreach (CommandAttribute attribute in method.GetCustomAttributes<CommandAttribute>())
+							{
 								found.TryAdd(attribute.Name, kind);
+								if (kind.bjc) found.TryAdd(attribute.Name + "-" + kind.Element, kind);
+							}
 					}
 				}
 				commandKinds = found;

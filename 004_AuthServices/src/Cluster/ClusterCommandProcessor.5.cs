@@ -316,8 +316,7 @@ namespace Cluster
         /// </summary>
         internal bool TryAcquireLocks(params Condition[] locks)
         {
-            Dispatcher dispatcher = commandDispatcher;
-            return dispatcher == null || dispatcher.TryAcquire(locks);
+            return (commandDispatcher == null || commandDispatcher.TryAcquire(locks)) && (memberDispatcher == null || memberDispatcher.TryAcquire(locks));
         }
 
         /// <summary>

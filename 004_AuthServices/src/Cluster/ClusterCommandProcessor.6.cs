@@ -52,6 +52,7 @@ namespace Cluster
             {
                 localNode.Name = nodeName;
                 if (commandDispatcher == null) commandDispatcher = new Dispatcher(null, LogException);
+                if (memberDispatcher == null) memberDispatcher = new Dispatcher(null, LogException);
                 if (clusterMonitor == null)
                 {
                     clusterMonitor = new ProcessDispatcher();
@@ -376,10 +377,16 @@ namespace Cluster
             if (pump != null) pump.A(nodeCallback, 0);
         }
 
+        /// <summary>
+        /// The member commands' queue: this node's own locks, apart from those the coordinator's
+        /// requests hold while they wait for the members' replies.
+        /// </summary>
+        private Dispatcher memberDispatcher;
+
         internal void KeepLocks(IEnumerable<Condition> locks)
         {
-            Dispatcher dispatcher = commandDispatcher;
-            if (dispatcher != null) dispatcher.Keep(locks);
+            foreach (Dispatcher dispatcher in new[] { commandDispatcher, memberDispatcher })
+                if (dispatcher != null) dispatcher.Keep(locks);
         }
 
         /// <summary>
@@ -519,6 +526,7 @@ namespace Cluster
                 dispatcher.Enqueue(command, group, (c, state, d) => handler((CommandGroup)state));
                 return;
             }
+            dispatcher = memberDispatcher ?? dispatcher;
             switch (name)
             {
                 case "refresh":

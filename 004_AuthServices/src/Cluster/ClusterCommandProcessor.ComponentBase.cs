@@ -128,6 +128,8 @@ namespace Cluster
 
             protected void Notify(CommandGroup group) => Coordinator.StartRequest(group);
 
+            protected void StartRequest(CommandGroup group) => Coordinator.StartRequest(group);
+
             protected Job CreateNode(CommandMessage message, bool sent, IEnumerable<string> targets)
             {
                 Job job = Coordinator.CreateCommand(message, sent, targets);
@@ -144,6 +146,34 @@ namespace Cluster
             protected static IEnumerable<Job> ExpandNodesWith(Job job, IEnumerable<Job> children, CommandHook hook) => RunCommandHookChain(job, children, hook);
 
             protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
+
+            // The application plugins' (DockerPlugin) names for the coordinator's members.
+            protected static void InitializeRegistry() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ComponentBase).TypeHandle);
+            protected string[] Aliases;
+            protected new ProcessDispatcher NodeName() => Coordinator.activeSession;
+            protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
+            protected List<PluginManifest> GetNodeManifests(RequestContext context) => Coordinator.GetNodeManifests(context);
+            protected List<PluginManifest> QueryVhosts(RequestContext context) => Coordinator.GetReachableNodes(context);
+            protected List<PluginManifest> QueryVhostsFor(CommandGroup group, ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost) => Coordinator.ResolveTargetNodes(group, manager, vhost);
+            protected void SetVersion(IEnumerable<PluginManifest> nodes, Version version, string message) => Coordinator.CheckVersionCompatibility(nodes, version, message);
+            protected void ScheduleVhostCommand(string path, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager) => Coordinator.CheckAccess(path, group, flags, manager);
+            protected void ScheduleCommand(string path, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager) => Coordinator.CheckAccess(path, command, context, flags, manager);
+            protected void ScheduleMessage(AuthenticatorEntry item, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, group, flags, manager, parent);
+            protected void ScheduleOperation(AuthenticatorEntry item, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, null) { User = context }), flags, manager, parent);
+            protected void SendMessage(CommandGroup group, string vhostName, string key) { group.Name = vhostName; group.Key = key; }
+            protected Condition GetValue(string vhostName, bool exclusive, bool children) => Coordinator.GetVhostLockKey(vhostName, exclusive, children);
+            protected CommandMessage TryAcquireLockSet(IEnumerable<string> updates) => BuildUpdateMessage(updates);
+            protected void SendResult(CommandGroup group, PluginInfo info, bool force) => Coordinator.ExecuteAction(group, info, force);
+            protected void Apply(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name) => Coordinator.AddApplicationToVhost(manager, vhost, kind, name);
+            protected void ApplyRequest(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name, string excluded) => Coordinator.CheckApplicationConflicts(manager, vhost, kind, name, excluded);
+            protected void Update(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, ClusterManagement.ClusterManager.Resource resource) => Coordinator.NotifyVhostApplications(manager, vhost, resource);
+            protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
+            protected CommandJob CreateTask(CommandMessage message, int sequence, List<PluginManifest> targets, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, targets, null);
+            protected CommandJob CreateTaskFromRequest(CommandMessage message, int sequence, RequestContext context) => Coordinator.CreateRequest(message, sequence, context);
+            protected void Assign(ClusterCommand requester, CommandMessage message, List<PluginManifest> targets, int sequence) => Coordinator.SendSubcommand(requester, message, targets.Select(node => node.Name).ToArray(), sequence);
+            protected void Delete(CommandJob job) { if (job.Start(null)) Coordinator.SendRequest(job); }
+            protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+            protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
         }
     }
 }

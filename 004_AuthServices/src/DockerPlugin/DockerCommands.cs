@@ -509,8 +509,8 @@ namespace DockerPlugin
             ClusterCommand r = p.Connection;
             CommandJob s = null;
 
-            // Notify runs before the try, so a failure there skips the cleanup in the catch.
-            Notify(p);
+            // The request starts before the try, so a failure there skips the cleanup in the catch.
+            StartRequest(p);
 
             try
             {

@@ -128,7 +128,7 @@ namespace DockerPlugin
                 if (!Invoke(p, new object[] { LockKeys.A(v, true), LockKeys.F }))
                     return;
 
-                Notify(p);
+                StartRequest(p);
 
                 List<PluginManifest> x = QueryVhosts(p.Context);
                 ClusterManager y = GetAccessChecker();

@@ -14,6 +14,8 @@ namespace Policy
             return i > 0 && instance.Length > 0;
         }
 
+        public static bool TrySplitIdentifier(string text, out string vhost, out string application) => A(text, out vhost, out application);
+
         /// <summary>A port from 1 to 65535.</summary>
         public static bool A(string text, out int port) => int.TryParse(text, out port) && IsValidPort(port);
 
