@@ -1174,10 +1174,9 @@ namespace Cluster
                 }
 
                 if (!IsClusterAvailable(out reason)) return new ItemWrapper(SourceKind.Denied, reason);
-                // A node that is not strict, or that lists this vhost among its required items, is
-                // denied.
+                // A strict node, or one that lists this vhost among its required items, is denied.
                 if (node != null && (
-                        !node.IsStrict ||
+                        node.IsStrict ||
                         vhost != null && node.RequiredItems.Contains(((ClusterManager.Item)vhost).GetName())))
                 {
                     return new ItemWrapper(SourceKind.Denied, "hosting conditions not met");

@@ -46,6 +46,10 @@ namespace Cluster
 				hookJobs=new List<Job>();
 			}
 			Job job=CreateCommandFromRequest(group);
+			// The nodes' update-vhost only orders the members they have: the new ones come with
+			// add-node, and the update after it puts them in order.
+			job.Message.SetName("add-node");
+			job.Message.GetArguments()[1]=context.NodeName;
 			job.ChildSelector=new Job.ChildSelectorFunc(context.ExpandNodeList);
 			issuer.AddCommand(job, jobs);
 			jobs=new List<Job> {job};
@@ -535,6 +539,8 @@ namespace Cluster
 			try
 			{
 				CommandMessage request=group.Connection.Message.Clone();
+				// The nodes' request is a command of its own: it must not share the client's id.
+				request.SetId(GuidFormatter.Derive(request.GetId()));
 				request.SetName(GuidFormatter.Format(request.GetCode()));
 				// Strips the 8-character "cluster-" prefix so the nodes receive the plain command
 				// name.

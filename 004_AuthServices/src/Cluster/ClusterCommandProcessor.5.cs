@@ -131,11 +131,20 @@ namespace Cluster
         }
 
         /// <summary>
-        /// update-vhost with a member list: the jobs that add the members.
+        /// update-vhost with a member list: the jobs that add the new members; a list of the
+        /// members there are is their new order (the priority list), on every node.
         /// </summary>
         private void ApplyVhostMembers(CommandGroup group, PluginInfo info, ClusterManager manager)
         {
-            info.OnFinished = RunVhostUpdate;
+            manager.TryGetVirtualHost(info.Name, out ClusterManager.VirtualHost vhost);
+            string members = group.Connection.Message.GetArguments()[1];
+            if (!members.Split(',').All(name => vhost.TryGetMember(name.ToUpper(), out ClusterManager.HostEntry entry)))
+            {
+                info.OnFinished = RunVhostUpdate;
+                return;
+            }
+            ResolvePriorityList(vhost, members, out bool changed);
+            if (!changed) throw new CommandException(0, "Virtual host configuration unchanged");
         }
 
         /// <summary>

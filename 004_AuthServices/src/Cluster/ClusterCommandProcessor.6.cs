@@ -40,6 +40,31 @@ namespace Cluster
             [Command("freeze-node")]
             [Command("unfreeze-node")]
             private void Freeze(CommandGroup group) => Coordinator.DispatchVhostCommand(group);
+
+            [Command("set-vhost-priority")]
+            private void SetPriority(CommandGroup group) => Coordinator.StartVhostUpdate(group);
+
+            [Command("start-node")]
+            private void StartNode(CommandGroup group) => Coordinator.RunVhostCommand(group, 2, Coordinator.RunStartCommand);
+
+            [Command("stop-node")]
+            private void StopNode(CommandGroup group) => Coordinator.RunVhostCommand(group, 1, Coordinator.RunStopCommand);
+
+            [Command("remove-node")]
+            private void RemoveNode(CommandGroup group) => Coordinator.RunVhostCommand(group, 2, Coordinator.RunNodeAdd);
+
+            [Command("vhost-start-node")]
+            [Command("vhost-stop-node")]
+            private void Relocate(CommandGroup group) => Coordinator.RunRelocation(group);
+
+            [Command("prepare-node-removal")]
+            private void PrepareRemoval(CommandGroup group) => Coordinator.PrepareNodeRemoval(group);
+
+            [Command("get-license")]
+            private void License(CommandGroup group) => Coordinator.ReportLicense(group);
+
+            [Command("get-state")]
+            private void State(CommandGroup group) => Coordinator.ReportState(group);
         }
 
         /// <summary>
@@ -51,7 +76,7 @@ namespace Cluster
             lock (syncLock)
             {
                 localNode.Name = nodeName;
-                if (commandDispatcher == null) commandDispatcher = new Dispatcher(null, LogException);
+                if (commandDispatcher == null) commandDispatcher = new Dispatcher(RunQueued, LogException);
                 if (clusterMonitor == null)
                 {
                     clusterMonitor = new ProcessDispatcher();
@@ -113,6 +138,11 @@ namespace Cluster
                 isReady = leader && isGroupSynchronized;
             }
             if (leader) LogMessage("This node is the coordinator of group {0}", client.A());
+            // The coordinator holds the witnesses; it looks at quorum and at the vhosts' placement.
+            A("witnesses", (object)null);
+            if (!leader || activeSession == null) return;
+            activeSession.A(statusCallback, 0);
+            RequestReevaluation();
         }
 
         /// <summary>
@@ -145,6 +175,8 @@ namespace Cluster
                 if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
                 isReady = isLeader;
             }
+            // A member lost or back: its vhosts fail over, or back.
+            if (isLeader) RequestReevaluation();
         }
 
         /// <summary>
@@ -220,7 +252,9 @@ namespace Cluster
                 }
                 isReady = isLeader;
             }
-            if (regained) SetQuorum(true);
+            if (!regained) return;
+            SetQuorum(true);
+            RequestReevaluation();
         }
 
         /// <summary>
@@ -244,7 +278,8 @@ namespace Cluster
 
         /// <summary>
         /// The witnesses of the configuration (the witnesses element, else the witness.path
-        /// setting); quorum is looked at again when their state changes.
+        /// setting), held by the group's coordinator; quorum is looked at again when their state
+        /// changes.
         /// </summary>
         private void UpdateWitnesses(ClusterManager manager)
         {
@@ -259,7 +294,7 @@ namespace Cluster
             WitnessSet witnesses;
             lock (syncLock)
             {
-                if (shares.Count == 0)
+                if (shares.Count == 0 || !isLeader)
                 {
                     if (storage != null) storage.Dispose();
                     storage = null;
@@ -278,7 +313,7 @@ namespace Cluster
     
         private void OnWitnessChanged(Witness sender, ConnectionPhase state, string message)
         {
-            LogMessage("Witness: {0} {1}", state, message);
+            LogMessage("Witness: {0}", message);
             if (activeSession != null) activeSession.A(statusCallback, 0);
         }
 
@@ -327,26 +362,22 @@ namespace Cluster
         }
 
         /// <summary>
-        /// On the coordinator: the vhosts whose placement was asked for (RefreshVhost) start on
-        /// their best host if they are down, or move where the allocator puts them.
+        /// On the coordinator: the placement of the vhosts is looked at (PlanPlacements), as the
+        /// queued commands are about to leave the configuration; each vhost to move, start or
+        /// stop gets its relocation command.
         /// </summary>
         private void A(object state)
         {
-            HashSet<string> requested;
             lock (syncLock)
             {
                 if (!isLeader || !isReady) return;
-                requested = new HashSet<string>(knownVhosts);
-                knownVhosts.Clear();
             }
             try
             {
                 ClusterManager config = GetClusterManager();
+                lock (syncLock) ForwardToQueuedCommands(config, null);
                 RequestContext context = new RequestContext(this, null, this, nodeName) { Description = "placement", InitiatedBy = "system" };
-                ClusterSnapshot snapshot = BuildSnapshot(context, config);
-                HashSet<string> forced = new HashSet<string>(requested.Where(name => config.TryGetVirtualHost(name, out ClusterManager.VirtualHost vhost) && vhost.GetCurrentHost() == null && vhost.GetState() != EventKind.Disabled));
-                ComputePlacements(snapshot, forced);
-                foreach (KeyValuePair<string, string> move in snapshot.Moves.Where(move => requested.Contains(move.Key)))
+                foreach (KeyValuePair<string, string> move in PlanPlacements(context, config).Moves)
                 {
                     if (!config.TryGetVirtualHost(move.Key, out ClusterManager.VirtualHost vhost)) continue;
                     ClusterManager.HostEntry target = null;
@@ -361,13 +392,27 @@ namespace Cluster
         }
 
         /// <summary>
+        /// Where the vhosts go: each running vhost stays, or moves to the first node of its
+        /// priority list that can take it when its own cannot (failover), or when it has
+        /// autofailback and a node before its own can take it (failback); the ALLOC sizes of the
+        /// nodes and applications go through the PlacementSolver. A frozen or disabled vhost is
+        /// left where it is; a stopped one stays stopped.
+        /// </summary>
+        internal ClusterSnapshot PlanPlacements(RequestContext context, ClusterManager config)
+        {
+            ClusterSnapshot snapshot = BuildSnapshot(context, config);
+            HashSet<string> failback = new HashSet<string>(snapshot.Vhosts.Where(pair => pair.Value.CurrentNode != null && pair.Value.Candidates.Count > 0 && pair.Value.Candidates[0] != pair.Value.CurrentNode
+                && config.TryGetVirtualHost(pair.Key, out ClusterManager.VirtualHost vhost) && vhost.Name).Select(pair => pair.Key));
+            ComputePlacements(snapshot, failback);
+            return snapshot;
+        }
+
+        /// <summary>
         /// The vhost's placement is to be looked at again.
         /// </summary>
         private void RefreshVhost(string name)
         {
-            if (string.IsNullOrEmpty(name)) return;
-            lock (syncLock) knownVhosts.Add(name.ToUpper());
-            RequestReevaluation();
+            if (!string.IsNullOrEmpty(name)) RequestReevaluation();
         }
 
         private void RequestReevaluation()
@@ -507,16 +552,10 @@ namespace Cluster
             if (dispatcher == null) throw new CancelledException();
             if (delivery == null || delivery.Destination == ".COORD")
             {
-                ComponentBase.CommandHandler handler;
                 CommandModule.CommandInfo info;
-                if ((info = ComponentBase.FindCommand(name)) != null) handler = ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info);
-                else if ((info = CommandModule.FindClientCommand(name)) != null)
-                {
-                    dispatcher.Enqueue(command, group, (c, state, d) => RunClientCommand(info, c, context, name));
-                    return;
-                }
+                if (ComponentBase.FindCommand(name) == null && (info = CommandModule.FindClientCommand(name)) != null) dispatcher.Enqueue(command, group, (c, state, d) => RunClientCommand(info, c, context, name));
+                else if (ComponentBase.FindCommand(name) != null || name.StartsWith("cluster-")) dispatcher.Enqueue(command, group, null);
                 else throw new CommandException("Unknown command: {0}", name);
-                dispatcher.Enqueue(command, group, (c, state, d) => handler((CommandGroup)state));
                 return;
             }
             switch (name)
@@ -541,6 +580,11 @@ namespace Cluster
                     lock (syncLock) capabilities = granted;
                     command.SendResponse(0);
                     return;
+                case "get-license":
+                    Monitoring.LicenseAttribute licence = CoordinatorHost.FindLicence();
+                    if (licence == null) command.SendResponse(2, "No licence");
+                    else command.SendResponse(0, licence.Product, licence.Licensee ?? "", "valid");
+                    return;
                 case "set-memberstate":
                     lock (syncLock)
                     {
@@ -564,6 +608,19 @@ namespace Cluster
             else throw new CommandException("Unknown command: {0}", name);
         }
 
+        /// <summary>
+        /// A coordinator command from the queue (a client's, or one the coordinator made, such as
+        /// PrepareNodeRemoval's): the component's [Command] method of its name; a cluster- command
+        /// that none has is the node status report.
+        /// </summary>
+        private void RunQueued(ClusterCommand command, object state, Dispatcher dispatcher)
+        {
+            CommandModule.CommandInfo info = ComponentBase.FindCommand(command.Message.GetName());
+            if (info != null) ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info)((CommandGroup)state);
+            else if (command.Message.GetName().StartsWith("cluster-")) ReportNodeStatus((CommandGroup)state);
+            else throw new CommandException("Unknown command: {0}", command.Message.GetName());
+        }
+
         private void RunClientCommand(CommandModule.CommandInfo info, ClusterCommand command, RequestContext context, string name)
         {
             CommandModule module = agents.Resolve(info.OwnerType);
@@ -583,10 +640,17 @@ namespace Cluster
         }
 
         /// <summary>
-        /// add-vhost: the request on every node, which needs the right to configure vhosts.
+        /// add-vhost: the request on every node, which needs the right to configure vhosts; its
+        /// nodes must be members of the cluster.
         /// </summary>
         private void AddVhost(CommandGroup group)
         {
+            List<string> args = group.Connection.Message.GetArguments();
+            ClusterMembers cluster = GetCurrentResult();
+            foreach (ClusterManager.HostEntry entry in args.Count > 2 ? ClusterManager.HostEntry.ParseList(args[2]) : new List<ClusterManager.HostEntry>())
+            {
+                if (entry.GetKind() == ClusterManager.ObjectKind.Node && !cluster.Members.Any(member => member.Name.Equals(entry.GetName(), StringComparison.OrdinalIgnoreCase))) throw new CommandException("Unknown member server: {0}", entry.GetName());
+            }
             PluginInfo info = new PluginInfo();
             info.IsBuiltIn = true;
             info.Formats = new[] { Tuple.Create("vhosts", AccessFlags.Configure) };

@@ -144,6 +144,8 @@ namespace Cluster
             protected static IEnumerable<Job> ExpandNodesWith(Job job, IEnumerable<Job> children, CommandHook hook) => RunCommandHookChain(job, children, hook);
 
             protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
+
+            protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
         }
     }
 }

@@ -134,13 +134,18 @@ namespace Cluster
         /// when the program carries an enterprise licence (a Monitoring.LicenseAttribute on its
         /// assembly) that has not expired. Nothing here makes one, so every feature is refused.
         /// </summary>
-        public bool HasReader(string name)
+        public bool HasReader(string name) => FindLicence() != null;
+
+        /// <summary>
+        /// The licence the program carries, as each node reports it (get-license); null: none.
+        /// </summary>
+        internal static Monitoring.LicenseAttribute FindLicence()
         {
             foreach (Monitoring.LicenseAttribute licence in typeof(CoordinatorHost).Assembly.GetCustomAttributes<Monitoring.LicenseAttribute>())
             {
-                if (licence.IsEnterprise && !licence.IsEvaluation && (licence.ExpiryDate == DateTime.MinValue || licence.ExpiryDate >= DateTime.Today)) return true;
+                if (licence.IsEnterprise && !licence.IsEvaluation && (licence.ExpiryDate == DateTime.MinValue || licence.ExpiryDate >= DateTime.Today)) return licence;
             }
-            return false;
+            return null;
         }
 
         /// <summary>
@@ -206,7 +211,8 @@ namespace Cluster
             host.Processor.GetConfig().A((alert, raised) =>
             {
                 log(1005, raised && alert.Severity > 0 ? Severity.Warning : Severity.Information, "Alert {0} {1}: {2}", new object[] { alert.Type, alert.Id, alert.Message });
-                if (raised) raise(alert);
+                // The alert is this node's: its alert actions take it as raised here.
+                if (raised) raise(new AlertMessage(host.NodeName, alert.Type, alert.Id, alert.Severity, alert.Message));
             });
             new Thread(host.Join) { IsBackground = true, Name = "coordinator join" }.Start();
             return host;

@@ -12,6 +12,7 @@ namespace ClusterManagement
     {
         public Dictionary<string, string> bom => NameMappings;
         public static UnitState C(string elementName) => GetKindByCode(elementName);
+        public static string GetStatusName(EventKind state) => FormatStatus(state);
         public bool a(string path, CommandContext context, AccessFlags requested) => HasPathPermissions(path, context, requested);
         public bool A(AuthenticatorEntry entry, CommandContext context, AccessFlags requested) => HasPermissions(entry, context, requested);
         public HostEntry a(VirtualHost vhost, HostEntry from) => ResolveLink(vhost, from);
@@ -81,7 +82,7 @@ namespace ClusterManagement
         public partial class ResourceFilter
         {
             public string GetCategory() => Type();
-            public string GetKey() => Counter();
+            public string GetKey() => PerfName();
             public Dictionary<string, string> GetSettings() => Attributes();
             public string GetValue() => Attributes().TryGetValue("threshold", out string threshold) ? threshold : null;
             public string GetTarget() => ObjectName();

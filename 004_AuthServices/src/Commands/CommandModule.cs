@@ -396,9 +396,10 @@ namespace Commands {
   public static IEnumerable<TResult> CollectHook<TResult, THook>(THook hook, Func<Type, CommandModule> resolve, params object[] args) {
    List<TResult> results = new List<TResult>();
    HookInfo[][] table;
-   // Unlike FireHook, an unregistered enum type throws here instead of yielding nothing.
-   if (!hooks.TryGetValue(typeof(THook),out table)) throw new Exception(string.Format("Unrecognized hook enumeration type {0}", typeof(THook)));
-   HookInfo[] entries = table[(int)(object)hook];
+   int id = (int)(object)hook;
+   // As with FireHook, an unknown enum type, or an id past the table's end, yields nothing.
+   if (!hooks.TryGetValue(typeof(THook),out table) || !(table.Length > id)) return results;
+   HookInfo[] entries = table[id];
    if (entries != null && entries.Length != 0) {
     foreach(var entry in entries) {
      CommandModule module = resolve(entry.OwnerType);
