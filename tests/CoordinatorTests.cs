@@ -19,11 +19,11 @@ namespace Tests
 		[DllImport("libc.so.6")]
 		private static extern int kill(int pid, int signal);
 
-		private static ProgramRun Node(string name, int port, string vhosts = "", string settings = "")
+		internal static ProgramRun Node(string name, int port, string vhosts = "", string settings = "", string more = "")
 		{
 			ProgramRun run = new ProgramRun("useDbus", "false", "useDtls", "false", "nodeName", name, "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1", "logAddress", "127.0.0.1:9");
 			Directory.CreateDirectory(Path.Combine(run.Folder, "config"));
-			File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), "<rss version=\"2.0\"><globalsettings><setting name=\"diskwatcher.enable\" value=\"false\"/>" + settings + "</globalsettings><vhosts>" + vhosts + "</vhosts></rss>");
+			File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), "<rss version=\"2.0\"><globalsettings><setting name=\"diskwatcher.enable\" value=\"false\"/>" + settings + "</globalsettings><vhosts>" + vhosts + "</vhosts>" + more + "</rss>");
 			run.Start(null, "run-service", "-f");
 			Assert.True(run.WaitForOutput("Joined group app of the cluster monitor as " + name), run.Output);
 			return run;

@@ -304,6 +304,8 @@ namespace Cluster
                 {
                     storage = new WitnessSet(OnWitnessChanged, OnWitnessLog);
                     storage.SetId(clusterId);
+                    // Quorum waits for the witnesses.
+                    hasDeferredSync = false;
                 }
                 witnesses = storage;
             }

@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Xml;
+using Cluster;
+using ClusterManagement;
+using Policy;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// The coordinator's jobs from the program's start (instances on 127.0.0.1, commands as an admin
+	/// client sends them), and its placement rules on configurations fed directly.
+	/// </summary>
+	public class CoordinatorJobTests
+	{
+		[DllImport("libc.so.6")]
+		private static extern int kill(int pid, int signal);
+
+		private static string Vhost(string name, string nodes, string more = "") =>
+			"<vhost name='" + name + "' type='' priority='0' " + more + "><vip></vip><nodes>" + string.Concat(nodes.Split(',').Select(node => "<node name='" + node.Split(':')[0] + "' status='" + (node.Contains(':') ? node.Split(':')[1] : "") + "'/>")) + "</nodes></vhost>";
+
+		/// <summary>
+		/// The vhost's nodes as the instance's DxVhost.xml has them: "A:Active,B:".
+		/// </summary>
+		private static string Nodes(ProgramRun run, string vhost)
+		{
+			XmlDocument document = new XmlDocument();
+			document.Load(Path.Combine(run.Folder, "config", "DxVhost.xml"));
+			return string.Join(",", document.SelectNodes("//vhost[@name='" + vhost + "']/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name") + ":" + node.GetAttribute("status")));
+		}
+
+		private static void Agree(string vhost, string nodes, params ProgramRun[] runs) =>
+			ClusterMonitorTests.WaitFor(() => runs.All(run => Nodes(run, vhost) == nodes), vhost + " " + nodes + ": " + string.Join(" | ", runs.Select(run => Nodes(run, vhost))));
+
+		private static CommandMessage Ask(int port, int status, string name, params string[] args)
+		{
+			CommandMessage reply = ClusterMonitorTests.Ask(port, null, name, args);
+			Assert.True(status == reply.D(), name + ": " + string.Join(" ", reply.d()));
+			return reply;
+		}
+
+		private static ProgramRun[] Start3(int[] ports, string vhosts, string more = "")
+		{
+			ProgramRun[] runs = new ProgramRun[3];
+			for (int i = 0; i < 3; i++) runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], vhosts, more: more);
+			Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[1], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+			Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+			foreach (ProgramRun run in runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
+			return runs;
+		}
+
+		[Fact]
+		public void VhostCommandsRunOnTheirNodesReportsGatherEveryMemberAndANodeIsPreparedForRemoval()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			ProgramRun[] runs = Start3(ports, "");
+			try
+			{
+				int b = ports[1];
+				Ask(b, 0, "add-vhost", "V1", "", "A,B");
+				Assert.Equal("Unknown member server: X", Ask(b, 1, "add-vhost", "V2", "", "A,X").d()[0]);
+				Ask(b, 0, "update-vhost", "V1", "A,B,C");
+				Ask(b, 0, "update-vhost", "V1", "C,A,B");
+				Assert.Equal("Vhost member(s) omitted from priority list: B", Ask(b, 1, "update-vhost", "V1", "C,A").d()[0]);
+				Ask(b, 0, "set-vhost-priority", "V1", "5");
+				Ask(b, 0, "start-node", "V1", "B");
+				Agree("V1", "C:,A:,B:Active", runs);
+				Assert.All(runs, run => Assert.Contains("priority=\"5\"", File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
+				Ask(b, 0, "freeze-vhost", "V1");
+				Agree("V1", "C:,A:,B:Frozen", runs);
+				Ask(b, 0, "unfreeze-vhost", "V1");
+				Ask(b, 0, "freeze-node", "B");
+				Agree("V1", "C:,A:,B:Frozen", runs);
+				Ask(b, 0, "unfreeze-node", "B");
+				Agree("V1", "C:,A:,B:Active", runs);
+				string state = Ask(b, 0, "get-state").d()[0];
+				Assert.Contains("<member>A</member><member>B</member><member>C</member>", state);
+				Assert.Contains("<vhost name=\"V1\" state=\"\" node=\"B\" nodestate=\"Active\" />", state);
+				Ask(b, 0, "stop-node", "V1");
+				Agree("V1", "C:,A:,B:", runs);
+
+				XmlDocument licences = new XmlDocument();
+				licences.LoadXml(Ask(b, 0, "get-license").d()[0]);
+				Assert.Equal(new[] { "A false", "B false", "C false" }, licences.SelectNodes("//node").Cast<XmlElement>().Select(node => node.GetAttribute("name") + " " + node.GetAttribute("valid")).OrderBy(text => text));
+				XmlDocument status = new XmlDocument();
+				status.LoadXml(Ask(b, 0, "cluster-get-license").d()[0]);
+				Assert.Equal(new[] { "A 2 No licence", "B 2 No licence", "C 2 No licence" }, status.SelectNodes("//node").Cast<XmlElement>().Select(node => node.GetAttribute("name") + " " + node.GetAttribute("status") + " " + node.GetAttribute("response")).OrderBy(text => text));
+
+				Ask(b, 0, "add-vhost", "V3", "", "C");
+				Assert.Equal("Node(s) prepared for removal", Ask(b, 0, "prepare-node-removal", "C").d()[0]);
+				Agree("V1", "A:,B:", runs);
+				Assert.All(runs, run => Assert.DoesNotContain("V3", File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// B runs V (priority B, C, A; autofailback); B stops: the others raise "Node is
+		/// inaccessible", whose SYSTEM policy's script runs, and V moves to C; B back: V fails back.
+		/// </summary>
+		[Fact]
+		public void AVhostFailsOverToTheNextNodeOfItsPriorityListAndBackAndTheLostNodesAlertRunsItsAction()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			string script = Path.Combine(Path.GetTempPath(), "alert-" + Guid.NewGuid().ToString("N") + ".sh");
+			File.WriteAllText(script, "#!/bin/sh\nexit 7\n");
+			File.SetUnixFileMode(script, (UnixFileMode)0x1ed);
+			ProgramRun[] runs = Start3(ports, Vhost("V", "B,C,A", "autofailback='True'"), "<policies><policy type='SYSTEM' id='B' objectname='B'><action type='script' value='" + script + "'/></policy></policies>");
+			try
+			{
+				Ask(ports[0], 0, "start-node", "V", "B");
+				Agree("V", "B:Active,C:,A:", runs);
+				kill(runs[1].Process.Id, 15);
+				Assert.True(runs[1].WaitForExit(30000), runs[1].Output);
+				Agree("V", "B:,C:Active,A:", runs[0], runs[2]);
+				foreach (ProgramRun run in new[] { runs[0], runs[2] })
+				{
+					Assert.True(run.WaitForOutput("Alert SYSTEM B: Node is inaccessible"), run.Output);
+					Assert.True(run.WaitForOutput("Script \"" + script + "\" for policy B terminated with exit code 7"), run.Output);
+				}
+				Assert.Contains("Coordinator: Moving vhost V to C (placement)", runs[0].Output + runs[2].Output);
+				runs[1].Start(null, "run-service", "-f");
+				Agree("V", "B:Active,C:,A:", runs);
+				Assert.Contains("Coordinator: Moving vhost V to B (placement)", string.Concat(runs.Select(run => run.Output)));
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run.Dispose();
+				File.Delete(script);
+			}
+		}
+
+		/// <summary>
+		/// Two instances of a cluster that are cut off from each other, sharing one witness folder:
+		/// the coordinator's start of a vhost goes ahead only on the one that holds the witness,
+		/// and on the other once the first has stopped.
+		/// </summary>
+		[Fact]
+		public void AVhostStartsOnlyWhereTheWitnessIsHeld()
+		{
+			string share = Path.Combine(Path.GetTempPath(), "witness-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(share);
+			string config = "<setting name='witness.interval' value='1'/>", witnesses = "<witnesses><witness path='" + share + "'/></witnesses>";
+			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort();
+			try
+			{
+				using (ProgramRun nodeA = CoordinatorTests.Node("A", a, Vhost("V", "A,B"), config, witnesses))
+				{
+					Assert.True(nodeA.WaitForOutput("Cluster quorum acquired"), nodeA.Output);
+					using (ProgramRun nodeB = CoordinatorTests.Node("B", b, Vhost("V", "A,B"), config, witnesses))
+					{
+						Assert.True(nodeB.WaitForOutput("Denied: " + share), nodeB.Output);
+						Assert.Equal("Vhost started", Ask(a, 0, "vhost-start-node", "V", "A").d()[0]);
+						Assert.Equal("Target is currently unable to accommodate virtual host: excluded by witness", Ask(b, 1, "vhost-start-node", "V", "B").d()[0]);
+						nodeA.Dispose();
+						Assert.True(nodeB.WaitForOutput("Cluster quorum acquired"), nodeB.Output);
+						Assert.Equal("Vhost started", Ask(b, 0, "vhost-start-node", "V", "B").d()[0]);
+						Assert.Equal("A:,B:Active", Nodes(nodeB, "V"));
+					}
+				}
+			}
+			finally
+			{
+				Directory.Delete(share, true);
+			}
+		}
+
+		/// <summary>
+		/// Members B and C; A is lost. V1 (A, C, B) goes to the first of its list that is left; V2,
+		/// frozen on A, stays; V3 goes back to B (autofailback); V4, stopped, stays stopped; V5's
+		/// service needs 100 MB, which B's ALLOC size (50 MB) has not, so it goes to C.
+		/// </summary>
+		[Fact]
+		public void PlacementFollowsThePriorityListLeavesFrozenAndStoppedVhostsAndSizesNodes()
+		{
+			ClusterManager config = ClusterManager.FromXmlString("<rss version='2.0'><vhosts>" + Vhost("V1", "A:Active,C,B") + Vhost("V2", "A:Frozen,B,C") +
+				Vhost("V3", "B,C:Active", "autofailback='True'") + Vhost("V4", "B,C") + Vhost("V5", "A:Active,B,C").Replace("</vhost>", "<service name='web' status='Active'/></vhost>") +
+				"</vhosts><policies><policy type='ALLOC' id='n' counter='alloc-node-memory' objectname='B' threshold='50'/>" +
+				"<policy type='ALLOC' id='s' counter='alloc-service-memory' objectname='web' vhost='V5' threshold='100'/></policies></rss>");
+			CoordinatorHost host = new CoordinatorHost((id, severity, format, args) => { });
+			ClusterCommandProcessor coordinator = host.Processor = new ClusterCommandProcessor(host, "B");
+			try
+			{
+				ClusterConnection.ClusterMembersChangedArgs members = new ClusterConnection.ClusterMembersChangedArgs { ajt = true };
+				members.A.AddRange(new[] { "B", "C" });
+				typeof(ClusterCommandProcessor).GetMethod("A", BindingFlags.NonPublic | BindingFlags.Instance, new[] { typeof(ClusterConnection.ClusterMembersChangedArgs) }).Invoke(coordinator, new object[] { members });
+				typeof(ClusterCommandProcessor).GetField("hasDeferredSync", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(coordinator, true);
+				ClusterSnapshot snapshot = coordinator.PlanPlacements(new RequestContext(coordinator, null, coordinator, "B"), config);
+				Assert.Equal(new[] { "V1 C", "V3 B", "V5 C" }, snapshot.Moves.Select(move => move.Key + " " + move.Value).OrderBy(move => move));
+			}
+			finally
+			{
+				host.Stop();
+			}
+		}
+	}
+}
