@@ -149,12 +149,15 @@ namespace Tests
 			Directory.CreateDirectory(share);
 			string config = "<setting name='witness.interval' value='1'/>", witnesses = "<witnesses><witness path='" + share + "'/></witnesses>";
 			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort();
+			// Two coordinators of one cluster (its id names the witness file) that do not see each other.
+			string id = Guid.NewGuid().ToString();
 			try
 			{
-				using (ProgramRun nodeA = CoordinatorTests.Node("A", a, Vhost("V", "A,B"), config, witnesses))
+				using (ProgramRun nodeA = CoordinatorTests.Node("A", a, Vhost("V", "A,B"), config, witnesses, id))
 				{
 					Assert.True(nodeA.WaitForOutput("Cluster quorum acquired"), nodeA.Output);
-					using (ProgramRun nodeB = CoordinatorTests.Node("B", b, Vhost("V", "A,B"), config, witnesses))
+				Assert.True(File.Exists(Path.Combine(share, id + ".txt")), nodeA.Output);
+					using (ProgramRun nodeB = CoordinatorTests.Node("B", b, Vhost("V", "A,B"), config, witnesses, id))
 					{
 						Assert.True(nodeB.WaitForOutput("Denied: " + share), nodeB.Output);
 						Assert.Equal("Vhost started", Ask(a, 0, "vhost-start-node", "V", "A").d()[0]);

@@ -300,10 +300,18 @@ namespace Cluster
                     storage = null;
                     return;
                 }
+                // The witness file is named by the cluster's id (the monitor's, known before the
+                // group syncs): another id needs another set.
+                Guid id = connection.GetMembers().Id;
+                if (storage != null && storage.GetId() != id)
+                {
+                    storage.Dispose();
+                    storage = null;
+                }
                 if (storage == null)
                 {
                     storage = new WitnessSet(OnWitnessChanged, OnWitnessLog);
-                    storage.SetId(clusterId);
+                    storage.SetId(id);
                     // Quorum waits for the witnesses.
                     hasDeferredSync = false;
                 }

@@ -56,7 +56,7 @@ namespace Cluster
 		private readonly Queue<ClusterCommand> received = new Queue<ClusterCommand>();
 		private ChangeCallback changeHandlers;
 		private List<string> members = new List<string>();
-		private string coordinator, syncId;
+		private string coordinator, syncId, clusterGuid;
 		private bool joined;
 
 		public ClusterConnection(string group, string node)
@@ -246,7 +246,7 @@ namespace Cluster
 		}
 
 		/// <summary>
-		/// [group, sync id, name/state,..., coordinator] from the monitor.
+		/// [group, sync id, name/state,..., coordinator, cluster id] from the monitor.
 		/// </summary>
 		private void ApplyMembers(List<string> args)
 		{
@@ -263,6 +263,7 @@ namespace Cluster
 				members = change.A.ToList();
 				coordinator = args[3];
 				syncId = args[1];
+				if (args.Count > 4) clusterGuid = args[4];
 			}
 			change.ajs = change.A.Contains(node);
 			ChangeCallback handlers = changeHandlers;
@@ -558,7 +559,7 @@ namespace Cluster
 		/// </summary>
 		public ClusterMembers GetMembers()
 		{
-			lock (syncRoot) return new ClusterMembers(syncId, members, coordinator);
+			lock (syncRoot) return new ClusterMembers(clusterGuid, members, coordinator);
 		}
 
 		public ClusterMembers P() => GetMembers();
@@ -604,7 +605,7 @@ namespace Cluster
 	}
 
 	/// <summary>
-	/// The group's members: its sync id (as Id), the members and its coordinator; ale is the
+	/// The group's members: the cluster's id (as Id), the members and its coordinator; ale is the
 	/// catalogue of the settings the cluster keeps for every node, Settings their values.
 	/// </summary>
 	public class ClusterMembers
@@ -622,9 +623,9 @@ namespace Cluster
 		public string Coordinator;
 		public Dictionary<string, string> Settings = new Dictionary<string, string>();
 
-		public ClusterMembers(string syncId, IEnumerable<string> names, string coordinator)
+		public ClusterMembers(string clusterId, IEnumerable<string> names, string coordinator)
 		{
-			Guid.TryParse(syncId, out Id);
+			Guid.TryParse(clusterId, out Id);
 			Nodes = names.ToList();
 			Members = Nodes.Select(name => new Member { Name = name }).ToList();
 			Coordinator = coordinator;

@@ -165,7 +165,7 @@ namespace App.Clustering
 
 		private static string CoordinatorOf(GroupState group) => group.Members.Values.Where(m => m.IsCoordinator).Select(m => m.Name).FirstOrDefault() ?? "";
 
-		private string[] GroupReply(GroupState group) => new[] { group.Name, group.NewSyncId ?? "", MemberList(group), CoordinatorOf(group) };
+		private string[] GroupReply(GroupState group) => new[] { group.Name, group.NewSyncId ?? "", MemberList(group), CoordinatorOf(group), clusterId.ToString() };
 
 		/// <summary>
 		/// The coordinator's view of each group: the nodes that are up and have a member, in the
