@@ -113,8 +113,8 @@ namespace Tests
 				try
 				{
 					open.Reset();
-					File.WriteAllText("/sys/block/" + Path.GetFileName(first.Device) + "/uevent", "change");
-					Assert.True(SpinWait.SpinUntil(() => seen(SysPath(first), 2), 10000));
+					// (A change merged into a batch still being handed out is asked for again.)
+					Assert.True(SpinWait.SpinUntil(() => { File.WriteAllText("/sys/block/" + Path.GetFileName(first.Device) + "/uevent", "change"); return SpinWait.SpinUntil(() => seen(SysPath(first), 2), 2000); }, 10000));
 					string gone;
 					using (LoopDisk disk = new LoopDisk(512, fresh: true))
 						gone = SysPath(disk);
