@@ -167,13 +167,13 @@ namespace Cluster
             protected void Apply(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name) => Coordinator.AddApplicationToVhost(manager, vhost, kind, name);
             protected void ApplyRequest(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name, string excluded) => Coordinator.CheckApplicationConflicts(manager, vhost, kind, name, excluded);
             protected void Update(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, ClusterManagement.ClusterManager.Resource resource) => Coordinator.NotifyVhostApplications(manager, vhost, resource);
-            protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
             protected CommandJob CreateTask(CommandMessage message, int sequence, List<PluginManifest> targets, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, targets, null);
             protected CommandJob CreateTaskFromRequest(CommandMessage message, int sequence, RequestContext context) => Coordinator.CreateRequest(message, sequence, context);
             protected void Assign(ClusterCommand requester, CommandMessage message, List<PluginManifest> targets, int sequence) => Coordinator.SendSubcommand(requester, message, targets.Select(node => node.Name).ToArray(), sequence);
             protected void Delete(CommandJob job) { if (job.Start(null)) Coordinator.SendRequest(job); }
             protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
             protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+            protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
         }
     }
 }
