@@ -4,6 +4,7 @@ using Cluster.Clients;
 using ClusterManagement;
 using System.Collections.Generic;
 using System.Threading;
+using TunnelRoute = Cluster.Clients.HostListener;
 
 namespace AuthServices {
 	internal static class TunnelExtensions {

@@ -61,6 +61,8 @@ namespace Cluster
                 nodesByName[nodeName] = localNode;
             }
             LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
+            ExtensionLoader.Default = this;
+            agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
             activeSession.A(statusCallback, pollIntervalMs);
         }
 

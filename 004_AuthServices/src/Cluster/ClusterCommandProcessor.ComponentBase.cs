@@ -144,6 +144,41 @@ namespace Cluster
             protected static IEnumerable<Job> ExpandNodesWith(Job job, IEnumerable<Job> children, CommandHook hook) => RunCommandHookChain(job, children, hook);
 
             protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
+
+            // TunnelManager's names: node lists, version and access checks, the alert sink, and
+            // requests to this node's cluster monitor (Accept sends, Submit waits for the reply).
+            protected List<PluginManifest> RequireAnonymous(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
+
+            protected void SetVersion(IEnumerable<PluginManifest> nodes, Version version, string message) => Coordinator.CheckVersionCompatibility(nodes, version, message);
+
+            protected void ScheduleVhostCommand(string path, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager) => Coordinator.CheckAccess(path, group, flags, manager);
+
+            protected void ScheduleMessage(AuthenticatorEntry entry, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(entry, group, flags, manager, parent);
+
+            protected new string NodeName() => base.NodeName;
+
+            protected new string HookTypes() => Coordinator.GetSessionId();
+
+            protected new ClusterConfig AllTypes() => Coordinator.GetConfig();
+
+            protected new bool AliasTypes() => !string.IsNullOrEmpty(Coordinator.sessionName);
+
+            protected void Accept(ClusterCommand command) => Coordinator.connection.Send(command);
+
+            protected void Submit(ClusterCommand command, int timeout) => command.Wait(timeout);
+
+            protected void SubmitAll(List<ClusterCommand> commands, int timeout) => commands.ForEach(command => command.Wait(timeout));
+
+            protected void Execute(ClusterCommand command, CommandMessage message, bool wait)
+            {
+                if (message == null) Accept(command);
+                else Coordinator.connection.Send(new ClusterCommand(message)).TryRegisterCallback((request, reply) => command.a(reply));
+                if (wait) command.Wait(-1);
+            }
+
+            protected void EnqueueWithLocks(ClusterCommand command, Dispatcher.DispatchCallback callback, Condition[] locks) => Coordinator.commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, Coordinator.nodeName)), callback, locks);
         }
     }
 }

@@ -513,6 +513,8 @@ namespace Cluster
             }
 
             agents.Dispatch<ActionKind>(ActionKind.D, Array.Empty<object>());
+            // The coordinator brings its monitor's tunnels in line with the configuration.
+            if (isLeader && connection.C()) agents.Dispatch<ActionKind>(ActionKind.MonitorStarted, Array.Empty<object>());
 
             // Exceptions from Failed subscribers are logged so they cannot abort synchronisation
             // handling.

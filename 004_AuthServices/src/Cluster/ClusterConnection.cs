@@ -462,6 +462,13 @@ namespace Cluster
 		public void Send(CommandJob job)
 		{
 			Guid id = job.GetMessage().G();
+			// ".CM" is this node's cluster monitor itself: the request goes to it, not to members.
+			if (job.Targets.Count == 1 && job.Targets[0] == ".CM")
+			{
+				ClusterCommand request = Send(new ClusterCommand(job.GetMessage()));
+				if (!request.TryRegisterCallback((r, reply) => { if (reply.IsFinal()) job.Receive(".CM", reply); })) job.Receive(".CM", request.ant);
+				return;
+			}
 			lock (jobs) jobs[id] = job;
 			ClusterCommand relay = Relay(string.Join(",", job.Targets), job.GetMessage(), "m");
 			if (!relay.TryRegisterCallback((r, reply) => OnJobReply(job, reply))) OnJobReply(job, relay.ant);
@@ -671,6 +678,10 @@ namespace Cluster
 			}
 			foreach (AlertMessage alert in list) if (alertHandlers != null) alertHandlers(alert, false);
 		}
+
+		public void Raise(AlertMessage alert, object owner) => Post(alert, owner);
+
+		public void Reset(object owner) => Clear(owner);
 
 		public IEnumerable<AlertMessage> GetAlerts()
 		{

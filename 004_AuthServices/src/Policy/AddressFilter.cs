@@ -12,6 +12,12 @@ namespace Policy
 
         public string Key => aft;
 
+        public string Name => aft;
+
+        public static bool TryParse(XmlElement source, out AddressFilter filter) => A(source, out filter);
+
+        public void WriteTo(XmlWriter writer) => A(writer);
+
         public static bool A(XmlElement source, out AddressFilter filter)
         {
             string name = source.GetAttribute("name");

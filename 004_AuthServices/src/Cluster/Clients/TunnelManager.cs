@@ -19,6 +19,7 @@ using Item = ClusterManagement.ClusterManager.Item;
 using VirtualHost = ClusterManagement.ClusterManager.VirtualHost;
 using ObjectKind = ClusterManagement.ClusterManager.ObjectKind;
 using HostEntry = ClusterManagement.ClusterManager.HostEntry;
+using TunnelCommand = Cluster.Clients.TunnelDefinition;
 
 namespace Cluster.Clients
 {
@@ -2470,7 +2471,7 @@ namespace Cluster.Clients
 					{
 						VirtualHost listenerVhost;
 
-						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetKind() == EventKind.Static)
+						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetState() == EventKind.Static)
 							destinations.Add(listenerVhost.GetOwner().GetNodeName());
 
 						break;

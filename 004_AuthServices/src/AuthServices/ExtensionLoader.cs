@@ -1,0 +1,15 @@
+using Cluster;
+
+namespace AuthServices
+{
+    /// <summary>
+    /// The coordinator of this process, as the components reach it without a reference: the
+    /// node's service flags (ServiceFlags.Tunnel when "TUN" is licensed) are set on it.
+    /// </summary>
+    internal static partial class ExtensionLoader
+    {
+        internal static ClusterCommandProcessor Default;
+
+        public static void SetEnabled(ServiceFlags flag, bool enabled) => Default?.SetFlag(flag, enabled);
+    }
+}
