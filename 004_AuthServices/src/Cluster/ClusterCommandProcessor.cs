@@ -484,8 +484,10 @@ namespace Cluster
                 }
             }
 
+            bool joined;
             lock (syncLock)
             {
+                joined = !isGroupSynchronized;
                 if (connection.C())
                 {
                     isGroupSynchronized = true;
@@ -513,8 +515,8 @@ namespace Cluster
             }
 
             agents.Dispatch<ActionKind>(ActionKind.D, Array.Empty<object>());
-            // The coordinator brings its monitor's tunnels in line with the configuration.
-            if (isLeader && connection.C()) agents.Dispatch<ActionKind>(ActionKind.MonitorStarted, Array.Empty<object>());
+            // Joined its monitor (started or restarted), the coordinator brings the monitor's tunnels in line with the configuration.
+            if (joined && isLeader && connection.C()) agents.Dispatch<ActionKind>(ActionKind.MonitorStarted, Array.Empty<object>());
 
             // Exceptions from Failed subscribers are logged so they cannot abort synchronisation
             // handling.

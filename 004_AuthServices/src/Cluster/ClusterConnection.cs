@@ -285,6 +285,8 @@ namespace Cluster
 			lock (syncRoot)
 			{
 				joined = false;
+				// The group's coordinator is told again once joined again (the closed handlers drop the role).
+				coordinatorSeen = null;
 				waiting = pending.Values.ToList();
 				pending.Clear();
 			}

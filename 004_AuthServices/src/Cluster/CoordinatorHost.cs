@@ -73,12 +73,13 @@ namespace Cluster
         public IXmlSink CreateXmlSink() => new E.LockedFile(HostUtilities.IniFile, true, 30000);
 
         /// <summary>
-        /// Saves the document; with notify the coordinator reads the changed section again.
+        /// Saves the document; with notify the coordinator reads the changed section again, on
+        /// the pump, once the writer has let the file go (its reader would wait for the lock).
         /// </summary>
         public void WriteDocument(IXmlSink sink, XmlDocument document, string name, bool notify, object state)
         {
             sink.Write(document);
-            if (notify) Processor.GetConfig().Changed(name, state);
+            if (notify) pump.A(_ => Processor.GetConfig().Changed(name, state), null);
         }
 
         public ClusterManager GetClusterManager() => ClusterManager.LoadDefault();

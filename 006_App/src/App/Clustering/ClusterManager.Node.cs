@@ -821,6 +821,8 @@ namespace App.Clustering
 						break;
 					case "status": request.A(0, StatusReply()); break;
 					case "relay": HandleClientRelay(request); break;
+					// get-tunnels with no hook is the coordinator's admin command (the configured tunnels).
+					case "get-tunnels" when request.bbp.d().Count == 0: HandleAdminCommand(request); break;
 					case "set-tunnel":
 					case "get-tunnels":
 					case "get-tunnel-status":
