@@ -3,12 +3,18 @@ using Cluster;
 namespace AuthServices
 {
     /// <summary>
-    /// The hooks of this process's coordinator (its HookDispatcher, the last one created).
+    /// The coordinator of this process, as the components reach it without a reference: the
+    /// node's service flags (ServiceFlags.Tunnel when "TUN" is licensed) are set on it.
     /// </summary>
-    internal static class ExtensionLoader
+    internal static partial class ExtensionLoader
     {
-        internal static HookDispatcher Default;
+        internal static ClusterCommandProcessor Default;
 
-        public static HookDispatcher GetDefault() => Default;
+        public static void SetEnabled(ServiceFlags flag, bool enabled) => Default?.SetFlag(flag, enabled);
+
+        // The hooks of this process's coordinator (its HookDispatcher, the last one created).
+        internal static HookDispatcher Hooks;
+
+        public static HookDispatcher GetDefault() => Hooks;
     }
 }

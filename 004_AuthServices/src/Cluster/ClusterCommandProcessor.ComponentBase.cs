@@ -173,6 +173,32 @@ namespace Cluster
             protected void Delete(CommandJob job) { if (job.Start(null)) Coordinator.SendRequest(job); }
             protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
             protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+
+            // TunnelManager's names: node lists, version and access checks, the alert sink, and
+            // requests to this node's cluster monitor (Accept sends, Submit waits for the reply).
+            protected List<PluginManifest> RequireAnonymous(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected new string HookTypes() => Coordinator.GetSessionId();
+
+            protected new ClusterConfig AllTypes() => Coordinator.GetConfig();
+
+            protected new bool AliasTypes() => !string.IsNullOrEmpty(Coordinator.sessionName);
+
+            protected void Accept(ClusterCommand command) => Coordinator.connection.Send(command);
+
+            protected void Submit(ClusterCommand command, int timeout) => command.Wait(timeout);
+
+            protected void SubmitAll(List<ClusterCommand> commands, int timeout) => commands.ForEach(command => command.Wait(timeout));
+
+            protected void Execute(ClusterCommand command, CommandMessage message, bool wait)
+            {
+                if (message == null) Accept(command);
+                else Coordinator.connection.Send(new ClusterCommand(message)).TryRegisterCallback((request, reply) => command.a(reply));
+                if (wait) command.Wait(-1);
+            }
+
+            protected void EnqueueWithLocks(ClusterCommand command, Dispatcher.DispatchCallback callback, Condition[] locks) => Coordinator.commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, Coordinator.nodeName)), callback, locks);
+
             protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
         }
     }

@@ -24,7 +24,7 @@ namespace Cluster
         {
             this.processor = processor;
             this.state = state;
-            ExtensionLoader.Default = this;
+            ExtensionLoader.Hooks = this;
         }
 
         internal IEnumerable<CommandModule> Modules

@@ -19,6 +19,7 @@ using Item = ClusterManagement.ClusterManager.Item;
 using VirtualHost = ClusterManagement.ClusterManager.VirtualHost;
 using ObjectKind = ClusterManagement.ClusterManager.ObjectKind;
 using HostEntry = ClusterManagement.ClusterManager.HostEntry;
+using TunnelCommand = Cluster.Clients.TunnelDefinition;
 
 namespace Cluster.Clients
 {
@@ -1830,9 +1831,9 @@ namespace Cluster.Clients
 		private void RaiseUnhostableAlert()
 		{
 			if(this.unhostableNodes.Count > 0)
-				this.AllTypes().Raise(new AlertMessage(this.NodeName(), "TUNNEL", "NODES", 2, "Node(s) unable to host tunnels: " + string.Join(", ", this.unhostableNodes.Keys)), this.unhostableNodes);
+				this.AllTypes().Raise(new AlertMessage(((CommandModule)this).NodeName(), "TUNNEL", "NODES", 2, "Node(s) unable to host tunnels: " + string.Join(", ", this.unhostableNodes.Keys)), this.unhostableNodes);
 			else
-				this.AllTypes().Raise(new AlertMessage(this.NodeName(), "TUNNEL", "NODES", 0, "Unhostable tunnels resolved"), this.unhostableNodes);
+				this.AllTypes().Raise(new AlertMessage(((CommandModule)this).NodeName(), "TUNNEL", "NODES", 0, "Unhostable tunnels resolved"), this.unhostableNodes);
 		}
 
 		/// <summary>
@@ -2470,7 +2471,7 @@ namespace Cluster.Clients
 					{
 						VirtualHost listenerVhost;
 
-						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetKind() == EventKind.Static)
+						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetState() == EventKind.Static)
 							destinations.Add(listenerVhost.GetOwner().GetNodeName());
 
 						break;
