@@ -78,6 +78,10 @@ namespace c
 		/// </summary>
 		public ServiceStatus GetState() => ActiveState() == "active" ? ServiceStatus.Running : ServiceStatus.Stopped;
 
+		public ServiceStatus GetStatus() => GetState();
+
+		public static bool IsAvailable() => IsSupported();
+
 		/// <summary>
 		/// Whether systemd's manager is on the system bus (it is not in a container, for example).
 		/// </summary>

@@ -22,6 +22,15 @@ namespace AuthServices
         public string ServiceName;
         /// <summary>SQL Server's client encryption mode, the global setting sql.encrypt.</summary>
         public string Encrypt = "off";
+        /// <summary>The SQL Server instance's server (its vhost or node) and instance name; the instance is this host's.</summary>
+        public string Server;
+        public string Instance;
+        /// <summary>A SQL login given with the command; it goes before the credential.</summary>
+        public string UserName;
+        public string Password;
+
+        public string ServerName { get => Server; set => Server = value; }
+        public string InstanceName { get => Instance; set => Instance = value; }
 
         public ConnectionSettings2()
         {
@@ -44,6 +53,14 @@ namespace AuthServices
 
         public ConnectionSettings2(ClusterManager collection) : this(collection == null ? null : new SettingLookup(collection.Settings.TryGetValue))
         {
+        }
+
+        public ConnectionSettings2(ClusterManager collection, ClusterManager.ServiceInstance instance) : this(collection)
+        {
+            Server = instance.GetServerName();
+            Instance = instance.GetName();
+            Port = instance.GetPort();
+            Credential = instance.PreStopScript;
         }
 
         public ConnectionSettings2(ClusterManager collection, ClusterManager.PgsqlReplication incident) : this(collection)

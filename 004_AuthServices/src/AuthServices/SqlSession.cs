@@ -33,10 +33,20 @@ namespace AuthServices
         /// </summary>
         public void Open(Handlers.AvailabilityGroupConfig group) => Connect(settings);
 
+        public void Open(ConnectionSettings2 settings) => Connect(settings);
+
+        public void Setup(ConnectionSettings2 settings) => Connect(settings);
+
+        /// <summary>
+        /// Port 0: the port this host's SQL Server listens on (MSSQL_TCP_PORT, as SQL Server on
+        /// Linux reads it), else its default.
+        /// </summary>
         public void Connect(ConnectionSettings2 settings)
         {
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.DataSource = settings.Port != 0 ? settings.Host + "," + settings.Port : settings.Host;
+            int port = settings.Port;
+            if (port == 0 && !int.TryParse(Environment.GetEnvironmentVariable("MSSQL_TCP_PORT"), out port)) port = 0;
+            builder.DataSource = port != 0 ? settings.Host + "," + port : settings.Host;
             builder.ConnectTimeout = settings.TimeoutSeconds;
             switch (settings.Encrypt.ToLowerInvariant())
             {
@@ -44,7 +54,12 @@ namespace AuthServices
                 case "strict": builder.Encrypt = SqlConnectionEncryptOption.Strict; break;
                 default: builder.Encrypt = SqlConnectionEncryptOption.Optional; break;
             }
-            if (settings.Credential != null && settings.Credential.Mode == ListenMode.Enabled)
+            if (!string.IsNullOrEmpty(settings.UserName))
+            {
+                builder.UserID = settings.UserName;
+                builder.Password = settings.Password ?? "";
+            }
+            else if (settings.Credential != null && settings.Credential.Mode == ListenMode.Enabled)
             {
                 string password = settings.Credential.Values[1];
                 try

@@ -17,7 +17,7 @@ namespace Cluster
         /// in; the helpers below reach the coordinator's own members under the names the
         /// components use.
         /// </summary>
-        internal abstract class ComponentBase : CommandModule
+        internal abstract partial class ComponentBase : CommandModule
         {
             [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
             public new class CommandAttribute : Attribute

@@ -22,7 +22,7 @@ namespace ClusterManagement
 		public enum Slot { Slot0, Slot1, Slot2, Slot3, Slot4, Slot5, Slot6, Slot7, Slot8, Slot9, Slot10, Slot11, Slot12, Slot13 }
 
 		/// <summary>A vhost node is a plain node (Partial) or another vhost (Complete).</summary>
-		public enum ObjectKind { Partial = 0, a = 0, Node = 0, Complete = 1, B = 1, Subgroup = 1, VirtualHost = 1, Vhost = 1, Group = 1 }
+		public enum ObjectKind { Partial = 0, a = 0, Node = 0, Simple = 0, Host = 0, Complete = 1, B = 1, Subgroup = 1, VirtualHost = 1, Vhost = 1, Group = 1 }
 
 		public enum AuthenticatorKind { None, Basic, Full }
 

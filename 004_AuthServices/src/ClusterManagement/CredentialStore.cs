@@ -35,6 +35,12 @@ namespace C
 
         public string B() => akm == ListenMode.Disabled ? akn[0] : akn[1];
 
+        public string GetUserName() => a();
+
+        public string GetPassword() => B();
+
+        public static CredentialRecord Create(string name, string login, string password) => new CredentialRecord(name, ListenMode.Enabled, new[] { login, password });
+
         public bool A(CredentialRecord other) => other != null && akm == other.akm && string.Join("\n", akn) == string.Join("\n", other.akn);
 
         /// <summary>Writes a stored credential; its secrets are blank unless privileges hold B.</summary>

@@ -13,9 +13,11 @@ using Cluster;
 using Cluster.Clients;
 using ClusterManagement;
 using Commands;
-using Credentials;
+using CredentialRecord = C.CredentialRecord;
 using Hashing;
 using Policy;
+using ComponentBase = Cluster.ClusterCommandProcessor.ComponentBase;
+using ConnectionSettings = AuthServices.ConnectionSettings2;
 
 namespace DockerPlugin
 {

@@ -12,6 +12,8 @@ using C;
 using ClusterManagement;
 using Commands;
 using Policy;
+using ConnectionSettings = AuthServices.ConnectionSettings2;
+using TunnelTarget = Cluster.Clients.HostListener;
 
 namespace Cluster.Clients
 {
@@ -383,7 +385,7 @@ namespace Cluster.Clients
                 Dispatch(sqlag, parameters);
                 Notify(parameters);
 
-                if (!sqlag.TryGetBoostedAgByName(name_sqlag, out ClusterManager.BoostedGroup bag))
+                if (!sqlag.TryGetBoostedAgByName(name_sqlag, out ClusterManager.SqlAgConfig bag))
                     throw new CommandException("Unknown  SQLAG {0}. Revert operation aborted.", name_sqlag);
 
                 ScheduleMessage(bag, parameters, AccessFlags.Modify, sqlag, false);
@@ -528,7 +530,7 @@ namespace Cluster.Clients
                 foreach (var kvp in incidentIdForAudit)
                 {
                     TunnelDefinition incident = null;
-                    incident = new TunnelDefinition(kvp.Key, null);
+                    incident = new TunnelDefinition(kvp.Key, (ClusterManager.VirtualHost)null);
                     LogMessage($"Coordinator: Remove-tunnel {incident.Tunnel.Name}");
 
                     try
@@ -603,7 +605,7 @@ namespace Cluster.Clients
 
             ClusterManager rules = GetAccessChecker();
 
-            ClusterManager.BoostedGroup sqlag;
+            ClusterManager.SqlAgConfig sqlag;
             CredentialRecord agrule = rules.GetCredential(name_sqldb, cert_agnt);
 
             if (!rules.TryGetBoostedAgByName(name_sqlag, out sqlag))

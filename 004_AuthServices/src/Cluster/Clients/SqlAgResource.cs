@@ -12,6 +12,8 @@ using ClusterManagement;
 using Commands;
 using Microsoft.Data.SqlClient;
 using Policy;
+using ServiceHandle = c.ServiceManagerConnection;
+using ConnectionSettings = AuthServices.ConnectionSettings2;
 
 namespace Cluster.Clients
 {
@@ -533,7 +535,7 @@ namespace Cluster.Clients
             using (var session = CreateSession(manager))
             {
                 // Connects to this node by its own name, not by the resource argument.
-                session.Open(CreateSettings(manager, NodeName(), instance, 0, credential));
+                session.Open(CreateSettings(manager, ((CommandModule)this).NodeName(), instance, 0, credential));
 
                 using (var sqlCommand = new SqlCommand(query, session))
                 {
@@ -630,7 +632,7 @@ namespace Cluster.Clients
                 string epName = null;
                 byte[] certThumbprint = null;
 
-                session.Open(CreateSettings(manager, NodeName(), instance, 0, credential));
+                session.Open(CreateSettings(manager, ((CommandModule)this).NodeName(), instance, 0, credential));
 
                 using (var sqlCommand = new SqlCommand(sql, session))
                 {

@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using System.Linq;
+using AuthServices;
+using ClusterManagement;
+using Commands;
+using Policy;
+
+namespace Cluster
+{
+    public sealed partial class ClusterCommandProcessor
+    {
+        /// <summary>
+        /// The helpers the SQL Server components (SqlAgCommands, SqlAgResource, SqlInstanceHandler)
+        /// call, over the coordinator's own members.
+        /// </summary>
+        internal abstract partial class ComponentBase
+        {
+            /// <summary>The extra commands an application plug-in names (SqlInstanceHandler sets them).</summary>
+            protected string[] supportedCommands;
+
+            /// <summary>The coordinator's pump, on which helper processes report.</summary>
+            internal ProcessDispatcher Pump => Coordinator.activeSession;
+
+            protected void ScheduleCommandFor(C.CredentialRecord credential, CommandGroup group, AccessFlags flags, ClusterManager manager) => Coordinator.CheckPrivilege(credential, group, flags, manager, false);
+
+            /// <summary>Applies the requests still running to the configuration read for this one.</summary>
+            protected void Dispatch(ClusterManager manager, CommandGroup group)
+            {
+                lock (Coordinator.syncLock) Coordinator.ForwardToQueuedCommands(manager, group);
+            }
+
+            /// <summary>The manifest of a member node by its name.</summary>
+            protected bool TryGetVhost(string name, out PluginManifest manifest)
+            {
+                lock (Coordinator.syncLock) return Coordinator.nodesByName.TryGetValue(name, out manifest);
+            }
+
+            protected CommandJob CreateTask(CommandMessage message, int sequence, IEnumerable<PluginManifest> targets, ClusterCommand requester) => CreateTask(message, sequence, targets.ToList(), requester);
+
+            protected void Assign(ClusterCommand requester, CommandMessage message, IEnumerable<PluginManifest> targets, int sequence) => Assign(requester, message, targets.ToList(), sequence);
+
+            internal void NotifyRequest(CommandGroup group) => Notify(group);
+
+            internal CommandMessage BuildUpdate(IEnumerable<string> updates) => TryAcquireLockSet(updates);
+
+            internal void ForwardCommand(ClusterCommand command) => Send(command);
+        }
+    }
+
+    /// <summary>
+    /// A component's own members as it reaches them through a cast, ((ComponentBase)this).Notify(group).
+    /// </summary>
+    internal static class ComponentBaseExtensions
+    {
+        public static void Notify(this ClusterCommandProcessor.ComponentBase component, CommandGroup group) => component.NotifyRequest(group);
+
+        public static CommandMessage TryAcquireLockSet(this ClusterCommandProcessor.ComponentBase component, IEnumerable<string> updates) => component.BuildUpdate(updates);
+
+        public static void Send(this ClusterCommandProcessor.ComponentBase component, ClusterCommand command) => component.ForwardCommand(command);
+    }
+}
