@@ -18,6 +18,27 @@ namespace Cluster
             /// <summary>The extra commands an application plug-in names (SqlInstanceHandler sets them).</summary>
             protected string[] supportedCommands;
 
+            /// <summary>
+            /// Registers the extra commands an application plug-in names (supportedCommands) as
+            /// coordinator commands of its type, run by RunSupportedCommand.
+            /// </summary>
+            protected static void RegisterSupportedCommands(System.Type type, string[] names)
+            {
+                foreach (string name in names ?? new string[0])
+                    TryRegister(name, new CommandInfo(type, typeof(ComponentBase).GetMethod(nameof(RunSupportedCommand), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)));
+            }
+
+            /// <summary>
+            /// Runs such a command as the plug-in's plan for it (CreateResult) says; a plan with no
+            /// jobs of its own sends the request to the nodes.
+            /// </summary>
+            private void RunSupportedCommand(CommandGroup group)
+            {
+                PluginInfo spec = CreateResult(group.Connection.Message, true);
+                if (spec.OnFinished == null) spec.OnFinished = (request, manager, vhost, resource, issuer) => issuer.AddCommand(CreateNodeFromMessage(request), null);
+                SendResult(group, spec, false);
+            }
+
             /// <summary>The coordinator's pump, on which helper processes report.</summary>
             internal ProcessDispatcher Pump => Coordinator.activeSession;
 

@@ -157,6 +157,7 @@ namespace DockerPlugin
 						if (curType == typeof(VirtualHostAppBase)) { break; }
 						curType = curType.BaseType;
 					}
+					RegisterSupportedCommands(t, cs.supportedCommands);
 
 					foreach (var methodHandlerPair in methodsWithHandlerAttribute)
 					{
