@@ -254,7 +254,7 @@ namespace Tests
 		/// <summary>
 		/// The SQL Server stand-in on a free port with the facts given; killed on Dispose.
 		/// </summary>
-		private sealed class SqlServer : IDisposable
+		internal sealed class SqlServer : IDisposable
 		{
 			public readonly string Facts = Path.GetTempFileName();
 			public readonly Process Process;

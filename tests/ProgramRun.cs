@@ -35,6 +35,13 @@ namespace Tests
 			string built = Path.GetDirectoryName(typeof(Handlers.q).Assembly.Location);
 			foreach (string file in Directory.GetFiles(built))
 				File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+			// Libraries with a build per platform (Microsoft.Data.SqlClient's) load from runtimes/.
+			foreach (string file in Directory.GetFiles(Path.Combine(built, "runtimes", "unix"), "*", SearchOption.AllDirectories))
+			{
+				string copy = Path.Combine(Folder, Path.GetRelativePath(built, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(copy));
+				File.Copy(file, copy);
+			}
 			// The cluster monitor's ports: free ones unless the test names them.
 			if (Array.IndexOf(settings, "tcpPort") < 0)
 				settings = settings.Concat(new[] { "tcpPort", ClusterMonitorTests.FreePort().ToString(), "udpPort", "0" }).ToArray();

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using Cluster.Clients;
+using Policy;
+using Xunit;
+using static Tests.ClusterMonitorTests;
+
+namespace Tests
+{
+	/// <summary>
+	/// The SQL Server components against the SQL Server stand-in (stubs/sqlserver): instances of the
+	/// program on loopback whose SQL Server is the stand-in (MSSQL_TCP_PORT, MSSQL_SA_PASSWORD).
+	/// </summary>
+	public class SqlServerTests
+	{
+		private const string Facts = "{\"serverName\": \"A\", \"productVersion\": \"16.0.4135.4\", \"logins\": [{\"name\": \"sa\", \"password\": \"Secret-1\", \"sysadmin\": true}], \"databases\": [{\"name\": \"db1\"}], \"availabilityGroups\": [{\"name\": \"AG1\", \"databases\": [\"db1\"], \"replicas\": [{\"server\": \"A\", \"endpointUrl\": \"TCP://a:5022\", \"role\": \"ROLE\"}, {\"server\": \"B\", \"endpointUrl\": \"TCP://b:5022\"}]}]}";
+
+		/// <summary>
+		/// An instance whose vhost V1 (A, B) is active on A with the SQL instance MSSQLSERVER.
+		/// </summary>
+		private static ProgramRun Instance(string name, int port, HealthMonitorTests.SqlServer server)
+		{
+			ProgramRun run = Settings(name, port, "secret", "useDtls", "false", "logAddress", "127.0.0.1:9");
+			run.Environment["MSSQL_TCP_PORT"] = server.Port.ToString();
+			run.Environment["MSSQL_SA_PASSWORD"] = "Secret-1";
+			Directory.CreateDirectory(Path.Combine(run.Folder, "config"));
+			File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), "<rss version=\"2.0\"><globalsettings><setting name=\"diskwatcher.enable\" value=\"false\"/></globalsettings><vhosts><vhost name=\"V1\" status=\"active\"><nodes><node name=\"A\" status=\"active\"/><node name=\"B\"/></nodes><instance name=\"MSSQLSERVER\" status=\"active\"/></vhost></vhosts></rss>");
+			return run.Start(null, "run-service", "-f");
+		}
+
+		/// <summary>
+		/// From the program's start, through the monitor's admin port: the instance query reports the
+		/// server's version, set-sqlcred's login probe is refused by the server, and boost-sqlag reads
+		/// the group from the primary, opens its SQLAG tunnels (no node may host them: "TUN" is not
+		/// licensed), fails to add the group on the primary and removes the tunnels again; a primary
+		/// that is not the group's primary replica is refused before any tunnel.
+		/// </summary>
+		[Fact]
+		public void FromTheStartTheInstanceIsReportedALoginIsRefusedAndAFailedBoostRemovesItsTunnels()
+		{
+			int a = FreePort(), b = FreePort(), tunnel = FreePort();
+			using (var server = new HealthMonitorTests.SqlServer(Facts.Replace("ROLE", "PRIMARY")))
+			using (ProgramRun nodeA = Instance("A", a, server))
+			using (ProgramRun nodeB = Instance("B", b, server))
+			{
+				Assert.True(nodeA.WaitForOutput("Unhostable tunnels resolved") && nodeB.WaitForOutput("Unhostable tunnels resolved"), nodeA.Output);
+				Assert.Equal("Join successful", Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
+				WaitFor(() => Ask(a, null, "members", "app").d()[2] == "A/0,B/0", "B's coordinator in group app");
+
+				Assert.Contains("<instance name=\"MSSQLSERVER\" data=\"/var/opt/mssql\" version=\"16.0.4135.4\" />", Ask(a, null, "get-sql-instances").d()[0]);
+
+				CommandMessage reply = Ask(a, null, "set-sqlcred", "V1\\MSSQLSERVER", "sa", "wrong");
+				Assert.Equal(1, reply.D());
+				Assert.EndsWith("failed: Login failed for user 'sa'.", reply.d()[0]);
+
+				reply = Ask(a, null, "boost-sqlag", "A", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString());
+				Assert.Equal(new[] { "add-sqlag on primary failed: Unknown command: add-sqlag" }, reply.d());
+				Assert.True(nodeA.WaitForOutput("Coordinator: remove-tunnel SQLAG-AG1-B"), nodeA.Output);
+				Assert.Contains("Coordinator: add-tunnel SQLAG-AG1-A", nodeA.Output);
+				Assert.Contains("Alert TUNNEL NODES: Node(s) unable to host tunnels", nodeA.Output);
+				Assert.DoesNotContain("SQLAG", Ask(a, null, "get-tunnels").d()[0]);
+
+				File.WriteAllText(server.Facts, Facts.Replace("ROLE", "SECONDARY"));
+				Assert.Equal(new[] { "Current [A] is not the primary replica." }, Ask(a, null, "boost-sqlag", "A", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString()).d());
+				Assert.Equal(new[] { "Error: Not supported on LINUX" }, Ask(a, null, "get-sql-paths", "V1\\MSSQLSERVER").d());
+			}
+		}
+
+		/// <summary>
+		/// The instance's version: sqlServerVersion_NAME in the environment first, else the server's
+		/// SERVERPROPERTY('ProductVersion') as sa (with MSSQL_SA_PASSWORD), else the mssql-server
+		/// package, which this machine does not have.
+		/// </summary>
+		[Fact]
+		public void TheVersionComesFromTheEnvironmentThenTheServerThenThePackage()
+		{
+			using (var server = new HealthMonitorTests.SqlServer(Facts.Replace("ROLE", "PRIMARY")))
+			{
+				SqlAgResource resource = new SqlAgResource(null);
+				try
+				{
+					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", server.Port.ToString());
+					Environment.SetEnvironmentVariable("MSSQL_SA_PASSWORD", "Secret-1");
+					Environment.SetEnvironmentVariable("sqlServerVersion_INST2", "15.0.1");
+					Assert.Equal("15.0.1", resource.FindSyncCommand("INST2"));
+					Assert.Equal("16.0.4135.4", resource.FindSyncCommand("MSSQLSERVER"));
+					Environment.SetEnvironmentVariable("MSSQL_SA_PASSWORD", null);
+					Assert.Equal("", resource.FindSyncCommand("MSSQLSERVER"));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", null);
+					Environment.SetEnvironmentVariable("MSSQL_SA_PASSWORD", null);
+					Environment.SetEnvironmentVariable("sqlServerVersion_INST2", null);
+				}
+			}
+		}
+	}
+}
