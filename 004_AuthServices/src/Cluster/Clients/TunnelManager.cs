@@ -847,7 +847,7 @@ namespace Cluster.Clients
 
 		#region Event handler
 
-		[CommandModule.Hook(ActionKind.MembersChanged)]
+		[CommandModule.Hook(ActionKind.b)]
 		void OnMembersChanged(ClusterConnection.ClusterMembersChangedArgs args)
 		{
 			// On disconnect, alerts are reset against the current node map before both maps are
