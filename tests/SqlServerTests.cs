@@ -1,5 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Cluster;
 using Cluster.Clients;
 using Policy;
 using Xunit;
@@ -63,6 +69,58 @@ namespace Tests
 				File.WriteAllText(server.Facts, Facts.Replace("ROLE", "SECONDARY"));
 				Assert.Equal(new[] { "Current [A] is not the primary replica." }, Ask(a, null, "boost-sqlag", "A", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString()).d());
 				Assert.Equal(new[] { "Error: Not supported on LINUX" }, Ask(a, null, "get-sql-paths", "V1\\MSSQLSERVER").d());
+			}
+		}
+
+		/// <summary>
+		/// Behind the "TUN" check (as TunnelTests does once it is granted): a coordinator for node A runs
+		/// here in a group of its own at A's monitor, with B's member answering; boost-sqlag opens the
+		/// replicas' tunnels (their listeners bound), the primary cannot add the group, and the tunnels
+		/// are removed again.
+		/// </summary>
+		[Fact]
+		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenThePrimaryFails()
+		{
+			int a = FreePort(), b = FreePort(), tunnel = FreePort();
+			string group = "sql" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			using (var server = new HealthMonitorTests.SqlServer(Facts.Replace("ROLE", "PRIMARY")))
+			using (ProgramRun nodeA = Instance("A", a, server))
+			using (ProgramRun nodeB = Instance("B", b, server))
+			{
+				Assert.True(nodeA.WaitForOutput("Unhostable tunnels resolved") && nodeB.WaitForOutput("Unhostable tunnels resolved"), nodeA.Output);
+				Assert.Equal("Join successful", Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
+				WaitFor(() => Ask(a, null, "status").d().Contains("B/active"), "B joined");
+
+				StringBuilder log = new StringBuilder();
+				TunnelTests.NodeHost host = new TunnelTests.NodeHost(nodeA.Folder, log);
+				host.Processor = new ClusterCommandProcessor(host, "A") { ClientPort = a };
+				ClusterConnection connection = (ClusterConnection)typeof(ClusterCommandProcessor).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Processor);
+				typeof(ClusterConnection).GetField("group", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, group);
+				ClusterConnection member = new ClusterConnection(group, "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, b) };
+				member.aij = c => { ClusterCommand command; while ((command = c.NextCommand(-1)) != null) command.SendResponse(0); };
+				try
+				{
+					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", server.Port.ToString());
+					host.Processor.Connect();
+					WaitFor(() => { lock (log) return log.ToString().Contains("Cluster quorum acquired"); }, "the coordinator of " + group);
+					AuthServices.ExtensionLoader.SetEnabled(AuthServices.ServiceFlags.Tunnel, true);
+					member.F();
+					WaitFor(() => connection.GetMemberNames().Count == 2, "B in " + group);
+
+					CommandMessage reply = Ask(a, null, "relay", group, "", ".COORD", "", "0", "", "boost-sqlag", "A", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString());
+					Assert.Equal(new[] { "add-sqlag on primary failed: Unknown command: add-sqlag" }, reply.d());
+					// Each replica's tunnel listens on the other node and leads to the replica's endpoint port.
+					Assert.Contains("Tunnel SQLAG-AG1-A N->P, Listen:0.0.0.0:" + tunnel + " Target:A:5022", nodeB.Output);
+					Assert.Contains("Tunnel SQLAG-AG1-B N->P, Listen:0.0.0.0:" + (tunnel + 1) + " Target:B:5022", nodeA.Output);
+					Assert.True(nodeA.WaitForOutput("Tunnel SQLAG-AG1-B removed") && nodeB.WaitForOutput("Tunnel SQLAG-AG1-A removed"), nodeA.Output);
+					Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, tunnel));
+				}
+				finally
+				{
+					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", null);
+					member.Dispose();
+					host.Stop();
+				}
 			}
 		}
 

@@ -145,7 +145,7 @@ namespace Tests
 		/// <summary>
 		/// Node A's coordinator host, with A's configuration file in place of this process's settings.
 		/// </summary>
-		private class NodeHost : CoordinatorHost, AuthServices.IConfigWriter
+		internal class NodeHost : CoordinatorHost, AuthServices.IConfigWriter
 		{
 			private readonly string file;
 

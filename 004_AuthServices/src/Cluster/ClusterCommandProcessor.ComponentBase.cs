@@ -108,6 +108,7 @@ namespace Cluster
             /// </summary>
             protected virtual PluginInfo CreateResult(CommandMessage message, bool strict = false) => null;
 
+            /// <summary>A node job of this component has ended (its replies in job.Endpoint).</summary>
             protected virtual void OnNodeCreated(Job job) { }
 
             /// <summary>
@@ -133,7 +134,7 @@ namespace Cluster
             protected Job CreateNode(CommandMessage message, bool sent, IEnumerable<string> targets)
             {
                 Job job = Coordinator.CreateCommand(message, sent, targets);
-                OnNodeCreated(job);
+                job.AddCompleted(OnNodeCreated);
                 return job;
             }
 
