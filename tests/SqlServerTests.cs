@@ -17,6 +17,7 @@ namespace Tests
 	/// The SQL Server components against the SQL Server stand-in (stubs/sqlserver): instances of the
 	/// program on loopback whose SQL Server is the stand-in (MSSQL_TCP_PORT, MSSQL_SA_PASSWORD).
 	/// </summary>
+	[Collection("coordinator in the test process")]
 	public class SqlServerTests
 	{
 		private const string Facts = "{\"serverName\": \"A\", \"productVersion\": \"16.0.4135.4\", \"logins\": [{\"name\": \"sa\", \"password\": \"Secret-1\", \"sysadmin\": true}], \"databases\": [{\"name\": \"db1\"}], \"availabilityGroups\": [{\"name\": \"AG1\", \"databases\": [\"db1\"], \"replicas\": [{\"server\": \"A\", \"endpointUrl\": \"TCP://a:5022\", \"role\": \"ROLE\"}, {\"server\": \"B\", \"endpointUrl\": \"TCP://b:5022\"}]}]}";

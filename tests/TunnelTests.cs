@@ -19,6 +19,7 @@ namespace Tests
 	/// Tunnels between instances on loopback: the monitors get "set-tunnel" as TunnelManager sends
 	/// it (hook,name,dest node,dest address,node/endpoint[/filter]|...,filters).
 	/// </summary>
+	[Collection("coordinator in the test process")]
 	public class TunnelTests
 	{
 		/// <summary>
