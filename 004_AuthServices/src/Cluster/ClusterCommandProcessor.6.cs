@@ -88,6 +88,7 @@ namespace Cluster
             }
             LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
             ExtensionLoader.Default = this;
+            ApplyConfig(null);
             agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
             activeSession.A(statusCallback, pollIntervalMs);
         }
