@@ -37,7 +37,8 @@ namespace Tests
 
 		/// <summary>
 		/// From the program's start, through the monitor's admin port: the instance query reports the
-		/// server's version, set-sqlcred's login probe is refused by the server, and boost-sqlag reads
+		/// server's version, a node's groups come from that node, install-sql runs the installer on the
+		/// node (there is none), set-sqlcred's login probe is refused by the server, and boost-sqlag reads
 		/// the group from the primary, opens its SQLAG tunnels (no node may host them: "TUN" is not
 		/// licensed), fails to add the group on the primary and removes the tunnels again; a primary
 		/// that is not the group's primary replica is refused before any tunnel.
@@ -55,6 +56,10 @@ namespace Tests
 				WaitFor(() => Ask(a, null, "members", "app").d()[2] == "A/0,B/0", "B's coordinator in group app");
 
 				Assert.Contains("<instance name=\"MSSQLSERVER\" data=\"/var/opt/mssql\" version=\"16.0.4135.4\" />", Ask(a, null, "get-sql-instances").d()[0]);
+				// A node command for the member that is not the coordinator goes to it under an id of its own.
+				string other = Ask(a, null, "members", "app").d()[3] == "A" ? "B" : "A";
+				Assert.Contains("<name>AG1</name>", Ask(a, null, "get-ags-onprimary", other, "MSSQLSERVER", "sa", "Secret-1").d()[0]);
+				Assert.StartsWith("Failed to start process", Ask(b, null, "install-sql", "/nonexistent/setup", "/INSTANCENAME=I2").d()[0]);
 
 				CommandMessage reply = Ask(a, null, "set-sqlcred", "V1\\MSSQLSERVER", "sa", "wrong");
 				Assert.Equal(1, reply.D());
@@ -75,15 +80,19 @@ namespace Tests
 
 		/// <summary>
 		/// Behind the "TUN" check (as TunnelTests does once it is granted): a coordinator for node A runs
-		/// here in a group of its own at A's monitor, with B's member answering; boost-sqlag opens the
-		/// replicas' tunnels (their listeners bound), the primary cannot add the group, and the tunnels
-		/// are removed again.
+		/// here in a group of its own at A's monitor; B's member answers as the primary (the group's
+		/// replicas as get-ags-available gives them, then add-sqlag). boost-sqlag opens the replicas'
+		/// tunnels (their listeners bound), the secondary A cannot add the group, remove-sqlag goes to
+		/// both and the tunnels are removed again.
 		/// </summary>
 		[Fact]
-		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenThePrimaryFails()
+		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenASecondaryFails()
 		{
 			int a = FreePort(), b = FreePort(), tunnel = FreePort();
 			string group = "sql" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			string replicas = "<details><detail><name>AG1</name><role_desc>PRIMARY</role_desc><replica_server_name>B</replica_server_name><endpoint_url>TCP://b:5022</endpoint_url><availability_mode_desc>SYNCHRONOUS_COMMIT</availability_mode_desc></detail>"
+				+ "<detail><name>AG1</name><role_desc>SECONDARY</role_desc><replica_server_name>A</replica_server_name><endpoint_url>TCP://a:5023</endpoint_url><availability_mode_desc>SYNCHRONOUS_COMMIT</availability_mode_desc></detail></details>";
+			var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
 			using (var server = new HealthMonitorTests.SqlServer(Facts.Replace("ROLE", "PRIMARY")))
 			using (ProgramRun nodeA = Instance("A", a, server))
 			using (ProgramRun nodeB = Instance("B", b, server))
@@ -98,27 +107,34 @@ namespace Tests
 				ClusterConnection connection = (ClusterConnection)typeof(ClusterCommandProcessor).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Processor);
 				typeof(ClusterConnection).GetField("group", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, group);
 				ClusterConnection member = new ClusterConnection(group, "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, b) };
-				member.aij = c => { ClusterCommand command; while ((command = c.NextCommand(-1)) != null) command.SendResponse(0); };
+				member.aij = c =>
+				{
+					ClusterCommand command;
+					while ((command = c.NextCommand(-1)) != null)
+					{
+						received.Enqueue(command.Message.GetName());
+						command.SendResponse(0, command.Message.GetName() == "get-ags-available" ? replicas : "done");
+					}
+				};
 				try
 				{
-					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", server.Port.ToString());
 					host.Processor.Connect();
 					WaitFor(() => { lock (log) return log.ToString().Contains("Cluster quorum acquired"); }, "the coordinator of " + group);
 					AuthServices.ExtensionLoader.SetEnabled(AuthServices.ServiceFlags.Tunnel, true);
 					member.F();
 					WaitFor(() => connection.GetMemberNames().Count == 2, "B in " + group);
 
-					CommandMessage reply = Ask(a, null, "relay", group, "", ".COORD", "", "0", "", "boost-sqlag", "A", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString());
-					Assert.Equal(new[] { "add-sqlag on primary failed: Unknown command: add-sqlag" }, reply.d());
+					CommandMessage reply = Ask(a, null, "relay", group, "", ".COORD", "", "0", "", "boost-sqlag", "B", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString());
+					Assert.Equal(new[] { "add-sqlag on one or more secondaries failed: Unknown command: add-sqlag" }, reply.d());
 					// Each replica's tunnel listens on the other node and leads to the replica's endpoint port.
-					Assert.Contains("Tunnel SQLAG-AG1-A N->P, Listen:0.0.0.0:" + tunnel + " Target:A:5022", nodeB.Output);
-					Assert.Contains("Tunnel SQLAG-AG1-B N->P, Listen:0.0.0.0:" + (tunnel + 1) + " Target:B:5022", nodeA.Output);
+					Assert.Contains("Tunnel SQLAG-AG1-B N->P, Listen:0.0.0.0:" + tunnel + " Target:B:5022", nodeA.Output);
+					Assert.Contains("Tunnel SQLAG-AG1-A N->P, Listen:0.0.0.0:" + (tunnel + 1) + " Target:A:5023", nodeB.Output);
 					Assert.True(nodeA.WaitForOutput("Tunnel SQLAG-AG1-B removed") && nodeB.WaitForOutput("Tunnel SQLAG-AG1-A removed"), nodeA.Output);
 					Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, tunnel));
+					Assert.Equal(new[] { "get-ags-available", "add-sqlag", "remove-sqlag" }, received.Where(name => name.Contains("sqlag") || name.StartsWith("get-ags")).ToArray());
 				}
 				finally
 				{
-					Environment.SetEnvironmentVariable("MSSQL_TCP_PORT", null);
 					member.Dispose();
 					host.Stop();
 				}

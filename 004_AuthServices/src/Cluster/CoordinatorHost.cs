@@ -157,7 +157,7 @@ namespace Cluster
         /// <summary>
         /// Sends the command to a member (null: this node); its reply comes to the command.
         /// </summary>
-        public void Execute(ClusterCommand command, string target, CommandContext context) => Processor.SendTo(command, target ?? NodeName);
+        public void Execute(ClusterCommand command, string target, CommandContext context) => Forward(target ?? NodeName, command.Message.Clone(), command, context, false);
 
         /// <summary>
         /// Hands the command to the group's coordinator.
@@ -169,6 +169,8 @@ namespace Cluster
         /// </summary>
         public void Forward(string target, CommandMessage message, ClusterCommand command, CommandContext context, bool wait)
         {
+            // The relayed request has an id of its own: the client's request still runs at the monitor under its id.
+            if (!message.GetId().Equals(Guid.Empty)) message.SetId(GuidFormatter.Derive(message.GetId()));
             Processor.SendTo(new ClusterCommand(message), target, command);
             if (wait) command.Wait(-1);
         }
