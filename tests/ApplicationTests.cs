@@ -69,30 +69,43 @@ namespace Tests
 			Directory.CreateDirectory(Path.Combine(units, "multi-user.target.wants"));
 			File.WriteAllText(Path.Combine(units, "web.service"), "[Service]\nExecStart=/bin/true\n");
 			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
-			using PrivateBus bus = new PrivateBus();
-			using Connection client = new Connection(bus.Address);
-			await SystemdStandIn.StartAsync(bus.Address, units);
-			await client.ConnectAsync();
-			ISystemdManager manager = client.CreateProxy<ISystemdManager>("org.freedesktop.systemd1", "/org/freedesktop/systemd1");
-			Func<Task<object>> state = async () => await client.CreateProxy<ISystemdUnit>("org.freedesktop.systemd1", await manager.GetUnitAsync("web.service")).GetAsync("ActiveState");
-			ProgramRun[] runs = Start2(ports, run => run.BusAddress = bus.Address);
+			// Each node has its own systemd: a bus with the stand-in on it.
+			PrivateBus[] buses = { new PrivateBus(), new PrivateBus() };
+			Connection[] clients = buses.Select(bus => new Connection(bus.Address)).ToArray();
+			for (int i = 0; i < 2; i++)
+			{
+				await SystemdStandIn.StartAsync(buses[i].Address, units);
+				await clients[i].ConnectAsync();
+			}
+			Func<int, Task<string>> state = async node =>
+			{
+				try
+				{
+					ObjectPath unit = await clients[node].CreateProxy<ISystemdManager>("org.freedesktop.systemd1", "/org/freedesktop/systemd1").GetUnitAsync("web.service");
+					return (string)await clients[node].CreateProxy<ISystemdUnit>("org.freedesktop.systemd1", unit).GetAsync("ActiveState");
+				}
+				catch (DBusException) { return "not loaded"; }
+			};
+			int next = 0;
+			ProgramRun[] runs = Start2(ports, run => run.BusAddress = buses[next++].Address);
 			try
 			{
 				int b = ports[1];
 				Ask(b, 0, "add-service", "V1", "web", "Web server", "false");
-				Assert.Equal("active", await state());
+				Assert.Equal("active", await state(0));
+				Assert.NotEqual("active", await state(1));
 				Assert.All(Where(runs, "service", "WEB"), where => Assert.StartsWith("V1 <service name=\"WEB\" status=\"Active\"", where));
 				Logged(runs, "Alert APPSTARTUP V1\\SVC:WEB: Service WEB virtualization complete");
 				Ask(b, 0, "stop-service", "V1", "web");
-				Assert.Equal("inactive", await state());
+				Assert.Equal("inactive", await state(0));
 				Ask(b, 0, "start-service", "V1", "web");
-				Assert.Equal("active", await state());
+				Assert.Equal("active", await state(0));
 
 				Assert.Equal("Rehost complete", Ask(b, 0, "rehost-service", "V1\\web", "V2\\web"));
 				Assert.All(Where(runs, "service", "WEB"), where => Assert.StartsWith("V2 <service name=\"WEB\"", where));
-				Assert.Equal("active", await state());
+				Assert.Equal(new[] { "inactive", "active" }, new[] { await state(0), await state(1) });
 				Ask(b, 0, "remove-service", "V2", "web");
-				Assert.Equal("inactive", await state());
+				Assert.Equal("inactive", await state(1));
 				Assert.Equal(new[] { "-", "-" }, Where(runs, "service", "WEB"));
 
 				// No unit NOPE: the add fails and is undone by a remove; the start then fails on
@@ -104,13 +117,18 @@ namespace Tests
 				Logged(runs, "unwinding after command failure for start-service V1 nope");
 				Assert.All(runs, run => Assert.True(run.WaitForOutput("service stop-service V1 nope started"), run.Output));
 			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => run.Output)), e);
+			}
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();
+				foreach (IDisposable item in clients.Concat<IDisposable>(buses)) item.Dispose();
 			}
 		}
 
-		private static string Images(params string[] images)
+		internal static string Images(params string[] images)
 		{
 			string folder = Directory.CreateTempSubdirectory("docker-").FullName;
 			Directory.CreateDirectory(Path.Combine(folder, "images"));
@@ -122,7 +140,7 @@ namespace Tests
 			return folder;
 		}
 
-		private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/docker"));
+		internal static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/docker"));
 
 		/// <summary>
 		/// A has the images web, bad (its command exits) and db; B has web and bad.
@@ -158,6 +176,10 @@ namespace Tests
 				Assert.True(runs[0].WaitForOutput("docker set-docker-image V1 web1 web@0123456789ab started"), runs[0].Output);
 				Assert.All(Where(runs, "docker", "WEB1"), where => Assert.Contains("image=\"web@0123456789ab\"", where));
 			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => run.Output)), e);
+			}
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();
@@ -187,12 +209,23 @@ namespace Tests
 				Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?><fileshares />", Ask(b, 0, "get-fileshares"));
 				Assert.Equal("false", Ask(b, 0, "is-fileshare", "V1"));
 			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => run.Output)), e);
+			}
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();
 			}
 		}
+	}
 
+	/// <summary>
+	/// The process's PATH and DOCKER_STANDIN_DIR lead to the docker stand-in meanwhile.
+	/// </summary>
+	[Collection("docker stand-in")]
+	public class DockerRecheckTests
+	{
 		/// <summary>
 		/// Behind the licence check: DockerCommands with "DCK" granted lists the engine's images
 		/// (the docker stand-in) and reports the referenced image it lacks.
@@ -200,7 +233,7 @@ namespace Tests
 		[Fact]
 		public void BehindTheLicenceCheckTheRecheckReportsOnlyTheMissingImage()
 		{
-			string docker = Images("0123456789ab web sleep");
+			string docker = ApplicationTests.Images("0123456789ab web sleep");
 			StringBuilder log = new StringBuilder();
 			CoordinatorHost host = new CoordinatorHost((id, severity, format, args) => { lock (log) log.AppendLine(string.Format(format, args)); });
 			ClusterCommandProcessor coordinator = host.Processor = new ClusterCommandProcessor(host, "A");
@@ -208,7 +241,7 @@ namespace Tests
 			string path = Environment.GetEnvironmentVariable("PATH");
 			try
 			{
-				Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
+				Environment.SetEnvironmentVariable("PATH", ApplicationTests.Stubs + ":" + path);
 				Environment.SetEnvironmentVariable("DOCKER_STANDIN_DIR", docker);
 				typeof(DockerCommands).GetField("isLicensed", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(commands, true);
 				HashSet<string> names = (HashSet<string>)typeof(DockerCommands).GetField("imageNames", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(commands);

@@ -51,6 +51,7 @@ namespace Tests
 	/// systemd and docker stand-ins, this machine's PostgreSQL (Debian's cluster on 127.0.0.1:5432,
 	/// user postgres, password postgres, as .ci/run sets it up) and the SQL Server stand-in.
 	/// </summary>
+	[Collection("docker stand-in")]
 	public class HealthMonitorTests : IClassFixture<SystemdFixture>
 	{
 		private readonly SystemdFixture systemd;
