@@ -105,5 +105,9 @@ namespace AuthServices
         void b(string message) => Notify(message);
         void C(string name) => Remove(name);
         void A(int eventId, Severity severity, string source, bool notify, string format, object[] args) => Log(eventId, severity, source, notify, format, args);
+        // The names ConfigCommandHandler calls them by (as ClusterXml).
+        string d() => NodeName;
+        XmlDocument A(bool details, bool settings) => GetConfiguration(details, settings);
+        IConfigReader A(string name) => GetReader(name);
     }
 }

@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using AuthServices;
 using Commands;
+using Authenticators;
+using ClusterManagement;
 using Policy;
 
 namespace Cluster
@@ -144,6 +146,94 @@ namespace Cluster
             protected static IEnumerable<Job> ExpandNodesWith(Job job, IEnumerable<Job> children, CommandHook hook) => RunCommandHookChain(job, children, hook);
 
             protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
+
+            // The helpers under the names ConfigCommandHandler (and ClusterClientHandler) call them.
+            protected IConfigWriter ClusterXml => Host;
+
+            protected void SendResult(CommandGroup group, PluginInfo info, bool force) => Coordinator.ExecuteAction(group, info, force);
+
+            protected void ScheduleVhostCommand(string path, CommandGroup group, AccessFlags flags, ClusterManager manager) => Coordinator.CheckAccess(path, group, flags, manager);
+
+            protected void ScheduleMessage(AuthenticatorEntry item, CommandGroup group, AccessFlags flags, ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, group, flags, manager, parent);
+
+            protected void ScheduleCommandFor(C.CredentialRecord credential, CommandGroup group, AccessFlags flags, ClusterManager manager)
+            {
+                if (credential != null) Coordinator.CheckPrivilege(credential, group, flags, manager, false);
+            }
+
+            protected void ScheduleCommand(string path, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManager manager) => Coordinator.CheckAccess(path, command, context, flags, manager);
+
+            protected List<PluginManifest> QueryVhosts(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected void SetVersion(IEnumerable<PluginManifest> nodes, Version version, string message) => Coordinator.CheckVersionCompatibility(nodes, version, message);
+
+            protected CommandJob CreateTask(CommandMessage message, int sequence, IEnumerable<PluginManifest> nodes, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, nodes.Select(node => node.Name));
+
+            protected CommandJob CreateTaskFromRequest(CommandMessage message, int sequence, RequestContext context) => Coordinator.CreateRequest(message, sequence, context);
+
+            /// <summary>
+            /// Sends a node request (to the nodes it names).
+            /// </summary>
+            protected void Delete(CommandJob job)
+            {
+                if (job.Start(null)) Coordinator.SendRequest(job);
+            }
+
+            protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+
+            protected void Execute(ClusterCommand command, CommandMessage message, bool wait) => Coordinator.Submit(command, message, wait);
+
+            /// <summary>
+            /// Hands the command to the local service of that name (the coordinator of its group at
+            /// the monitor); its replies go to the command.
+            /// </summary>
+            protected void Run(ClusterCommand command, string service, ClusterCommand.MonitorCallback callback)
+            {
+                CommandMessage relay = new CommandMessage();
+                relay.SetName("relay");
+                relay.SetId(command.Message.GetId());
+                relay.GetArguments().AddRange(new[] { service, "", ".COORD", "", "0", "", command.Message.GetName() });
+                relay.GetArguments().AddRange(command.Message.GetArguments());
+                if (callback != null) command.TryRegisterCallback(callback);
+                ClusterCommand request = Coordinator.connection.Send(new ClusterCommand(relay));
+                if (!request.TryRegisterCallback((r, reply) => command.a(reply))) command.a(request.Response);
+            }
+
+            /// <summary>
+            /// A client command that ran here goes on to the coordinator's command of its name.
+            /// </summary>
+            protected void Route(ClusterCommand command, CommandContext context) => Coordinator.RunComponentCommand(command);
+
+            protected new ClusterMembers TryAcquireDefault() => Coordinator.GetCurrentResult();
+
+            /// <summary>
+            /// The cluster's witnesses (a set of none where none are configured).
+            /// </summary>
+            protected new WitnessSet Initialize()
+            {
+                WitnessSet witnesses = Coordinator.storage;
+                if (witnesses != null) return witnesses;
+                witnesses = new WitnessSet();
+                witnesses.SetId(Coordinator.clusterId);
+                return witnesses;
+            }
+
+            /// <summary>
+            /// The update-dxvhost request of an XML edit.
+            /// </summary>
+            protected new CommandMessage FindClientCommand(string update) => BuildUpdateMessageFromArray(update);
+        }
+    
+        /// <summary>
+        /// Runs a request as the component command of its name (Route).
+        /// </summary>
+        internal void RunComponentCommand(ClusterCommand command)
+        {
+            string name = command.Message.GetName() ?? "";
+            CommandModule.CommandInfo info = ComponentBase.FindCommand(name);
+            if (info == null) throw new CommandException("Unknown command: {0}", name);
+            ComponentBase.CommandHandler handler = ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info);
+            commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(this, command, this, nodeName)), (c, state, d) => handler((CommandGroup)state));
         }
     }
 }

@@ -609,7 +609,7 @@ namespace Cluster
 	/// </summary>
 	public class ClusterMembers
 	{
-		public class Member
+		public class ClusterMember
 		{
 			public string Name;
 		}
@@ -618,7 +618,7 @@ namespace Cluster
 
 		public Guid Id;
 		public List<string> Nodes;
-		public List<Member> Members;
+		public List<ClusterMember> Members;
 		public string Coordinator;
 		public Dictionary<string, string> Settings = new Dictionary<string, string>();
 
@@ -626,9 +626,16 @@ namespace Cluster
 		{
 			Guid.TryParse(syncId, out Id);
 			Nodes = names.ToList();
-			Members = Nodes.Select(name => new Member { Name = name }).ToList();
+			Members = Nodes.Select(name => new ClusterMember { Name = name }).ToList();
 			Coordinator = coordinator;
 		}
+
+		public Dictionary<string, string> alj => Settings;
+
+		/// <summary>
+		/// The member of that name (any case).
+		/// </summary>
+		public bool A(string name, out ClusterMember member) => (member = Members.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))) != null;
 	}
 
 	/// <summary>

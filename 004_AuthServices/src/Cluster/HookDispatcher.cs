@@ -24,6 +24,7 @@ namespace Cluster
         {
             this.processor = processor;
             this.state = state;
+            ExtensionLoader.Default = this;
         }
 
         internal IEnumerable<CommandModule> Modules
@@ -55,6 +56,8 @@ namespace Cluster
         {
             CommandModule.FireHook(kind, Resolve, args);
         }
+
+        public void A<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
 
         public IEnumerable<TResult> DispatchAndCollect<TResult, TEnum>(TEnum kind, params object[] args)
         {

@@ -170,7 +170,7 @@ namespace ClusterManagement
         /// <summary>
         /// The witness share: a required path plus credentials resolved through the owner.
         /// </summary>
-        public class WitnessConfig:ClusterManager.IConfigItem
+        public partial class WitnessConfig:ClusterManager.IConfigItem
             {
             public string Path;
             public static bool TryRead(XmlReader v, out WitnessConfig w)
@@ -215,7 +215,7 @@ namespace ClusterManagement
         /// A sign-in authenticator with its own ACL. The fields used depend on Kind: Basic uses
         /// server, bind credential and filter, and Full uses user and password.
         /// </summary>
-        public class AuthenticatorConfig:Policy.AuthenticatorEntry, ClusterManager.IConfigItem
+        public partial class AuthenticatorConfig:Policy.AuthenticatorEntry, ClusterManager.IConfigItem
             {
             public string Name;
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]

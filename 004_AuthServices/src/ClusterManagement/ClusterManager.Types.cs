@@ -24,7 +24,7 @@ namespace ClusterManagement
 		/// <summary>A vhost node is a plain node (Partial) or another vhost (Complete).</summary>
 		public enum ObjectKind { Partial = 0, a = 0, Node = 0, Complete = 1, B = 1, Subgroup = 1, VirtualHost = 1 }
 
-		public enum AuthenticatorKind { None, Basic, Full }
+		public enum AuthenticatorKind { None, Basic, Full, B = Full }
 
 		public interface IConfigItem
 		{
@@ -135,7 +135,7 @@ namespace ClusterManagement
 			public AccessFlags Secondary;
 		}
 
-		public class AclRule
+		public partial class AclRule
 		{
 			public string Value;
 			public bool IsValid;

@@ -82,6 +82,10 @@ namespace C
             return record;
         }
 
+        public bool A(string name) => CredentialByName(name) != null;
+
+        public CredentialRecord a(string name) => CredentialByName(name);
+
         /// <summary>
         /// The stored credential with this login and password, or else a record of its own for
         /// them; null when both are empty.

@@ -460,8 +460,8 @@ namespace Commands {
   protected string NodeId => Host.D();
   protected bool TryAcquireLocks(params Condition[] locks) => Host.A(locks);
   protected bool TryAcquireLockSet(IEnumerable<Condition> locks) => Host.A(locks);
-  protected bool TryAcquireDefault() => TryAcquireLocks(LockKeys.B);
-  protected void ReleaseLocks() => Host.a(new Condition[] { LockKeys.diw });
+  protected internal bool TryAcquireDefault() => TryAcquireLocks(LockKeys.B);
+  protected internal void ReleaseLocks() => Host.a(new Condition[] { LockKeys.diw });
   protected void Refresh() => Host.h();
   protected IXmlSink GetContext() => Host.e();
   protected ClusterManager GetAccessChecker() => Host.F();

@@ -12,6 +12,9 @@ namespace Policy
         public static void ParseAcl(XmlReader reader, AuthenticatorEntry target) => ApplyFromXmlReader(reader, target);
         public void A(XmlWriter writer) => WriteXml(writer);
         public bool Evaluate(CommandContext context, bool inherited, ref AccessFlags granted, ref AccessFlags requested) => CollectGrants(context, inherited, ref granted, ref requested);
+        public AccessEntry[] wo => Rules;
+        public static bool A(string text, out AccessList set) => TryParse(text, out set);
+        public bool A(XmlElement parent) => SyncXml(parent);
         public bool GetOutcome(CommandContext context, ref AccessFlags selfGranted, ref AccessFlags selfPending, ref AccessFlags treeGranted, ref AccessFlags treePending) => CollectPrivileges(context, ref selfGranted, ref selfPending, ref treeGranted, ref treePending);
     }
 
@@ -22,5 +25,13 @@ namespace Policy
     {
         public static string a(AccessFlags privileges) => GetPrivilegeString(privileges);
         public static string Format(AccessFlags privileges) => GetPrivilegeString(privileges);
+        public static bool A(string privileges, out AccessFlags flags) => TryParsePrivileges(privileges, out flags);
+        public string wg => PrincipalName;
+        public bool wi => IsGroup;
+        public AccessFlags wh => Privileges;
+        public bool wj => IsDeny;
+        public bool wk => AppliesToSelf;
+        public bool b => Inherits;
+        public bool A(string principal, bool isGroup) => MatchesPrincipal(principal, isGroup);
     }
 }

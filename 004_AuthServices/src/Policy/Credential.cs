@@ -19,6 +19,21 @@ namespace Policy
             this.iterations = iterations;
         }
 
+        /// <summary>
+        /// The verifier of a password: a new random salt (or the one given) and the iterations
+        /// given (default 10000).
+        /// </summary>
+        public Credential(string password, byte[] salt, int? iterations)
+            : this(salt ?? System.Security.Cryptography.RandomNumberGenerator.GetBytes(16), null, iterations ?? 10000)
+        {
+            hash = Derive(password, this.salt, this.iterations);
+        }
+
+        private static byte[] Derive(string password, byte[] salt, int iterations) => System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, iterations, System.Security.Cryptography.HashAlgorithmName.SHA256, 32);
+
+        /// <summary>True when the password (or PAP response) matches the verifier.</summary>
+        public bool A(string password) => hash != null && System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(hash, Derive(password, salt, iterations));
+
         /// <summary>Reads the written form; anything else gives an empty verifier and false.</summary>
         public static bool A(string text, out Credential credential)
         {
