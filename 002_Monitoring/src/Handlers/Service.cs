@@ -62,6 +62,8 @@ namespace Handlers
 			health = new NodeHealthMonitor((id, level, format, values) => Log(id, level, format, values), alerts);
 			DbusConnection?.RegisterObjectAsync(health).Wait();
 			coordinator = Cluster.CoordinatorHost.Start((id, level, format, values) => Log(id, level, format, values), alerts.ProcessAlert);
+			// A configuration change the coordinator stores reaches the policies and the alert actions.
+			coordinator.Processor.GetConfig().A(new Cluster.ClusterConfig.ConfigChangeHandler((section, state) => { policies.LoadConfiguration(); alerts.Reload(); }));
 		}
 
 		private Cluster.CoordinatorHost coordinator;

@@ -100,7 +100,8 @@ namespace Udp
 			// without querying the socket.
 			receiveBufferSize = this.socket.ReceiveBufferSize;
 			socket.Blocking = false;
-			int bufferSize = 8192;
+			// The largest datagram: a smaller buffer cuts a larger message (a reply between monitors) short.
+			int bufferSize = 65536;
 			switch (socket.LocalEndPoint.AddressFamily)
 			{
 				// remoteSource must match the socket's family because it is handed to

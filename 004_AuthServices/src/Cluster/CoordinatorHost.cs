@@ -77,6 +77,8 @@ namespace Cluster
         /// </summary>
         public void WriteDocument(IXmlSink sink, XmlDocument document, string name, bool notify, object state)
         {
+            XmlElement sequence = (XmlElement)document.DocumentElement.SelectSingleNode("seq") ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("seq"));
+            sequence.InnerText = (long.TryParse(sequence.InnerText, out long value) ? value + 1 : 1).ToString();
             sink.Write(document);
             if (notify) Processor.GetConfig().Changed(name, state);
         }
@@ -97,7 +99,30 @@ namespace Cluster
             }
         }
 
-        public XmlDocument GetConfiguration(bool includeLocal, bool includeRemote) => GetConfiguration();
+        /// <summary>
+        /// The cluster's nodes (DxCluster.xml of the install folder): with details their addresses
+        /// and ports, else their names and states; with settings the settings the cluster keeps.
+        /// </summary>
+        public XmlDocument GetConfiguration(bool details, bool settings)
+        {
+            XmlDocument document = E.LockedFile.Load(Path.Combine(InstallPath, "DxCluster.xml"), 30000);
+            if (!details)
+            {
+                foreach (XmlElement node in document.DocumentElement.SelectNodes("nodes/node"))
+                    foreach (string name in new[] { "address", "tcpPort", "udpPort" }) node.RemoveAttribute(name);
+            }
+            if (settings)
+            {
+                XmlElement list = (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("globalsettings"));
+                foreach (KeyValuePair<string, string> setting in Processor.GetCurrentResult().Settings)
+                {
+                    XmlElement element = (XmlElement)list.AppendChild(document.CreateElement("setting"));
+                    element.SetAttribute("name", setting.Key);
+                    element.SetAttribute("value", setting.Value);
+                }
+            }
+            return document;
+        }
 
         /// <summary>
         /// Runs a node command as the worker that has it (clusterd element command args...), a
@@ -107,6 +132,11 @@ namespace Cluster
         public void Execute(ClusterCommand command, CommandContext context, ClusterCommand.MonitorCallback callback = null)
         {
             string name = command.Message.GetName();
+            if (name == "test-smtp")
+            {
+                SendTestMail(command);
+                return;
+            }
             global::D.VhostWorkerBase.Kind kind = global::D.VhostWorkerBase.FindCommand(name);
             if (kind == null) throw new CommandException("Unknown command: {0}", name);
             List<string> args = new List<string>();
@@ -163,6 +193,7 @@ namespace Cluster
         /// </summary>
         public void Forward(string target, CommandMessage message, ClusterCommand command, CommandContext context, bool wait)
         {
+            message.SetId(Guid.NewGuid());
             Processor.SendTo(new ClusterCommand(message), target, command);
             if (wait) command.Wait(-1);
         }
@@ -226,6 +257,26 @@ namespace Cluster
                     Log(1006, Severity.Debug, null, false, "Coordinator: joining the monitor failed: {0}", new object[] { ex.Message });
                     Thread.Sleep(1000);
                 }
+            }
+        }
+
+        /// <summary>
+        /// test-smtp (add-smtp's arguments: server, port, email, password, protocol[, encode[,
+        /// user]]): a test mail from the address to itself through the server; the command's reply
+        /// is the outcome.
+        /// </summary>
+        private void SendTestMail(ClusterCommand command)
+        {
+            List<string> args = command.Message.GetArguments();
+            try
+            {
+                if (args.Count < 5) throw new CommandException("Invalid parameters");
+                HostUtilities.SendMail(args[0], int.Parse(args[1]), args.Count > 6 ? args[6] : args[2], args[3], args[2], args[2], "Test message from " + NodeName, "This is a test message sent by " + NodeName + " through " + args[0] + ".");
+                command.SendResponse(0, "Test message sent to " + args[2]);
+            }
+            catch (Exception ex)
+            {
+                command.SendResponse(1, ex.Message);
             }
         }
 
