@@ -1134,7 +1134,7 @@ namespace Cluster.Clients
                 {
                     foreach (XmlNode contact in contacts.ChildNodes)
                     {
-                        if (contact.Attributes["name"].InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
+                        if (contact.Attributes?["name"]?.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase) == true)
                             throw new Exception(string.Format("{0} already exists. AddContact is ignored.", name));
                     }
 
@@ -1279,7 +1279,7 @@ namespace Cluster.Clients
                 {
                     foreach (XmlNode existing in policies.ChildNodes)
                     {
-                        if (existing.Attributes["id"].InnerText.Equals(id, StringComparison.OrdinalIgnoreCase))
+                        if (existing.Attributes?["id"]?.InnerText.Equals(id, StringComparison.OrdinalIgnoreCase) == true)
                             throw new CommandException("{0} already exists. AddPolicy is ignored.", id);
                     }
                 }
