@@ -181,7 +181,6 @@ namespace Cluster
 
             protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
 
-            protected void Execute(ClusterCommand command, CommandMessage message, bool wait) => Coordinator.Submit(command, message, wait);
 
             /// <summary>
             /// Hands the command to the local service of that name (the coordinator of its group at
@@ -222,6 +221,37 @@ namespace Cluster
             /// The update-dxvhost request of an XML edit.
             /// </summary>
             protected new CommandMessage FindClientCommand(string update) => BuildUpdateMessageFromArray(update);
+
+            // TunnelManager's names: node lists, version and access checks, the alert sink, and
+            // requests to this node's cluster monitor (Accept sends, Submit waits for the reply).
+            protected List<PluginManifest> RequireAnonymous(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
+
+            protected new string NodeName() => base.NodeName;
+
+            protected new string HookTypes() => Coordinator.GetSessionId();
+
+            protected new ClusterConfig AllTypes() => Coordinator.GetConfig();
+
+            protected new bool AliasTypes() => !string.IsNullOrEmpty(Coordinator.sessionName);
+
+            protected void Accept(ClusterCommand command) => Coordinator.connection.Send(command);
+
+            protected void Submit(ClusterCommand command, int timeout) => command.Wait(timeout);
+
+            protected void SubmitAll(List<ClusterCommand> commands, int timeout) => commands.ForEach(command => command.Wait(timeout));
+
+            protected void Execute(ClusterCommand command, CommandMessage message, bool wait)
+            {
+                if (message == null) Accept(command);
+                else Coordinator.connection.Send(new ClusterCommand(message)).TryRegisterCallback((request, reply) => command.a(reply));
+                if (wait) command.Wait(-1);
+            }
+
+            protected void EnqueueWithLocks(ClusterCommand command, Dispatcher.DispatchCallback callback, Condition[] locks) => Coordinator.commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, Coordinator.nodeName)), callback, locks);
+
+            protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
         }
     
         /// <summary>
@@ -234,6 +264,7 @@ namespace Cluster
             if (info == null) throw new CommandException("Unknown command: {0}", name);
             ComponentBase.CommandHandler handler = ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info);
             commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(this, command, this, nodeName)), (c, state, d) => handler((CommandGroup)state));
+
         }
     }
 }

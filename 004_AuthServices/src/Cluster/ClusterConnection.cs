@@ -56,7 +56,7 @@ namespace Cluster
 		private readonly Queue<ClusterCommand> received = new Queue<ClusterCommand>();
 		private ChangeCallback changeHandlers;
 		private List<string> members = new List<string>();
-		private string coordinator, syncId;
+		private string coordinator, syncId, clusterGuid;
 		private bool joined;
 
 		public ClusterConnection(string group, string node)
@@ -246,7 +246,7 @@ namespace Cluster
 		}
 
 		/// <summary>
-		/// [group, sync id, name/state,..., coordinator] from the monitor.
+		/// [group, sync id, name/state,..., coordinator, cluster id] from the monitor.
 		/// </summary>
 		private void ApplyMembers(List<string> args)
 		{
@@ -263,6 +263,7 @@ namespace Cluster
 				members = change.A.ToList();
 				coordinator = args[3];
 				syncId = args[1];
+				if (args.Count > 4) clusterGuid = args[4];
 			}
 			change.ajs = change.A.Contains(node);
 			ChangeCallback handlers = changeHandlers;
@@ -285,6 +286,8 @@ namespace Cluster
 			lock (syncRoot)
 			{
 				joined = false;
+				// The group's coordinator is told again once joined again (the closed handlers drop the role).
+				coordinatorSeen = null;
 				waiting = pending.Values.ToList();
 				pending.Clear();
 			}
@@ -462,6 +465,13 @@ namespace Cluster
 		public void Send(CommandJob job)
 		{
 			Guid id = job.GetMessage().G();
+			// ".CM" is this node's cluster monitor itself: the request goes to it, not to members.
+			if (job.Targets.Count == 1 && job.Targets[0] == ".CM")
+			{
+				ClusterCommand request = Send(new ClusterCommand(job.GetMessage()));
+				if (!request.TryRegisterCallback((r, reply) => { if (reply.IsFinal()) job.Receive(".CM", reply); })) job.Receive(".CM", request.ant);
+				return;
+			}
 			lock (jobs) jobs[id] = job;
 			ClusterCommand relay = Relay(string.Join(",", job.Targets), job.GetMessage(), "m");
 			if (!relay.TryRegisterCallback((r, reply) => OnJobReply(job, reply))) OnJobReply(job, relay.ant);
@@ -558,7 +568,7 @@ namespace Cluster
 		/// </summary>
 		public ClusterMembers GetMembers()
 		{
-			lock (syncRoot) return new ClusterMembers(syncId, members, coordinator);
+			lock (syncRoot) return new ClusterMembers(clusterGuid, members, coordinator);
 		}
 
 		public ClusterMembers P() => GetMembers();
@@ -604,7 +614,7 @@ namespace Cluster
 	}
 
 	/// <summary>
-	/// The group's members: its sync id (as Id), the members and its coordinator; ale is the
+	/// The group's members: the cluster's id (as Id), the members and its coordinator; ale is the
 	/// catalogue of the settings the cluster keeps for every node, Settings their values.
 	/// </summary>
 	public class ClusterMembers
@@ -622,9 +632,9 @@ namespace Cluster
 		public string Coordinator;
 		public Dictionary<string, string> Settings = new Dictionary<string, string>();
 
-		public ClusterMembers(string syncId, IEnumerable<string> names, string coordinator)
+		public ClusterMembers(string clusterId, IEnumerable<string> names, string coordinator)
 		{
-			Guid.TryParse(syncId, out Id);
+			Guid.TryParse(clusterId, out Id);
 			Nodes = names.ToList();
 			Members = Nodes.Select(name => new ClusterMember { Name = name }).ToList();
 			Coordinator = coordinator;
@@ -678,6 +688,10 @@ namespace Cluster
 			}
 			foreach (AlertMessage alert in list) if (alertHandlers != null) alertHandlers(alert, false);
 		}
+
+		public void Raise(AlertMessage alert, object owner) => Post(alert, owner);
+
+		public void Reset(object owner) => Clear(owner);
 
 		public IEnumerable<AlertMessage> GetAlerts()
 		{

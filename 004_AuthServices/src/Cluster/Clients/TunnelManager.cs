@@ -19,6 +19,7 @@ using Item = ClusterManagement.ClusterManager.Item;
 using VirtualHost = ClusterManagement.ClusterManager.VirtualHost;
 using ObjectKind = ClusterManagement.ClusterManager.ObjectKind;
 using HostEntry = ClusterManagement.ClusterManager.HostEntry;
+using TunnelCommand = Cluster.Clients.TunnelDefinition;
 
 namespace Cluster.Clients
 {
@@ -1053,7 +1054,7 @@ namespace Cluster.Clients
 		{
 			var update = new TunnelCommand(command.Message);
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
@@ -1340,7 +1341,7 @@ namespace Cluster.Clients
 				filters.Add(name, element);
 			}
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
@@ -1472,7 +1473,7 @@ namespace Cluster.Clients
 			// Constructed only for its argument validation, and discarded.
 			_ = new TunnelCommand(command.Message);
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
@@ -2470,7 +2471,7 @@ namespace Cluster.Clients
 					{
 						VirtualHost listenerVhost;
 
-						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetKind() == EventKind.Static)
+						if(manager.TryGetVhost(listener.Host.GetName(), out listenerVhost) && listenerVhost.GetOwner() != null && listenerVhost.GetOwner().GetState() == EventKind.Static)
 							destinations.Add(listenerVhost.GetOwner().GetNodeName());
 
 						break;
