@@ -51,6 +51,12 @@ namespace ClusterManagement
 			public Credential brw => Password;
 		}
 
+		public abstract partial class Resource
+		{
+			// ConfigCommandHandler asks a Resource for its kind and an Item for its name.
+			public new UnitState a() => Name;
+		}
+
 		public partial class AclRule
 		{
 			public string A => Value;

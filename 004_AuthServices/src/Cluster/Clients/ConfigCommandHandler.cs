@@ -1483,6 +1483,7 @@ namespace Cluster.Clients
 
             var testMessage = command.ann.g();
             testMessage.A("test-smtp");
+            testMessage.A(Guid.NewGuid());
 
             var testCommand = new ClusterCommand(testMessage);
             SendTo(testCommand, null, null);
