@@ -35,6 +35,13 @@ namespace Tests
 			string built = Path.GetDirectoryName(typeof(Handlers.q).Assembly.Location);
 			foreach (string file in Directory.GetFiles(built))
 				File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+			// Libraries with a Linux build of their own (LDAP, SQL client) load it from runtimes/.
+			foreach (string file in new[] { "linux", "unix" }.Select(os => Path.Combine(built, "runtimes", os)).Where(Directory.Exists).SelectMany(os => Directory.GetFiles(os, "*", SearchOption.AllDirectories)))
+			{
+				string target = Path.Combine(Folder, Path.GetRelativePath(built, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
+			}
 			// The cluster monitor's ports: free ones unless the test names them.
 			if (Array.IndexOf(settings, "tcpPort") < 0)
 				settings = settings.Concat(new[] { "tcpPort", ClusterMonitorTests.FreePort().ToString(), "udpPort", "0" }).ToArray();
