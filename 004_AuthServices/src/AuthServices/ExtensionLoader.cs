@@ -11,5 +11,13 @@ namespace AuthServices
         internal static ClusterCommandProcessor Default;
 
         public static void SetEnabled(ServiceFlags flag, bool enabled) => Default?.SetFlag(flag, enabled);
+
+        // The hooks of this process's coordinator (its HookDispatcher, the last one created):
+        // F()/GetDefault() give it, and A fires a hook on the command modules that have it.
+        internal static HookDispatcher Hooks;
+
+        public static HookDispatcher F() => Hooks;
+
+        public static HookDispatcher GetDefault() => Hooks;
     }
 }

@@ -1054,7 +1054,7 @@ namespace Cluster.Clients
 		{
 			var update = new TunnelCommand(command.Message);
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
@@ -1341,7 +1341,7 @@ namespace Cluster.Clients
 				filters.Add(name, element);
 			}
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
@@ -1473,7 +1473,7 @@ namespace Cluster.Clients
 			// Constructed only for its argument validation, and discarded.
 			_ = new TunnelCommand(command.Message);
 
-			if(!this.TryAcquireDefault())
+			if(!((CommandModule)this).TryAcquireDefault())
 				return;
 
 			using(var sink = this.GetContext())
