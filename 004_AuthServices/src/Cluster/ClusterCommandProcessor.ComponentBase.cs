@@ -228,8 +228,6 @@ namespace Cluster
 
             protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
 
-            protected new string NodeName() => base.NodeName;
-
             protected new string HookTypes() => Coordinator.GetSessionId();
 
             protected new ClusterConfig AllTypes() => Coordinator.GetConfig();
@@ -252,6 +250,29 @@ namespace Cluster
             protected void EnqueueWithLocks(ClusterCommand command, Dispatcher.DispatchCallback callback, Condition[] locks) => Coordinator.commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, Coordinator.nodeName)), callback, locks);
 
             protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
+
+            // ClusterClientHandler's names: the coordinator's pump (its timers), the connection to
+            // the monitor, the members' vhosts, replies, the queue, and requests to the monitor.
+            protected new ProcessDispatcher NodeName() => Coordinator.activeSession;
+            protected new ClusterConnection NodeId() => Coordinator.connection;
+            protected bool TryGetVhost(string name, out PluginManifest node)
+            {
+                lock (Coordinator.syncLock) return Coordinator.nodesByName.TryGetValue(name, out node);
+            }
+            protected void Push(ClusterCommand command, string message)
+            {
+                if (command.Response != null && command.Response.GetStatus() != 0) throw new CommandException(command.Response);
+            }
+            protected void Enqueue(CommandGroup group) => Coordinator.StartRequest(group);
+            protected void Report(CommandGroup group) => Coordinator.ReportNodeStatus(group);
+            protected void Reject(ClusterCommand command, string node) => Coordinator.SendTo(command, node);
+            protected ClusterCommand Find(string name, params string[] args)
+            {
+                CommandMessage request = new CommandMessage();
+                request.SetName(name);
+                request.GetArguments().AddRange(args);
+                return Coordinator.connection.Send(new ClusterCommand(request));
+            }
         }
     
         /// <summary>

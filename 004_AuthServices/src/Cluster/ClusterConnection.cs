@@ -230,6 +230,9 @@ namespace Cluster
 					// its further replies come here.
 					lock (syncRoot) pending[message.G()] = new ClusterCommand(message);
 					break;
+				default:
+					OnClientMessage(message);
+					break;
 			}
 		}
 
@@ -622,7 +625,13 @@ namespace Cluster
 		public class ClusterMember
 		{
 			public string Name;
+			/// <summary>The hashes of the member's public keys (hub info), where known.</summary>
+			public List<byte[]> amb;
 		}
+
+		public List<ClusterMember> alg => Members;
+		/// <summary>The cluster's shared secret for remote clients, where one is set.</summary>
+		public byte[] aln;
 
 		public static readonly IEnumerable<ConfigSetting> ale = new ConfigSetting[0];
 
@@ -690,6 +699,8 @@ namespace Cluster
 		}
 
 		public void Raise(AlertMessage alert, object owner) => Post(alert, owner);
+
+		public void B(AlertMessage alert, object owner) => Raise(alert, owner);
 
 		public void Reset(object owner) => Clear(owner);
 

@@ -67,14 +67,15 @@ namespace Cluster
         }
 
         /// <summary>
-        /// Disarms the timer; true when it was armed and had not fired yet.
+        /// Disarms the timer; false while its callback is queued or running (it is then the
+        /// callback's to arm it again), else true.
         /// </summary>
         public bool A(RetryTimer timer)
         {
             lock (sync)
             {
-                if (timer == null || timer.timer == null || timer.owner != this) return false;
-                timer.timer.Dispose();
+                if (timer == null || timer.running) return false;
+                if (timer.timer != null && timer.owner == this) timer.timer.Dispose();
                 timer.timer = null;
                 return true;
             }
@@ -88,8 +89,9 @@ namespace Cluster
                 if (timer.owner != this || timer.timer == null) return;
                 timer.timer.Dispose();
                 timer.timer = null;
+                timer.running = timer.A != null;
             }
-            if (timer.A != null) A(timer.A, timer.cez);
+            if (timer.A != null) A(state => { try { timer.A(state); } finally { lock (sync) timer.running = false; } }, timer.cez);
         }
 
         public void Dispose()

@@ -12,5 +12,6 @@ namespace Cluster
         public object cez;
         internal ProcessDispatcher owner;
         internal Timer timer;
+        internal bool running;
     }
 }

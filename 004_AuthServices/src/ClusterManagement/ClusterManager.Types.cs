@@ -292,7 +292,7 @@ namespace ClusterManagement
 		}
 
 		/// <summary>A remote client: user name, password verifier text, session limit.</summary>
-		public class UserEntry : AuthenticatorEntry, IConfigItem
+		public partial class UserEntry : AuthenticatorEntry, IConfigItem
 		{
 			public string Name;
 			public string Password;
@@ -347,7 +347,7 @@ namespace ClusterManagement
 		}
 
 		/// <summary>A group of remote clients; its members element lists user names.</summary>
-		public class GroupEntry : AuthenticatorEntry, IConfigItem
+		public partial class GroupEntry : AuthenticatorEntry, IConfigItem
 		{
 			public string Name;
 			public string Description;

@@ -12,7 +12,7 @@ using AuthServices;
 using ClusterManagement;
 
 namespace Commands {
- abstract class CommandModule:IDisposable,ILogger {
+ abstract partial class CommandModule:IDisposable,ILogger {
   public delegate void SimpleHandler(ClusterCommand message);
   public delegate void ContextHandler(ClusterCommand message, CommandContext context);
   public delegate void FullHandler(ClusterCommand message, CommandContext context, bool flag);

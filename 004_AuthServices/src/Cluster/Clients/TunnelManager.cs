@@ -1831,9 +1831,9 @@ namespace Cluster.Clients
 		private void RaiseUnhostableAlert()
 		{
 			if(this.unhostableNodes.Count > 0)
-				this.AllTypes().Raise(new AlertMessage(this.NodeName(), "TUNNEL", "NODES", 2, "Node(s) unable to host tunnels: " + string.Join(", ", this.unhostableNodes.Keys)), this.unhostableNodes);
+				this.AllTypes().Raise(new AlertMessage(((CommandModule)this).NodeName(), "TUNNEL", "NODES", 2, "Node(s) unable to host tunnels: " + string.Join(", ", this.unhostableNodes.Keys)), this.unhostableNodes);
 			else
-				this.AllTypes().Raise(new AlertMessage(this.NodeName(), "TUNNEL", "NODES", 0, "Unhostable tunnels resolved"), this.unhostableNodes);
+				this.AllTypes().Raise(new AlertMessage(((CommandModule)this).NodeName(), "TUNNEL", "NODES", 0, "Unhostable tunnels resolved"), this.unhostableNodes);
 		}
 
 		/// <summary>
