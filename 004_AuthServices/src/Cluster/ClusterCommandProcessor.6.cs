@@ -88,6 +88,8 @@ namespace Cluster
             LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
             ExtensionLoader.Default = this;
             agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
+            // The components take the configuration's settings (ClusterChanged) from the start, not only at its first change.
+            agents.Dispatch<ActionKind>(ActionKind.E, new object[] { GetClusterManager() });
             activeSession.A(statusCallback, pollIntervalMs);
         }
 

@@ -202,6 +202,7 @@ namespace App.Clustering
 				listeners.Clear();
 				foreach (TcpSession session in sessions.ToList()) session.Close();
 				foreach (TunnelRecord record in tunnels.Values) StopTunnel(record);
+				StopClients();
 				if (channel != null) channel.Dispose();
 				dispatcher = we;
 			}
@@ -827,6 +828,7 @@ namespace App.Clustering
 					case "get-tunnels":
 					case "get-tunnel-status":
 					case "channel": HandleTunnelRequest(request, false); break;
+					case "client-enable": case "client-set-name": case "client-set-ports": case "client-disconnect": case "client-send": case "client-getinfo-xml": HandleClientControl(request); break;
 					default: HandleAdminCommand(request); break;
 				}
 			}
