@@ -43,6 +43,12 @@ namespace App.Clustering
 		{
 			List<string> args = request.bbp.d();
 			RemoteClient client = null;
+			if (request.bbp.c() == "get-tunnel-status-xml")
+			{
+				// The remote clients' tunnel sessions: the client port carries none (admin only).
+				request.A(0, "<status />");
+				return;
+			}
 			if (request.bbp.c() != "client-enable" && request.bbp.c() != "client-getinfo-xml" && (args.Count < 1 || !uint.TryParse(args[0], out uint id) || !remoteClients.TryGetValue(id, out client)))
 			{
 				request.A(1, "Unknown client");

@@ -828,7 +828,7 @@ namespace App.Clustering
 					case "get-tunnels":
 					case "get-tunnel-status":
 					case "channel": HandleTunnelRequest(request, false); break;
-					case "client-enable": case "client-set-name": case "client-set-ports": case "client-disconnect": case "client-send": case "client-getinfo-xml": HandleClientControl(request); break;
+					case "client-enable": case "client-set-name": case "client-set-ports": case "client-disconnect": case "client-send": case "client-getinfo-xml": case "get-tunnel-status-xml": HandleClientControl(request); break;
 					default: HandleAdminCommand(request); break;
 				}
 			}
