@@ -19,9 +19,9 @@ namespace Tests
 		[DllImport("libc.so.6")]
 		private static extern int kill(int pid, int signal);
 
-		internal static ProgramRun Node(string name, int port, string vhosts = "", string settings = "", string more = "", string clusterId = null)
+		internal static ProgramRun Node(string name, int port, string vhosts = "", string settings = "", string more = "", string clusterId = null, params string[] appSettings)
 		{
-			ProgramRun run = new ProgramRun("useDbus", "false", "useDtls", "false", "nodeName", name, "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1", "logAddress", "127.0.0.1:9");
+			ProgramRun run = new ProgramRun(new[] { "useDbus", "false", "useDtls", "false", "nodeName", name, "tcpPort", port.ToString(), "udpPort", (port + 1).ToString(), "passkey", "secret", "clusterName", "c1", "logAddress", "127.0.0.1:9" }.Concat(appSettings).ToArray());
 			if (clusterId != null)
 				File.WriteAllText(Path.Combine(run.Folder, "DxCluster.xml"), string.Format("<cluster id=\"{0}\" name=\"c1\" version=\"1\"><nodes><node name=\"{1}\" address=\"127.0.0.1\" tcpPort=\"{2}\" udpPort=\"{3}\" status=\"active\" /></nodes></cluster>", clusterId, name, port, port + 1));
 			Directory.CreateDirectory(Path.Combine(run.Folder, "config"));
