@@ -179,6 +179,8 @@ namespace Cluster
                 if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
                 isReady = isLeader;
             }
+            // The components follow the membership (the remote clients' sessions of members gone are forgotten).
+            agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args });
             // A member lost or back: its vhosts fail over, or back.
             if (isLeader) RequestReevaluation();
         }
