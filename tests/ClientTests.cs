@@ -116,9 +116,9 @@ namespace Tests
 					Assert.Equal(new[] { "Not logged in" }, idle.Admin("get-client-limit").d());
 					ClusterMonitorTests.WaitFor(() => idle.Closed, "idle login dropped");
 					using (Client second = new Client(client, "bob", "pw2"))
-					using (Client third = new Client(client, "alice", "s3cret"))
 					{
 						second.Get("attach", "Session granted");
+						using Client third = new Client(client, "alice", "s3cret");
 						ClusterMonitorTests.WaitFor(() => third.Closed, "third login past ClusterClients 2 dropped");
 						Assert.Equal(0, third.Count("attach"));
 						Assert.Matches("Remote client alice 127.0.0.1:\\d+ dropped due to capacity limitation", nodeA.Output);

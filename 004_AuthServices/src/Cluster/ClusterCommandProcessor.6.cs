@@ -163,6 +163,9 @@ namespace Cluster
         /// </summary>
         private void A(ClusterConnection.ClusterMembersChangedArgs args)
         {
+            // The components follow the membership (the remote clients' sessions of members gone are forgotten).
+            try { agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args }); }
+            catch (Exception ex) { LogException(ex); }
             lock (syncLock)
             {
                 connectionState = args;
@@ -179,8 +182,6 @@ namespace Cluster
                 if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
                 isReady = isLeader;
             }
-            // The components follow the membership (the remote clients' sessions of members gone are forgotten).
-            agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args });
             // A member lost or back: its vhosts fail over, or back.
             if (isLeader) RequestReevaluation();
         }
