@@ -79,11 +79,7 @@ namespace Tests
 			public void Dispose() => connection.C();
 		}
 
-		private static ProgramRun Start(string name, int port, int clientPort, string more = "")
-		{
-			ProgramRun run = CoordinatorTests.Node(name, port, "", "<setting name=\"timeout.clientlogin\" value=\"2\"/>", more, null, "ClusterClients", "2", "clientPort", clientPort.ToString());
-			return run;
-		}
+		private static ProgramRun Start(string name, int port, int clientPort, string more = "") => CoordinatorTests.Node(name, port, "", "<setting name=\"timeout.clientlogin\" value=\"2\"/><setting name=\"cluster.description\" value=\"Lab\"/>", more, null, "ClusterClients", "2", "clientPort", clientPort.ToString());
 
 		private static CommandMessage Ask(int port, int status, string name, params string[] args)
 		{
@@ -170,6 +166,8 @@ namespace Tests
 					alice.Get("attach", "Session granted");
 					alice.Send("get-endpoints");
 					Assert.Equal("<endpoints />", Xml(alice.Get("get-endpoints").d()[0]));
+					alice.Send("get-hubs");
+					Assert.Equal("descr=Lab\r\n", alice.Get("get-hubs").d()[0]);
 					Assert.Equal("Tunnel configuration updated", Ask(a, 0, "add-tunnel-clients", "T1", "alice:5000").d()[0]);
 					alice.Get("refresh-endpoints");
 					Assert.Contains("<map port=\"1024\" svc=\"TUN|T1\" />", Ask(a, 0, "client-getinfo-xml", "alice").d()[0]);
