@@ -62,6 +62,8 @@ namespace Tests
 
 			public int Count(string name) { lock (received) return received.Count(m => m.c() == name); }
 
+			public bool Any(string name, string text) { lock (received) return received.Any(m => m.c() == name && string.Join(" ", m.d()).Contains(text)); }
+
 			/// <summary>
 			/// An admin command sent over the client's connection; its final reply.
 			/// </summary>
@@ -159,7 +161,7 @@ namespace Tests
 			using (ProgramRun nodeA = Start("A", a, client, "<tunnels><tunnel name=\"T1\"><dest node=\"A\" addr=\"127.0.0.1:9\"/></tunnel></tunnels>"))
 			{
 				Assert.True(nodeA.WaitForOutput("Remote clients enabled on TCP port " + client), nodeA.Output);
-				Ask(a, 0, "add-client", "alice", "s3cret");
+				Ask(a, 0, "add-client", "Alice", "s3cret");
 				Assert.True(nodeA.WaitForOutput("Alert CLIENT NAT: Remote clients are unable to find this server"), nodeA.Output);
 				using (Client alice = new Client(client, "alice", "s3cret"))
 				{
@@ -172,10 +174,11 @@ namespace Tests
 					alice.Get("refresh-endpoints");
 					Assert.Contains("<map port=\"1024\" svc=\"TUN|T1\" />", Ask(a, 0, "client-getinfo-xml", "alice").d()[0]);
 					Assert.Contains("<map port=\"7979\" svc=\"ADM\" />", Ask(a, 0, "client-getinfo-xml", "alice").d()[0]);
-					// Through a group: its listener joins the tunnel's port.
-					Ask(a, 0, "add-client-group", "G1", "alice");
+					// Through a group (the stored spelling Alice): its listener joins the tunnel's port.
+					Ask(a, 0, "add-client-group", "G1");
 					Ask(a, 0, "add-tunnel-clients", "T1", "", "G1:5001");
-					ClusterMonitorTests.WaitFor(() => { alice.Send("get-endpoints"); System.Threading.Thread.Sleep(300); return Ask(a, 0, "get-client-detail-xml", "alice").d()[0].Contains("<listen dfl=\"127.0.0.1:5001\" group=\"G1\" />"); }, "group listener");
+					Ask(a, 0, "update-client-group", "G1", "+alice");
+					ClusterMonitorTests.WaitFor(() => { alice.Send("get-endpoints"); System.Threading.Thread.Sleep(300); return alice.Any("get-endpoints", "listen=\"5000,5001\""); }, "group listener");
 					Ask(a, 0, "remove-tunnel-clients", "T1", "alice");
 					Ask(a, 0, "remove-client-group", "G1");
 					ClusterMonitorTests.WaitFor(() => !Ask(a, 0, "client-getinfo-xml", "alice").d()[0].Contains("TUN|T1"), "tunnel port deleted");

@@ -307,7 +307,7 @@ namespace Cluster.Clients {
     }
     [CommandModule.Event("client-disconnect")]
     void OnClientDisconnect(CommandMessage message) {
-      if (message.d().Count < 1 || !uint.TryParse(message.d()[0], out var clientId)) throw new ArgumentException("Malformed client-connect");
+      if (message.d().Count < 1 || !uint.TryParse(message.d()[0], out var clientId)) throw new ArgumentException("Malformed client-disconnect");
       lock (syncRoot) {
         ClientSession session;
         if (sessions.TryGetValue(clientId, out session)) {
@@ -874,8 +874,8 @@ namespace Cluster.Clients {
       if (userChanges != null) {
         foreach (string userName in userChanges) {
           ClusterManager.UserEntry user;
-          // Unlike UpdateTunnel, userChanges names are used as keys without lower-casing here.
-          if (!sessionsByUser.ContainsKey(userName) || !config.A(userName, out user)) continue;
+          // User keys are lower-cased names, as in UpdateTunnel.
+          if (!sessionsByUser.ContainsKey(userName.ToLower()) || !config.A(userName, out user)) continue;
           users.Add(user);
         }
       } else if (group.btu != null) {
