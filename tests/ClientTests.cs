@@ -128,13 +128,14 @@ namespace Tests
 		}
 
 		[Fact]
-		public void SessionsOfAUserAreCountedOnTheCoordinatorAndALogoutFreesOne()
+		public void SessionsOfAUserAreCountedOverTheMembersAndALogoutFreesOne()
 		{
-			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort(), client = ClusterMonitorTests.FreePort();
+			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort(), client = ClusterMonitorTests.FreePort(), clientB = ClusterMonitorTests.FreePort();
 			using (ProgramRun nodeA = Start("A", a, client))
-			using (ProgramRun nodeB = Start("B", b, ClusterMonitorTests.FreePort()))
+			using (ProgramRun nodeB = Start("B", b, clientB))
 			{
 				Assert.True(nodeA.WaitForOutput("Remote clients enabled on TCP port " + client), nodeA.Output);
+				Assert.True(nodeB.WaitForOutput("Remote clients enabled on TCP port " + clientB), nodeB.Output);
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
 				foreach (ProgramRun run in new[] { nodeA, nodeB })
 					Assert.True(run.WaitForOutput("Group app: members A,B"), run.Output);
@@ -144,12 +145,12 @@ namespace Tests
 				using (Client first = new Client(client, "alice", "s3cret"))
 				{
 					Assert.Equal("Session granted", first.Get("attach").d()[0]);
-					using (Client second = new Client(client, "alice", "s3cret"))
+					using (Client second = new Client(clientB, "alice", "s3cret"))
 						Assert.Equal(new[] { "Session limit exceeded" }, second.Get("attach").d());
 				}
 				// The first client's disconnect logs it out: its session is free again.
 				ClusterMonitorTests.WaitFor(() => Regex.Matches(ClusterMonitorTests.Ask(a, null, "get-client-connections").d()[0], "<client ").Count == 0, "clients gone");
-				using (Client again = new Client(client, "alice", "s3cret"))
+				using (Client again = new Client(clientB, "alice", "s3cret"))
 					Assert.Equal("Session granted", again.Get("attach").d()[0]);
 			}
 		}
