@@ -88,6 +88,8 @@ namespace Cluster
             LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
             ExtensionLoader.Default = this;
             agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
+            // The components take the configuration's settings (ClusterChanged) from the start, not only at its first change.
+            agents.Dispatch<ActionKind>(ActionKind.E, new object[] { GetClusterManager() });
             activeSession.A(statusCallback, pollIntervalMs);
         }
 
@@ -161,6 +163,9 @@ namespace Cluster
         /// </summary>
         private void A(ClusterConnection.ClusterMembersChangedArgs args)
         {
+            // The components follow the membership (the remote clients' sessions of members gone are forgotten).
+            try { agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args }); }
+            catch (Exception ex) { LogException(ex); }
             lock (syncLock)
             {
                 connectionState = args;
