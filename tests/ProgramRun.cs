@@ -35,12 +35,12 @@ namespace Tests
 			string built = Path.GetDirectoryName(typeof(Handlers.q).Assembly.Location);
 			foreach (string file in Directory.GetFiles(built))
 				File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
-			// Libraries with a build per platform (Microsoft.Data.SqlClient's) load from runtimes/.
-			foreach (string file in Directory.GetFiles(Path.Combine(built, "runtimes", "unix"), "*", SearchOption.AllDirectories))
+			// Libraries with a Linux build of their own (LDAP, SQL client) load it from runtimes/.
+			foreach (string file in new[] { "linux", "unix" }.Select(os => Path.Combine(built, "runtimes", os)).Where(Directory.Exists).SelectMany(os => Directory.GetFiles(os, "*", SearchOption.AllDirectories)))
 			{
-				string copy = Path.Combine(Folder, Path.GetRelativePath(built, file));
-				Directory.CreateDirectory(Path.GetDirectoryName(copy));
-				File.Copy(file, copy);
+				string target = Path.Combine(Folder, Path.GetRelativePath(built, file));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target);
 			}
 			// The cluster monitor's ports: free ones unless the test names them.
 			if (Array.IndexOf(settings, "tcpPort") < 0)

@@ -90,6 +90,8 @@ namespace Cluster
             ExtensionLoader.Default = this;
             ApplyConfig(null);
             agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
+            // The components take the configuration's settings (ClusterChanged) from the start, not only at its first change.
+            agents.Dispatch<ActionKind>(ActionKind.E, new object[] { GetClusterManager() });
             activeSession.A(statusCallback, pollIntervalMs);
         }
 
@@ -163,6 +165,9 @@ namespace Cluster
         /// </summary>
         private void A(ClusterConnection.ClusterMembersChangedArgs args)
         {
+            // The components follow the membership (the remote clients' sessions of members gone are forgotten).
+            try { agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args }); }
+            catch (Exception ex) { LogException(ex); }
             lock (syncLock)
             {
                 connectionState = args;

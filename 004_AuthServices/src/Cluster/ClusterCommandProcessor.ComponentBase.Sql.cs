@@ -42,21 +42,11 @@ namespace Cluster
             /// <summary>The coordinator's pump, on which helper processes report.</summary>
             internal ProcessDispatcher Pump => Coordinator.activeSession;
 
-            protected void ScheduleCommandFor(C.CredentialRecord credential, CommandGroup group, AccessFlags flags, ClusterManager manager) => Coordinator.CheckPrivilege(credential, group, flags, manager, false);
-
             /// <summary>Applies the requests still running to the configuration read for this one.</summary>
             protected void Dispatch(ClusterManager manager, CommandGroup group)
             {
                 lock (Coordinator.syncLock) Coordinator.ForwardToQueuedCommands(manager, group);
             }
-
-            /// <summary>The manifest of a member node by its name.</summary>
-            protected bool TryGetVhost(string name, out PluginManifest manifest)
-            {
-                lock (Coordinator.syncLock) return Coordinator.nodesByName.TryGetValue(name, out manifest);
-            }
-
-            protected CommandJob CreateTask(CommandMessage message, int sequence, IEnumerable<PluginManifest> targets, ClusterCommand requester) => CreateTask(message, sequence, targets.ToList(), requester);
 
             protected void Assign(ClusterCommand requester, CommandMessage message, IEnumerable<PluginManifest> targets, int sequence) => Assign(requester, message, targets.ToList(), sequence);
 

@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using AuthServices;
 using Commands;
+using Authenticators;
+using ClusterManagement;
 using Policy;
 
 namespace Cluster
@@ -151,33 +153,99 @@ namespace Cluster
             // The application plugins' (DockerPlugin) names for the coordinator's members.
             protected static void InitializeRegistry() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ComponentBase).TypeHandle);
             protected string[] Aliases;
-            protected new ProcessDispatcher NodeName() => Coordinator.activeSession;
-            protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
             protected List<PluginManifest> GetNodeManifests(RequestContext context) => Coordinator.GetNodeManifests(context);
-            protected List<PluginManifest> QueryVhosts(RequestContext context) => Coordinator.GetReachableNodes(context);
             protected List<PluginManifest> QueryVhostsFor(CommandGroup group, ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost) => Coordinator.ResolveTargetNodes(group, manager, vhost);
-            protected void SetVersion(IEnumerable<PluginManifest> nodes, Version version, string message) => Coordinator.CheckVersionCompatibility(nodes, version, message);
-            protected void ScheduleVhostCommand(string path, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager) => Coordinator.CheckAccess(path, group, flags, manager);
-            protected void ScheduleCommand(string path, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager) => Coordinator.CheckAccess(path, command, context, flags, manager);
-            protected void ScheduleMessage(AuthenticatorEntry item, CommandGroup group, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, group, flags, manager, parent);
             protected void ScheduleOperation(AuthenticatorEntry item, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, null) { User = context }), flags, manager, parent);
             protected void SendMessage(CommandGroup group, string vhostName, string key) { group.Name = vhostName; group.Key = key; }
             protected Condition GetValue(string vhostName, bool exclusive, bool children) => Coordinator.GetVhostLockKey(vhostName, exclusive, children);
             protected CommandMessage TryAcquireLockSet(IEnumerable<string> updates) => BuildUpdateMessage(updates);
-            protected void SendResult(CommandGroup group, PluginInfo info, bool force) => Coordinator.ExecuteAction(group, info, force);
             protected void Apply(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name) => Coordinator.AddApplicationToVhost(manager, vhost, kind, name);
             protected void ApplyRequest(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name, string excluded) => Coordinator.CheckApplicationConflicts(manager, vhost, kind, name, excluded);
             protected void Update(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, ClusterManagement.ClusterManager.Resource resource) => Coordinator.NotifyVhostApplications(manager, vhost, resource);
             protected CommandJob CreateTask(CommandMessage message, int sequence, List<PluginManifest> targets, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, targets, null);
-            protected CommandJob CreateTaskFromRequest(CommandMessage message, int sequence, RequestContext context) => Coordinator.CreateRequest(message, sequence, context);
             protected void Assign(ClusterCommand requester, CommandMessage message, List<PluginManifest> targets, int sequence) => Coordinator.SendSubcommand(requester, message, targets.Select(node => node.Name).ToArray(), sequence);
-            protected void Delete(CommandJob job) { if (job.Start(null)) Coordinator.SendRequest(job); }
-            protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
             protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+
+            // The helpers under the names ConfigCommandHandler (and ClusterClientHandler) call them.
+            protected IConfigWriter ClusterXml => Host;
+
+            protected void SendResult(CommandGroup group, PluginInfo info, bool force) => Coordinator.ExecuteAction(group, info, force);
+
+            protected void ScheduleVhostCommand(string path, CommandGroup group, AccessFlags flags, ClusterManager manager) => Coordinator.CheckAccess(path, group, flags, manager);
+
+            protected void ScheduleMessage(AuthenticatorEntry item, CommandGroup group, AccessFlags flags, ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, group, flags, manager, parent);
+
+            protected void ScheduleCommandFor(C.CredentialRecord credential, CommandGroup group, AccessFlags flags, ClusterManager manager)
+            {
+                if (credential != null) Coordinator.CheckPrivilege(credential, group, flags, manager, false);
+            }
+
+            protected void ScheduleCommand(string path, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManager manager) => Coordinator.CheckAccess(path, command, context, flags, manager);
+
+            protected List<PluginManifest> QueryVhosts(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected void SetVersion(IEnumerable<PluginManifest> nodes, Version version, string message) => Coordinator.CheckVersionCompatibility(nodes, version, message);
+
+            protected CommandJob CreateTask(CommandMessage message, int sequence, IEnumerable<PluginManifest> nodes, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, nodes.Select(node => node.Name));
+
+            protected CommandJob CreateTaskFromRequest(CommandMessage message, int sequence, RequestContext context) => Coordinator.CreateRequest(message, sequence, context);
+
+            /// <summary>
+            /// Sends a node request (to the nodes it names).
+            /// </summary>
+            protected void Delete(CommandJob job)
+            {
+                if (job.Start(null)) Coordinator.SendRequest(job);
+            }
+
+            protected void Schedule(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
+
+
+            /// <summary>
+            /// Hands the command to the local service of that name (the coordinator of its group at
+            /// the monitor); its replies go to the command.
+            /// </summary>
+            protected void Run(ClusterCommand command, string service, ClusterCommand.MonitorCallback callback)
+            {
+                CommandMessage relay = new CommandMessage();
+                relay.SetName("relay");
+                relay.SetId(command.Message.GetId());
+                relay.GetArguments().AddRange(new[] { service, "", ".COORD", "", "0", "", command.Message.GetName() });
+                relay.GetArguments().AddRange(command.Message.GetArguments());
+                if (callback != null) command.TryRegisterCallback(callback);
+                ClusterCommand request = Coordinator.connection.Send(new ClusterCommand(relay));
+                if (!request.TryRegisterCallback((r, reply) => command.a(reply))) command.a(request.Response);
+            }
+
+            /// <summary>
+            /// A client command that ran here goes on to the coordinator's command of its name.
+            /// </summary>
+            protected void Route(ClusterCommand command, CommandContext context) => Coordinator.RunComponentCommand(command);
+
+            protected new ClusterMembers TryAcquireDefault() => Coordinator.GetCurrentResult();
+
+            /// <summary>
+            /// The cluster's witnesses (a set of none where none are configured).
+            /// </summary>
+            protected new WitnessSet Initialize()
+            {
+                WitnessSet witnesses = Coordinator.storage;
+                if (witnesses != null) return witnesses;
+                witnesses = new WitnessSet();
+                witnesses.SetId(Coordinator.clusterId);
+                return witnesses;
+            }
+
+            /// <summary>
+            /// The update-dxvhost request of an XML edit.
+            /// </summary>
+            protected new CommandMessage FindClientCommand(string update) => BuildUpdateMessageFromArray(update);
 
             // TunnelManager's names: node lists, version and access checks, the alert sink, and
             // requests to this node's cluster monitor (Accept sends, Submit waits for the reply).
             protected List<PluginManifest> RequireAnonymous(RequestContext context) => Coordinator.GetReachableNodes(context);
+
+            protected new List<PluginManifest> EventHandlerEntries() => Coordinator.GetReachableNodes(null);
 
             protected new string HookTypes() => Coordinator.GetSessionId();
 
@@ -201,6 +269,42 @@ namespace Cluster
             protected void EnqueueWithLocks(ClusterCommand command, Dispatcher.DispatchCallback callback, Condition[] locks) => Coordinator.commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, Coordinator.nodeName)), callback, locks);
 
             protected void Bind(CommandGroup group, AlertMessage alert) => Coordinator.EnqueueAlert(group, alert);
+
+            // ClusterClientHandler's names: the coordinator's pump (its timers), the connection to
+            // the monitor, the members' vhosts, replies, the queue, and requests to the monitor.
+            protected new ProcessDispatcher NodeName() => Coordinator.activeSession;
+            protected new ClusterConnection NodeId() => Coordinator.connection;
+            protected bool TryGetVhost(string name, out PluginManifest node)
+            {
+                lock (Coordinator.syncLock) return Coordinator.nodesByName.TryGetValue(name, out node);
+            }
+            protected void Push(ClusterCommand command, string message)
+            {
+                if (command.Response != null && command.Response.GetStatus() != 0) throw new CommandException(command.Response);
+            }
+            protected void Enqueue(CommandGroup group) => Coordinator.StartRequest(group);
+            protected void Report(CommandGroup group) => Coordinator.ReportNodeStatus(group);
+            protected void Reject(ClusterCommand command, string node) => Coordinator.SendTo(command, node);
+            protected ClusterCommand Find(string name, params string[] args)
+            {
+                CommandMessage request = new CommandMessage();
+                request.SetName(name);
+                request.GetArguments().AddRange(args);
+                return Coordinator.connection.Send(new ClusterCommand(request));
+            }
+        }
+    
+        /// <summary>
+        /// Runs a request as the component command of its name (Route).
+        /// </summary>
+        internal void RunComponentCommand(ClusterCommand command)
+        {
+            string name = command.Message.GetName() ?? "";
+            CommandModule.CommandInfo info = ComponentBase.FindCommand(name);
+            if (info == null) throw new CommandException("Unknown command: {0}", name);
+            ComponentBase.CommandHandler handler = ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info);
+            commandDispatcher.Enqueue(command, new CommandGroup(command, new RequestContext(this, command, this, nodeName)), (c, state, d) => handler((CommandGroup)state));
+
         }
     }
 }

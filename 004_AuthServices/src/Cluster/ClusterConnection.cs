@@ -230,6 +230,9 @@ namespace Cluster
 					// its further replies come here.
 					lock (syncRoot) pending[message.G()] = new ClusterCommand(message);
 					break;
+				default:
+					OnClientMessage(message);
+					break;
 			}
 		}
 
@@ -619,16 +622,22 @@ namespace Cluster
 	/// </summary>
 	public class ClusterMembers
 	{
-		public class Member
+		public class ClusterMember
 		{
 			public string Name;
+			/// <summary>The hashes of the member's public keys (hub info), where known.</summary>
+			public List<byte[]> amb;
 		}
+
+		public List<ClusterMember> alg => Members;
+		/// <summary>The cluster's shared secret for remote clients, where one is set.</summary>
+		public byte[] aln;
 
 		public static readonly IEnumerable<ConfigSetting> ale = new ConfigSetting[0];
 
 		public Guid Id;
 		public List<string> Nodes;
-		public List<Member> Members;
+		public List<ClusterMember> Members;
 		public string Coordinator;
 		public Dictionary<string, string> Settings = new Dictionary<string, string>();
 
@@ -636,9 +645,16 @@ namespace Cluster
 		{
 			Guid.TryParse(clusterId, out Id);
 			Nodes = names.ToList();
-			Members = Nodes.Select(name => new Member { Name = name }).ToList();
+			Members = Nodes.Select(name => new ClusterMember { Name = name }).ToList();
 			Coordinator = coordinator;
 		}
+
+		public Dictionary<string, string> alj => Settings;
+
+		/// <summary>
+		/// The member of that name (any case).
+		/// </summary>
+		public bool A(string name, out ClusterMember member) => (member = Members.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))) != null;
 	}
 
 	/// <summary>
@@ -683,6 +699,8 @@ namespace Cluster
 		}
 
 		public void Raise(AlertMessage alert, object owner) => Post(alert, owner);
+
+		public void B(AlertMessage alert, object owner) => Raise(alert, owner);
 
 		public void Reset(object owner) => Clear(owner);
 

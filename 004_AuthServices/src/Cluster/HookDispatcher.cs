@@ -58,6 +58,7 @@ namespace Cluster
         }
 
         public void Trigger<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
+        public void A<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
 
         public IEnumerable<TResult> DispatchAndCollect<TResult, TEnum>(TEnum kind, params object[] args)
         {

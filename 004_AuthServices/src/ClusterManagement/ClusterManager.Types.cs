@@ -24,7 +24,7 @@ namespace ClusterManagement
 		/// <summary>A vhost node is a plain node (Partial) or another vhost (Complete).</summary>
 		public enum ObjectKind { Partial = 0, a = 0, Node = 0, Simple = 0, Host = 0, Complete = 1, B = 1, Subgroup = 1, VirtualHost = 1, Vhost = 1, Group = 1 }
 
-		public enum AuthenticatorKind { None, Basic, Full }
+		public enum AuthenticatorKind { None, Basic, Full, B = Full }
 
 		public interface IConfigItem
 		{
@@ -135,7 +135,7 @@ namespace ClusterManagement
 			public AccessFlags Secondary;
 		}
 
-		public class AclRule
+		public partial class AclRule
 		{
 			public string Value;
 			public bool IsValid;
@@ -292,7 +292,7 @@ namespace ClusterManagement
 		}
 
 		/// <summary>A remote client: user name, password verifier text, session limit.</summary>
-		public class UserEntry : AuthenticatorEntry, IConfigItem
+		public partial class UserEntry : AuthenticatorEntry, IConfigItem
 		{
 			public string Name;
 			public string Password;
@@ -347,7 +347,7 @@ namespace ClusterManagement
 		}
 
 		/// <summary>A group of remote clients; its members element lists user names.</summary>
-		public class GroupEntry : AuthenticatorEntry, IConfigItem
+		public partial class GroupEntry : AuthenticatorEntry, IConfigItem
 		{
 			public string Name;
 			public string Description;

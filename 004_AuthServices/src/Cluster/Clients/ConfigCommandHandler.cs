@@ -1134,7 +1134,7 @@ namespace Cluster.Clients
                 {
                     foreach (XmlNode contact in contacts.ChildNodes)
                     {
-                        if (contact.Attributes["name"].InnerText.Equals(name, StringComparison.OrdinalIgnoreCase))
+                        if (contact.Attributes?["name"]?.InnerText.Equals(name, StringComparison.OrdinalIgnoreCase) == true)
                             throw new Exception(string.Format("{0} already exists. AddContact is ignored.", name));
                     }
 
@@ -1279,7 +1279,7 @@ namespace Cluster.Clients
                 {
                     foreach (XmlNode existing in policies.ChildNodes)
                     {
-                        if (existing.Attributes["id"].InnerText.Equals(id, StringComparison.OrdinalIgnoreCase))
+                        if (existing.Attributes?["id"]?.InnerText.Equals(id, StringComparison.OrdinalIgnoreCase) == true)
                             throw new CommandException("{0} already exists. AddPolicy is ignored.", id);
                     }
                 }
@@ -1483,6 +1483,7 @@ namespace Cluster.Clients
 
             var testMessage = command.ann.g();
             testMessage.A("test-smtp");
+            testMessage.A(Guid.NewGuid());
 
             var testCommand = new ClusterCommand(testMessage);
             SendTo(testCommand, null, null);
