@@ -77,6 +77,7 @@ namespace Cluster
             {
                 localNode.Name = nodeName;
                 if (commandDispatcher == null) commandDispatcher = new Dispatcher(RunQueued, LogException);
+                if (memberDispatcher == null) memberDispatcher = new Dispatcher(null, LogException);
                 if (clusterMonitor == null)
                 {
                     clusterMonitor = new ProcessDispatcher();
@@ -87,6 +88,7 @@ namespace Cluster
             }
             LogMessage("Joined group {0} of the cluster monitor as {1}", client.A(), nodeName);
             ExtensionLoader.Default = this;
+            ApplyConfig(null);
             agents.Dispatch<ActionBinding>(ActionBinding.Register, new object[0]);
             // The components take the configuration's settings (ClusterChanged) from the start, not only at its first change.
             agents.Dispatch<ActionKind>(ActionKind.E, new object[] { GetClusterManager() });
@@ -438,10 +440,16 @@ namespace Cluster
             if (pump != null) pump.A(nodeCallback, 0);
         }
 
+        /// <summary>
+        /// The member commands' queue: this node's own locks, apart from those the coordinator's
+        /// requests hold while they wait for the members' replies.
+        /// </summary>
+        private Dispatcher memberDispatcher;
+
         internal void KeepLocks(IEnumerable<Condition> locks)
         {
-            Dispatcher dispatcher = commandDispatcher;
-            if (dispatcher != null) dispatcher.Keep(locks);
+            foreach (Dispatcher dispatcher in new[] { commandDispatcher, memberDispatcher })
+                if (dispatcher != null) dispatcher.Keep(locks);
         }
 
         /// <summary>
@@ -575,6 +583,7 @@ namespace Cluster
                 else throw new CommandException("Unknown command: {0}", name);
                 return;
             }
+            dispatcher = memberDispatcher ?? dispatcher;
             switch (name)
             {
                 case "refresh":

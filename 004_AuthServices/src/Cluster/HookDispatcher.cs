@@ -59,6 +59,8 @@ namespace Cluster
 
         public void A<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
 
+        public void Trigger<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
+
         public IEnumerable<TResult> DispatchAndCollect<TResult, TEnum>(TEnum kind, params object[] args)
         {
             return CommandModule.CollectHook<TResult, TEnum>(kind, Resolve, args);

@@ -227,7 +227,6 @@ namespace ClusterManagement
 		{
 			public bool TryGetHost(string name, out HostEntry host) => TryFindNode(name, out host);
 			public IReadOnlyDictionary<string, HostEntry> GetHosts() => NodesByName;
-			public HostEntry GetOwner() => PrimaryNode;
 		}
 
 		public partial class HostEntry
