@@ -81,7 +81,7 @@ namespace Tests
 			public void Dispose() => connection.C();
 		}
 
-		private static ProgramRun Start(string name, int port, int clientPort, string more = "") => CoordinatorTests.Node(name, port, "", "<setting name=\"timeout.clientlogin\" value=\"2\"/><setting name=\"cluster.description\" value=\"Lab\"/>", more, null, "ClusterClients", "2", "clientPort", clientPort.ToString());
+		private static ProgramRun Start(string name, int port, int clientPort, string more = "") => CoordinatorTests.Node(name, port, "", "<setting name=\"timeout.clientlogin\" value=\"2\"/><setting name=\"cluster.description\" value=\"Lab\"/>", more, null, null, "ClusterClients", "2", "clientPort", clientPort.ToString());
 
 		private static CommandMessage Ask(int port, int status, string name, params string[] args)
 		{

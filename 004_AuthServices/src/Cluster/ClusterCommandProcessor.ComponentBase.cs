@@ -150,22 +150,6 @@ namespace Cluster
 
             protected void Publish(DependentCommandIssuer issuer, string message) => Coordinator.ThrowIfBatchFailed(issuer, message);
 
-            // The application plugins' (DockerPlugin) names for the coordinator's members.
-            protected static void InitializeRegistry() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ComponentBase).TypeHandle);
-            protected string[] Aliases;
-            protected List<PluginManifest> GetNodeManifests(RequestContext context) => Coordinator.GetNodeManifests(context);
-            protected List<PluginManifest> QueryVhostsFor(CommandGroup group, ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost) => Coordinator.ResolveTargetNodes(group, manager, vhost);
-            protected void ScheduleOperation(AuthenticatorEntry item, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, null) { User = context }), flags, manager, parent);
-            protected void SendMessage(CommandGroup group, string vhostName, string key) { group.Name = vhostName; group.Key = key; }
-            protected Condition GetValue(string vhostName, bool exclusive, bool children) => Coordinator.GetVhostLockKey(vhostName, exclusive, children);
-            protected CommandMessage TryAcquireLockSet(IEnumerable<string> updates) => BuildUpdateMessage(updates);
-            protected void Apply(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name) => Coordinator.AddApplicationToVhost(manager, vhost, kind, name);
-            protected void ApplyRequest(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name, string excluded) => Coordinator.CheckApplicationConflicts(manager, vhost, kind, name, excluded);
-            protected void Update(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, ClusterManagement.ClusterManager.Resource resource) => Coordinator.NotifyVhostApplications(manager, vhost, resource);
-            protected CommandJob CreateTask(CommandMessage message, int sequence, List<PluginManifest> targets, ClusterCommand requester) => Coordinator.CreateRequest(message, sequence, targets, null);
-            protected void Assign(ClusterCommand requester, CommandMessage message, List<PluginManifest> targets, int sequence) => Coordinator.SendSubcommand(requester, message, targets.Select(node => node.Name).ToArray(), sequence);
-            protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
-
             // The helpers under the names ConfigCommandHandler (and ClusterClientHandler) call them.
             protected IConfigWriter ClusterXml => Host;
 
@@ -240,6 +224,21 @@ namespace Cluster
             /// The update-dxvhost request of an XML edit.
             /// </summary>
             protected new CommandMessage FindClientCommand(string update) => BuildUpdateMessageFromArray(update);
+
+            // The application plugins' (DockerPlugin) names for the coordinator's members.
+            protected static void InitializeRegistry() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ComponentBase).TypeHandle);
+            protected string[] Aliases;
+            protected List<PluginManifest> GetNodeManifests(RequestContext context) => Coordinator.GetNodeManifests(context);
+            protected List<PluginManifest> QueryVhostsFor(CommandGroup group, ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost) => Coordinator.ResolveTargetNodes(group, manager, vhost);
+            protected void ScheduleOperation(AuthenticatorEntry item, ClusterCommand command, CommandContext context, AccessFlags flags, ClusterManagement.ClusterManager manager, bool parent) => Coordinator.CheckPrivilege(item, new CommandGroup(command, new RequestContext(Coordinator, command, Coordinator, null) { User = context }), flags, manager, parent);
+            protected void SendMessage(CommandGroup group, string vhostName, string key) { group.Name = vhostName; group.Key = key; }
+            protected Condition GetValue(string vhostName, bool exclusive, bool children) => Coordinator.GetVhostLockKey(vhostName, exclusive, children);
+            protected CommandMessage TryAcquireLockSet(IEnumerable<string> updates) => BuildUpdateMessage(updates);
+            protected void Apply(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name) => Coordinator.AddApplicationToVhost(manager, vhost, kind, name);
+            protected void ApplyRequest(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, UnitState kind, string name, string excluded) => Coordinator.CheckApplicationConflicts(manager, vhost, kind, name, excluded);
+            protected void Update(ClusterManagement.ClusterManager manager, ClusterManagement.ClusterManager.VirtualHost vhost, ClusterManagement.ClusterManager.Resource resource) => Coordinator.NotifyVhostApplications(manager, vhost, resource);
+            protected void Assign(ClusterCommand requester, CommandMessage message, List<PluginManifest> targets, int sequence) => Coordinator.SendSubcommand(requester, message, targets.Select(node => node.Name).ToArray(), sequence);
+            protected void Queue(CommandJob job, string message) => Coordinator.ThrowIfCommandError(job, message);
 
             // TunnelManager's names: node lists, version and access checks, the alert sink, and
             // requests to this node's cluster monitor (Accept sends, Submit waits for the reply).

@@ -57,8 +57,9 @@ namespace Cluster
             CommandModule.FireHook(kind, Resolve, args);
         }
 
-        public void Trigger<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
         public void A<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
+
+        public void Trigger<TEnum>(TEnum kind, object[] args) => Dispatch(kind, args);
 
         public IEnumerable<TResult> DispatchAndCollect<TResult, TEnum>(TEnum kind, params object[] args)
         {
