@@ -89,6 +89,9 @@ namespace Tests
 		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenASecondaryFails()
 		{
 			int a = FreePort(), b = FreePort(), tunnel = FreePort();
+			// The second replica's tunnel listens on the next port.
+			while (System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(listener => listener.Port == tunnel + 1))
+				tunnel = FreePort();
 			string group = "sql" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			string replicas = "<details><detail><name>AG1</name><role_desc>PRIMARY</role_desc><replica_server_name>B</replica_server_name><endpoint_url>TCP://b:5022</endpoint_url><availability_mode_desc>SYNCHRONOUS_COMMIT</availability_mode_desc></detail>"
 				+ "<detail><name>AG1</name><role_desc>SECONDARY</role_desc><replica_server_name>A</replica_server_name><endpoint_url>TCP://a:5023</endpoint_url><availability_mode_desc>SYNCHRONOUS_COMMIT</availability_mode_desc></detail></details>";
@@ -127,8 +130,8 @@ namespace Tests
 					CommandMessage reply = Ask(a, null, "relay", group, "", ".COORD", "", "0", "", "boost-sqlag", "B", "MSSQLSERVER", "AG1", "sa", "Secret-1", tunnel.ToString());
 					Assert.Equal(new[] { "add-sqlag on one or more secondaries failed: Unknown command: add-sqlag" }, reply.d());
 					// Each replica's tunnel listens on the other node and leads to the replica's endpoint port.
-					Assert.Contains("Tunnel SQLAG-AG1-B N->P, Listen:0.0.0.0:" + tunnel + " Target:B:5022", nodeA.Output);
-					Assert.Contains("Tunnel SQLAG-AG1-A N->P, Listen:0.0.0.0:" + (tunnel + 1) + " Target:A:5023", nodeB.Output);
+					Assert.True(nodeA.WaitForOutput("Tunnel SQLAG-AG1-B N->P, Listen:0.0.0.0:" + tunnel + " Target:B:5022"), nodeA.Output);
+					Assert.True(nodeB.WaitForOutput("Tunnel SQLAG-AG1-A N->P, Listen:0.0.0.0:" + (tunnel + 1) + " Target:A:5023"), nodeB.Output);
 					Assert.True(nodeA.WaitForOutput("Tunnel SQLAG-AG1-B removed") && nodeB.WaitForOutput("Tunnel SQLAG-AG1-A removed"), nodeA.Output);
 					Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, tunnel));
 					Assert.Equal(new[] { "get-ags-available", "add-sqlag", "remove-sqlag" }, received.Where(name => name.Contains("sqlag") || name.StartsWith("get-ags")).ToArray());
