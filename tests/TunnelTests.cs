@@ -19,6 +19,7 @@ namespace Tests
 	/// Tunnels between instances on loopback: the monitors get "set-tunnel" as TunnelManager sends
 	/// it (hook,name,dest node,dest address,node/endpoint[/filter]|...,filters).
 	/// </summary>
+	[Collection("coordinator in the test process")]
 	public class TunnelTests
 	{
 		/// <summary>
@@ -145,7 +146,7 @@ namespace Tests
 		/// <summary>
 		/// Node A's coordinator host, with A's configuration file in place of this process's settings.
 		/// </summary>
-		private class NodeHost : CoordinatorHost, AuthServices.IConfigWriter
+		internal class NodeHost : CoordinatorHost, AuthServices.IConfigWriter
 		{
 			private readonly string file;
 

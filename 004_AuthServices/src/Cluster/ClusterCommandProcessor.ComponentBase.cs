@@ -19,7 +19,7 @@ namespace Cluster
         /// in; the helpers below reach the coordinator's own members under the names the
         /// components use.
         /// </summary>
-        internal abstract class ComponentBase : CommandModule
+        internal abstract partial class ComponentBase : CommandModule
         {
             [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
             public new class CommandAttribute : Attribute
@@ -110,6 +110,7 @@ namespace Cluster
             /// </summary>
             protected virtual PluginInfo CreateResult(CommandMessage message, bool strict = false) => null;
 
+            /// <summary>A node job of this component has ended (its replies in job.Endpoint).</summary>
             protected virtual void OnNodeCreated(Job job) { }
 
             /// <summary>
@@ -135,7 +136,7 @@ namespace Cluster
             protected Job CreateNode(CommandMessage message, bool sent, IEnumerable<string> targets)
             {
                 Job job = Coordinator.CreateCommand(message, sent, targets);
-                OnNodeCreated(job);
+                job.AddCompleted(OnNodeCreated);
                 return job;
             }
 

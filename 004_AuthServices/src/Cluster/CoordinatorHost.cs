@@ -187,7 +187,7 @@ namespace Cluster
         /// <summary>
         /// Sends the command to a member (null: this node); its reply comes to the command.
         /// </summary>
-        public void Execute(ClusterCommand command, string target, CommandContext context) => Processor.SendTo(command, target ?? NodeName);
+        public void Execute(ClusterCommand command, string target, CommandContext context) => Forward(target ?? NodeName, command.Message.Clone(), command, context, false);
 
         /// <summary>
         /// Hands the command to the group's coordinator.
