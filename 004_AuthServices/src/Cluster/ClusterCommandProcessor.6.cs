@@ -489,7 +489,9 @@ namespace Cluster
             QueryVirtualHosts(hosts, documents);
             XmlDocument newest = null;
             long newestSequence = -1;
-            foreach (XmlDocument document in documents.Values)
+            List<XmlDocument> loaded;
+            lock (documents) loaded = documents.Values.ToList();
+            foreach (XmlDocument document in loaded)
             {
                 XmlNode sequence = document.DocumentElement == null ? null : document.DocumentElement.SelectSingleNode("seq");
                 long value = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
@@ -534,7 +536,8 @@ namespace Cluster
                 {
                     return;
                 }
-                lock (SyncRoot) State.Documents[(string)tag] = document;
+                // The documents are locked themselves: a reply may still land while the caller reads them.
+                lock (State.Documents) State.Documents[(string)tag] = document;
             }
         }
 
