@@ -81,7 +81,9 @@ namespace Cluster
             XmlElement sequence = (XmlElement)document.DocumentElement.SelectSingleNode("seq") ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("seq"));
             sequence.InnerText = (long.TryParse(sequence.InnerText, out long value) ? value + 1 : 1).ToString();
             sink.Write(document);
-            if (notify) pump.A(_ => Processor.GetConfig().Changed(name, state), null);
+            // The configuration is taken now: by the time the pump runs, the coordinator may have closed its connection.
+            ClusterConfig config = Processor.GetConfig();
+            if (notify) pump.A(_ => config.Changed(name, state), null);
         }
 
         public ClusterManager GetClusterManager() => ClusterManager.LoadDefault();
