@@ -46,11 +46,19 @@ namespace Tests
 		private static ProgramRun[] Start3(int[] ports, string vhosts, string more = "")
 		{
 			ProgramRun[] runs = new ProgramRun[3];
-			for (int i = 0; i < 3; i++) runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], vhosts, more: more);
-			Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[1], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
-			Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
-			foreach (ProgramRun run in runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
-			return runs;
+			try
+			{
+				for (int i = 0; i < 3; i++) runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], vhosts, more: more);
+				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[1], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+				foreach (ProgramRun run in runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
+				return runs;
+			}
+			catch
+			{
+				foreach (ProgramRun run in runs) run?.Dispose();
+				throw;
+			}
 		}
 
 		[Fact]

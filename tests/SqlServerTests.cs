@@ -123,7 +123,7 @@ namespace Tests
 				{
 					host.Processor.Connect();
 					WaitFor(() => { lock (log) return log.ToString().Contains("Cluster quorum acquired"); }, "the coordinator of " + group);
-					AuthServices.ExtensionLoader.SetEnabled(AuthServices.ServiceFlags.Tunnel, true);
+					host.Processor.SetFlag(AuthServices.ServiceFlags.Tunnel, true);
 					member.F();
 					WaitFor(() => connection.GetMemberNames().Count == 2, "B in " + group);
 
