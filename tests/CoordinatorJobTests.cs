@@ -70,6 +70,7 @@ namespace Tests
 			{
 				int b = ports[1];
 				Ask(b, 0, "add-vhost", "V1", "", "A,B");
+				Assert.Equal("Unknown command: no-such-command", Ask(b, 1, "no-such-command", "x").d()[0]);
 				Assert.Equal("Unknown member server: X", Ask(b, 1, "add-vhost", "V2", "", "A,X").d()[0]);
 				Ask(b, 0, "update-vhost", "V1", "A,B,C");
 				Ask(b, 0, "update-vhost", "V1", "C,A,B");

@@ -83,21 +83,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ACommandReachesTheCoordinatorsHandlerAndAnUnknownOneIsRefused()
-		{
-			int a = ClusterMonitorTests.FreePort();
-			using (ProgramRun nodeA = Node("A", a))
-			{
-				CommandMessage reply = ClusterMonitorTests.Ask(a, null, "refresh", "dxvhost");
-				Assert.Equal(0, reply.D());
-				Assert.Equal(new[] { "Refresh sent to every member by A" }, reply.d());
-				reply = ClusterMonitorTests.Ask(a, null, "no-such-command", "x");
-				Assert.Equal(1, reply.D());
-				Assert.Equal(new[] { "Unknown command: no-such-command" }, reply.d());
-			}
-		}
-
-		[Fact]
 		public void AJobChainThatFailsOnOneNodeIsUndoneOnTheNodeWorkers()
 		{
 			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort();

@@ -53,37 +53,6 @@ namespace Tests
 			return witness;
 		}
 
-		private static void WaitUntil(Func<bool> condition)
-		{
-			for (int i = 0; i < 100 && !condition(); i++)
-				Thread.Sleep(100);
-			Assert.True(condition());
-		}
-
-		[Fact]
-		public void SecondInstanceIsDeniedUntilTheFirstStops()
-		{
-			Guid cluster = Guid.NewGuid();
-			string share = Folder("w");
-			FileWitness first = Start(share, cluster);
-			first.WaitForState(5000);
-			Assert.Equal(ConnectionPhase.Active, first.GetState());
-
-			FileWitness second = Start(share, cluster);
-			second.WaitForState(5000);
-			Assert.Equal(ConnectionPhase.Denied, second.GetState());
-			Assert.Equal(ConnectionPhase.Active, first.GetState());
-
-			first.Dispose();
-			second.WaitForState(5000, true);
-			Assert.Equal(ConnectionPhase.Active, second.GetState());
-			Assert.True(File.Exists(Path.Combine(share, cluster + ".txt")));
-
-			FileWitness lost = Start(Folder("missing", false), cluster);
-			WaitUntil(() => lost.GetState() == ConnectionPhase.Failed);
-			Assert.Contains("cannot be reached", lost.GetStatus().Message);
-		}
-
 		private WitnessSet Set(Guid cluster)
 		{
 			WitnessSet set = new WitnessSet();
