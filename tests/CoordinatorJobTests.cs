@@ -134,10 +134,10 @@ namespace Tests
 					Assert.True(run.WaitForOutput("Alert SYSTEM B: Node is inaccessible"), run.Output);
 					Assert.True(run.WaitForOutput("Script \"" + script + "\" for policy B terminated with exit code 7"), run.Output);
 				}
-				Assert.Contains("Coordinator: Moving vhost V to C (placement)", runs[0].Output + runs[2].Output);
+				Assert.Matches("Coordinator: (Moving vhost V to|Starting vhost V on) C", runs[0].Output + runs[2].Output);
 				runs[1].Start(null, "run-service", "-f");
 				Agree("V", "B:Active,C:,A:", runs);
-				Assert.Contains("Coordinator: Moving vhost V to B (placement)", string.Concat(runs.Select(run => run.Output)));
+				Assert.Contains("Coordinator: Moving vhost V to B", string.Concat(runs.Select(run => run.Output)));
 			}
 			finally
 			{

@@ -45,6 +45,9 @@ namespace Tests
 			// The cluster monitor's ports: free ones unless the test names them.
 			if (Array.IndexOf(settings, "tcpPort") < 0)
 				settings = settings.Concat(new[] { "tcpPort", ClusterMonitorTests.FreePort().ToString(), "udpPort", "0" }).ToArray();
+			// The monitor's start and stop entries go to this machine (their default is the broadcast address).
+			if (Array.IndexOf(settings, "logAddress") < 0)
+				settings = settings.Concat(new[] { "logAddress", "127.0.0.1:9" }).ToArray();
 			StringBuilder config = new StringBuilder("<?xml version=\"1.0\"?>\n<configuration>\n  <appSettings>\n");
 			for (int i = 0; i + 1 < settings.Length; i += 2)
 				config.AppendFormat("    <add key=\"{0}\" value=\"{1}\" />\n", settings[i], settings[i + 1]);
