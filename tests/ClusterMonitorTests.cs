@@ -76,6 +76,17 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Waits until the monitor on the port has A, B and C active with A as the coordinator and
+		/// no command under way; fails with the status it last gave.
+		/// </summary>
+		private static void Membership(int port)
+		{
+			string[] expected = { "c1", "A", "0", "A/active", "B/active", "C/active" }, status = null;
+			for (int i = 0; i < 200 && !(status = Ask(port, null, "status").d().ToArray()).SequenceEqual(expected); i++) Thread.Sleep(100);
+			Assert.Equal(expected, status);
+		}
+
 		internal static void WaitFor(Func<bool> condition, string what)
 		{
 			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(100);
@@ -126,7 +137,7 @@ namespace Tests
 				refused = Ask(d, null, "join", "127.0.0.1:" + a, "0011");
 				Assert.Contains("differs from the pinned one", refused.d()[0]);
 				foreach (int port in new[] { a, b, c })
-					WaitFor(() => Ask(port, null, "status").d().SequenceEqual(new[] { "c1", "A", "0", "A/active", "B/active", "C/active" }), "membership on " + port);
+					Membership(port);
 
 				using (ClusterConnection memberA = Member("A", a))
 				using (ClusterConnection memberB = Member("B", b))
@@ -186,7 +197,7 @@ namespace Tests
 				Assert.Equal("Join successful", Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
 				Assert.Equal("Join successful", Ask(c, null, "join", "127.0.0.1:" + b).d()[0]);
 				foreach (int port in new[] { a, b, c })
-					WaitFor(() => Ask(port, null, "status").d().SequenceEqual(new[] { "c1", "A", "0", "A/active", "B/active", "C/active" }), "membership on " + port);
+					Membership(port);
 
 				using (ClusterConnection memberA = Member("A", a))
 				using (ClusterConnection memberB = Member("B", b))

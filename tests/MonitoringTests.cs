@@ -279,7 +279,7 @@ namespace Tests
 				Assert.True(program.Process.WaitForExit(30000), program.Output);
 				Assert.Equal(0, program.Process.ExitCode);
 				Assert.DoesNotContain("mem-under", program.Output);
-				Assert.DoesNotContain("Error", program.Output);
+				Assert.False(program.Output.Contains("Error"), program.Output);
 			}
 		}
 	}
