@@ -57,10 +57,7 @@ namespace Tests
 		{
 			using (TcpClient client = new TcpClient())
 			{
-				// The origin's monitor may still be opening the listener when the command's reply arrives.
-				for (int tries = 0; ; tries++)
-					try { client.Connect(IPAddress.Loopback, port); break; }
-					catch (SocketException) when (tries < 50) { Thread.Sleep(100); }
+				client.Connect(IPAddress.Loopback, port);
 				client.ReceiveTimeout = 10000;
 				NetworkStream stream = client.GetStream();
 				try { stream.Write(Encoding.ASCII.GetBytes(text)); } catch (IOException) { return ""; }
