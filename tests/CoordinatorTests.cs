@@ -29,6 +29,8 @@ namespace Tests
 			prepare?.Invoke(run);
 			run.Start(null, "run-service", "-f");
 			Assert.True(run.WaitForOutput("Joined group app of the cluster monitor as " + name), run.Output);
+			// Alone and without witnesses, the coordinator takes requests once it has quorum (before, they are cancelled).
+			if (clusterId == null) Assert.True(run.WaitForOutput("Cluster quorum acquired"), run.Output);
 			return run;
 		}
 
