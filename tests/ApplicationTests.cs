@@ -159,21 +159,22 @@ namespace Tests
 			try
 			{
 				int a = ports[0];
-				string images = Ask(a, 0, "vhost-get-docker-images", "V1");
+				string images = Ask(a, 0, "vhost-get-docker-images", "V2");
 				Assert.Contains("name=\"web\"", images);
 				Assert.Contains("name=\"bad\"", images);
 				Assert.DoesNotContain("name=\"db\"", images);
 
-				Ask(a, 0, "add-docker", "V1", "web1", "-image|web:1");
+				Ask(a, 0, "add-docker", "V2", "web1", "-image|web:1");
 				Assert.All(Where(runs, "docker", "WEB1"), where => Assert.Contains("image=\"web@0123456789ab\"", where));
-				Assert.Contains("\"Running\": true", Ask(a, 0, "get-docker-detail", "V1", "web1"));
+				// V2 runs on B, not on the coordinator: the command is relayed to B.
+				Assert.Contains("\"Running\": true", Ask(a, 0, "get-docker-detail", "V2", "web1"));
 				// The licence check ("DCK") is refused: the re-check reports the image unlicensed.
 				Logged(runs, "Volume dck:web@0123456789ab: Docker feature not licensed");
 
-				Assert.Equal("db:1 image does not exist on all nodes.", Ask(a, 5, "vhost-set-docker-image", "V1", "web1", "db:1"));
-				Assert.Equal("Set docker image complete", Ask(a, 0, "vhost-set-docker-image", "V1", "web1", "bad:1"));
+				Assert.Equal("db:1 image does not exist on all nodes.", Ask(a, 5, "vhost-set-docker-image", "V2", "web1", "db:1"));
+				Assert.Equal("Set docker image complete", Ask(a, 0, "vhost-set-docker-image", "V2", "web1", "bad:1"));
 				Logged(runs, "Set image (bad:1) of docker WEB1 failed");
-				Assert.True(runs[0].WaitForOutput("docker set-docker-image V1 web1 web@0123456789ab started"), runs[0].Output);
+				Assert.True(runs[1].WaitForOutput("docker set-docker-image V2 web1 web@0123456789ab started"), runs[1].Output);
 				Assert.All(Where(runs, "docker", "WEB1"), where => Assert.Contains("image=\"web@0123456789ab\"", where));
 			}
 			catch (Exception e)

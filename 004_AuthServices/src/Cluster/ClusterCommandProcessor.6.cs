@@ -629,7 +629,7 @@ namespace Cluster
             if (local != null)
             {
                 CommandModule module = agents.Resolve(local.OwnerType);
-                CommandModule.NamedHandler handler = CommandModule.CreateNamedHandler(module, local, name);
+                CommandModule.NamedHandler handler = local.Factory != null ? (c, n, u) => local.Factory(module, local)(c, u, true) : CommandModule.CreateNamedHandler(module, local, name);
                 dispatcher.Enqueue(command, group, (c, state, d) => handler(c, name, context.User));
             }
             else if (global::D.VhostWorkerBase.FindCommand(name) != null) dispatcher.Enqueue(command, group, (c, state, d) => clusterSettings.Execute(c, context.User, null));
