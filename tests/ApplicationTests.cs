@@ -108,11 +108,12 @@ namespace Tests
 				Assert.Equal("inactive", await state(1));
 				Assert.Equal(new[] { "-", "-" }, Where(runs, "service", "WEB"));
 
-				// No unit NOPE: the add fails and is undone by a remove; the start then fails on
-				// V1's node and is undone by a stop on every member.
+				// No unit NOPE: the add fails and is undone by a remove, which leaves no element; a
+				// start then fails and is undone by a stop on every member.
 				Assert.Contains("Unit file NOPE.service does not exist.", Ask(b, 1, "add-service", "V1", "nope", "x", "false"));
 				Logged(runs, "unwinding after command failure for add-service V1 nope");
-				Assert.All(runs, run => Assert.True(run.WaitForOutput("service remove-service V1 nope started"), run.Output));
+				Assert.All(runs, run => Assert.True(run.WaitForOutput("service remove-service V1 nope exited with code 0"), run.Output));
+				Assert.Equal(new[] { "-", "-" }, Where(runs, "service", "NOPE"));
 				Ask(b, 1, "start-service", "V1", "nope");
 				Logged(runs, "unwinding after command failure for start-service V1 nope");
 				Assert.All(runs, run => Assert.True(run.WaitForOutput("service stop-service V1 nope started"), run.Output));

@@ -39,7 +39,14 @@ namespace c
 
 		public void Start() => Run(Manager.StartUnitAsync(Unit, "replace"), true);
 
-		public void Stop() => Run(Manager.StopUnitAsync(Unit, "replace"), false);
+		/// <summary>
+		/// A unit that does not exist is a stopped one.
+		/// </summary>
+		public void Stop()
+		{
+			try { Run(Manager.StopUnitAsync(Unit, "replace"), false); }
+			catch (DBusException e) when (e.ErrorName == "org.freedesktop.systemd1.NoSuchUnit") { }
+		}
 
 		/// <summary>
 		/// systemd takes a stop job at any time, even while it shuts down.
