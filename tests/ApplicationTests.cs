@@ -200,12 +200,12 @@ namespace Tests
 		public void ShareUpdateRunsOnTheMembersAndFailsWhereAGrantCannotBeResolvedAndNoShareIsListed()
 		{
 			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
-			ProgramRun[] runs = Start2(ports, null, "<fileshare name='DATA' path='/srv/data' comment='old'/>");
+			ProgramRun[] runs = Start2(ports, null, "<fileshare name='DATA' path='/srv/data' comment='old' cache='auto'/>");
 			try
 			{
 				int b = ports[1];
 				Assert.Equal("Update share completed", Ask(b, 0, "update-share", "V1", "data", "/remark:hello"));
-				Assert.All(Where(runs, "fileshare", "DATA"), where => Assert.Contains("comment=\"hello\"", where));
+				Assert.All(Where(runs, "fileshare", "DATA"), where => Assert.Contains("comment=\"hello\" cache=\"auto\"", where));
 				// B, a passive node, checks the grant's account and fails.
 				Assert.StartsWith("Update share failed: B: Failed to resolve user/group account(s)", Ask(b, 1, "update-share", "V1", "data", "/grant:bob,full"));
 				Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?><fileshares />", Ask(b, 0, "get-fileshares"));

@@ -235,6 +235,7 @@ public class FileShareInstance : VhostWorkerBase
 		CheckParamLimits(parameters, 2);
 		SetVhostName(parameters[0]);
 		Name = parameters[1];
+		Load();
 		if (parameters.Count > 2)
 		{
 			List<string> list = new List<string>();

@@ -220,7 +220,7 @@ namespace D
 
 		public void Halt() => Remove();
 
-		private void Load()
+		protected void Load()
 		{
 			XmlDocument doc = ConfigFile.A(bhd, 30000);
 			XmlElement vhost = Vhost(doc);
