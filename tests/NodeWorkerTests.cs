@@ -45,6 +45,8 @@ namespace Tests
 				Assert.Equal(new[] { "N1", "N2", "N3" }, renamed.SelectNodes("nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")));
 				Assert.NotNull(doc.SelectSingleNode("rss/vhosts/vhost[@name='V2']/nodes/node[@name='VHOST:V3']"));
 				Assert.Contains("Status: 0\nInfo: RenameVhost completed with status 0\nOperation Finished", run.Output.Replace("\r", ""));
+				// N1 does not run V1: no vhost check is turned on.
+				Assert.DoesNotContain("Health monitor on: VH:", run.Output);
 
 				Assert.Equal(1, run.Run(null, "vhost", "add-node", "nope", "n4"));
 				Assert.Contains("Info: Vhost does not exist", run.Output);

@@ -381,7 +381,8 @@ namespace ClusterManagement
 				// The base.h, base.a and base.H calls come after the save and before applications
 				// are notified, so those calls run under the new name.
 				base.a(base.M());
-				base.H((string)null);
+				if (this.bhl)
+					base.H((string)null);
 
 				if (renamed != null)
 					foreach (var application in renamed.Applications)
@@ -2014,7 +2015,7 @@ namespace ClusterManagement
 			if (!string.IsNullOrEmpty(this.bhc))
 				vhost = (XmlElement)doc.DocumentElement.SelectSingleNode("vhosts/vhost[@name = \"" + this.bhc.ToUpper() + "\"]");
 
-			this.A(doc, vhost, (XmlElement)null);
+			this.A(doc, vhost, vhost);
 		}
 
 		protected override void LoadSettings()
