@@ -80,7 +80,9 @@ namespace Tests
 			Assert.Contains("<setting name=\"timeout.script\" value=\"301\" />", Read(2, "get-globalsettings"));
 			Ask(0, "remove-globalsetting", "ScriptTimeout");
 			Stored("timeout.script", false);
-			Assert.Contains("key=\"timeout.docker\" name=\"DockerTimeout\"", Read(0, "list-globalsettings-xml"));
+			string listed = Read(0, "list-globalsettings-xml");
+			Assert.Contains("key=\"timeout.docker\" name=\"DockerTimeout\"", listed);
+			Assert.Contains("cluster=\"c1\"", listed);
 			Assert.Contains("timeout.docker (DockerTimeout) int [5]", Read(2, "list-globalsettings"));
 		}
 

@@ -43,7 +43,7 @@ namespace Cluster
 
         public string NodeName => ArgumentParser.J().ToUpper();
 
-        public string ClusterName => NodeName;
+        public string ClusterName => GetConfiguration(false, false).DocumentElement.GetAttribute("name");
 
         public string InstallPath => HostUtilities.b();
 
