@@ -195,6 +195,7 @@ namespace Tests
 			Directory.CreateDirectory(share);
 			Assert.Equal("All witness target paths are accessible", Ask(0, "test-witness", share, "", ""));
 			Assert.Contains("cannot be reached", Ask(1, "test-witness", share + "-none", "", ""));
+			Assert.Equal("Witness share " + share + " is redundant", Ask(1, "test-witness", share + "," + share, "", ""));
 			Ask(0, "set-witness", share);
 			Stored("<setting name=\"witness.path\" value=\"" + share + "\" />");
 			Assert.Equal(share + "||", Read(2, "get-witness"));

@@ -891,6 +891,7 @@ namespace Cluster.Clients
                         }
                     }
 
+                    tested.Add(share);
                     Initialize().B(share);
                 }
                 catch (Exception ex)
