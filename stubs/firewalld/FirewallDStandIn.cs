@@ -1,6 +1,7 @@
 // Stand-in for firewalld on a private D-Bus (org.fedoraproject.FirewallD1): zones with their ports
 // kept in memory; addPort/removePort change a zone's permanent ports, reload makes them the
-// runtime ones. Only what the cluster monitor calls is here.
+// runtime ones. Only what the cluster monitor calls is here. Program.cs runs it on its own
+// (firewalld-standin.csproj).
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
