@@ -128,6 +128,8 @@ namespace Tests
 			{
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC, nodeD })
 					Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
+				// A pin that is no hex is refused, and the next join goes through.
+				Assert.Contains("hex", Ask(b, null, "join", "127.0.0.1:" + a, "zz").d()[0]);
 				Assert.Equal(new[] { "Join successful", "127.0.0.1:" + a }, Ask(b, null, "join", "127.0.0.1:" + a).d());
 				// C joins through B, which hands the new node to the coordinator.
 				Assert.Equal("Join successful", Ask(c, null, "join", "127.0.0.1:" + b).d()[0]);
@@ -172,8 +174,8 @@ namespace Tests
 					WaitFor(() => Ask(a, null, "status").d().Contains("C/lost"), "C lost");
 				}
 
-				// B removed: it restarts as a cluster of its own.
-				Assert.Equal(0, Ask(a, null, "remove-node", "B").D());
+				// B removed, asked at B itself (A is the coordinator): it answers, and restarts as a cluster of its own.
+				Assert.Equal(new[] { "Node B removed" }, Ask(b, null, "remove-node", "B").d());
 				Assert.True(nodeB.WaitForOutput("Node B was removed from cluster c1: restarting out of it"), nodeB.Output);
 				WaitFor(() => Ask(b, null, "status").d().SequenceEqual(new[] { "c1", "B", "0", "B/active" }), "B alone");
 				Assert.True(File.Exists(Path.Combine(nodeB.Folder, "DxCluster.xml.1")));

@@ -104,6 +104,17 @@ namespace App.Networking
         }
 
         /// <summary>
+        /// Shuts the Connection to the peer endpoint, if there is one: the peer's next handshake
+        /// starts anew (a restarted peer's is not fed to the old association).
+        /// </summary>
+        public void Reset(IPEndPoint endpoint, int tag)
+        {
+            Connection connection;
+            lock (connections) connections.TryGetValue(new Connection.RemoteEndpointInfo(endpoint, tag), out connection);
+            if (connection != null) connection.Shutdown();
+        }
+
+        /// <summary>
         /// Makes the client context of the Connection and starts its handshake.
         /// </summary>
         public SecurityContext a(Connection connection)

@@ -80,8 +80,9 @@ namespace App.Clustering
 		// Coordinator and synchronisation.
 		private string coordinatorName, coordinatorEpoch;
 		private bool epochCommitted, syncPending;
-		private DateTime epochStarted, syncStarted, lastHello;
+		private DateTime epochStarted, syncStarted, lastHello, started;
 		private readonly Dictionary<string, string> announced = new Dictionary<string, string>();
+		private readonly Dictionary<string, Message> announcements = new Dictionary<string, Message>();
 
 		private PeerChannel channel;
 		private readonly List<Socket> listeners = new List<Socket>();
@@ -177,7 +178,7 @@ namespace App.Clustering
 				DeriveKey();
 				OpenPorts();
 				SyncPeers();
-				epochStarted = DateTime.Now;
+				epochStarted = started = DateTime.Now;
 				timer = new Timer(_ => Post(Tick), null, 100, 250);
 				A(6070, "Cluster monitor {0} of cluster {1} on TCP port {2}, UDP port {3}", new object[] { localNodeId, clusterName, xq, xr });
 			}
@@ -595,7 +596,7 @@ namespace App.Clustering
 				SendHellos();
 			}
 			foreach (IdentityContext peer in peers.Values.ToList())
-				if (peer != selfPeer && peer.Session != null && (now - peer.LastSeen).TotalMilliseconds > LossMs)
+				if (peer != selfPeer && peer.Session != null && (now - peer.LastSeen).TotalMilliseconds > LossMs && (peer.Heard || !Starting()))
 					PeerLost(peer);
 			UpdateCoordinator();
 			if (isCoordinator)
@@ -702,6 +703,7 @@ namespace App.Clustering
 			if (id != clusterId) return;
 			peer.EndPoint = source;
 			peer.LastSeen = DateTime.Now;
+			peer.Heard = true;
 			if (peer.Session == null)
 			{
 				peer.Session = new PeerSession(channel, peer);
@@ -720,11 +722,19 @@ namespace App.Clustering
 			else if (version < configVersion && isCoordinator) try { peer.Send(NewMessage("nodes", NodesArgs())); } catch (SocketException) { }
 		}
 
+		/// <summary>
+		/// Just started (for twice the loss time) with a peer not heard yet: the coordinator is
+		/// not chosen, and no peer lost, from this node's own partial view.
+		/// </summary>
+		private bool Starting() => (DateTime.Now - started).TotalMilliseconds < 2 * LossMs && peers.Values.Any(p => p != selfPeer && !p.Heard);
+
 		private void PeerLost(IdentityContext peer)
 		{
 			peer.Session = null;
 			peer.State = 0;
 			peer.Groups.Clear();
+			// Its secure association goes with it: when it comes back, it handshakes anew.
+			if (useDtls && channel != null && peer.EndPoint != null) channel.Reset(peer.EndPoint, 0);
 			SetActive(peer.Name, false);
 			LogWarning(6078, "Peer {0} is lost", new object[] { peer.Name });
 			if (isCoordinator) HandlePeerDisconnect(peer);
@@ -746,6 +756,7 @@ namespace App.Clustering
 		/// </summary>
 		private void UpdateCoordinator()
 		{
+			if (Starting()) return;
 			string name = nodes.Select(n => n.Name).FirstOrDefault(n => n == localNodeId || (peers.ContainsKey(n) && peers[n].Session != null)) ?? localNodeId;
 			if (name == coordinatorName) return;
 			coordinatorName = name;
@@ -758,6 +769,7 @@ namespace App.Clustering
 				epochStarted = DateTime.Now;
 				foreach (IdentityContext peer in peers.Values) peer.State = 0;
 				announced.Clear();
+				announcements.Clear();
 				foreach (LocalGroupState group in localGroups.Values)
 					announced[group.Name] = MemberList(group) + "|" + CoordinatorOf(group);
 			}
@@ -893,8 +905,8 @@ namespace App.Clustering
 				removal = null;
 				LeaveCluster();
 			}
-			joinInProgress = true;
 			JoinContext context = new JoinContext { Controller = this, ReleaseOnExit = true, ReleaseOnError = true, ResponseChannel = request, JoinTarget = new ClusterPeer { hostname = args[0], payload = args.Count > 1 ? Convert.FromHexString(args[1]) : null } };
+			joinInProgress = true;
 			ClusterSession join;
 			try { join = new ClusterSession(request, target); }
 			catch (SocketException ex)
@@ -1024,14 +1036,15 @@ namespace App.Clustering
 			if (!nodes.Any(n => n.Name == name)) { request.A(1, string.Format("No node {0} in cluster {1}", name, clusterName)); return; }
 			nodes.RemoveAll(n => n.Name == name);
 			configVersion++;
+			A(6084, "Node {0} was removed from cluster {1}", new object[] { name, clusterName });
+			// Answered first: the removed node may have asked, and its session goes with it.
+			request.A(0, "Node " + name + " removed");
 			IdentityContext removed;
 			if (peers.TryGetValue(name, out removed) && removed != selfPeer && removed.Session != null)
 				try { removed.Send(NewMessage("nodes", NodesArgs())); } catch (SocketException) { }
-			A(6084, "Node {0} was removed from cluster {1}", new object[] { name, clusterName });
 			if (name == localNodeId)
 			{
 				BroadcastNodes(null);
-				request.A(0, "Node " + name + " removed");
 				nodes.Add(new NodeInfo { Name = localNodeId, TcpPort = xq, UdpPort = xr, Active = true });
 				LeaveCluster();
 				return;
@@ -1039,7 +1052,6 @@ namespace App.Clustering
 			SyncPeers();
 			Persist();
 			BroadcastNodes(null);
-			request.A(0, "Node " + name + " removed");
 		}
 
 		private void BroadcastNodes(IdentityContext only)

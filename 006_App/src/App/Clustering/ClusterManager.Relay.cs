@@ -48,6 +48,8 @@ namespace App.Clustering
 					if (!isCoordinator || args.Count < 1 || args[0] != coordinatorEpoch) break;
 					from.State = 2;
 					if (epochCommitted) SendCommit(from); else TryCommit();
+					// A node that synced with this coordinator gets its groups again (it may have dropped them before).
+					foreach (Message group in announcements.Values) try { from.Send(group); } catch (SocketException) { }
 					break;
 				case "commit":
 					if (from != localConnection || args.Count < 1 || args[0] != pendingSyncId) break;
@@ -61,6 +63,8 @@ namespace App.Clustering
 					if (from == localConnection && commandsById.TryGetValue(message.Key(), out command) && args.Count > 0 && ulong.TryParse(args[0], out sequence)) command.Sequence = sequence;
 					break;
 				case "group":
+					// The sender may have become the coordinator since the last tick (its hello just came).
+					if (from.Name != coordinatorName) UpdateCoordinator();
 					if (from.Name == coordinatorName && args.Count >= 4) ApplyGroup(args[0], args[1], args[2], args[3]);
 					break;
 				case "relay": HandleRelayAtCoordinator(from, from.Session.Incoming(message)); break;
@@ -188,7 +192,7 @@ namespace App.Clustering
 				string state = list + "|" + coordinator;
 				if (state == previous) continue;
 				announced[name] = state;
-				Message group = NewMessage("group", name, Guid.NewGuid().ToString("N").Substring(0, 12), list, coordinator);
+				Message group = announcements[name] = NewMessage("group", name, Guid.NewGuid().ToString("N").Substring(0, 12), list, coordinator);
 				foreach (IdentityContext peer in peers.Values)
 					if (peer.Session != null) try { peer.Send(group); } catch (SocketException) { }
 			}

@@ -226,6 +226,10 @@ namespace App.Clustering
 		public ClientSession Session;
 		public IPEndPoint EndPoint;
 		public DateTime LastSeen;
+		/// <summary>
+		/// A hello of it came since this monitor started.
+		/// </summary>
+		public bool Heard;
 		public HashSet<string> Groups = new HashSet<string>();
 
 		public IdentityContext(string name)
