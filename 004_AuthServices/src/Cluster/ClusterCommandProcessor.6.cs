@@ -107,9 +107,12 @@ namespace Cluster
                 isReady = false;
                 isLeader = false;
                 nodesByName.Clear();
+                syncedWith = null;
             }
             if (!joined) return;
             LogMessage("Left group {0} of the cluster monitor", client.A());
+            // The cluster stopped for this node: the components forget what they held of it.
+            agents.Dispatch<ActionKind>(ActionKind.B, Array.Empty<object>());
             ProcessDispatcher pump = activeSession;
             if (pump != null && !isClosing) pump.A(sessionCallback, 2000);
         }
@@ -129,6 +132,7 @@ namespace Cluster
         {
             if (present) return;
             LogMessage("Member {0} left group {1}", node, client.A());
+            agents.Dispatch<ActionKind>(ActionKind.C, new object[] { node });
         }
 
         /// <summary>
@@ -147,9 +151,30 @@ namespace Cluster
             // The coordinator holds the witnesses; it looks at quorum and at the vhosts' placement.
             A("witnesses", (object)null);
             if (!leader || activeSession == null) return;
-            activeSession.A(statusCallback, 0);
-            RequestReevaluation();
+            // Quorum first: a placement without it would stop the vhosts.
+            activeSession.A(state => { a(state); RequestReevaluation(); }, null);
         }
+
+        /// <summary>
+        /// Sends the coordinator the sync commands the components collect for it.
+        /// </summary>
+        private void SyncWith(string coordinator)
+        {
+            List<ClusterCommand> commands = new List<ClusterCommand>();
+            agents.Dispatch<ActionKind>(ActionKind.c, new object[] { coordinator, commands });
+            foreach (ClusterCommand command in commands)
+                command.TryRegisterCallback((c, reply) => { if (reply.IsFinal() && reply.GetStatus() != 0) LogMessage("Sync {0} with {1} failed: {2}", c.Message.GetName(), coordinator, string.Join(" ", reply.GetArguments())); });
+        }
+
+        /// <summary>
+        /// The coordinator this member last sent its sync commands.
+        /// </summary>
+        private string syncedWith;
+
+        /// <summary>
+        /// How long the coordinator's own requests to members wait for their replies.
+        /// </summary>
+        private const int ReplyWaitMs = 10000;
 
         /// <summary>
         /// The group's sync id changed.
@@ -168,22 +193,32 @@ namespace Cluster
             // The components follow the membership (the remote clients' sessions of members gone are forgotten).
             try { agents.Dispatch<ActionKind>(ActionKind.b, new object[] { args }); }
             catch (Exception ex) { LogException(ex); }
+            bool leader = string.Equals(args.Coordinator, nodeName, StringComparison.OrdinalIgnoreCase);
             lock (syncLock)
             {
                 connectionState = args;
                 if (!args.Connected) return;
+                // The coordinator takes its members' syncs until its group sync has brought them in
+                // line; set here, before any of them can come.
+                if (leader != localNode.IsDebug)
+                {
+                    localNode.IsDebug = leader;
+                    foreach (PluginManifest member in nodesByName.Values) if (member != localNode) member.IsLocked = false;
+                }
                 foreach (string name in args.A)
                 {
                     if (nodesByName.ContainsKey(name)) continue;
                     PluginManifest node = new PluginManifest(name);
                     node.CopyFrom(localNode);
-                    node.IsLocked = true;
                     nodesByName.Add(name, node);
                 }
                 foreach (string name in nodesByName.Keys.Where(name => !args.A.Contains(name)).ToArray()) nodesByName.Remove(name);
                 if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
                 isReady = isLeader;
             }
+            // A member that joins a coordinator sends it its sync commands (the remote clients'
+            // sessions held here) before it answers anything else.
+            if (!leader && !string.IsNullOrEmpty(args.Coordinator) && args.Coordinator != syncedWith) SyncWith(syncedWith = args.Coordinator);
             // A member lost or back: its vhosts fail over, or back.
             if (isLeader) RequestReevaluation();
         }
@@ -472,9 +507,10 @@ namespace Cluster
         }
 
         /// <summary>
-        /// State repair on the coordinator: the members' vhost documents are read; vhosts the
-        /// newest of them shows active on a node that is no longer a member are deactivated on
-        /// every member.
+        /// State repair on the coordinator: the members' vhost documents are read; a member whose
+        /// document is older than the newest (one that was down, or new) is brought in line with
+        /// it; vhosts the newest shows active on a node that is no longer a member are deactivated
+        /// on every member.
         /// </summary>
         private void A(IEnumerable<ClusterConnection.VhostDescriptor> hosts, ClusterConnection source)
         {
@@ -489,19 +525,39 @@ namespace Cluster
             QueryVirtualHosts(hosts, documents);
             XmlDocument newest = null;
             long newestSequence = -1;
-            List<XmlDocument> loaded;
-            lock (documents) loaded = documents.Values.ToList();
-            foreach (XmlDocument document in loaded)
+            Dictionary<string, long> sequences = new Dictionary<string, long>();
+            lock (documents)
             {
-                XmlNode sequence = document.DocumentElement == null ? null : document.DocumentElement.SelectSingleNode("seq");
-                long value = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
-                if (value > newestSequence)
+                foreach (KeyValuePair<string, XmlDocument> document in documents)
                 {
-                    newest = document;
-                    newestSequence = value;
+                    XmlNode sequence = document.Value.DocumentElement == null ? null : document.Value.DocumentElement.SelectSingleNode("seq");
+                    long value = sequences[document.Key] = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
+                    if (value > newestSequence)
+                    {
+                        newest = document.Value;
+                        newestSequence = value;
+                    }
                 }
             }
+            lock (syncLock)
+            {
+                foreach (string name in sequences.Keys) if (nodesByName.TryGetValue(name, out PluginManifest member)) member.IsLocked = true;
+            }
+            // A member that did not answer (its monitor had not bound it yet) is asked again soon.
+            if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
             if (newest == null) return;
+            List<string> behind = sequences.Where(pair => pair.Value < newestSequence).Select(pair => pair.Key).ToList();
+            if (behind.Count > 0)
+            {
+                // Its document becomes the newest, with the same sequence number once it is stored.
+                CommandJob sync = CreateRequest(BuildUpdateMessageFromArray("<replace-contents select=\".\">" + newest.DocumentElement.InnerXml + "</replace-contents>", "<create path=\"seq\"><seq>" + (newestSequence - 1) + "</seq></create>"), 0, behind);
+                if (sync.Start(null))
+                {
+                    SendRequest(sync);
+                    sync.Wait(ReplyWaitMs);
+                }
+                LogMessage("Configuration of {0} brought in line with the newest", string.Join(",", behind));
+            }
             HashSet<string> alive = new HashSet<string>(members.Select(name => name.ToUpper()));
             if (!DeactivateStaleVhosts(newest, alive)) return;
             XmlNode vhosts = newest.DocumentElement.SelectSingleNode("vhosts");
@@ -509,6 +565,9 @@ namespace Cluster
             CommandJob job = CreateRequest(update, 0, members);
             if (job.Start(null)) SendRequest(job);
         }
+
+        private readonly RetryTimer repairCallback = new RetryTimer();
+        private int repairRetries;
 
         private class SyncContext
         {
@@ -624,6 +683,14 @@ namespace Cluster
                     }
                     command.SendResponse(0);
                     return;
+            }
+            CommandModule.CommandInfo sync = CommandModule.FindSyncCommand(name);
+            if (sync != null)
+            {
+                // A member's sync, taken in order: the handler hears which member sent it, on the cluster's own channel (no client context).
+                CommandModule.NamedHandler handler = CommandModule.CreateNamedHandler(agents.Resolve(sync.OwnerType), sync, name);
+                handler(command, context.dmk, null);
+                return;
             }
             CommandModule.CommandInfo local = CommandModule.FindLocalCommand(name) ?? CommandModule.FindClientCommand(name);
             if (local != null)

@@ -49,12 +49,10 @@ namespace Cluster
                         else if (failure == null) record.FailedNodes.Clear();
                     }
                 }
-                if (failure != null)
-                {
-                    command.SendError(failure.GetResponse());
-                    Owner.RequestReevaluation();
-                }
+                if (failure != null) command.SendError(failure.GetResponse());
                 else command.SendResponse(0, TargetNode == null ? "Vhost stopped" : "Vhost started");
+                // The members may have changed while it ran: the placement is looked at again.
+                Owner.RequestReevaluation();
             }
         }
 

@@ -129,7 +129,15 @@ namespace Cluster
                 return Coordinator.TryAcquireLocks(conditions.ToArray());
             }
 
-            protected void Notify(CommandGroup group) => Coordinator.StartRequest(group);
+            /// <summary>
+            /// A request delivered to this node, or any on the coordinator, is the coordinator's:
+            /// queued, or refused while it is not ready; a member's own work (its monitor's tunnel
+            /// sync) is no such request.
+            /// </summary>
+            protected void Notify(CommandGroup group)
+            {
+                if (Coordinator.isLeader || group.Connection is ClusterConnection.Delivery) Coordinator.StartRequest(group);
+            }
 
             protected void StartRequest(CommandGroup group) => Coordinator.StartRequest(group);
 

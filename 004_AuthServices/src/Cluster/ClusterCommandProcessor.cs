@@ -138,6 +138,7 @@ namespace Cluster
             syncObject = new object();
             sessionCallback = new RetryTimer();
             sessionCallback.A = new ProcessDispatcher.PumpCallback(B);
+            repairCallback.A = state => A((IEnumerable<ClusterConnection.VhostDescriptor>)null, connection);
             knownVhosts = new HashSet<string>();
             nodeVhostPairs = new HashSet<Tuple<string, string>>();
             waitingRequests = new HashSet<ClusterCommand>();
@@ -502,6 +503,7 @@ namespace Cluster
 
             if (connection.C())
             {
+                repairRetries = 0;
                 A((IEnumerable<ClusterConnection.VhostDescriptor>)null, connection);
                 V();
                 lock (syncLock)
@@ -515,8 +517,8 @@ namespace Cluster
             }
 
             agents.Dispatch<ActionKind>(ActionKind.D, Array.Empty<object>());
-            // Joined its monitor (started or restarted), the coordinator brings the monitor's tunnels in line with the configuration.
-            if (joined && isLeader && connection.C()) agents.Dispatch<ActionKind>(ActionKind.MonitorStarted, Array.Empty<object>());
+            // Joined its monitor (started or restarted), each member brings the monitor's tunnels and client port in line with the configuration.
+            if (joined && connection.C()) agents.Dispatch<ActionKind>(ActionKind.MonitorStarted, Array.Empty<object>());
 
             // Exceptions from Failed subscribers are logged so they cannot abort synchronisation
             // handling.
@@ -719,7 +721,7 @@ namespace Cluster
                     connection.A(readCommand2, host.A, false);
                 }
 
-                exec.A(0);
+                exec.A(ReplyWaitMs);
                 exec.c();
             }
             catch (CancelledException)

@@ -100,7 +100,11 @@ namespace Cluster
 			Udp.DisposableResource opened = Udp.DisposableResource.Connect(EndPoint);
 			opened.A(new ProtocolHost.jw(OnPacket));
 			opened.A(new ProtocolHost.jy(OnClosed));
-			lock (syncRoot) connection = opened;
+			lock (syncRoot)
+			{
+				connection = opened;
+				syncId = null;
+			}
 			opened.A();
 			CommandMessage join = new CommandMessage();
 			join.A("join-group");
@@ -113,7 +117,8 @@ namespace Cluster
 			}
 			lock (syncRoot) joined = true;
 			if (connected != null) connected(this);
-			ApplyMembers(request.ant.d());
+			// A membership notice that came while the join was answered is newer than the reply's.
+			ApplyMembers(request.ant.d(), true);
 			if (aij != null) new Thread(() => aij(this)) { IsBackground = true, Name = "command loop " + group }.Start();
 		}
 
@@ -133,7 +138,21 @@ namespace Cluster
 			open.C();
 		}
 
-		public void Dispose() => f();
+		/// <summary>
+		/// Leaves and closes; the callbacks still queued are not run, and one that runs ends
+		/// before the owner lets go of this connection.
+		/// </summary>
+		public void Dispose()
+		{
+			f();
+			ProcessDispatcher queued;
+			lock (syncRoot)
+			{
+				disposed = true;
+				queued = events;
+			}
+			if (queued != null) queued.Dispose();
+		}
 
 		/// <summary>
 		/// Sends a request (the command's, or message) to the monitor; its replies go to command.
@@ -251,7 +270,7 @@ namespace Cluster
 		/// <summary>
 		/// [group, sync id, name/state,..., coordinator, cluster id] from the monitor.
 		/// </summary>
-		private void ApplyMembers(List<string> args)
+		private void ApplyMembers(List<string> args, bool joining = false)
 		{
 			if (args.Count < 4) return;
 			ClusterMembersChangedArgs change = new ClusterMembersChangedArgs { ajt = true, SyncId = args[1], Coordinator = args[3] };
@@ -262,6 +281,12 @@ namespace Cluster
 			}
 			lock (syncRoot)
 			{
+				if (joining && syncId != null)
+				{
+					// The group is synchronized again now that it is joined.
+					Raise(() => { if (synchronized != null) synchronized(this); });
+					return;
+				}
 				change.a = members.Except(change.A).ToList();
 				members = change.A.ToList();
 				coordinator = args[3];
@@ -361,6 +386,7 @@ namespace Cluster
 		private readonly ClusterConfig config = new ClusterConfig();
 		private readonly Dictionary<Guid, CommandJob> jobs = new Dictionary<Guid, CommandJob>();
 		private string session, coordinatorSeen, syncIdSeen;
+		private volatile bool disposed;
 		private ProcessDispatcher events;
 
 		/// <summary>
@@ -380,6 +406,7 @@ namespace Cluster
 			}
 			events.A(state =>
 			{
+				if (disposed) return;
 				try
 				{
 					callback();

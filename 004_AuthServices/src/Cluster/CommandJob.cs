@@ -132,11 +132,12 @@ namespace Cluster
         }
 
         /// <summary>
-        /// Some node failed, or left before it replied.
+        /// Some node failed, or none replied; a node that left before it replied is not counted
+        /// (as in the failure summary): it is brought in line when it returns.
         /// </summary>
         public bool HasFailed()
         {
-            lock (responses) return aborted || responses.Values.Any(r => r == null || r.GetStatus() != 0);
+            lock (responses) return aborted || responses.Values.Any(r => r != null && r.GetStatus() != 0) || responses.Values.All(r => r == null);
         }
 
         public bool HasErrors() => HasFailed();

@@ -70,7 +70,23 @@ namespace Cluster
         /// </summary>
         public void Reload() => Processor.GetConfig().Changed("", null);
 
-        public IXmlSink CreateXmlSink() => new E.LockedFile(HostUtilities.IniFile, true, 30000);
+        /// <summary>
+        /// DxVhost.xml under its write lock; a node's first one starts as the empty configuration,
+        /// as the vhost worker seeds it.
+        /// </summary>
+        public IXmlSink CreateXmlSink()
+        {
+            E.LockedFile file = new E.LockedFile(HostUtilities.IniFile, true, 30000);
+            if (file.A()) file.Write(EmptyConfiguration());
+            return file;
+        }
+
+        private static XmlDocument EmptyConfiguration()
+        {
+            XmlDocument empty = new XmlDocument();
+            empty.LoadXml("<rss version=\"2.0\"><vhosts/></rss>");
+            return empty;
+        }
 
         /// <summary>
         /// Saves the document; with notify the coordinator reads the changed section again, on
@@ -96,9 +112,7 @@ namespace Cluster
             }
             catch (FileNotFoundException)
             {
-                XmlDocument empty = new XmlDocument();
-                empty.LoadXml("<rss version=\"2.0\"><vhosts/></rss>");
-                return empty;
+                return EmptyConfiguration();
             }
         }
 
@@ -152,7 +166,16 @@ namespace Cluster
             ExternalProcess process = new ExternalProcess(new WorkerLog(this), pump, command, program, ArgumentParser.A(args));
             process.CaptureOutput = true;
             process.LogErrors = true;
-            process.AddConfigUpdated(p => Processor.GetConfig().Changed("vhosts", null));
+            // A worker's change counts in the document's sequence, as the coordinator's own do: a member that missed it is behind.
+            process.AddConfigUpdated(p =>
+            {
+                using (IXmlSink sink = CreateXmlSink())
+                {
+                    XmlDocument document = new XmlDocument();
+                    sink.Load(document);
+                    WriteDocument(sink, document, "vhosts", true, null);
+                }
+            });
             workers.Enqueue(process);
         }
 
