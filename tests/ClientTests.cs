@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Monitoring;
 using Policy;
 using Xunit;
@@ -127,20 +128,30 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Sessions of a user are counted over the members, and a logout frees one; a member
+		/// restarted inside the cluster listens on its client port again and reissues its tunnels;
+		/// once the coordinator's instance stops, the session held on a member still counts on the
+		/// new coordinator.
+		/// </summary>
 		[Fact]
-		public void SessionsOfAUserAreCountedOverTheMembersAndALogoutFreesOne()
+		public void SessionsOfAUserAreCountedOverTheMembersOnEveryCoordinatorAndARestartedMemberTakesClientsAgain()
 		{
-			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort(), client = ClusterMonitorTests.FreePort(), clientB = ClusterMonitorTests.FreePort();
+			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort(), c = ClusterMonitorTests.FreePort();
+			int client = ClusterMonitorTests.FreePort(), clientB = ClusterMonitorTests.FreePort(), clientC = ClusterMonitorTests.FreePort();
 			using (ProgramRun nodeA = Start("A", a, client))
 			using (ProgramRun nodeB = Start("B", b, clientB))
+			using (ProgramRun nodeC = Start("C", c, clientC))
 			{
 				Assert.True(nodeA.WaitForOutput("Remote clients enabled on TCP port " + client), nodeA.Output);
 				Assert.True(nodeB.WaitForOutput("Remote clients enabled on TCP port " + clientB), nodeB.Output);
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
-				foreach (ProgramRun run in new[] { nodeA, nodeB })
-					Assert.True(run.WaitForOutput("Group app: members A,B"), run.Output);
+				Assert.Equal("Join successful", ClusterMonitorTests.Ask(c, null, "join", "127.0.0.1:" + a).d()[0]);
+				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
+					Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
 				// Asked at B, the client is stored on every member; one session at a time.
 				Ask(b, 0, "add-client", "alice", "s3cret", "", "1");
+				Ask(b, 0, "add-tunnel", "T1", "true", "B", "127.0.0.1:9", "C/127.0.0.1:" + ClusterMonitorTests.FreePort());
 				ClusterMonitorTests.WaitFor(() => File.ReadAllText(Path.Combine(nodeA.Folder, "config", "DxVhost.xml")).Contains("max-sessions=\"1\""), "client stored on A");
 				using (Client first = new Client(client, "alice", "s3cret"))
 				{
@@ -150,8 +161,24 @@ namespace Tests
 				}
 				// The first client's disconnect logs it out: its session is free again.
 				ClusterMonitorTests.WaitFor(() => Regex.Matches(ClusterMonitorTests.Ask(a, null, "get-client-connections").d()[0], "<client ").Count == 0, "clients gone");
-				using (Client again = new Client(clientB, "alice", "s3cret"))
-					Assert.Equal("Session granted", again.Get("attach").d()[0]);
+
+				nodeC.Process.Kill();
+				nodeC.WaitForExit(30000);
+				int mark = nodeC.Output.Length;
+				nodeC.Start(null, "run-service", "-f");
+				Func<bool> restarted = () => nodeC.Output.IndexOf("Remote clients enabled on TCP port " + clientC, mark) >= 0 && nodeC.Output.IndexOf("Reissuing tunnel settings for T1", mark) >= 0;
+				for (int i = 0; i < 200 && !restarted(); i++) Thread.Sleep(100);
+				Assert.True(restarted(), nodeC.Output.Substring(mark));
+				using (Client held = new Client(clientC, "alice", "s3cret"))
+				{
+					Assert.Equal("Session granted", held.Get("attach").d()[0]);
+					nodeA.Process.Kill();
+					Assert.True(nodeB.WaitForOutput("This node is the coordinator of group app"), nodeB.Output);
+					ClusterMonitorTests.WaitFor(() => nodeC.Output.IndexOf("Group app: members B,C, coordinator B", mark) >= 0, "C follows B");
+					Thread.Sleep(1000);
+					using (Client again = new Client(clientB, "alice", "s3cret"))
+						Assert.Equal(new[] { "Session limit exceeded" }, again.Get("attach").d());
+				}
 			}
 		}
 

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using Cluster;
 using ClusterManagement;
@@ -36,6 +38,11 @@ namespace Tests
 		private static void Agree(string vhost, string nodes, params ProgramRun[] runs) =>
 			ClusterMonitorTests.WaitFor(() => runs.All(run => Nodes(run, vhost) == nodes), vhost + " " + nodes + ": " + string.Join(" | ", runs.Select(run => Nodes(run, vhost))));
 
+		/// <summary>
+		/// Waits for the text in what the instance said after mark.
+		/// </summary>
+		private static void WaitAfter(ProgramRun run, int mark, string text) => ClusterMonitorTests.WaitFor(() => run.Output.IndexOf(text, mark) >= 0, text + "\n" + run.Output);
+
 		private static CommandMessage Ask(int port, int status, string name, params string[] args)
 		{
 			CommandMessage reply = ClusterMonitorTests.Ask(port, null, name, args);
@@ -43,12 +50,12 @@ namespace Tests
 			return reply;
 		}
 
-		private static ProgramRun[] Start3(int[] ports, string vhosts, string more = "")
+		private static ProgramRun[] Start3(int[] ports, string vhosts, string more = "", params string[] appSettings)
 		{
 			ProgramRun[] runs = new ProgramRun[3];
 			try
 			{
-				for (int i = 0; i < 3; i++) runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], vhosts, more: more);
+				for (int i = 0; i < 3; i++) runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], vhosts, more: more, appSettings: appSettings);
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[1], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
 				foreach (ProgramRun run in runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
@@ -143,6 +150,138 @@ namespace Tests
 			{
 				foreach (ProgramRun run in runs) run.Dispose();
 				File.Delete(script);
+			}
+		}
+
+		/// <summary>
+		/// Instances that start with no DxVhost.xml store what the coordinator is asked on every
+		/// member; a node that joins from scratch, and a member that was down while a vhost was
+		/// added, are brought in line with the cluster's newest configuration, and no vhost moves
+		/// because of their old file.
+		/// </summary>
+		[Fact]
+		public void ANewClusterStoresOnEveryMemberAndANodeThatJoinsOrReturnsIsBroughtInLine()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			Action<ProgramRun> fresh = run => File.Delete(Path.Combine(run.Folder, "config", "DxVhost.xml"));
+			ProgramRun[] runs = new ProgramRun[3];
+			try
+			{
+				runs[0] = CoordinatorTests.Node("A", ports[0], prepare: fresh);
+				runs[1] = CoordinatorTests.Node("B", ports[1], prepare: fresh);
+				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[1], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+				Assert.True(runs[1].WaitForOutput("Group app: members A,B"), runs[1].Output);
+				Ask(ports[1], 0, "set-globalsetting", "quorum.size", "1");
+				Ask(ports[1], 0, "add-client", "alice", "s3cret");
+				Ask(ports[1], 0, "add-tunnel", "T1", "true", "B", "127.0.0.1:9", "A/127.0.0.1:" + ClusterMonitorTests.FreePort());
+				Ask(ports[1], 0, "add-vhost", "V1", "", "A,B");
+				Ask(ports[1], 0, "add-vhost", "V2", "", "B,A");
+				Ask(ports[1], 0, "start-node", "V1", "A");
+				string[] stored = { "<setting name=\"quorum.size\" value=\"1\"", "<client user=\"alice\"", "<tunnel name=\"T1\"", "<vhost name=\"V1\"", "<vhost name=\"V2\"" };
+				foreach (ProgramRun run in runs.Take(2))
+					Assert.All(stored, text => Assert.Contains(text, File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
+
+				runs[2] = CoordinatorTests.Node("C", ports[2], prepare: fresh);
+				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+				ClusterMonitorTests.WaitFor(() => File.Exists(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")) && stored.All(File.ReadAllText(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")).Contains), "C brought in line\n" + runs[0].Output);
+				Agree("V1", "A:Active,B:", runs);
+
+				kill(runs[1].Process.Id, 15);
+				Assert.True(runs[1].WaitForExit(30000), runs[1].Output);
+				Ask(ports[0], 0, "add-vhost", "V3", "", "A,C");
+				runs[1].Start(null, "run-service", "-f");
+				Agree("V3", "A:,C:", runs);
+				Agree("V1", "A:Active,B:", runs);
+				Assert.All(runs, run => Assert.DoesNotContain("Coordinator: Moving vhost", run.Output));
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run?.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// DTLS, V on A, B, C with autofailback, started on A. A stopped and started again, three
+		/// times: V moves to B, then back to A, with one coordinator of group app and every member's
+		/// DxVhost.xml agreeing; C stopped for 5 s and started again twice changes nothing. The
+		/// coordinator's instance stopped, the next takes over and W, started elsewhere, stays started.
+		/// </summary>
+		[Fact]
+		public void AnInstanceStoppedAndStartedAgainLeavesOneCoordinatorAndItsVhostsWhereTheyBelong()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			ProgramRun[] runs = Start3(ports, Vhost("V", "A,B,C", "autofailback='True'") + Vhost("W", "C,A,B"), "", "useDtls", "true");
+			Func<ProgramRun, string> coordinator = run => Regex.Matches(run.Output, "Group app: members A,B,C, coordinator (\\w)").Last().Groups[1].Value;
+			try
+			{
+				Ask(ports[0], 0, "start-node", "V", "A");
+				for (int round = 0; round < 3; round++)
+				{
+					kill(runs[0].Process.Id, 15);
+					Assert.True(runs[0].WaitForExit(30000), runs[0].Output);
+					Agree("V", "A:,B:Active,C:", runs[1], runs[2]);
+					runs[0].Start(null, "run-service", "-f");
+					Agree("V", "A:Active,B:,C:", runs);
+					Assert.Single(runs.Select(coordinator).Distinct());
+				}
+				for (int round = 0; round < 2; round++)
+				{
+					kill(runs[2].Process.Id, 15);
+					Assert.True(runs[2].WaitForExit(30000), runs[2].Output);
+					Thread.Sleep(5000);
+					int mark = runs[2].Output.Length;
+					runs[2].Start(null, "run-service", "-f");
+					WaitAfter(runs[2], mark, "Group app: members A,B,C");
+					Agree("V", "A:Active,B:,C:", runs);
+					Assert.Single(runs.Select(coordinator).Distinct());
+				}
+
+				// W started on a node that is not the coordinator's; the coordinator's instance stops.
+				int old = "ABC".IndexOf(coordinator(runs[0])), kept = old == 0 ? 1 : 0;
+				Ask(ports[kept], 0, "start-node", "W", "ABC"[kept].ToString());
+				int[] marks = runs.Select(run => run.Output.Length).ToArray();
+				kill(runs[old].Process.Id, 15);
+				Assert.True(runs[old].WaitForExit(30000), runs[old].Output);
+				ProgramRun[] left = runs.Where((run, i) => i != old).ToArray();
+				ClusterMonitorTests.WaitFor(() => Enumerable.Range(0, 3).Any(i => i != old && runs[i].Output.IndexOf("This node is the coordinator of group app", marks[i]) >= 0), "a new coordinator");
+				Thread.Sleep(3000);
+				Assert.All(left, run => Assert.Contains("ABC"[kept] + ":Active", Nodes(run, "W")));
+				Assert.All(left, run => Assert.DoesNotContain("Stopping vhost W", run.Output));
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Two instances sent SIGTERM at once, twice: both exit within the stop time.
+		/// </summary>
+		[Fact]
+		public void TwoInstancesStoppedAtOnceBothExit()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			ProgramRun[] runs = Start3(ports, Vhost("V", "A,B,C"));
+			try
+			{
+				Ask(ports[0], 0, "start-node", "V", "B");
+				for (int round = 0; round < 2; round++)
+				{
+					kill(runs[0].Process.Id, 15);
+					kill(runs[1].Process.Id, 15);
+					Assert.True(runs[0].WaitForExit(30000), runs[0].Output);
+					Assert.True(runs[1].WaitForExit(30000), runs[1].Output);
+					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Assertion failed", run.Output));
+					Assert.All(runs.Take(2), run => Assert.DoesNotContain("NullReferenceException", run.Output));
+					int mark = runs[2].Output.Length;
+					runs[0].Start(null, "run-service", "-f");
+					runs[1].Start(null, "run-service", "-f");
+					WaitAfter(runs[2], mark, "Group app: members A,B,C");
+				}
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run.Dispose();
 			}
 		}
 
