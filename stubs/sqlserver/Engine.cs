@@ -4,7 +4,10 @@
 // below (joins, AND-ed equalities, ORDER BY) and the functions SERVERPROPERTY, IS_SRVROLEMEMBER,
 // DB_NAME, CERTENCODED, CERTPRIVATEKEY, @@VERSION, @@SERVERNAME; EXEC sp_server_diagnostics;
 // IF [NOT] EXISTS (SELECT ...) ... ELSE ...; CREATE/ALTER MASTER KEY; CREATE/DROP CERTIFICATE;
-// DROP ENDPOINT; ALTER AVAILABILITY GROUP ... SET (WRITE_LEASE_VALIDITY = n). Anything else is an error.
+// DROP ENDPOINT; ALTER AVAILABILITY GROUP ... SET (WRITE_LEASE_VALIDITY = n) and ... MODIFY REPLICA ON
+// 'server' WITH (ENDPOINT_URL = 'url'); ALTER DATABASE ... MODIFY FILE (NAME = 'name', FILENAME = 'path');
+// DECLARE @v type = expression and EXEC (@v), the text of a batch run as one (expressions join strings
+// with + and call QUOTENAME, REPLACE, DB_ID). Anything else is an error.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -129,13 +132,7 @@ namespace Stubs.SqlServer
                     changed = false;
                     this.session = session;
                     this.args = args ?? new Dictionary<string, object>();
-                    tokens = lexer.Matches(sql).Where(m => !string.IsNullOrWhiteSpace(m.Value) && !m.Value.StartsWith("--")).Select(Token).ToList();
-                    pos = 0;
-                    var batch = new List<Action<List<object>>>();
-                    while (pos < tokens.Count)
-                        if (!Accept(";"))
-                            batch.Add(Statement());
-                    foreach (var statement in batch)
+                    foreach (var statement in Parse(sql))
                         statement(results);
                 }
                 catch (SqlFail e)
@@ -159,6 +156,18 @@ namespace Stubs.SqlServer
         }
 
         JsonObject Load() => (JsonObject)JsonNode.Parse(File.ReadAllText(path));
+
+        /// <summary>A batch's statements, each an action to run once all have parsed.</summary>
+        List<Action<List<object>>> Parse(string sql)
+        {
+            tokens = lexer.Matches(sql).Where(m => !string.IsNullOrWhiteSpace(m.Value) && !m.Value.StartsWith("--")).Select(Token).ToList();
+            pos = 0;
+            var batch = new List<Action<List<object>>>();
+            while (pos < tokens.Count)
+                if (!Accept(";"))
+                    batch.Add(Statement());
+            return batch;
+        }
 
         static (char, string, object) Token(Match m)
         {
@@ -227,8 +236,27 @@ namespace Stubs.SqlServer
                 var select = Select();
                 return r => r.Add(select());
             }
+            if (Accept("declare"))
+            {
+                string name = (string)tokens[pos++].value;
+                Name();
+                if (Accept("("))
+                {
+                    pos++;
+                    Expect(")");
+                }
+                Expect("=");
+                Expr value = Expression();
+                return r => args[name] = Eval(value, new List<(string key, Type type)>(), new object[0]);
+            }
             if (Accept("exec") || Accept("execute"))
             {
+                if (Accept("("))
+                {
+                    Expr text = Expression();
+                    Expect(")");
+                    return r => Parse((string)Eval(text, new List<(string key, Type type)>(), new object[0]) ?? "").ForEach(statement => statement(r));
+                }
                 string proc = DottedName();
                 return r => r.Add(Procedure(proc));
             }
@@ -285,9 +313,44 @@ namespace Stubs.SqlServer
                         facts["masterKey"] = password;
                     });
                 }
+                if (Accept("database"))
+                {
+                    string database = Name();
+                    Expect("modify", "file", "(", "name", "=");
+                    string file = Peek().kind == 's' ? (string)Literal('s') : Name();
+                    Expect(",", "filename", "=");
+                    string path = (string)Literal('s');
+                    Expect(")");
+                    return Change(() =>
+                    {
+                        JsonObject db = List(facts, "databases").FirstOrDefault(d => Eq(S(d, "name"), database))
+                            ?? throw new SqlFail(911, 16, $"Database '{database}' does not exist. Make sure that the name is entered correctly.");
+                        JsonObject found = List(db, "files").FirstOrDefault(f => Eq(S(f, "name"), file))
+                            ?? throw new SqlFail(5041, 16, $"MODIFY FILE failed. File '{file}' does not exist.");
+                        found["physical"] = path;
+                    });
+                }
                 if (Accept("availability") && Accept("group"))
                 {
                     string name = Name();
+                    if (Accept("modify"))
+                    {
+                        Expect("replica", "on");
+                        string server = (string)Literal('s');
+                        Expect("with", "(", "endpoint_url", "=");
+                        string url = (string)Literal('s');
+                        Expect(")");
+                        return Change(() =>
+                        {
+                            JsonObject group = Groups().FirstOrDefault(g => Eq(S(g, "name"), name))
+                                ?? throw new SqlFail(15151, 16, $"Cannot alter the availability group '{name}', because it does not exist or you do not have permission.");
+                            if (!List(group, "replicas").Any(r => Local(r) && S(r, "role") == "PRIMARY"))
+                                throw new SqlFail(41140, 16, $"Availability group '{name}' cannot process the operation: the local availability replica is not the primary replica.");
+                            JsonObject replica = List(group, "replicas").FirstOrDefault(r => Eq(S(r, "server"), server))
+                                ?? throw new SqlFail(35223, 16, $"Cannot modify availability replica '{server}' of availability group '{name}': it is not a replica of the group.");
+                            replica["endpointUrl"] = url;
+                        });
+                    }
                     Expect("set", "(");
                     if (Version.Parse(S(facts, "productVersion")).Major < 15)  // no write lease before version 15
                         throw Syntax(pos);
@@ -457,7 +520,16 @@ namespace Stubs.SqlServer
             return conditions;
         }
 
+        /// <summary>Terms joined with + (strings are joined, numbers added).</summary>
         Expr Expression()
+        {
+            Expr e = Term();
+            while (Accept("+"))
+                e = new Expr { Kind = 'f', Text = "+", Args = new List<Expr> { e, Term() } };
+            return e;
+        }
+
+        Expr Term()
         {
             var t = Peek();
             pos++;
@@ -560,6 +632,16 @@ namespace Stubs.SqlServer
             object[] a = e.Args.Select(x => Eval(x, columns, row)).ToArray();
             switch (e.Text)
             {
+                case "+":
+                    return a[0] == null || a[1] == null ? null : a[0] is string || a[1] is string ? a[0].ToString() + a[1] : Convert.ToInt64(a[0]) + Convert.ToInt64(a[1]);
+                case "quotename":  // as the server: null past 128 characters
+                    string quote = a.Length > 1 ? (string)a[1] : "[";
+                    string close = quote == "[" ? "]" : quote;
+                    return a[0] == null || ((string)a[0]).Length > 128 ? null : quote + ((string)a[0]).Replace(close, close + close) + close;
+                case "replace":
+                    return a.Contains(null) ? null : ((string)a[0]).Replace((string)a[1], (string)a[2], StringComparison.OrdinalIgnoreCase);
+                case "db_id":
+                    return Databases().Where(d => Eq(d.name, a[0])).Select(d => (object)d.id).FirstOrDefault();
                 case "db_name":
                     return a.Length == 0 ? session.Database : Databases().Where(d => Same(d.id, a[0])).Select(d => d.name).FirstOrDefault();
                 case "certencoded":
@@ -591,7 +673,7 @@ namespace Stubs.SqlServer
                 case 'c': return columns[Column(e.Text, columns)].type;
                 case 'l': return e.Value?.GetType() ?? typeof(string);
                 case 'v': return args.GetValueOrDefault(e.Text)?.GetType() ?? typeof(string);
-                case 'f': return e.Text is "certencoded" or "certprivatekey" ? typeof(byte[]) : e.Text == "is_srvrolemember" ? typeof(int) : typeof(string);
+                case 'f': return e.Text is "certencoded" or "certprivatekey" ? typeof(byte[]) : e.Text is "is_srvrolemember" or "db_id" ? typeof(int) : typeof(string);
                 default: return typeof(string);
             }
         }
@@ -669,6 +751,12 @@ namespace Stubs.SqlServer
                     v = new View("name:s certificate_id:i thumbprint:x pvt_key_encryption_type_desc:s");
                     foreach (var (c, i) in List(facts, "certificates").Select((c, i) => (c, i)))
                         v.Add(S(c, "name"), 256 + i, SHA1.HashData(Bytes(c["certificate"])), c["privateKey"] == null ? "NO_PRIVATE_KEY" : "ENCRYPTED_BY_MASTER_KEY");
+                    return v;
+                case "master_files":  // the files the facts give a database: name, type (ROWS or LOG), physical
+                    v = new View("database_id:i file_id:i name:s type_desc:s physical_name:s");
+                    foreach (var db in Databases())
+                        foreach (var (f, i) in List(List(facts, "databases").FirstOrDefault(d => Eq(S(d, "name"), db.name)), "files").Select((f, i) => (f, i)))
+                            v.Add(db.id, i + 1, S(f, "name"), S(f, "type", "ROWS"), S(f, "physical"));
                     return v;
                 case "symmetric_keys":
                     v = new View("name:s symmetric_key_id:i");

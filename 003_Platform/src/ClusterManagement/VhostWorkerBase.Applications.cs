@@ -100,7 +100,7 @@ namespace D
 		[Command("add")]
 		internal void AddCommand(IList<string> args)
 		{
-			Select(args);
+			args = Select(Arguments(args));
 			ApplyArguments(args.Skip(2).ToList(), new List<byte[]>());
 			AddService();
 			Completed("Add");
@@ -109,7 +109,7 @@ namespace D
 		[Command("remove")]
 		internal void RemoveCommand(IList<string> args)
 		{
-			Select(args);
+			Select(Arguments(args));
 			Remove();
 			Completed("Remove");
 		}
@@ -117,7 +117,7 @@ namespace D
 		[Command("start")]
 		internal void StartCommand(IList<string> args)
 		{
-			Select(args);
+			Select(Arguments(args));
 			Start();
 			Completed("Start");
 		}
@@ -125,7 +125,7 @@ namespace D
 		[Command("stop")]
 		internal void StopCommand(IList<string> args)
 		{
-			Select(args);
+			Select(Arguments(args));
 			Stop();
 			Completed("Stop");
 		}
@@ -159,14 +159,21 @@ namespace D
 			Completed("Rehost");
 		}
 
-		private void Select(IList<string> args)
+		/// <summary>
+		/// The arguments of add, remove, start and stop as VHOST NAME args... (an application that
+		/// is named "VHOST\NAME" splits it).
+		/// </summary>
+		protected virtual IList<string> Arguments(IList<string> args) => args;
+
+		protected IList<string> Select(IList<string> args)
 		{
 			A(args, 2);
 			C(args[0]);
 			Name = args[1];
+			return args;
 		}
 
-		private void Completed(string verb) => a(l(), new string[] { string.Format("{0} {1} {2} completed with status {3}", verb, elementName, Name, l()) });
+		protected void Completed(string verb) => a(l(), new string[] { string.Format("{0} {1} {2} completed with status {3}", verb, elementName, Name, l()) });
 
 		/// <summary>
 		/// Add: its element is written into the vhost, read back, and the application installed on
@@ -220,7 +227,7 @@ namespace D
 
 		public void Halt() => Remove();
 
-		private void Load()
+		protected void Load()
 		{
 			XmlDocument doc = ConfigFile.A(bhd, 30000);
 			XmlElement vhost = Vhost(doc);

@@ -16,6 +16,7 @@ namespace D
 		vService,
 		vDocker,
 		vFileShare,
+		vInstance,
 		vNodes,
 		cNodes,
 	}
@@ -76,6 +77,7 @@ namespace D
 			new Kind { Element = "docker", Mnemonic = "DCK", bjc = true, Create = () => new DockerInstance() },
 			new Kind { Element = "fileshare", Mnemonic = "VFS", bjc = true, Create = () => new FileShareInstance() },
 			new Kind { Element = "share", Mnemonic = "VFS", bjc = true, Create = () => new FileShareInstance() },
+			new Kind { Element = "instance", Mnemonic = "SQL", bjc = true, Create = () => new SqlInstance() },
 		};
 
 		private readonly string mnemonic;

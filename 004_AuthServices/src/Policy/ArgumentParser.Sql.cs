@@ -21,7 +21,7 @@ namespace Policy
         /// <summary>Bytes as upper-case hex, as a certificate's thumbprint is written ("" for none).</summary>
         public static string Convert(byte[] bytes) => bytes == null ? "" : System.Convert.ToHexString(bytes);
 
-        /// <summary>The system service (systemd unit) of this name.</summary>
-        public static c.ServiceManagerConnection OpenService(string name, bool remote) => new c.ServiceManagerConnection(name, remote);
+        /// <summary>The system service of the SQL Server instance of this name (its systemd unit).</summary>
+        public static c.ServiceManagerConnection OpenService(string name, bool remote) => new c.ServiceManagerConnection(ClusterManagement.SqlInstance.UnitName(name), remote);
     }
 }

@@ -309,7 +309,7 @@ namespace Cluster.Clients
         
         /// <summary>
         /// The check runs only when the service API is available; otherwise it passes without
-        /// checking. The instance name is used directly as the service name.
+        /// checking. The service is the instance's (OpenService: its systemd unit).
         /// </summary>
         private static void EnsureServiceRunning(string instanceName)
         {
@@ -778,7 +778,7 @@ namespace Cluster.Clients
             job.AddReceived((sender, source, reply) =>
             {
                 if (reply != null && reply.Status() != 0)
-                    sender.Error = new CommandException(reply.Status(), string.Format("{0}: {1}", "Login check for " + instance + "\\" + upn + " user " + credential.ToString() + " failed", reply.Arguments()[0]));
+                    sender.Error = new CommandException(reply.Status(), string.Format("{0}: {1}", "Login check for " + instance + "\\" + upn + " user " + credential.GetUserName() + " failed", reply.Arguments()[0]));
             });
             return job;
         }
