@@ -2,7 +2,9 @@ namespace Handlers
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Linq;
 	using System.Threading.Tasks;
+	using AuthServices;
 	using ClusterManagement;
 	using Tmds.DBus;
 	using LogLevel = ObtaLio.DxComLogSeverity;
@@ -59,12 +61,35 @@ namespace Handlers
 		{
 			ClusterManager config = ClusterManager.LoadDefault();
 			HealthMonitor monitor = new HealthMonitor { CheckSpec = spec, Settings = config.NameMappings };
-			if (monitor.CheckType == "VH" && config.TryGetEntity(monitor.CheckName, out ClusterManager.VirtualHost vhost))
-			{
-				monitor.VirtualIps = ClusterManager.VirtualIp.Format(vhost.State);
-				monitor.PortList = string.Join(",", vhost.PreStartScript ?? new List<int>());
-			}
 			string node = Monitoring.HostInfo.GetLocalNodeName().ToUpper();
+			switch (monitor.CheckType)
+			{
+				case "VH":
+					if (config.TryGetEntity(monitor.CheckName, out ClusterManager.VirtualHost vhost))
+					{
+						monitor.VirtualIps = ClusterManager.VirtualIp.Format(vhost.State);
+						monitor.PortList = string.Join(",", vhost.PreStartScript ?? new List<int>());
+					}
+					break;
+				case "SQL":
+					monitor.Target = new ConnectionSettings2(config, Find<ClusterManager.ServiceInstance>(config, monitor.CheckName, node));
+					break;
+				case "AGS":
+				case "WLV":
+					// The group's instance on this node, and its replicas as the ags application lists them.
+					List<ClusterManager.AgsNode> replicas = Find<ClusterManager.AgsService>(config, monitor.CheckName, node).a();
+					ClusterManager.AgsNode local = replicas.FirstOrDefault(replica => replica.NodeName().Equals(node, StringComparison.OrdinalIgnoreCase)) ?? throw new FormattedException("{0} has no replica on {1}", spec, node);
+					monitor.Target = new ConnectionSettings2(config) { Credential = local.Credentials };
+					monitor.AvailabilityGroup = new AvailabilityGroupConfig { Host = node, SqlInstance = local.InstanceName, LeaseTimeout = LeaseTimeout };
+					monitor.Replicas = replicas.Select(replica => new ReplicaInfo { Name = replica.InstanceName == "MSSQLSERVER" ? replica.NodeName() : replica.NodeName() + "\\" + replica.InstanceName, AvailabilityMode = replica.AvailabilityMode }).ToList();
+					break;
+				case "PGR":
+					// This node's member is the primary (its service checked), the others its standbys.
+					ClusterManager.PgsqlReplication replication = Find<ClusterManager.PgsqlReplication>(config, monitor.CheckName, node);
+					monitor.Target = new ConnectionSettings2(config, replication) { ServiceName = replication.a().Where(member => member.Node.Name().Equals(node, StringComparison.OrdinalIgnoreCase)).Select(member => member.ServiceName).FirstOrDefault() };
+					monitor.StandbyNodes = replication.a().Select(member => member.Node.Name().ToUpper()).Where(name => name != node).ToList();
+					break;
+			}
 			monitor.LogMessage += log;
 			monitor.UnhandledError += error => log(1031, LogLevel.Error, "Health check {0}: {1}", new object[] { spec, ErrorFormatter.Format(error) });
 			monitor.StatusChanged += (target, level, source, reason) =>
@@ -74,10 +99,33 @@ namespace Handlers
 			};
 			lock (monitors)
 			{
-				if (!monitors.TryAdd(spec, monitor))
+				if (monitors.ContainsKey(spec))
 					return;
 			}
+			// Registered once started: a check that does not start is not kept (the calls come in order, one at a time).
 			monitor.Start();
+			lock (monitors)
+				monitors.Add(spec, monitor);
+		}
+
+		/// <summary>
+		/// SQL Server's lease timeout of an availability group (seconds), its default.
+		/// </summary>
+		private const int LeaseTimeout = 20;
+
+		/// <summary>
+		/// The application of the check: the one of that kind and name in a vhost this node runs,
+		/// else in any vhost.
+		/// </summary>
+		private static T Find<T>(ClusterManager config, string name, string node) where T : ClusterManager.Resource
+		{
+			T found = null;
+			foreach (ClusterManager.VirtualHost vhost in config.Entities())
+			{
+				if (vhost.TryFindService(name, out T application) && (found == null || node.Equals(vhost.GetActiveNode()?.GetName(), StringComparison.OrdinalIgnoreCase)))
+					found = application;
+			}
+			return found ?? throw new FormattedException("No application {0} in the configuration", name);
 		}
 
 		public void Remove(string spec)
