@@ -1048,6 +1048,30 @@ namespace DockerPlugin
             InstallerLauncher.Run(this, p, CurrentApplication(), instanceName, installerPath, null, null, null);
         }
 
+        /// <summary>
+        /// run-installer INSTALLER USER PASSWORD DOMAIN QUERY (cluster-install-sql's, sent to the
+        /// nodes it names) runs the installer line on this node as install-sql does; its status is
+        /// the installer's (0; 3010, a restart is needed; else failed). cluster-run-installer
+        /// reaches every node as run-installer TARGETS INSTALLER ...: the nodes named run it.
+        /// </summary>
+        [CommandModule.CommandAttribute("run-installer")]
+        private void RunInstaller(ClusterCommand p, CommandContext r) {
+            List<string> args = p.Message.GetArguments();
+            if (args.Count > 5) {
+                if (!args[0].Split(',').Contains(((CommandModule)this).NodeName(), StringComparer.OrdinalIgnoreCase)) {
+                    p.Reply(0, "Not an installation target");
+                    return;
+                }
+                args = args.Skip(1).ToList();
+            }
+            if (args.Count < 1) throw new CommandException("Command requires at least one parameter");
+
+            RequireAnonymous(r);
+
+            TryGetInstanceName(args[0], out string instanceName);
+            InstallerLauncher.Run(this, p, CurrentApplication(), instanceName, args[0], args.ElementAtOrDefault(1), args.ElementAtOrDefault(2), args.ElementAtOrDefault(3));
+        }
+
         private void RefreshStatus()
         {
         }
