@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml;
 using AuthServices;
@@ -108,14 +109,17 @@ namespace Tests
 				Assert.Equal("inactive", await state(1));
 				Assert.Equal(new[] { "-", "-" }, Where(runs, "service", "WEB"));
 
-				// No unit NOPE: the add fails and is undone by a remove; the start then fails on
-				// V1's node and is undone by a stop on every member.
+				// No unit NOPE: the add fails and is undone by a remove; the start of GONE (in V1, its
+				// unit gone) then fails on V1's node and is undone by a stop on every member.
 				Assert.Contains("Unit file NOPE.service does not exist.", Ask(b, 1, "add-service", "V1", "nope", "x", "false"));
 				Logged(runs, "unwinding after command failure for add-service V1 nope");
 				Assert.All(runs, run => Assert.True(run.WaitForOutput("service remove-service V1 nope started"), run.Output));
-				Ask(b, 1, "start-service", "V1", "nope");
-				Logged(runs, "unwinding after command failure for start-service V1 nope");
-				Assert.All(runs, run => Assert.True(run.WaitForOutput("service stop-service V1 nope started"), run.Output));
+				foreach (string file in runs.Select(run => Path.Combine(run.Folder, "config", "DxVhost.xml")))
+					File.WriteAllText(file, new Regex("</nodes>").Replace(File.ReadAllText(file), "</nodes><service name=\"GONE\" status=\"\" />", 1));
+				Ask(b, 0, "refresh");
+				Ask(b, 1, "start-service", "V1", "gone");
+				Logged(runs, "unwinding after command failure for start-service V1 gone");
+				Assert.All(runs, run => Assert.True(run.WaitForOutput("service stop-service V1 gone started"), run.Output));
 			}
 			catch (Exception e)
 			{

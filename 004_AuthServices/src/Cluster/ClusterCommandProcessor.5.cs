@@ -110,7 +110,8 @@ namespace Cluster
             if (!string.IsNullOrEmpty(info.Name))
             {
                 if (!manager.TryGetVirtualHost(info.Name, out vhost)) throw new CommandException("Unknown vhost {0}", info.Name);
-                if (!string.IsNullOrEmpty(info.Title)) vhost.TryGetResource(info.Source, info.Title, out resource);
+                // An application the vhost does not hold is refused, unless the request adds it.
+                if (!string.IsNullOrEmpty(info.Title) && !vhost.TryGetResource(info.Source, info.Title, out resource) && !info.IsTrusted) throw new CommandException("Unknown {0} {1} in vhost {2}", ClusterManager.GetTypeName(info.Source), info.Title, vhost.GetName());
                 if (info.InputFormat != 0) CheckPrivilege(vhost, group, info.InputFormat, manager, false);
                 if (resource != null && info.OutputFormat != 0) CheckPrivilege(resource, group, info.OutputFormat, manager, false);
             }
