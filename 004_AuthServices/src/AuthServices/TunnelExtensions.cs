@@ -48,6 +48,7 @@ namespace AuthServices {
 
 		/// <summary>
 		/// As with OpenTunnelRoutes, the returned job only runs once the caller starts the issuer.
+		/// remove asks for the tunnel's removal (revert-sqlag's).
 		/// </summary>
 		public static Job OpenTunnel(this ClusterCommandProcessor.ComponentBase component, TunnelDefinition definition, DependentCommandIssuer issuer, ClusterManager manager, bool remove = false, bool force = false, bool silent = false,
 			IEnumerable<Job> dependencies = null) {
@@ -55,6 +56,8 @@ namespace AuthServices {
 			if (tunnels == null)
 				throw new System.NotImplementedException("Tunnel module is unavailable");
 
+			if (remove)
+				definition.Action = Rank.Remove;
 			return tunnels.ExecuteTunnelChange(definition, issuer, manager, remove, force, silent, dependencies);
 		}
 	}
