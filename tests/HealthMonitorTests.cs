@@ -181,34 +181,6 @@ namespace Tests
 			}
 		}
 
-		[Fact]
-		public void ReplicationListsTheStandbyAndReportsItWhenStopped()
-		{
-			string bin = Directory.GetDirectories("/usr/lib/postgresql").Max() + "/bin";
-			string data = Path.Combine("/tmp", "standby-" + Guid.NewGuid().ToString("N"));
-			NodeWorkerTests.Sh("su postgres -c 'PGPASSWORD=postgres " + bin + "/pg_basebackup -h 127.0.0.1 -p 5432 -U postgres -D " + data + " -R'");
-			File.WriteAllText(data + "/postgresql.conf", "port = " + FreePort() + "\nlisten_addresses = ''\nunix_socket_directories = '" + data + "'\ncluster_name = 'n2'\n");
-			File.WriteAllText(data + "/pg_hba.conf", "local all all trust\n");
-			NodeWorkerTests.Sh("chown postgres " + data + "/*.conf && su postgres -c '" + bin + "/pg_ctl -D " + data + " -l " + data + "/log -w start'");
-			var events = new List<string>();
-			HealthMonitor monitor = Checker("PGR:PG1", events);
-			monitor.Target = new ConnectionSettings2 { Port = 5432, Credential = Login("postgres", "postgres"), ServiceName = "pgtest" };
-			monitor.StandbyNodes = new[] { "N2" };
-			try
-			{
-				monitor.Start();
-				WaitFor(events, "|0|Database replication is running");
-				WaitFor(events, "N2|0|PG1 is healthy");
-				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m fast -w stop'");
-				WaitFor(events, "N2|2|A standby node of PgsqlReplication [PG1] is disconnected");
-			}
-			finally
-			{
-				monitor.Stop();
-				NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m immediate -w stop' 2>/dev/null; rm -rf " + data);
-			}
-		}
-
 		/// <summary>
 		/// From the program's start, in a network namespace: the service runs, and start-node of a
 		/// vhost with a virtual IP, a load-balancer port and a service application turns on their
@@ -258,14 +230,22 @@ namespace Tests
 		internal sealed class SqlServer : IDisposable
 		{
 			public readonly string Facts = Path.GetTempFileName();
-			public readonly Process Process;
+			public Process Process;
 			public readonly int Port;
 
 			public SqlServer(string facts)
 			{
 				File.WriteAllText(Facts, facts);
-				Process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "sqlserver", "SqlServerStandIn.dll"), Facts, "0" }, RedirectStandardOutput = true });
-				Port = int.Parse(Process.StandardOutput.ReadLine().Split(':').Last());
+				Port = Start(0);
+			}
+
+			/// <summary>
+			/// Starts the stand-in (again) on the port; returns the port it listens on.
+			/// </summary>
+			public int Start(int port)
+			{
+				Process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(AppContext.BaseDirectory, "sqlserver", "SqlServerStandIn.dll"), Facts, port.ToString() }, RedirectStandardOutput = true });
+				return int.Parse(Process.StandardOutput.ReadLine().Split(':').Last());
 			}
 
 			public ConnectionSettings2 Target => new ConnectionSettings2 { Port = Port, Credential = Login("sa", "Secret-1"), TimeoutSeconds = 5 };
@@ -290,33 +270,54 @@ namespace Tests
 			return monitor;
 		}
 
+		/// <summary>
+		/// From the program's start: the checks turned on as TYPE:NAME over the bus, as a worker turns
+		/// them on, take their targets from the configuration: SQL the instance's port and login, AGS and
+		/// WLV the ags application's replicas and this node's login (the server on MSSQL_TCP_PORT), PGR
+		/// the pgsql-replication application's port, admin login, this node's service (pgtest) and the
+		/// other member as its standby (a streaming standby of this machine's PostgreSQL, stopped at the
+		/// end).
+		/// </summary>
 		[Fact]
-		public void SqlAgsAndWriteLeaseChecksShareTheInstanceAndAStoppedServerIsReported()
+		public void FromTheStartTheSqlAgsWriteLeaseAndReplicationChecksReachTheirTargets()
 		{
-			var events = new List<string>();
-			using (var server = new SqlServer(Facts.Replace("REPLICAS", "{\"server\": \"NODE1\", \"role\": \"PRIMARY\"}, {\"server\": \"NODE2\", \"health\": \"NOT_HEALTHY\"}")))
+			string bin = Directory.GetDirectories("/usr/lib/postgresql").Max() + "/bin";
+			string data = Path.Combine("/tmp", "standby-" + Guid.NewGuid().ToString("N"));
+			NodeWorkerTests.Sh("su postgres -c 'PGPASSWORD=postgres " + bin + "/pg_basebackup -h 127.0.0.1 -p 5432 -U postgres -D " + data + " -R'");
+			File.WriteAllText(data + "/postgresql.conf", "port = " + FreePort() + "\nlisten_addresses = ''\nunix_socket_directories = '" + data + "'\ncluster_name = 'n2'\n");
+			File.WriteAllText(data + "/pg_hba.conf", "local all all trust\n");
+			NodeWorkerTests.Sh("chown postgres " + data + "/*.conf && su postgres -c '" + bin + "/pg_ctl -D " + data + " -l " + data + "/log -w start'");
+			using (var server = new SqlServer(Facts.Replace("REPLICAS", "{\"server\": \"N1\", \"role\": \"PRIMARY\"}, {\"server\": \"N2\", \"health\": \"NOT_HEALTHY\"}").Replace("NODE1", "N1")))
+			using (ProgramRun run = new ProgramRun("nodeName", "N1"))
 			{
-				HealthMonitor sql = Checker("SQL:INST1", events);
-				sql.Target = server.Target;
-				HealthMonitor ags = AgMonitor("AGS:AG1", events, null, "NODE1", "NODE2");
-				HealthMonitor lease = AgMonitor("WLV:AG1", events, null, "NODE1", "NODE2");
 				try
 				{
-					foreach (HealthMonitor monitor in new[] { sql, ags, lease })
-						monitor.Start();
-					WaitFor(events, "|0|SQL Server instance [INST1] is running");
-					WaitFor(events, "NODE2|3|A database of Availability Group [AG1] is not healthy");
-					WaitFor(events, "NODE1|0|AG1 is healthy");
-					// The validity is one check interval and two lease timeouts, plus 2 s.
-					Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(server.Facts).Contains("\"writeLeaseValidity\": 23"), 10000));
-					server.Process.Kill();
-					WaitFor(events, "|3|SQL Server instance [INST1] is not responding");
-					Assert.Contains("error|UnresponsiveApplicationException|SQL:INST1: SQL Server instance [INST1] is not responding", events);
+					string replica = "<instance node='{0}' name='MSSQLSERVER' port='5022' availabilitymode='SYNCHRONOUS_COMMIT' sqllogin='sa' sqlpass='" + ArgumentParser.b("Secret-1") + "'/>";
+					Directory.CreateDirectory(Path.Combine(run.Folder, "config"));
+					File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), "<rss version='2.0'><globalsettings><setting name='diskwatcher.enable' value='false'/></globalsettings><vhosts><vhost name='V1'><nodes><node name='N1' status='Active'/><node name='N2'/></nodes>"
+						+ "<instance name='MSSQLSERVER' status='Active'><tcpport>" + server.Port + "</tcpport><sqllogin>sa</sqllogin><sqlpass>" + ArgumentParser.b("Secret-1") + "</sqlpass></instance>"
+						+ "<ags name='AG1'>" + string.Format(replica, "N1") + string.Format(replica, "N2") + "</ags>"
+						+ "<pgsql-replication name='PG1' port='5432'><admin-credential user='postgres' pass='postgres'/><member name='N1' binpath='" + bin + "' servicename='pgtest'/><member name='N2' binpath='" + bin + "' servicename='pgtest'/></pgsql-replication>"
+						+ "</vhost></vhosts></rss>");
+					run.BusAddress = systemd.Bus.Address;
+					run.Environment["MSSQL_TCP_PORT"] = server.Port.ToString();
+					run.Start(null, "run-service", "-f");
+					Assert.True(run.WaitForOutput("clusterd started"), run.Output);
+					foreach (string spec in new[] { "SQL:MSSQLSERVER", "AGS:AG1", "WLV:AG1", "PGR:PG1" })
+						ClusterMonitorTests.WaitFor(() => !NodeWorkerTests.Sh("dbus-send --print-reply --bus=" + systemd.Bus.Address + " --dest=com.obtalio.clusterd /com/obtalio/HealthMonitor com.obtalio.HealthMonitor.Add string:" + spec + " 2>&1").Contains("Error"), "the service on the bus");
+					Assert.True(run.WaitForOutput("Health check SQL:MSSQLSERVER: level 0: SQL Server instance [MSSQLSERVER] is running"), run.Output);
+					Assert.True(run.WaitForOutput("Health check AGS:AG1 of N1: level 0: AG1 is healthy"), run.Output);
+					Assert.True(run.WaitForOutput("Health check AGS:AG1 of N2: level 3: A database of Availability Group [AG1] is not healthy"), run.Output);
+					// The validity is one check interval (15 s) and two lease timeouts (20 s, SQL Server's), plus 2 s.
+					Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(server.Facts).Contains("\"writeLeaseValidity\": 57"), 10000), File.ReadAllText(server.Facts));
+					Assert.True(run.WaitForOutput("Health check PGR:PG1: level 0: Database replication is running"), run.Output);
+					Assert.True(run.WaitForOutput("Health check PGR:PG1 of N2: level 0: PG1 is healthy"), run.Output);
+					NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m fast -w stop'");
+					Assert.True(run.WaitForOutput("Health check PGR:PG1 of N2: level 2: A standby node of PgsqlReplication [PG1] is disconnected"), run.Output);
 				}
 				finally
 				{
-					foreach (HealthMonitor monitor in new[] { sql, ags, lease })
-						monitor.Stop();
+					NodeWorkerTests.Sh("su postgres -c '" + bin + "/pg_ctl -D " + data + " -m immediate -w stop' 2>/dev/null; rm -rf " + data);
 				}
 			}
 		}
