@@ -247,7 +247,7 @@ namespace Tests
 		/// to it and the tunnels are removed again.
 		/// </summary>
 		[Fact]
-		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenASecondaryFails()
+		public void BehindTheTunnelLicenceBoostOpensTheReplicaTunnelsAndRemovesThemWhenThePrimaryFails()
 		{
 			int a = FreePort(), b = FreePort(), tunnel = FreePort();
 			// The second replica's tunnel listens on the next port.
