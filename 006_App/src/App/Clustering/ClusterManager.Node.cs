@@ -957,6 +957,8 @@ namespace App.Clustering
 		/// </summary>
 		private void JoinedCluster(List<string> args, IPEndPoint target)
 		{
+			// The cluster joined names its coordinator: this node is no longer starting.
+			started = DateTime.MinValue;
 			AdoptNodes(args, true);
 			foreach (IdentityContext peer in peers.Values)
 				if (peer != selfPeer) peer.LastSeen = DateTime.Now;
