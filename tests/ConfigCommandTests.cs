@@ -198,6 +198,8 @@ namespace Tests
 			Assert.Equal("Witness share " + share + " is redundant", Ask(1, "test-witness", share + "," + share, "", ""));
 			Ask(0, "set-witness", share);
 			Stored("<setting name=\"witness.path\" value=\"" + share + "\" />");
+			// The quorum held is lost until the coordinator holds the witness, on every member.
+			Assert.All(cluster.Runs, run => Assert.True(run.WaitForOutput("Cluster quorum lost"), run.Output));
 			Assert.Equal(share + "||", Read(2, "get-witness"));
 
 			XmlDocument nodes = new XmlDocument();

@@ -248,6 +248,10 @@ namespace Tests
 				Assert.All(left, run => Assert.Contains("ABC"[kept] + ":Active", Nodes(run, "W")));
 				Assert.All(left, run => Assert.DoesNotContain("Stopping vhost W", run.Output));
 			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => run.Output)), e);
+			}
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();

@@ -16,9 +16,9 @@ namespace D
 		vService,
 		vDocker,
 		vFileShare,
-		vInstance,
 		vNodes,
 		cNodes,
+		vInstance,
 	}
 
 	public enum ConfigOperations

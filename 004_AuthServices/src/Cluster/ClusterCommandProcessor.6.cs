@@ -151,8 +151,8 @@ namespace Cluster
             // The coordinator holds the witnesses; it looks at quorum and at the vhosts' placement.
             A("witnesses", (object)null);
             if (!leader || activeSession == null) return;
-            // Quorum first: a placement without it would stop the vhosts.
-            activeSession.A(state => { a(state); RequestReevaluation(); }, null);
+            // Quorum first: a placement without it would stop the vhosts (once it is had, V() asks for one).
+            activeSession.A(state => { a(state); if (hasDeferredSync) RequestReevaluation(); }, null);
         }
 
         /// <summary>
@@ -336,6 +336,7 @@ namespace Cluster
                 shares = paths.Split(',').Select(path => new SharePath(path.Trim(), credential)).ToList();
             }
             WitnessSet witnesses;
+            bool lost = false;
             lock (syncLock)
             {
                 if (shares.Count == 0 || !isLeader)
@@ -356,11 +357,13 @@ namespace Cluster
                 {
                     storage = new WitnessSet(OnWitnessChanged, OnWitnessLog);
                     storage.SetId(id);
-                    // Quorum waits for the witnesses.
+                    // Quorum waits for the witnesses: one held until now is lost (and the members told).
+                    lost = hasDeferredSync;
                     hasDeferredSync = false;
                 }
                 witnesses = storage;
             }
+            if (lost) SetQuorum(false);
             if (manager.bom.TryGetValue("witness.interval", out string interval) && int.TryParse(interval, out int seconds)) witnesses.SetTimeout(seconds);
             witnesses.SetWitnesses(shares);
         }
@@ -509,8 +512,8 @@ namespace Cluster
         /// <summary>
         /// State repair on the coordinator: the members' vhost documents are read; a member whose
         /// document is older than the newest (one that was down, or new) is brought in line with
-        /// it; vhosts the newest shows active on a node that is no longer a member are deactivated
-        /// on every member.
+        /// it; vhosts the newest shows active on a node that is no longer in the cluster are
+        /// deactivated on every member.
         /// </summary>
         private void A(IEnumerable<ClusterConnection.VhostDescriptor> hosts, ClusterConnection source)
         {
@@ -559,6 +562,9 @@ namespace Cluster
                 LogMessage("Configuration of {0} brought in line with the newest", string.Join(",", behind));
             }
             HashSet<string> alive = new HashSet<string>(members.Select(name => name.ToUpper()));
+            // A vhost on a node of the cluster that is only lost is the placement's to fail over:
+            // only one on a node no longer in the cluster is deactivated.
+            foreach (XmlElement node in clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node")) alive.Add(node.GetAttribute("name").ToUpper());
             if (!DeactivateStaleVhosts(newest, alive)) return;
             XmlNode vhosts = newest.DocumentElement.SelectSingleNode("vhosts");
             CommandMessage update = BuildUpdateMessageFromArray("<replace-contents select=\"vhosts\">" + (vhosts == null ? "" : vhosts.InnerXml) + "</replace-contents>");
