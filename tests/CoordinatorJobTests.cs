@@ -283,6 +283,10 @@ namespace Tests
 					WaitAfter(runs[2], mark, "Group app: members A,B,C");
 				}
 			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => run.Output)), e);
+			}
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();

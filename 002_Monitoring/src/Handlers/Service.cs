@@ -95,11 +95,12 @@ namespace Handlers
 		protected override void OnStop()
 		{
 			Log(1000, LogSeverity.Information, "{0} stopping", ServiceName);
+			// The coordinator first: what it still stores reaches the policies and the alert actions.
+			coordinator.Stop();
 			health.Dispose();
 			policies.Dispose();
 			alerts.Dispose();
 			disks?.Dispose();
-			coordinator.Stop();
 			base.OnStop();
 		}
 

@@ -145,7 +145,7 @@ namespace Cluster
             {
                 if (leader == isLeader) return;
                 isLeader = leader;
-                isReady = leader && isGroupSynchronized;
+                isReady = leader && isGroupSynchronized && !isClosing;
             }
             if (leader) LogMessage("This node is the coordinator of group {0}", client.A());
             // The coordinator holds the witnesses; it looks at quorum and at the vhosts' placement.
@@ -208,13 +208,19 @@ namespace Cluster
                 foreach (string name in args.A)
                 {
                     if (nodesByName.ContainsKey(name)) continue;
+                    // This node's own entry is its manifest again (it may have left the list while it joined).
+                    if (name == localNode.Name)
+                    {
+                        nodesByName.Add(name, localNode);
+                        continue;
+                    }
                     PluginManifest node = new PluginManifest(name);
                     node.CopyFrom(localNode);
                     nodesByName.Add(name, node);
                 }
                 foreach (string name in nodesByName.Keys.Where(name => !args.A.Contains(name)).ToArray()) nodesByName.Remove(name);
                 if (args.A.Count > maxQuorum) A(minNodeCount, args.A.Count);
-                isReady = isLeader;
+                isReady = isLeader && !isClosing;
             }
             // A member that joins a coordinator sends it its sync commands (the remote clients'
             // sessions held here) before it answers anything else.
@@ -228,6 +234,7 @@ namespace Cluster
         /// </summary>
         private void A(string section, object state)
         {
+            if (isClosing) return;
             CommandMessage refresh = new CommandMessage(LogLevel.Verbose);
             refresh.SetName("refresh");
             refresh.GetArguments().Add("dxvhost");
@@ -294,7 +301,7 @@ namespace Cluster
                     hasDeferredSync = true;
                     regained = true;
                 }
-                isReady = isLeader;
+                isReady = isLeader && !isClosing;
             }
             if (!regained) return;
             SetQuorum(true);
@@ -636,6 +643,8 @@ namespace Cluster
 
         private void Run(ClusterCommand command, ClusterConnection source)
         {
+            // A coordinator that is closing runs nothing more.
+            if (isClosing) throw new CancelledException();
             CommandMessage message = command.Message;
             string name = message.GetName() ?? "";
             ClusterConnection.Delivery delivery = command as ClusterConnection.Delivery;

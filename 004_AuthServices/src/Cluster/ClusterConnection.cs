@@ -119,7 +119,7 @@ namespace Cluster
 			if (connected != null) connected(this);
 			// A membership notice that came while the join was answered is newer than the reply's.
 			ApplyMembers(request.ant.d(), true);
-			if (aij != null) new Thread(() => aij(this)) { IsBackground = true, Name = "command loop " + group }.Start();
+			if (aij != null) (loop = new Thread(() => aij(this)) { IsBackground = true, Name = "command loop " + group }).Start();
 		}
 
 		/// <summary>
@@ -139,8 +139,8 @@ namespace Cluster
 		}
 
 		/// <summary>
-		/// Leaves and closes; the callbacks still queued are not run, and one that runs ends
-		/// before the owner lets go of this connection.
+		/// Leaves and closes; the callbacks still queued are not run, and one that runs, or the
+		/// command the loop runs, ends before the owner lets go of this connection.
 		/// </summary>
 		public void Dispose()
 		{
@@ -152,6 +152,9 @@ namespace Cluster
 				queued = events;
 			}
 			if (queued != null) queued.Dispose();
+			// The command the loop runs ends first (the loop ends with the connection).
+			Thread running = loop;
+			if (running != null && running != Thread.CurrentThread) running.Join(5000);
 		}
 
 		/// <summary>
@@ -387,6 +390,7 @@ namespace Cluster
 		private readonly Dictionary<Guid, CommandJob> jobs = new Dictionary<Guid, CommandJob>();
 		private string session, coordinatorSeen, syncIdSeen;
 		private volatile bool disposed;
+		private Thread loop;
 		private ProcessDispatcher events;
 
 		/// <summary>

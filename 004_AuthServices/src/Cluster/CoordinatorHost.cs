@@ -99,7 +99,8 @@ namespace Cluster
             sink.Write(document);
             // The configuration is taken now: by the time the pump runs, the coordinator may have closed its connection.
             ClusterConfig config = Processor.GetConfig();
-            if (notify) pump.A(_ => config.Changed(name, state), null);
+            // A stopping coordinator reads nothing again (the service has let its policies go).
+            if (notify) pump.A(_ => { if (!stopping) config.Changed(name, state); }, null);
         }
 
         public ClusterManager GetClusterManager() => ClusterManager.LoadDefault();
@@ -315,6 +316,12 @@ namespace Cluster
         public void Stop()
         {
             stopping = true;
+            // What the pump runs now (a change read again) ends before the coordinator goes.
+            using (ManualResetEventSlim drained = new ManualResetEventSlim())
+            {
+                pump.A(_ => drained.Set(), null);
+                drained.Wait(5000);
+            }
             Processor.Dispose();
             pump.Dispose();
         }
