@@ -99,7 +99,7 @@ namespace Cluster
             sink.Write(document);
             // The configuration is taken now: by the time the pump runs, the coordinator may have closed its connection.
             ClusterConfig config = Processor.GetConfig();
-            // A stopping coordinator reads nothing again (the service has let its policies go).
+            // A stopping coordinator reads nothing again (it is being let go).
             if (notify) pump.A(_ => { if (!stopping) config.Changed(name, state); }, null);
         }
 
