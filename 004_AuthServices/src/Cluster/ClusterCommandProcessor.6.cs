@@ -555,7 +555,7 @@ namespace Cluster
             }
             // A member that did not answer (its monitor had not bound it yet) is asked again soon.
             if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
-            if (newest == null) return;
+            if (newest == null || isClosing) return;
             List<string> behind = sequences.Where(pair => pair.Value < newestSequence).Select(pair => pair.Key).ToList();
             if (behind.Count > 0)
             {
