@@ -148,11 +148,12 @@ namespace Tests
 		/// </summary>
 		internal class NodeHost : CoordinatorHost, AuthServices.IConfigWriter
 		{
-			private readonly string file;
+			private readonly string file, folder;
 
 			public NodeHost(string folder, StringBuilder log) : base((id, level, format, args) => { lock (log) log.AppendLine(string.Format(format, args)); })
 			{
 				file = Path.Combine(folder, "config", "DxVhost.xml");
+				this.folder = folder;
 			}
 
 			public new string NodeName => "A";
@@ -160,6 +161,9 @@ namespace Tests
 			public new IXmlSink CreateXmlSink() => new E.LockedFile(file, true, 30000);
 
 			public new XmlDocument GetConfiguration() => E.LockedFile.Load(file, 30000);
+
+			// The group sync reads the instance's cluster, as its own coordinator does.
+			public new XmlDocument GetConfiguration(bool details, bool settings) => E.LockedFile.Load(Path.Combine(folder, "DxCluster.xml"), 30000);
 
 			public new ClusterManager GetClusterManager()
 			{
