@@ -158,7 +158,8 @@ namespace Cluster
 
         private string GetSessionId()
         {
-            return connection.A();
+            // A disposed coordinator has no connection: a component's work still queued ends as cancelled.
+            return (connection ?? throw new CancelledException()).A();
         }
 
         public ClusterConfig GetConfig()
