@@ -333,7 +333,8 @@ namespace Cluster
 
             if (commandsByKey.TryGetValue(key, out var groups))
             {
-                foreach (var group in groups) group.Abort();
+                // Aborted off syncLock: a job ending under its group's lock takes syncLock next.
+                foreach (var group in groups) ThreadPool.QueueUserWorkItem(_ => group.Abort());
             }
         }
 
