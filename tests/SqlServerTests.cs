@@ -75,10 +75,11 @@ namespace Tests
 		/// From the program's start: two instances, each with a system bus of its own and the systemd
 		/// stand-in on it (the unit file stubs/systemd/mssql-server.service), V1 run by A and V2 by B,
 		/// and the SQL Server stand-in. add-instance keeps the instance on every member and starts its
-		/// unit on A, where SQL:MSSQLSERVER checks the server (level 3 while it is stopped); a wrong
-		/// login is refused by the check on A, another one kept; relocate-systemdatabases moves msdb's
-		/// files; enable-/disable-hadr set SQL Server's hadr.hadrenabled (mssql-conf); set-instance-down
-		/// marks it Down; stop, start, rehost to V2 (its unit stopped on A, started on B) and remove. An
+		/// unit on A (added again, to V1 or V2, it is refused and keeps running), where SQL:MSSQLSERVER
+		/// checks the server (level 3 while it is stopped); a wrong login is refused by the check on A,
+		/// another one kept; relocate-systemdatabases moves msdb's files (none when an unknown database
+		/// is named too); enable-/disable-hadr set SQL Server's hadr.hadrenabled (mssql-conf);
+		/// set-instance-down marks it Down; stop, start, rehost to V2 (its unit stopped on A, started on B) and remove. An
 		/// instance the vhost does not hold is refused before any node.
 		/// </summary>
 		[Fact]
@@ -125,6 +126,8 @@ namespace Tests
 					Reply(b, 0, "add-instance", "V1\\MSSQLSERVER", server.Port.ToString(), "/var/opt/mssql/data", "/var/opt/mssql/log", "sa", "Secret-1");
 					Assert.All(runs, run => Assert.Contains("<tcpport>" + server.Port + "</tcpport>", Xml(run)));
 					WaitFor(() => runs.All(run => Xml(run).Contains("version=\"16.0.4135.4\"")), "the version on every member");
+					Assert.Equal("MSSQLSERVER is already managed in vhost V1", Reply(b, 1, "add-instance", "V1\\MSSQLSERVER", server.Port.ToString()));
+					Assert.StartsWith("Refusing to add application MSSQLSERVER to vhost V2", Reply(b, 1, "add-instance", "V2\\MSSQLSERVER", server.Port.ToString()));
 					Assert.Equal(new[] { "active", "inactive" }, await states());
 					Assert.True(runs[0].WaitForOutput("Health check SQL:MSSQLSERVER: level 0: SQL Server instance [MSSQLSERVER] is running"), runs[0].Output);
 					server.Process.Kill();
@@ -135,6 +138,8 @@ namespace Tests
 					Assert.Equal("Login check for A\\MSSQLSERVER user sa failed: Login failed for user 'sa'.", Reply(a, 1, "set-sqlcred", "V1\\MSSQLSERVER", "sa", "wrong"));
 					Reply(a, 0, "set-sqlcred", "V1\\MSSQLSERVER", "dba", "Secret-2");
 					Assert.All(runs, run => Assert.Contains("<sqllogin>dba</sqllogin>", Xml(run)));
+					Reply(a, 1, "relocate-systemdatabases", "V1\\MSSQLSERVER", "/srv/data", "/srv/log", "msdb,nosuchdb");
+					Assert.DoesNotContain("/srv/", File.ReadAllText(server.Facts));
 					Reply(a, 0, "relocate-systemdatabases", "V1\\MSSQLSERVER", "/srv/data", "/srv/log", "msdb");
 					Assert.Contains("\"physical\": \"/srv/log/MSDBLog.ldf\"", File.ReadAllText(server.Facts));
 					Assert.All(runs, run => Assert.Contains("<dataroot>/srv/data</dataroot>", Xml(run)));

@@ -295,30 +295,31 @@ namespace ClusterManagement
                 List<Tuple<string, string>> moves = new List<Tuple<string, string>>();
                 using (SqlSession session = Connect(global::C.CredentialRecord.Create("", login, password), port))
                 {
+                    List<string[]> files = new List<string[]>();
                     foreach (string database in (args.Count > 4 ? args[4] : "msdb,model,tempdb").Split(','))
                     {
-                        List<string[]> files = new List<string[]>();
+                        int count = files.Count;
                         using (SqlCommand command = new SqlCommand("SELECT name, type_desc, physical_name FROM sys.master_files WHERE database_id = DB_ID(@database)", session))
                         {
                             command.Parameters.AddWithValue("@database", database);
                             using (SqlDataReader reader = command.ExecuteReader())
                                 while (reader.Read())
-                                    files.Add(new[] { reader.GetString(0), reader.GetString(1), reader.GetString(2) });
+                                    files.Add(new[] { reader.GetString(0), reader.GetString(1), reader.GetString(2), database });
                         }
-                        if (files.Count == 0)
+                        if (files.Count == count)
                             throw new CommandException("Database {0} does not exist", database);
-                        foreach (string[] file in files)
+                    }
+                    foreach (string[] file in files)
+                    {
+                        string target = Path.Combine(file[1] == "LOG" ? args[3] : args[2], Path.GetFileName(file[2]));
+                        using (SqlCommand command = new SqlCommand("DECLARE @sql nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@database) + N' MODIFY FILE (NAME = ' + QUOTENAME(@file, '''') + N', FILENAME = N''' + REPLACE(@path, '''', '''''') + N''')'; EXEC (@sql)", session))
                         {
-                            string target = Path.Combine(file[1] == "LOG" ? args[3] : args[2], Path.GetFileName(file[2]));
-                            using (SqlCommand command = new SqlCommand("DECLARE @sql nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@database) + N' MODIFY FILE (NAME = ' + QUOTENAME(@file, '''') + N', FILENAME = N''' + REPLACE(@path, '''', '''''') + N''')'; EXEC (@sql)", session))
-                            {
-                                command.Parameters.AddWithValue("@database", database);
-                                command.Parameters.AddWithValue("@file", file[0]);
-                                command.Parameters.AddWithValue("@path", target);
-                                command.ExecuteNonQuery();
-                            }
-                            moves.Add(Tuple.Create(file[2], target));
+                            command.Parameters.AddWithValue("@database", file[3]);
+                            command.Parameters.AddWithValue("@file", file[0]);
+                            command.Parameters.AddWithValue("@path", target);
+                            command.ExecuteNonQuery();
                         }
+                        moves.Add(Tuple.Create(file[2], target));
                     }
                 }
                 h(null);

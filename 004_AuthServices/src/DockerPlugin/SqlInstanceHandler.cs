@@ -186,6 +186,7 @@ namespace DockerPlugin
             string instanceName;
             if (!ArgumentParser.TryParseInstance(command.Message.GetArguments()[0], out vhostName, out instanceName) || !ArgumentParser.IsValidApplicationName(instanceName))
                 throw new CommandException("Invalid application name: {0}", command.Message.GetArguments()[0]);
+            Apply(map, vhost, CurrentApplication(), instanceName);
 
             List<string> available = new List<string>();
             List<string> missing = new List<string>();
