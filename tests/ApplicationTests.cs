@@ -205,14 +205,17 @@ namespace Tests
 		public void ShareUpdateRunsOnTheMembersAndFailsWhereAGrantCannotBeResolvedAndNoShareIsListed()
 		{
 			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
-			ProgramRun[] runs = Start2(ports, null, "<fileshare name='DATA' path='/srv/data' comment='old' cache='auto'/>");
+			ProgramRun[] runs = Start2(ports, null, "<fileshare name='DATA' path='/srv/data' comment='old' cache='auto' writable='True'/>");
 			try
 			{
 				int b = ports[1];
 				Assert.Equal("Update share completed", Ask(b, 0, "update-share", "V1", "data", "/remark:hello"));
 				Assert.All(Where(runs, "fileshare", "DATA"), where => Assert.Contains("comment=\"hello\" cache=\"auto\"", where));
-				// B, a passive node, checks the grant's account and fails.
-				Assert.StartsWith("Update share failed: B: Failed to resolve user/group account(s)", Ask(b, 1, "update-share", "V1", "data", "/grant:bob,full"));
+				// B, a passive node, checks the account of the grant named (not the stored everyone) and
+				// fails: the share is put back as it was.
+				string[] before = Where(runs, "fileshare", "DATA");
+				Assert.StartsWith("Update share failed: B: Failed to resolve user/group account(s)", Ask(b, 1, "update-share", "V1", "data", "/remark:new", "/users:2", "/grant:bob,full"));
+				Assert.Equal(before, Where(runs, "fileshare", "DATA"));
 				Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?><fileshares />", Ask(b, 0, "get-fileshares"));
 				Assert.Equal("false", Ask(b, 0, "is-fileshare", "V1"));
 			}

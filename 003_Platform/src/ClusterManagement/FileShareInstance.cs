@@ -264,7 +264,7 @@ public class FileShareInstance : VhostWorkerBase
 		if (vhostMode)
 		{
 			List<string> list = new List<string>();
-			foreach (string grant in grants)
+			foreach (string grant in options.Where(item => item.ToLower().StartsWith("/grant")).Select(item => item.Split(':')[1]))
 			{
 				string[] array = grant.Split(',');
 				string text = array[0];

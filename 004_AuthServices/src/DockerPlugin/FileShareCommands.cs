@@ -157,6 +157,8 @@ namespace DockerPlugin
             {
                 $"<replace-contents select=\"vhosts/vhost/fileshare[@name = &quot;{w}&quot;]\" >{ad}</replace-contents>"
             };
+                foreach (XmlAttribute attribute in ac.Attributes)
+                    ae.Add($"<set-attribute select=\"vhosts/vhost/fileshare[@name = &quot;{w}&quot;]\" name=\"{attribute.Name}\" value=\"{System.Security.SecurityElement.Escape(attribute.Value)}\" />");
 
                 // This message restores the snapshot. It is sent only when the update task fails.
                 CommandMessage af = TryAcquireLockSet(ae);
