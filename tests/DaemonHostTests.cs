@@ -3,6 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
+using ObtaLio.FirewallD1;
+using Stubs;
+using Tmds.DBus;
 using Xunit;
 
 namespace Tests
@@ -55,12 +59,20 @@ namespace Tests
 		[DllImport("libc.so.6")]
 		private static extern int kill(int pid, int signal);
 
+		/// <summary>
+		/// Its TCP port already in firewalld's public zone, the monitor leaves it there at its stop.
+		/// </summary>
 		[Fact]
-		public void RunServiceTakesItsBusNameLogsToConsoleAndStopsOnSigterm()
+		public async Task RunServiceTakesItsBusNameLogsToConsoleAndStopsOnSigterm()
 		{
+			int port = ClusterMonitorTests.FreePort();
 			using (PrivateBus bus = new PrivateBus())
-			using (ProgramRun program = new ProgramRun())
+			using (Connection client = new Connection(bus.Address))
+			using (ProgramRun program = new ProgramRun("tcpPort", port.ToString(), "udpPort", "0"))
 			{
+				FirewallDStandIn firewall = await FirewallDStandIn.StartAsync(bus.Address);
+				await client.ConnectAsync();
+				await client.CreateProxy<Zone>(FirewallDStandIn.Name, await firewall.getZoneByNameAsync("public")).addPortAsync(port.ToString(), "tcp");
 				program.BusAddress = bus.Address;
 				program.Start(null, "run-service", "-f");
 				Assert.True(program.WaitForOutput("clusterd started"), program.Output);
@@ -72,6 +84,7 @@ namespace Tests
 				Assert.True(program.WaitForExit(30000), program.Output);
 				Assert.Equal(0, program.Process.ExitCode);
 				Assert.Contains("clusterd stopping", program.Output);
+				Assert.Equal(new[] { port + "/tcp" }, firewall.RuntimePorts("public"));
 			}
 		}
 

@@ -25,16 +25,17 @@ namespace App.Clustering
 			int[] opened;
 			lock (openPorts)
 				if (!openPorts.TryGetValue(key, out opened)) opened = new int[0];
+			Hashing.PortInfo[] existing = null;
 			Change(zone =>
 			{
-				Hashing.PortInfo[] existing = zone.getPortsAsync().Result;
+				existing = zone.getPortsAsync().Result;
 				foreach (int port in opened.Except(wanted))
 					zone.removePortAsync(port.ToString(), protocol).Wait();
 				foreach (int port in wanted)
 					if (!existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol))
 						zone.addPortAsync(port.ToString(), protocol).Wait();
 			});
-			lock (openPorts) openPorts[key] = wanted;
+			lock (openPorts) openPorts[key] = wanted.Where(port => opened.Contains(port) || !existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol)).ToArray();
 		}
 
 		/// <summary>
