@@ -128,11 +128,11 @@ namespace Tests
 			{
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC, nodeD })
 					Assert.True(run.WaitForOutput("Cluster coordinator"), run.Output);
-				// A pin that is no hex is refused, and the next join goes through.
-				Assert.Contains("hex", Ask(b, null, "join", "127.0.0.1:" + a, "zz").d()[0]);
 				Assert.Equal(new[] { "Join successful", "127.0.0.1:" + a }, Ask(b, null, "join", "127.0.0.1:" + a).d());
 				// C joins through B, which hands the new node to the coordinator.
 				Assert.Equal("Join successful", Ask(c, null, "join", "127.0.0.1:" + b).d()[0]);
+				// A pin that is no hex is refused, and C stays in its cluster.
+				Assert.Contains("hex", Ask(c, null, "join", "127.0.0.1:" + a, "zz").d()[0]);
 				CommandMessage refused = Ask(d, null, "join", "127.0.0.1:" + a);
 				Assert.Equal(1, refused.D());
 				Assert.Contains("remote cluster failed to add: node D has another cluster key", refused.d()[0]);
@@ -188,7 +188,8 @@ namespace Tests
 			int a = FreePort(), b = FreePort(), c = FreePort(), d = FreePort();
 			using (ProgramRun nodeA = Settings("A", a).Start(null, "run-service", "-f"))
 			using (ProgramRun nodeB = Settings("B", b).Start(null, "run-service", "-f"))
-			using (ProgramRun nodeC = Settings("C", c).Start(null, "run-service", "-f"))
+			// C's clusterName is empty: it names its cluster key as an unset one does.
+			using (ProgramRun nodeC = Settings("C", c, "secret", "clusterName", "").Start(null, "run-service", "-f"))
 			using (ProgramRun nodeD = Settings("D", d, "other"))
 			{
 				// D, of another passkey, has A in its list: it says hello to A.

@@ -296,7 +296,7 @@ namespace App.Clustering
 			{
 				if (!Guid.TryParse(root.GetAttribute("id"), out clusterId)) clusterId = Guid.NewGuid();
 				clusterName = root.GetAttribute("name");
-				if (clusterName == "") clusterName = ConfigurationManager.AppSettings["clusterName"] ?? "cluster";
+				if (clusterName == "") clusterName = ConfiguredClusterName;
 				if (!int.TryParse(root.GetAttribute("version"), out configVersion)) configVersion = 1;
 				foreach (XmlElement node in root.SelectNodes("nodes/node"))
 				{
@@ -309,7 +309,7 @@ namespace App.Clustering
 			else
 			{
 				clusterId = Guid.NewGuid();
-				clusterName = ConfigurationManager.AppSettings["clusterName"] ?? "cluster";
+				clusterName = ConfiguredClusterName;
 				configVersion = 1;
 			}
 			NodeInfo self = nodes.FirstOrDefault(n => n.Name == localNodeId);
@@ -384,7 +384,7 @@ namespace App.Clustering
 			}
 			try
 			{
-				ClusterKey key = new ClusterKey(Encoding.UTF8.GetBytes(passkey), ConfigurationManager.AppSettings["clusterName"] ?? "cluster");
+				ClusterKey key = new ClusterKey(Encoding.UTF8.GetBytes(passkey), ConfiguredClusterName);
 				certificate = key.Certificate;
 				thumbprint = P.a(certificate);
 			}
@@ -862,6 +862,11 @@ namespace App.Clustering
 
 		// ---- join, add and remove nodes ----
 
+		/// <summary>
+		/// A new cluster's name (and its key's): the clusterName setting; unset or empty, "cluster".
+		/// </summary>
+		private static string ConfiguredClusterName => string.IsNullOrEmpty(ConfigurationManager.AppSettings["clusterName"]) ? "cluster" : ConfigurationManager.AppSettings["clusterName"];
+
 		private static IPEndPoint ParseTarget(string text)
 		{
 			IPEndPoint endPoint;
@@ -887,6 +892,8 @@ namespace App.Clustering
 			if (certificate == null) { request.A(1, "This node has no cluster key (no passkey)"); return; }
 			if (joinInProgress) { request.A(1, "A join is already in progress"); return; }
 			IPEndPoint target = ParseTarget(args[0]);
+			// The pin is read before this node leaves its cluster: one that is no hex leaves it whole.
+			byte[] pin = args.Count > 1 ? Convert.FromHexString(args[1]) : null;
 			if (nodes.Count > 1 && (removal == null || !removal.started))
 			{
 				NodeInfo coordinator = nodes.First(n => n.Name == coordinatorName);
@@ -905,7 +912,7 @@ namespace App.Clustering
 				removal = null;
 				LeaveCluster();
 			}
-			JoinContext context = new JoinContext { Controller = this, ReleaseOnExit = true, ReleaseOnError = true, ResponseChannel = request, JoinTarget = new ClusterPeer { hostname = args[0], payload = args.Count > 1 ? Convert.FromHexString(args[1]) : null } };
+			JoinContext context = new JoinContext { Controller = this, ReleaseOnExit = true, ReleaseOnError = true, ResponseChannel = request, JoinTarget = new ClusterPeer { hostname = args[0], payload = pin } };
 			joinInProgress = true;
 			ClusterSession join;
 			try { join = new ClusterSession(request, target); }
