@@ -259,25 +259,29 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Two instances sent SIGTERM at once, twice: both exit within the stop time.
+		/// The coordinator's instance sent SIGTERM, then the next one's as it takes the vhost over;
+		/// then two instances sent SIGTERM at once: each exits within the stop time.
 		/// </summary>
 		[Fact]
-		public void TwoInstancesStoppedAtOnceBothExit()
+		public void TwoInstancesStoppedAtOnceOrDuringATakeoverBothExit()
 		{
 			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
 			ProgramRun[] runs = Start3(ports, Vhost("V", "A,B,C"));
 			try
 			{
-				Ask(ports[0], 0, "start-node", "V", "B");
+				Ask(ports[0], 0, "start-node", "V", "A");
 				for (int round = 0; round < 2; round++)
 				{
+					int mark = runs[1].Output.Length;
 					kill(runs[0].Process.Id, 15);
+					if (round == 0) WaitAfter(runs[1], mark, "Processing vhost relocation command: vhost-start-node V B");
 					kill(runs[1].Process.Id, 15);
 					Assert.True(runs[0].WaitForExit(30000), runs[0].Output);
 					Assert.True(runs[1].WaitForExit(30000), runs[1].Output);
 					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Assertion failed", run.Output));
 					Assert.All(runs.Take(2), run => Assert.DoesNotContain("NullReferenceException", run.Output));
-					int mark = runs[2].Output.Length;
+					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Stack overflow", run.Output));
+					mark = runs[2].Output.Length;
 					runs[0].Start(null, "run-service", "-f");
 					runs[1].Start(null, "run-service", "-f");
 					WaitAfter(runs[2], mark, "Group app: members A,B,C");

@@ -18,7 +18,11 @@ namespace Cluster
     /// </summary>
     public sealed partial class ClusterCommandProcessor
     {
-        internal void Unwind(DependentCommandIssuer issuer) => ProcessBatch(issuer);
+        internal void Unwind(DependentCommandIssuer issuer)
+        {
+            // A closing coordinator unwinds nothing: over its closed connection each undo would fail at once and unwind again.
+            if (!isClosing) ProcessBatch(issuer);
+        }
 
         /// <summary>
         /// The oldest node version each feature needs: access lists, the cluster's own commands,

@@ -727,7 +727,8 @@ namespace Cluster
         private void RunQueued(ClusterCommand command, object state, Dispatcher dispatcher)
         {
             CommandModule.CommandInfo info = ComponentBase.FindCommand(command.Message.GetName());
-            if (info != null) ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType), info)((CommandGroup)state);
+            // A disposed coordinator's components are gone: a request still queued ends as cancelled.
+            if (info != null) ComponentBase.CreateCommandHandler(agents.Resolve(info.OwnerType) ?? throw new CancelledException(), info)((CommandGroup)state);
             else if (command.Message.GetName().StartsWith("cluster-")) ReportNodeStatus((CommandGroup)state);
             else throw new CommandException("Unknown command: {0}", command.Message.GetName());
         }

@@ -356,12 +356,15 @@ namespace Cluster
 
             if (activeSession != null) activeSession.A(sessionCallback);
             if (activeSession != null) activeSession.A(statusCallback);
+            ProcessDispatcher relocations;
             lock (syncLock)
             {
                 commandDispatcher = null;
-                if (clusterMonitor != null) clusterMonitor.Dispose();
+                relocations = clusterMonitor;
                 clusterMonitor = null;
             }
+            // Its thread is let end off syncLock: a relocation it runs may be waiting for that lock.
+            if (relocations != null) relocations.Dispose();
 
             if (ownsSession && activeSession != null)
             {

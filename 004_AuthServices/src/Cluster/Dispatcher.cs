@@ -108,7 +108,7 @@ namespace Cluster
             catch (Exception error)
             {
                 entry.Requeue = false;
-                if (onError != null && !(error is CommandException)) onError(error);
+                if (onError != null && !(error is CommandException) && !(error is CancelledException)) onError(error);
                 if (entry.Command.IsPending())
                 {
                     CommandException failure = error as CommandException;
