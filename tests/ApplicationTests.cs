@@ -194,9 +194,9 @@ namespace Tests
 			}
 		}
 
-		private static void RemoveContainer(string folder)
+		internal static void RemoveContainer(string folder, string names = "WEB1")
 		{
-			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(Path.Combine(Stubs, "docker"), "rm -f WEB1") { RedirectStandardError = true };
+			System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(Path.Combine(Stubs, "docker"), "rm -f " + names) { RedirectStandardError = true };
 			start.Environment["DOCKER_STANDIN_DIR"] = folder;
 			using (System.Diagnostics.Process remove = System.Diagnostics.Process.Start(start)) remove.WaitForExit();
 		}

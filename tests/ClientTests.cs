@@ -162,11 +162,15 @@ namespace Tests
 				// The first client's disconnect logs it out: its session is free again.
 				ClusterMonitorTests.WaitFor(() => Regex.Matches(ClusterMonitorTests.Ask(a, null, "get-client-connections").d()[0], "<client ").Count == 0, "clients gone");
 
+				// A tunnel with an origin on C added while C is down: C, brought in line, reissues it too.
+				int left = nodeA.Output.Length;
 				nodeC.Process.Kill();
 				nodeC.WaitForExit(30000);
+				ClusterMonitorTests.WaitFor(() => nodeA.Output.IndexOf("Member C left group app", left) >= 0, "C gone");
+				Ask(b, 0, "add-tunnel", "T2", "true", "B", "127.0.0.1:9", "C/127.0.0.1:" + ClusterMonitorTests.FreePort());
 				int mark = nodeC.Output.Length;
 				nodeC.Start(null, "run-service", "-f");
-				Func<bool> restarted = () => nodeC.Output.IndexOf("Remote clients enabled on TCP port " + clientC, mark) >= 0 && nodeC.Output.IndexOf("Reissuing tunnel settings for T1", mark) >= 0;
+				Func<bool> restarted = () => nodeC.Output.IndexOf("Remote clients enabled on TCP port " + clientC, mark) >= 0 && nodeC.Output.IndexOf("Reissuing tunnel settings for T1,T2", mark) >= 0;
 				for (int i = 0; i < 200 && !restarted(); i++) Thread.Sleep(100);
 				Assert.True(restarted(), nodeC.Output.Substring(mark));
 				using (Client held = new Client(clientC, "alice", "s3cret"))

@@ -155,9 +155,9 @@ namespace Tests
 
 		/// <summary>
 		/// Instances that start with no DxVhost.xml store what the coordinator is asked on every
-		/// member; a node that joins from scratch, and a member that was down while a vhost was
-		/// added, are brought in line with the cluster's newest configuration, and no vhost moves
-		/// because of their old file.
+		/// member; a node that joins with a configuration of its own takes the cluster's, a member
+		/// that was down while a vhost was added is brought in line with the newest, and no vhost
+		/// moves because of their old file.
 		/// </summary>
 		[Fact]
 		public void ANewClusterStoresOnEveryMemberAndANodeThatJoinsOrReturnsIsBroughtInLine()
@@ -181,9 +181,11 @@ namespace Tests
 				foreach (ProgramRun run in runs.Take(2))
 					Assert.All(stored, text => Assert.Contains(text, File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
 
-				runs[2] = CoordinatorTests.Node("C", ports[2], prepare: fresh);
+				// C joins with a configuration of its own, newer by seq: it takes the cluster's.
+				runs[2] = CoordinatorTests.Node("C", ports[2], more: "<clients><client user='carol'/></clients><seq>1000</seq>");
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
-				ClusterMonitorTests.WaitFor(() => File.Exists(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")) && stored.All(File.ReadAllText(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")).Contains), "C brought in line\n" + runs[0].Output);
+				ClusterMonitorTests.WaitFor(() => stored.All(File.ReadAllText(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")).Contains), "C brought in line\n" + runs[0].Output);
+				Assert.All(runs, run => Assert.DoesNotContain("carol", File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
 				Agree("V1", "A:Active,B:", runs);
 
 				kill(runs[1].Process.Id, 15);
@@ -255,6 +257,64 @@ namespace Tests
 			finally
 			{
 				foreach (ProgramRun run in runs) run.Dispose();
+			}
+		}
+
+		/// <summary>
+		/// DTLS, V1 (autofailback) and V2 on A, B, C, each running a container (the docker stand-in),
+		/// started on A. A, then B, then A stopped and started again as soon as their vhosts move:
+		/// every move ends, none is unwound, V1 is back on A, V2 runs on one node, and every
+		/// member's DxVhost.xml has the same seq and contents.
+		/// </summary>
+		[Fact]
+		public void InstancesStartedAgainAtOnceEndInLineAndTheMovesUnderWayEndOnOneNode()
+		{
+			int[] ports = { ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort(), ClusterMonitorTests.FreePort() };
+			string[] docker = { ApplicationTests.Images("0123456789ab web sleep"), ApplicationTests.Images("0123456789ab web sleep"), ApplicationTests.Images("0123456789ab web sleep") };
+			ProgramRun[] runs = new ProgramRun[3];
+			// DxVhost.xml without its time of change and its layout.
+			Func<ProgramRun, string> stored = run => Regex.Replace(Regex.Replace(File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml")), "<last_updated>.*</last_updated>|(?<=>)\\s+(?=<)", ""), "<(\\w+)([^<>]*)></\\1>", "<$1$2 />");
+			try
+			{
+				for (int i = 0; i < 3; i++)
+				{
+					string folder = docker[i];
+					runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), ports[i], Vhost("V1", "A,B,C", "autofailback='True'") + Vhost("V2", "A,B,C"), prepare: run =>
+					{
+						run.Environment["PATH"] = ApplicationTests.Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+						run.Environment["DOCKER_STANDIN_DIR"] = folder;
+					}, appSettings: new[] { "useDtls", "true" });
+				}
+				for (int i = 1; i < 3; i++) Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[i], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
+				foreach (ProgramRun run in runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
+				Ask(ports[0], 0, "add-docker", "V1", "web1", "-image|web:1");
+				Ask(ports[0], 0, "add-docker", "V2", "web2", "-image|web:1");
+				Ask(ports[0], 0, "start-node", "V1", "A");
+				Ask(ports[0], 0, "start-node", "V2", "A");
+				Func<ProgramRun, long> seq = run => long.Parse(Regex.Match(stored(run), "<seq>(\\d+)</seq>").Groups[1].Value);
+				foreach (int node in new[] { 0, 1, 0 })
+				{
+					long before = seq(runs[2]);
+					Func<bool> settled = () => runs.All(run => seq(run) > before && stored(run) == stored(runs[0])) && Nodes(runs[0], "V1") == "A:Active,B:,C:" && Regex.Matches(Nodes(runs[0], "V2"), "Active").Count == 1;
+					int[] marks = runs.Select(run => run.Output.Length).ToArray();
+					kill(runs[node].Process.Id, 15);
+					Assert.True(runs[node].WaitForExit(30000), runs[node].Output);
+					ClusterMonitorTests.WaitFor(() => Enumerable.Range(0, 3).Any(i => i != node && runs[i].Output.IndexOf("Coordinator: Moving vhost", marks[i]) >= 0), "a move");
+					runs[node].Start(null, "run-service", "-f");
+					ClusterMonitorTests.WaitFor(settled, "in line after " + "ABC"[node] + " started again");
+					Thread.Sleep(3000);
+					Assert.True(settled(), "still in line");
+				}
+				Assert.All(runs, run => Assert.DoesNotContain("unwinding after command failure", run.Output));
+			}
+			catch (Exception e)
+			{
+				throw new Exception(e.Message + "\n" + string.Join("\n", runs.Select(run => stored(run) + run.Output)), e);
+			}
+			finally
+			{
+				foreach (ProgramRun run in runs) run?.Dispose();
+				foreach (string folder in docker) ApplicationTests.RemoveContainer(folder, "WEB1 WEB2");
 			}
 		}
 

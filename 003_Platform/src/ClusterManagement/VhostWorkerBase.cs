@@ -367,11 +367,29 @@ namespace D
 		}
 
 		/// <summary>
+		/// This process's command has counted its change.
+		/// </summary>
+		private static bool changeCounted;
+
+		/// <summary>
+		/// A change counts in the document's sequence (seq), as it is saved, on every member alike:
+		/// a member that missed one is behind.
+		/// </summary>
+		internal static void CountChange(XmlDocument doc)
+		{
+			XmlElement sequence = (XmlElement)doc.DocumentElement.SelectSingleNode("seq") ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("seq"));
+			sequence.InnerText = (long.TryParse(sequence.InnerText, out long value) ? value + 1 : 1).ToString();
+		}
+
+		/// <summary>
 		/// Saves the configuration. announce prints "Configuration Updated"; a change record
 		/// (operation, component type, node, node status, vhost) is logged.
 		/// </summary>
 		protected void A(ConfigFile file, XmlDocument doc, bool announce, string[] change = null)
 		{
+			// The command's change counts once, as on every member that runs it, however often it saves.
+			if (!changeCounted) CountChange(doc);
+			changeCounted = true;
 			file.Write(doc);
 			if (change != null)
 				A(4100, "Configuration change: {0}", string.Join(",", change));

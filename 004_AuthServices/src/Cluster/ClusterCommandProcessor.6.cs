@@ -145,6 +145,7 @@ namespace Cluster
             {
                 if (leader == isLeader) return;
                 isLeader = leader;
+                knownNodes = null;
                 isReady = leader && isGroupSynchronized && !isClosing;
             }
             if (leader) LogMessage("This node is the coordinator of group {0}", client.A());
@@ -444,6 +445,8 @@ namespace Cluster
                 foreach (KeyValuePair<string, string> move in PlanPlacements(context, config).Moves)
                 {
                     if (!config.TryGetVirtualHost(move.Key, out ClusterManager.VirtualHost vhost)) continue;
+                    // A vhost with a request under way is placed again once it has ended (a new one would abort it).
+                    lock (syncLock) if (commandsByKey.ContainsKey("VHOST:" + vhost.GetName())) continue;
                     ClusterManager.HostEntry target = null;
                     if (move.Value != null && !vhost.TryGetHostEntry(move.Value, out target)) continue;
                     CreateRelocationCommand(context, config, vhost, target, true);
@@ -517,19 +520,30 @@ namespace Cluster
         }
 
         /// <summary>
-        /// State repair on the coordinator: the members' vhost documents are read; a member whose
-        /// document is older than the newest (one that was down, or new) is brought in line with
-        /// it; vhosts the newest shows active on a node that is no longer in the cluster are
-        /// deactivated on every member.
+        /// State repair on the coordinator, once no request is under way (one may not have reached
+        /// a member that came back meanwhile): the members' vhost documents are read; a node that
+        /// joined the cluster, and a member whose document is older than the newest of the others
+        /// (one that was down), is brought in line with it and reissues its tunnels; vhosts the
+        /// newest shows active on a node that is no longer in the cluster are deactivated on every
+        /// member.
         /// </summary>
         private void A(IEnumerable<ClusterConnection.VhostDescriptor> hosts, ClusterConnection source)
         {
             List<string> members;
+            bool busy;
             lock (syncLock)
             {
                 if (!isLeader) return;
+                busy = commandQueueHead != null;
                 members = nodesByName.Keys.ToList();
             }
+            if (busy)
+            {
+                if (activeSession != null) activeSession.A(repairCallback, 1000);
+                return;
+            }
+            // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair, then each member it has read.
+            if (knownNodes == null) knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase);
             if (hosts == null) hosts = members.Select(name => new ClusterConnection.VhostDescriptor { A = name }).ToList();
             Dictionary<string, XmlDocument> documents = new Dictionary<string, XmlDocument>();
             QueryVirtualHosts(hosts, documents);
@@ -542,7 +556,7 @@ namespace Cluster
                 {
                     XmlNode sequence = document.Value.DocumentElement == null ? null : document.Value.DocumentElement.SelectSingleNode("seq");
                     long value = sequences[document.Key] = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
-                    if (value > newestSequence)
+                    if (value > newestSequence && knownNodes.Contains(document.Key))
                     {
                         newest = document.Value;
                         newestSequence = value;
@@ -556,7 +570,8 @@ namespace Cluster
             // A member that did not answer (its monitor had not bound it yet) is asked again soon.
             if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
             if (newest == null || isClosing) return;
-            List<string> behind = sequences.Where(pair => pair.Value < newestSequence).Select(pair => pair.Key).ToList();
+            List<string> behind = sequences.Where(pair => pair.Value < newestSequence || !knownNodes.Contains(pair.Key)).Select(pair => pair.Key).ToList();
+            knownNodes.UnionWith(sequences.Keys);
             if (behind.Count > 0)
             {
                 // Its document becomes the newest, with the same sequence number once it is stored.
@@ -567,6 +582,10 @@ namespace Cluster
                     sync.Wait(ReplyWaitMs);
                 }
                 LogMessage("Configuration of {0} brought in line with the newest", string.Join(",", behind));
+                CommandMessage tunnels = new CommandMessage();
+                tunnels.SetName("sync-static-tunnels");
+                CommandJob reissue = CreateRequest(tunnels, 0, behind);
+                if (reissue.Start(null)) SendRequest(reissue);
             }
             HashSet<string> alive = new HashSet<string>(members.Select(name => name.ToUpper()));
             // A vhost on a node of the cluster that is only lost is the placement's to fail over:
@@ -581,6 +600,7 @@ namespace Cluster
 
         private readonly RetryTimer repairCallback = new RetryTimer();
         private int repairRetries;
+        private HashSet<string> knownNodes;
 
         private class SyncContext
         {

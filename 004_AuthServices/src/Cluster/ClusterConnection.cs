@@ -507,7 +507,8 @@ namespace Cluster
 				return;
 			}
 			lock (jobs) jobs[id] = job;
-			ClusterCommand relay = Relay(string.Join(",", job.Targets), job.GetMessage(), "m");
+			// Acknowledged: a target keeps the request until the job has its answers, so a new monitor coordinator's replay does not run it again.
+			ClusterCommand relay = Relay(string.Join(",", job.Targets), job.GetMessage(), "ma");
 			if (!relay.TryRegisterCallback((r, reply) => OnJobReply(job, reply))) OnJobReply(job, relay.ant);
 		}
 

@@ -94,8 +94,7 @@ namespace Cluster
         /// </summary>
         public void WriteDocument(IXmlSink sink, XmlDocument document, string name, bool notify, object state)
         {
-            XmlElement sequence = (XmlElement)document.DocumentElement.SelectSingleNode("seq") ?? (XmlElement)document.DocumentElement.AppendChild(document.CreateElement("seq"));
-            sequence.InnerText = (long.TryParse(sequence.InnerText, out long value) ? value + 1 : 1).ToString();
+            global::D.VhostWorkerBase.CountChange(document);
             sink.Write(document);
             // The configuration is taken now: by the time the pump runs, the coordinator may have closed its connection.
             ClusterConfig config = Processor.GetConfig();
@@ -167,16 +166,9 @@ namespace Cluster
             ExternalProcess process = new ExternalProcess(new WorkerLog(this), pump, command, program, ArgumentParser.A(args));
             process.CaptureOutput = true;
             process.LogErrors = true;
-            // A worker's change counts in the document's sequence, as the coordinator's own do: a member that missed it is behind.
-            process.AddConfigUpdated(p =>
-            {
-                using (IXmlSink sink = CreateXmlSink())
-                {
-                    XmlDocument document = new XmlDocument();
-                    sink.Load(document);
-                    WriteDocument(sink, document, "vhosts", true, null);
-                }
-            });
+            // A worker's change (counted in the document's sequence as the worker saved it) is read again.
+            ClusterConfig config = Processor.GetConfig();
+            process.AddConfigUpdated(p => pump.A(_ => { if (!stopping) config.Changed("vhosts", null); }, null));
             workers.Enqueue(process);
         }
 

@@ -870,6 +870,13 @@ namespace Cluster.Clients
 			this.SyncStaticTunnels();
 		}
 
+		// The coordinator brought this member's configuration in line: its tunnels are reissued from it.
+		[CommandModule.Event("sync-static-tunnels")]
+		void OnConfigurationInLine(CommandMessage message)
+		{
+			this.SyncStaticTunnels();
+		}
+
 		[CommandModule.Hook(ActionKind.VhostUpdated)]
 		void OnVhostUpdated(ClusterManager manager, VirtualHost vhost, IEnumerable<HostEntry> hosts, DependentCommandIssuer issuer, List<Job> waitFor, List<Job> jobs)
 		{

@@ -774,6 +774,8 @@ namespace App.Clustering
 					announced[group.Name] = MemberList(group) + "|" + CoordinatorOf(group);
 			}
 			else if (name != localNodeId && isCoordinator) ExitCoordinatorMode();
+			// An old coordinator still up is not told its deliveries failed: the new one delivers them again.
+			if (localConnection != null && localConnection.Session != null) foreach (Command command in AllCommands()) command.Subscriber = null;
 			if (localConnection != null && localConnection.Name != name) HandleCoordinatorDisconnect();
 			localConnection = null;
 			syncPending = false;
