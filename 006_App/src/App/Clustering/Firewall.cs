@@ -25,17 +25,20 @@ namespace App.Clustering
 			int[] opened;
 			lock (openPorts)
 				if (!openPorts.TryGetValue(key, out opened)) opened = new int[0];
-			Hashing.PortInfo[] existing = null;
+			List<int> added = new List<int>();
 			Change(zone =>
 			{
-				existing = zone.getPortsAsync().Result;
+				Hashing.PortInfo[] existing = zone.getPortsAsync().Result;
 				foreach (int port in opened.Except(wanted))
 					zone.removePortAsync(port.ToString(), protocol).Wait();
 				foreach (int port in wanted)
 					if (!existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol))
+					{
 						zone.addPortAsync(port.ToString(), protocol).Wait();
+						added.Add(port);
+					}
 			});
-			lock (openPorts) openPorts[key] = wanted.Where(port => opened.Contains(port) || !existing.Any(entry => entry.Port == port.ToString() && entry.Protocol == protocol)).ToArray();
+			lock (openPorts) openPorts[key] = wanted.Where(port => opened.Contains(port) || added.Contains(port)).ToArray();
 		}
 
 		/// <summary>
