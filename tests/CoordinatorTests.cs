@@ -57,9 +57,15 @@ namespace Tests
 					WaitForCount(run, "Group app: members A,B,C", 1);
 				foreach (ProgramRun run in new[] { nodeA, nodeB })
 					WaitForCount(run, "Alert SYSTEM C: Node is accessible", 1);
-				// quorum.size 3 reaches each member's coordinator only through the refresh it hears.
+				// C, the last to join, has taken the cluster's configuration.
+				ClusterMonitorTests.WaitFor(() => Regex.IsMatch(nodeA.Output, "Configuration of [AB,]*C brought in line"), "C brought in line");
+				// quorum.size 3 reaches each member's coordinator only through the refresh it hears (the file is replaced, as an editor saves it).
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
-					File.WriteAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"), File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml")).Replace("</globalsettings>", "<setting name=\"quorum.size\" value=\"3\"/></globalsettings>"));
+				{
+					string path = Path.Combine(run.Folder, "config", "DxVhost.xml");
+					File.WriteAllText(path + ".new", File.ReadAllText(path).Replace("</globalsettings>", "<setting name=\"quorum.size\" value=\"3\"/></globalsettings>"));
+					File.Move(path + ".new", path, true);
+				}
 				// Asked at C or at B, one coordinator answers.
 				string coordinator = ClusterMonitorTests.Ask(c, null, "refresh").d()[0];
 				Assert.Matches("^Refresh sent to every member by [ABC]$", coordinator);

@@ -537,11 +537,6 @@ namespace Cluster
                 busy = commandQueueHead != null;
                 members = nodesByName.Keys.ToList();
             }
-            if (busy)
-            {
-                if (activeSession != null) activeSession.A(repairCallback, 1000);
-                return;
-            }
             // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair, then each member it has read.
             if (knownNodes == null) knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase);
             if (hosts == null) hosts = members.Select(name => new ClusterConnection.VhostDescriptor { A = name }).ToList();
@@ -566,6 +561,12 @@ namespace Cluster
             lock (syncLock)
             {
                 foreach (string name in sequences.Keys) if (nodesByName.TryGetValue(name, out PluginManifest member)) member.IsLocked = true;
+            }
+            // The members read are locked (told of the quorum and member states) even while the comparison waits for the requests under way.
+            if (busy)
+            {
+                if (activeSession != null) activeSession.A(repairCallback, 1000);
+                return;
             }
             // A member that did not answer (its monitor had not bound it yet) is asked again soon.
             if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
