@@ -152,9 +152,9 @@ namespace Cluster
 				queued = events;
 			}
 			if (queued != null) queued.Dispose();
-			// The command the loop runs ends first (the loop ends with the connection).
+			// The command the loop runs ends first (the loop ends with the connection); a loop the join has not started yet is not waited for.
 			Thread running = loop;
-			if (running != null && running != Thread.CurrentThread) running.Join(5000);
+			if (running != null && running != Thread.CurrentThread && running.ThreadState != ThreadState.Unstarted) running.Join(5000);
 		}
 
 		/// <summary>
