@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Policy;
 using Xunit;
@@ -39,6 +40,8 @@ namespace Tests
 				for (int i = 0; i < 3; i++) Runs[i] = CoordinatorTests.Node("ABC"[i].ToString(), Ports[i], vhost);
 				for (int i = 1; i < 3; i++) Assert.Equal("Join successful", ClusterMonitorTests.Ask(Ports[i], null, "join", "127.0.0.1:" + Ports[0]).d()[0]);
 				foreach (ProgramRun run in Runs) Assert.True(run.WaitForOutput("Group app: members A,B,C"), run.Output);
+				// B and C, brought in line by A, are told its quorum from then on.
+				ClusterMonitorTests.WaitFor(() => "BC".All(node => Regex.Matches(Runs[0].Output, "Configuration of ([A-Z,]+) brought in line").Any(match => match.Groups[1].Value.Contains(node))), "B and C brought in line");
 			}
 
 			public void Dispose()

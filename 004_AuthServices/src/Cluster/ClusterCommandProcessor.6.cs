@@ -521,11 +521,11 @@ namespace Cluster
 
         /// <summary>
         /// State repair on the coordinator, once no request is under way (one may not have reached
-        /// a member that came back meanwhile): the members' vhost documents are read; a node that
-        /// joined the cluster, and a member whose document is older than the newest of the others
-        /// (one that was down), is brought in line with it and reissues its tunnels; vhosts the
-        /// newest shows active on a node that is no longer in the cluster are deactivated on every
-        /// member.
+        /// a member that came back meanwhile, and a member's sync waits behind it): the members'
+        /// vhost documents are read; a node that joined the cluster, and a member whose document is
+        /// older than the newest of the others (one that was down), is brought in line with it and
+        /// reissues its tunnels; vhosts the newest shows active on a node that is no longer in the
+        /// cluster are deactivated on every member.
         /// </summary>
         private void A(IEnumerable<ClusterConnection.VhostDescriptor> hosts, ClusterConnection source)
         {
@@ -537,8 +537,13 @@ namespace Cluster
                 busy = commandQueueHead != null;
                 members = nodesByName.Keys.ToList();
             }
-            // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair, then each member it has read.
-            if (knownNodes == null) knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase);
+            if (busy)
+            {
+                if (activeSession != null) activeSession.A(repairCallback, 1000);
+                return;
+            }
+            // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair, then each member it has read (taken once: a change of leader forgets them meanwhile).
+            HashSet<string> known = knownNodes ?? (knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase));
             if (hosts == null) hosts = members.Select(name => new ClusterConnection.VhostDescriptor { A = name }).ToList();
             Dictionary<string, XmlDocument> documents = new Dictionary<string, XmlDocument>();
             QueryVirtualHosts(hosts, documents);
@@ -551,7 +556,7 @@ namespace Cluster
                 {
                     XmlNode sequence = document.Value.DocumentElement == null ? null : document.Value.DocumentElement.SelectSingleNode("seq");
                     long value = sequences[document.Key] = sequence != null && long.TryParse(sequence.InnerText, out long parsed) ? parsed : 0;
-                    if (value > newestSequence && knownNodes.Contains(document.Key))
+                    if (value > newestSequence && known.Contains(document.Key))
                     {
                         newest = document.Value;
                         newestSequence = value;
@@ -562,17 +567,11 @@ namespace Cluster
             {
                 foreach (string name in sequences.Keys) if (nodesByName.TryGetValue(name, out PluginManifest member)) member.IsLocked = true;
             }
-            // The members read are locked (told of the quorum and member states) even while the comparison waits for the requests under way.
-            if (busy)
-            {
-                if (activeSession != null) activeSession.A(repairCallback, 1000);
-                return;
-            }
             // A member that did not answer (its monitor had not bound it yet) is asked again soon.
             if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
             if (newest == null || isClosing) return;
-            List<string> behind = sequences.Where(pair => pair.Value < newestSequence || !knownNodes.Contains(pair.Key)).Select(pair => pair.Key).ToList();
-            knownNodes.UnionWith(sequences.Keys);
+            List<string> behind = sequences.Where(pair => pair.Value < newestSequence || !known.Contains(pair.Key)).Select(pair => pair.Key).ToList();
+            known.UnionWith(sequences.Keys);
             if (behind.Count > 0)
             {
                 // Its document becomes the newest, with the same sequence number once it is stored.
