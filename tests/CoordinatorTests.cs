@@ -95,10 +95,15 @@ namespace Tests
 		{
 			int a = ClusterMonitorTests.FreePort(), b = ClusterMonitorTests.FreePort();
 			using (ProgramRun nodeA = Node("A", a))
-			using (ProgramRun nodeB = Node("B", b, "<vhost name=\"V2\"><nodes><node name=\"B\"/></nodes></vhost>"))
+			using (ProgramRun nodeB = Node("B", b))
 			{
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
 				WaitForCount(nodeB, "Group app: members A,B", 1);
+				// B, once it has taken the cluster's configuration, has a V2 of its own.
+				WaitForCount(nodeA, "Configuration of B brought in line", 1);
+				string path = Path.Combine(nodeB.Folder, "config", "DxVhost.xml");
+				File.WriteAllText(path + ".new", Regex.Replace(File.ReadAllText(path), "<vhosts\\s*/>", "<vhosts></vhosts>").Replace("<vhosts>", "<vhosts><vhost name=\"V2\"><nodes><node name=\"B\"/></nodes></vhost>"));
+				File.Move(path + ".new", path, true);
 				// add-vhost runs on both nodes; B already has V2, so the chain unwinds: remove-vhost on both.
 				CommandMessage reply = ClusterMonitorTests.Ask(b, null, "add-vhost", "V2", "10.0.0.9", "A,B");
 				Assert.Equal(1, reply.D());

@@ -1062,7 +1062,8 @@ namespace Cluster
 
                 issuer.Start();
 
-                commandDispatcher.Release(command, true);
+                // A coordinator that closed meanwhile has no dispatcher left to release it to.
+                commandDispatcher?.Release(command, true);
             }
             catch
             {

@@ -537,13 +537,13 @@ namespace Cluster
                 busy = commandQueueHead != null;
                 members = nodesByName.Keys.ToList();
             }
+            // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair (one that waits too), then each member it has read (taken once: a change of leader forgets them meanwhile).
+            HashSet<string> known = knownNodes ?? (knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase));
             if (busy)
             {
                 if (activeSession != null) activeSession.A(repairCallback, 1000);
                 return;
             }
-            // The cluster's nodes as this coordinator knows them: DxCluster.xml's at its first repair, then each member it has read (taken once: a change of leader forgets them meanwhile).
-            HashSet<string> known = knownNodes ?? (knownNodes = new HashSet<string>(clusterSettings.GetConfiguration(false, false).SelectNodes("cluster/nodes/node").Cast<XmlElement>().Select(node => node.GetAttribute("name")), StringComparer.OrdinalIgnoreCase));
             if (hosts == null) hosts = members.Select(name => new ClusterConnection.VhostDescriptor { A = name }).ToList();
             Dictionary<string, XmlDocument> documents = new Dictionary<string, XmlDocument>();
             QueryVirtualHosts(hosts, documents);
@@ -567,8 +567,8 @@ namespace Cluster
             {
                 foreach (string name in sequences.Keys) if (nodesByName.TryGetValue(name, out PluginManifest member)) member.IsLocked = true;
             }
-            // A member that did not answer (its monitor had not bound it yet) is asked again soon.
-            if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 5) activeSession.A(repairCallback, 1000);
+            // A member that did not answer (its monitor had not bound it yet: a node that joined, for several seconds) is asked again soon.
+            if (sequences.Count < members.Count && activeSession != null && repairRetries++ < 30) activeSession.A(repairCallback, 1000);
             if (newest == null || isClosing) return;
             List<string> behind = sequences.Where(pair => pair.Value < newestSequence || !known.Contains(pair.Key)).Select(pair => pair.Key).ToList();
             known.UnionWith(sequences.Keys);

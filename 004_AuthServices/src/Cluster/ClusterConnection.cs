@@ -154,7 +154,7 @@ namespace Cluster
 			if (queued != null) queued.Dispose();
 			// The command the loop runs ends first (the loop ends with the connection); a loop the join has not started yet is not waited for.
 			Thread running = loop;
-			if (running != null && running != Thread.CurrentThread && running.ThreadState != ThreadState.Unstarted) running.Join(5000);
+			if (running != null && running != Thread.CurrentThread && (running.ThreadState & ThreadState.Unstarted) == 0) running.Join(5000);
 		}
 
 		/// <summary>
