@@ -463,12 +463,14 @@ namespace Cluster
         /// priority list that can take it when its own cannot (failover), or when it has
         /// autofailback and a node before its own can take it (failback); the ALLOC sizes of the
         /// nodes and applications go through the PlacementSolver. A frozen or disabled vhost is
-        /// left where it is; a stopped one stays stopped.
+        /// left where it is; a stopped one stays stopped, unless its start failed (a move whose
+        /// target was lost): it goes to the first node that can take it and has not failed it.
         /// </summary>
         internal ClusterSnapshot PlanPlacements(RequestContext context, ClusterManager config)
         {
             ClusterSnapshot snapshot = BuildSnapshot(context, config);
-            HashSet<string> failback = new HashSet<string>(snapshot.Vhosts.Where(pair => pair.Value.CurrentNode != null && pair.Value.Candidates.Count > 0 && pair.Value.Candidates[0] != pair.Value.CurrentNode
+            HashSet<string> failback;
+            lock (syncLock) failback = new HashSet<string>(snapshot.Vhosts.Where(pair => pair.Value.CurrentNode == null ? failures.TryGetValue(pair.Key, out FailureRecord record) && record.StartFailed : pair.Value.Candidates.Count > 0 && pair.Value.Candidates[0] != pair.Value.CurrentNode
                 && config.TryGetVirtualHost(pair.Key, out ClusterManager.VirtualHost vhost) && vhost.Name).Select(pair => pair.Key));
             ComputePlacements(snapshot, failback);
             return snapshot;

@@ -164,7 +164,7 @@ namespace Cluster
 
         public ClusterConfig GetConfig()
         {
-            return connection.e();
+            return (connection ?? throw new CancelledException()).e();
         }
 
         public string GetGroupName()

@@ -461,6 +461,8 @@ namespace App.Clustering
 			if (commandsById.TryGetValue(message.G(), out command))
 			{
 				if (from == selfPeer && command.IsLocalOrigin) command.Context = incoming;
+				// This node, synced as its own coordinator, replays a command another node relayed to it (it holds that node's request as its Origin): the command stays that node's.
+				else if (from == selfPeer) return;
 				else
 				{
 					if (command.Origin != null && command.Origin != incoming) try { command.Origin.Fail(ReassignmentCode, "Command resubmitted"); } catch (SocketException) { }
