@@ -193,6 +193,8 @@ namespace Tests
 				Assert.True(nodeA.WaitForOutput("Unhostable tunnels resolved") && nodeB.WaitForOutput("Unhostable tunnels resolved"));
 				Assert.Equal("Join successful", Ask(b, null, "join", "127.0.0.1:" + a).d()[0]);
 				WaitFor(() => Ask(a, null, "status").d().Contains("B/active"), "B joined");
+				// A's own coordinator brings B in line first: later, B would reissue T1 as the file it takes had it.
+				Assert.True(nodeA.WaitForOutput("Configuration of B brought in line"), nodeA.Output);
 
 				StringBuilder log = new StringBuilder();
 				NodeHost host = new NodeHost(nodeA.Folder, log);
