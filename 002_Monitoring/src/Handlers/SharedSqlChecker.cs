@@ -106,7 +106,8 @@ namespace Handlers
 				}
 				lock (sync)
 				{
-					if (monitors.Count > 0)
+					// A monitor added during the pass is checked at once: its pulse came before this wait.
+					if (monitors.Count > 0 && monitors.All(current.Contains))
 						Monitor.Wait(sync, 1000 * monitors.Min(monitor => monitor.CheckIntervalSeconds));
 				}
 			}
