@@ -26,7 +26,7 @@ namespace Tests
 	/// </summary>
 	public class ApplicationTests
 	{
-		private const string Vhosts = "<vhost name='V1' type='' priority='0'><vip></vip><nodes><node name='A' status=''/><node name='B' status=''/></nodes>{0}</vhost><vhost name='V2' type='' priority='0'><vip></vip><nodes><node name='A' status=''/><node name='B' status=''/></nodes></vhost>";
+		private const string Vhosts = "<vhost name='V1' type='' priority='0'><vip></vip><nodes><node name='A' status=''/><node name='B' status=''/></nodes>{0}</vhost><vhost name='V2' type='' priority='0'><vip></vip><nodes><node name='A' status=''/><node name='B' status=''/></nodes>{0}</vhost>";
 
 		private static ProgramRun[] Start2(int[] ports, Action<ProgramRun> prepare, string v1 = "", string settings = "")
 		{
@@ -49,13 +49,13 @@ namespace Tests
 		/// <summary>
 		/// The application's element in each instance's DxVhost.xml ("vhost/element" or "-").
 		/// </summary>
-		private static string[] Where(ProgramRun[] runs, string element, string name)
+		private static string[] Where(ProgramRun[] runs, string element, string name, string vhost = null)
 		{
 			return runs.Select(run =>
 			{
 				XmlDocument document = new XmlDocument();
 				document.Load(Path.Combine(run.Folder, "config", "DxVhost.xml"));
-				XmlElement found = (XmlElement)document.SelectSingleNode("//vhost/" + element + "[@name='" + name + "']");
+				XmlElement found = (XmlElement)document.SelectSingleNode("//vhost" + (vhost == null ? "" : "[@name='" + vhost + "']") + "/" + element + "[@name='" + name + "']");
 				return found == null ? "-" : ((XmlElement)found.ParentNode).GetAttribute("name") + " " + found.OuterXml;
 			}).ToArray();
 		}
@@ -211,11 +211,11 @@ namespace Tests
 				int b = ports[1];
 				Assert.Equal("Update share completed", Ask(b, 0, "update-share", "V1", "data", "/remark:hello"));
 				Assert.All(Where(runs, "fileshare", "DATA"), where => Assert.Contains("comment=\"hello\" cache=\"auto\"", where));
-				// B, a passive node, checks the account of the grant named (not the stored everyone) and
-				// fails: the share is put back as it was.
-				string[] before = Where(runs, "fileshare", "DATA");
-				Assert.StartsWith("Update share failed: B: Failed to resolve user/group account(s)", Ask(b, 1, "update-share", "V1", "data", "/remark:new", "/users:2", "/grant:bob,full"));
-				Assert.Equal(before, Where(runs, "fileshare", "DATA"));
+				// A, V2's passive node, checks the account of the grant named and fails: V2's DATA, which
+				// lacked options the update writes, is put back as it was, and V1's DATA is untouched.
+				string[] before = Where(runs, "fileshare", "DATA").Concat(Where(runs, "fileshare", "DATA", "V2")).ToArray();
+				Assert.StartsWith("Update share failed: A: Failed to resolve user/group account(s)", Ask(b, 1, "update-share", "V2", "data", "/remark:new", "/users:2", "/grant:bob,full"));
+				Assert.Equal(before, Where(runs, "fileshare", "DATA").Concat(Where(runs, "fileshare", "DATA", "V2")));
 				Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?><fileshares />", Ask(b, 0, "get-fileshares"));
 				Assert.Equal("false", Ask(b, 0, "is-fileshare", "V1"));
 			}

@@ -150,15 +150,18 @@ namespace DockerPlugin
                 XmlDocument ab = GetDocument();
                 // The share's current XML is captured before the update, so it can be put back if
                 // the nodes fail. A share absent from the document makes ac null and throws.
-                XmlNode ac = ab.DocumentElement.SelectSingleNode("vhosts/vhost/fileshare[@name=\"" + w + "\"]");
+                XmlNode ac = ab.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" + v + "\"]/fileshare[@name=\"" + w + "\"]");
 
                 string ad = ac.InnerXml;
                 List<string> ae = new List<string>
             {
-                $"<replace-contents select=\"vhosts/vhost/fileshare[@name = &quot;{w}&quot;]\" >{ad}</replace-contents>"
+                $"<replace-contents select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" >{ad}</replace-contents>"
             };
+                // The update writes all of the share's options: those the share lacked are removed again.
+                foreach (string option in new[] { "comment", "allowmaximum", "maximumallowed", "cache", "writable" })
+                    ae.Add($"<delete-attribute select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" name=\"{option}\" />");
                 foreach (XmlAttribute attribute in ac.Attributes)
-                    ae.Add($"<set-attribute select=\"vhosts/vhost/fileshare[@name = &quot;{w}&quot;]\" name=\"{attribute.Name}\" value=\"{System.Security.SecurityElement.Escape(attribute.Value)}\" />");
+                    ae.Add($"<set-attribute select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" name=\"{attribute.Name}\" value=\"{System.Security.SecurityElement.Escape(attribute.Value)}\" />");
 
                 // This message restores the snapshot. It is sent only when the update task fails.
                 CommandMessage af = TryAcquireLockSet(ae);
