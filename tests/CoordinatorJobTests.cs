@@ -176,16 +176,22 @@ namespace Tests
 				Ask(ports[1], 0, "add-tunnel", "T1", "true", "B", "127.0.0.1:9", "A/127.0.0.1:" + ClusterMonitorTests.FreePort());
 				Ask(ports[1], 0, "add-vhost", "V1", "", "A,B");
 				Ask(ports[1], 0, "add-vhost", "V2", "", "B,A");
-				Ask(ports[1], 0, "start-node", "V1", "A");
 				string[] stored = { "<setting name=\"quorum.size\" value=\"1\"", "<client user=\"alice\"", "<tunnel name=\"T1\"", "<vhost name=\"V1\"", "<vhost name=\"V2\"" };
 				foreach (ProgramRun run in runs.Take(2))
 					Assert.All(stored, text => Assert.Contains(text, File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
 
-				// C joins with a configuration of its own, newer by seq: it takes the cluster's.
+				// C joins with a configuration of its own, newer by seq, and A, the coordinator, stops at
+				// once: C takes the cluster's, whichever coordinator brings it in line, and A, started again, agrees.
 				runs[2] = CoordinatorTests.Node("C", ports[2], more: "<clients><client user='carol'/></clients><seq>1000</seq>");
 				Assert.Equal("Join successful", ClusterMonitorTests.Ask(ports[2], null, "join", "127.0.0.1:" + ports[0]).d()[0]);
-				ClusterMonitorTests.WaitFor(() => stored.All(File.ReadAllText(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")).Contains), "C brought in line\n" + runs[0].Output);
+				kill(runs[0].Process.Id, 15);
+				Assert.True(runs[0].WaitForExit(30000), runs[0].Output);
+				ClusterMonitorTests.WaitFor(() => stored.All(File.ReadAllText(Path.Combine(runs[2].Folder, "config", "DxVhost.xml")).Contains), "C brought in line\n" + runs[1].Output);
+				int mark = runs[0].Output.Length;
+				runs[0].Start(null, "run-service", "-f");
+				WaitAfter(runs[0], mark, "Group app: members A,B,C");
 				Assert.All(runs, run => Assert.DoesNotContain("carol", File.ReadAllText(Path.Combine(run.Folder, "config", "DxVhost.xml"))));
+				Ask(ports[0], 0, "start-node", "V1", "A");
 				Agree("V1", "A:Active,B:", runs);
 
 				kill(runs[1].Process.Id, 15);

@@ -968,6 +968,15 @@ namespace App.Clustering
 		{
 			// The cluster joined names its coordinator: this node is no longer starting.
 			started = DateTime.MinValue;
+			// This node's configuration is behind the cluster's (seq -1), whichever coordinator brings it in line.
+			if (File.Exists(i.IniFile))
+				using (global::App.Tunnels.p file = new global::App.Tunnels.p(i.IniFile, false, 30000))
+				{
+					XmlDocument document = new XmlDocument();
+					file.A(document);
+					(document.DocumentElement.SelectSingleNode("seq") ?? document.DocumentElement.AppendChild(document.CreateElement("seq"))).InnerText = "-1";
+					file.Write(document);
+				}
 			AdoptNodes(args, true);
 			foreach (IdentityContext peer in peers.Values)
 				if (peer != selfPeer) peer.LastSeen = DateTime.Now;
