@@ -326,7 +326,7 @@ namespace Tests
 
 		/// <summary>
 		/// The coordinator's instance sent SIGTERM, then the next one's as it takes the vhost over;
-		/// then two instances sent SIGTERM at once: each exits within the stop time.
+		/// then two instances sent SIGTERM at once: each exits within the stop time and logs no exception.
 		/// </summary>
 		[Fact]
 		public void TwoInstancesStoppedAtOnceOrDuringATakeoverBothExit()
@@ -347,6 +347,8 @@ namespace Tests
 					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Assertion failed", run.Output));
 					Assert.All(runs.Take(2), run => Assert.DoesNotContain("NullReferenceException", run.Output));
 					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Stack overflow", run.Output));
+					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Caught exception", run.Output));
+					Assert.All(runs.Take(2), run => Assert.DoesNotContain("Error [6001]", run.Output));
 					mark = runs[2].Output.Length;
 					runs[0].Start(null, "run-service", "-f");
 					runs[1].Start(null, "run-service", "-f");

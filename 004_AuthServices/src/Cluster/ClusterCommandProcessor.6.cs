@@ -454,7 +454,7 @@ namespace Cluster
             }
             catch (Exception ex)
             {
-                LogException(ex);
+                if (!(ex is CancelledException)) LogException(ex);
             }
         }
 
@@ -657,7 +657,7 @@ namespace Cluster
                 }
                 catch (Exception ex)
                 {
-                    LogException(ex);
+                    if (!(ex is CancelledException)) LogException(ex);
                     if (command.IsPending()) command.SendResponse(1, ErrorFormatter.Format(ex));
                 }
             }

@@ -262,7 +262,12 @@ namespace Cluster
 
             protected void Accept(ClusterCommand command) => Coordinator.connection.Send(command);
 
-            protected void Submit(ClusterCommand command, int timeout) => command.Wait(timeout);
+            protected void Submit(ClusterCommand command, int timeout)
+            {
+                command.Wait(timeout);
+                // A closing coordinator's request has lost its monitor: it ends as cancelled.
+                if (Coordinator.isClosing) throw new CancelledException();
+            }
 
             protected void SubmitAll(List<ClusterCommand> commands, int timeout) => commands.ForEach(command => command.Wait(timeout));
 

@@ -129,7 +129,7 @@ namespace AuthServices
             }
             catch (Exception error)
             {
-                Context.dmj.A(error);
+                if (!(error is CancelledException)) Context.dmj.A(error);
             }
             finally
             {

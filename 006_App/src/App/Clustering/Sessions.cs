@@ -129,9 +129,11 @@ namespace App.Clustering
 		public TcpSession(Udp.DisposableResource connection)
 		{
 			Connection = connection;
+			// Named while the socket is open: a request it sent may be handled once it has closed.
+			Name = "client " + connection.j();
 		}
 
-		public override string Name => "client " + Connection.j();
+		public override string Name { get; }
 
 		public override void Send(Message message)
 		{
