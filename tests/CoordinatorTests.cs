@@ -58,7 +58,7 @@ namespace Tests
 				foreach (ProgramRun run in new[] { nodeA, nodeB })
 					WaitForCount(run, "Alert SYSTEM C: Node is accessible", 1);
 				// C, the last to join, has taken the cluster's configuration.
-				ClusterMonitorTests.WaitFor(() => Regex.IsMatch(nodeA.Output, "Configuration of [AB,]*C brought in line"), "C brought in line");
+				ClusterMonitorTests.WaitFor(() => Regex.IsMatch(nodeA.Output, "Configuration of [AB,]*C[AB,]* brought in line"), "C brought in line");
 				// quorum.size 3 reaches each member's coordinator only through the refresh it hears (the file is replaced, as an editor saves it).
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
 				{
