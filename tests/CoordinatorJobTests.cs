@@ -300,7 +300,7 @@ namespace Tests
 				Func<ProgramRun, long> seq = run => long.Parse(Regex.Match(stored(run), "<seq>(\\d+)</seq>").Groups[1].Value);
 				foreach (int node in new[] { 0, 1, 0 })
 				{
-					long before = seq(runs[2]);
+					long before = runs.Max(seq);
 					Func<bool> settled = () => runs.All(run => seq(run) > before && stored(run) == stored(runs[0])) && Nodes(runs[0], "V1") == "A:Active,B:,C:" && Regex.Matches(Nodes(runs[0], "V2"), "Active").Count == 1;
 					int[] marks = runs.Select(run => run.Output.Length).ToArray();
 					kill(runs[node].Process.Id, 15);
