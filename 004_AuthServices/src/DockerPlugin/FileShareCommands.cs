@@ -153,15 +153,16 @@ namespace DockerPlugin
                 XmlNode ac = ab.DocumentElement.SelectSingleNode("vhosts/vhost[@name=\"" + v + "\"]/fileshare[@name=\"" + w + "\"]");
 
                 string ad = ac.InnerXml;
+                string share = $"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]";
                 List<string> ae = new List<string>
             {
-                $"<replace-contents select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" >{ad}</replace-contents>"
+                $"<replace-contents select=\"{share}\" >{ad}</replace-contents>"
             };
                 // The update writes all of the share's options: those the share lacked are removed again.
                 foreach (string option in new[] { "comment", "allowmaximum", "maximumallowed", "cache", "writable" })
-                    ae.Add($"<delete-attribute select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" name=\"{option}\" />");
+                    ae.Add($"<delete-attribute select=\"{share}\" name=\"{option}\" />");
                 foreach (XmlAttribute attribute in ac.Attributes)
-                    ae.Add($"<set-attribute select=\"vhosts/vhost[@name = &quot;{v}&quot;]/fileshare[@name = &quot;{w}&quot;]\" name=\"{attribute.Name}\" value=\"{System.Security.SecurityElement.Escape(attribute.Value)}\" />");
+                    ae.Add($"<set-attribute select=\"{share}\" name=\"{attribute.Name}\" value=\"{System.Security.SecurityElement.Escape(attribute.Value)}\" />");
 
                 // This message restores the snapshot. It is sent only when the update task fails.
                 CommandMessage af = TryAcquireLockSet(ae);
