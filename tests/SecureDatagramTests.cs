@@ -146,5 +146,22 @@ namespace Tests
 			Assert.InRange(watch.ElapsedMilliseconds, 800, 2500);
 			Assert.Contains(log, line => line.StartsWith("Retransmitting to Server"));
 		}
+
+		/// <summary>
+		/// A datagram sent as the transport stops (its socket shut, not yet closed) is not reported:
+		/// a stopping monitor logs no "Error sending ... Broken pipe".
+		/// </summary>
+		[Fact]
+		public void ADatagramSentOnceTheSocketIsShutIsNotReported()
+		{
+			DatagramTransport transport = DatagramTransport.Bind(IPAddress.Loopback, 0);
+			transports.Add(transport);
+			List<Exception> errors = new List<Exception>();
+			transport.ErrorHandler = errors.Add;
+			// As the transport's Shutdown does: unconnected, the socket answers ENOTCONN, yet is shut.
+			try { transport.Socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
+			transport.A(new byte[8], 0, Where(transport));
+			Assert.Empty(errors);
+		}
 	}
 }

@@ -77,6 +77,7 @@ namespace Udp
 		private const int SoReuseAddr = 2;						// SO_REUSEADDR
 		private const int SoBroadcast = 6;						// SO_BROADCAST
 		private const int EWouldBlock = 11;						// EWOULDBLOCK
+		private const int EPipe = 32;							// EPIPE
 
 		// setsockopt
 		[DllImport(LibC, EntryPoint = "setsockopt")]
@@ -193,7 +194,7 @@ namespace Udp
 						CloseSocket();		// Close the socket... no choice or we just get constant exceptions no matter how long we wait.
 						return false;			// Don't wanna lose any packets in transit...
 					}
-					if (error.SocketErrorCode == SocketError.Shutdown) return false;		// WSAESHUTDOWN - we likely have closed already
+					if (error.SocketErrorCode == SocketError.Shutdown || errno == EPipe) return false;		// WSAESHUTDOWN (on Linux EPIPE) - we likely have closed already
 					// Broadcast to an unreachable network is treated as sent so it is neither
 					// retried nor reported.
 					if (target != null && IPAddress.Broadcast.Equals(target.Address) && error.SocketErrorCode == SocketError.NetworkUnreachable) return true;		// Ignore these errors
