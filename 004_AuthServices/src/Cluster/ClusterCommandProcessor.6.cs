@@ -385,11 +385,11 @@ namespace Cluster
         private void OnWitnessLog(int code, Severity severity, string format, object[] args) => Log(code, severity, null, false, format, args);
 
         /// <summary>
-        /// Joins the group again after the connection to the monitor was lost.
+        /// Joins the group again after the connection to the monitor was lost (not while the coordinator closes).
         /// </summary>
         private void B(object state)
         {
-            if (connection == null || connection.C()) return;
+            if (connection == null || isClosing || connection.C()) return;
             try
             {
                 connection.F();
