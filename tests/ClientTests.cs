@@ -181,7 +181,7 @@ namespace Tests
 					ClusterMonitorTests.WaitFor(() => nodeC.Output.IndexOf("Group app: members B,C, coordinator B", mark) >= 0, "C follows B");
 					Thread.Sleep(1000);
 					using (Client again = new Client(clientB, "alice", "s3cret"))
-						Assert.Equal(new[] { "Session limit exceeded" }, again.Get("attach").d());
+						Assert.True(new[] { "Session limit exceeded" }.SequenceEqual(again.Get("attach").d()), string.Join("\n", new[] { nodeA, nodeB, nodeC }.Select(run => run.Output)));
 				}
 			}
 		}
