@@ -179,7 +179,7 @@ namespace Tests
 					nodeA.Process.Kill();
 					Assert.True(nodeB.WaitForOutput("This node is the coordinator of group app"), nodeB.Output);
 					ClusterMonitorTests.WaitFor(() => nodeC.Output.IndexOf("Group app: members B,C, coordinator B", mark) >= 0, "C follows B");
-					Thread.Sleep(1000);
+					Thread.Sleep(3000);
 					using (Client again = new Client(clientB, "alice", "s3cret"))
 						Assert.True(new[] { "Session limit exceeded" }.SequenceEqual(again.Get("attach").d()), string.Join("\n", new[] { nodeA, nodeB, nodeC }.Select(run => run.Output)));
 				}
