@@ -89,8 +89,9 @@ namespace Tests
 
 		internal static void WaitFor(Func<bool> condition, string what)
 		{
-			for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(100);
-			Assert.True(condition(), what);
+			bool held = false;
+			for (int i = 0; i < 200 && !(held = condition()); i++) Thread.Sleep(100);
+			Assert.True(held, what);
 		}
 
 		/// <summary>

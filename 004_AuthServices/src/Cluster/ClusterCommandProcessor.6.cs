@@ -165,12 +165,14 @@ namespace Cluster
             agents.Dispatch<ActionKind>(ActionKind.c, new object[] { coordinator, commands });
             foreach (ClusterCommand command in commands)
                 command.TryRegisterCallback((c, reply) => { if (reply.IsFinal() && reply.GetStatus() != 0) LogMessage("Sync {0} with {1} failed: {2}", c.Message.GetName(), coordinator, string.Join(" ", reply.GetArguments())); });
+            syncsSent = commands;
         }
 
         /// <summary>
-        /// The coordinator this member last sent its sync commands.
+        /// The coordinator this member last sent its sync commands, and those commands.
         /// </summary>
         private string syncedWith;
+        private List<ClusterCommand> syncsSent = new List<ClusterCommand>();
 
         /// <summary>
         /// How long the coordinator's own requests to members wait for their replies.
@@ -683,6 +685,9 @@ namespace Cluster
                 return;
             }
             dispatcher = memberDispatcher ?? dispatcher;
+            // A member answers its coordinator once the coordinator has taken its sync commands (it
+            // brings in line, and then refuses the syncs of, a member that answered its query).
+            foreach (ClusterCommand sent in syncsSent) sent.Wait(ReplyWaitMs);
             switch (name)
             {
                 case "refresh":
