@@ -27,6 +27,12 @@ namespace Tests
 		[DllImport("libc.so.6")]
 		private static extern int kill(int pid, int signal);
 
+		private static readonly HashSet<int> portsGiven = new HashSet<int>();
+
+		/// <summary>
+		/// A free port, none given before (the system may hand out a port just let go again: two
+		/// instances of a test got one port).
+		/// </summary>
 		internal static int FreePort()
 		{
 			using (Socket tcp = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
@@ -35,8 +41,9 @@ namespace Tests
 				tcp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 				int port = ((IPEndPoint)tcp.LocalEndPoint).Port;
 				udp.Bind(new IPEndPoint(IPAddress.Any, port + 1));
-				return port;
+				lock (portsGiven) if (portsGiven.Add(port)) return port;
 			}
+			return FreePort();
 		}
 
 		/// <summary>
