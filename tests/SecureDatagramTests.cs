@@ -74,8 +74,9 @@ namespace Tests
 		private static bool WaitFor(Func<bool> condition, int ms)
 		{
 			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition() && watch.ElapsedMilliseconds < ms) Thread.Sleep(20);
-			return condition();
+			bool held;
+			while (!(held = condition()) && watch.ElapsedMilliseconds < ms) Thread.Sleep(20);
+			return held;
 		}
 
 		public void Dispose()
