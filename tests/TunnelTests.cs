@@ -199,6 +199,7 @@ namespace Tests
 				StringBuilder log = new StringBuilder();
 				NodeHost host = new NodeHost(nodeA.Folder, log);
 				host.Processor = new ClusterCommandProcessor(host, "A") { ClientPort = a };
+				host.Processor.GetConfig().A((alert, raised) => { lock (log) log.AppendLine(alert.Message); });
 				ClusterConnection connection = (ClusterConnection)typeof(ClusterCommandProcessor).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Processor);
 				typeof(ClusterConnection).GetField("group", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, group);
 				ClusterConnection member = new ClusterConnection(group, "B") { EndPoint = new IPEndPoint(IPAddress.Loopback, b) };
@@ -210,6 +211,8 @@ namespace Tests
 					host.Processor.SetFlag(AuthServices.ServiceFlags.Tunnel, true);
 					member.F();
 					WaitFor(() => connection.GetMemberNames().Count == 2, "B in " + group);
+					// Its monitor's tunnel sync (MonitorStarted) has run: later, between add-tunnel's monitor and store jobs, it would clear T1.
+					WaitFor(() => { lock (log) return log.ToString().Contains("Unhostable tunnels resolved"); }, "the tunnel sync of " + group);
 					Func<string[], CommandMessage> coordinator = command => Ask(a, null, "relay", new[] { group, "", ".COORD", "", "0", "" }.Concat(command).ToArray());
 
 					CommandMessage reply = coordinator(new[] { "add-tunnel", "T1", "1", "B", "127.0.0.1:" + target, "A/127.0.0.1:" + port });
