@@ -57,8 +57,9 @@ namespace Tests
 					WaitForCount(run, "Group app: members A,B,C", 1);
 				foreach (ProgramRun run in new[] { nodeA, nodeB })
 					WaitForCount(run, "Alert SYSTEM C: Node is accessible", 1);
-				// C, the last to join, has taken the cluster's configuration.
-				ClusterMonitorTests.WaitFor(() => Regex.IsMatch(nodeA.Output, "Configuration of [AB,]*C[AB,]* brought in line"), "C brought in line");
+				// B and C have taken the cluster's configuration (together, or one at a time: it would replace the edit below).
+				foreach (string name in new[] { "B", "C" })
+					ClusterMonitorTests.WaitFor(() => Regex.IsMatch(nodeA.Output, "Configuration of [ABC,]*" + name + "[ABC,]* brought in line"), name + " brought in line");
 				// quorum.size 3 reaches each member's coordinator only through the refresh it hears (the file is replaced, as an editor saves it).
 				foreach (ProgramRun run in new[] { nodeA, nodeB, nodeC })
 				{
