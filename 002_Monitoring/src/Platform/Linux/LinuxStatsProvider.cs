@@ -21,10 +21,10 @@ namespace Platform.Linux
 		private const int DtUnknown  = 0;
 		private const int DtFifo  = 1;
 		
-		/* from /usr/include/bits/fcntl.h */
+		/* from /usr/include/bits/fcntl.h: O_DIRECTORY is 0x10000 on x86-64 and 0x4000 on arm64, where 0x10000 is O_DIRECT */
 		
 		private const int ORdWr   = 0x0002;
-		private const int ODirectory  = 0x10000;
+		private static readonly int ODirectory = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? 0x4000 : 0x10000;
 		private const int ORdOnly   = 0;
 		private const int OWrOnly   = 1;
 		
