@@ -730,14 +730,14 @@ namespace Cluster
             if (sync != null)
             {
                 // A member's sync, taken in order: the handler hears which member sent it, on the cluster's own channel (no client context).
-                CommandModule.NamedHandler handler = CommandModule.CreateNamedHandler(agents.Resolve(sync.OwnerType), sync, name);
+                CommandModule.NamedHandler handler = CommandModule.CreateNamedHandler(agents.Resolve(sync.OwnerType) ?? throw new CancelledException(), sync, name);
                 handler(command, context.dmk, null);
                 return;
             }
             CommandModule.CommandInfo local = CommandModule.FindLocalCommand(name) ?? CommandModule.FindClientCommand(name);
             if (local != null)
             {
-                CommandModule module = agents.Resolve(local.OwnerType);
+                CommandModule module = agents.Resolve(local.OwnerType) ?? throw new CancelledException();
                 CommandModule.NamedHandler handler = local.Factory != null ? (c, n, u) => local.Factory(module, local)(c, u, true) : CommandModule.CreateNamedHandler(module, local, name);
                 dispatcher.Enqueue(command, group, (c, state, d) => handler(c, name, context.User));
             }
