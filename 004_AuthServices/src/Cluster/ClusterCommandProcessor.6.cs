@@ -762,7 +762,7 @@ namespace Cluster
 
         private void RunClientCommand(CommandModule.CommandInfo info, ClusterCommand command, RequestContext context, string name)
         {
-            CommandModule module = agents.Resolve(info.OwnerType);
+            CommandModule module = agents.Resolve(info.OwnerType) ?? throw new CancelledException();
             CommandModule.FullHandler handler = info.Factory != null ? info.Factory(module, info) : CommandModule.CreateHandler(module, info, name);
             handler(command, context.User, true);
         }
