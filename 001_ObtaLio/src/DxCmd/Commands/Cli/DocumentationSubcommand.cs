@@ -209,7 +209,8 @@ namespace DxCmd.Commands.Cli
 
 			if (defaultList != null)
 			{ // List<T> inherits IList - so we covered List<T>, T[], and any other child of IList"
-				sw.Write(FormatDescription($"{defaultLabel}{defaultList[0]}]"));
+				if (defaultList.Count > 0)
+				{ sw.Write(FormatDescription($"{defaultLabel}{defaultList[0]}]")); }
 			}
 			else
 			{
