@@ -345,7 +345,7 @@ public class AlertManager
           alertOwners[key] = source;
         }
       } else {
-        previous = submitted[key];
+        previous = submitted[key].g();
         int previousLevel = Convert.ToInt32(previous.d()[3]);
         // An update with the same level and the same text in field 4 is a no-op: nothing is
         // broadcast and no change is raised, which keeps repeated reports from echoing around the
