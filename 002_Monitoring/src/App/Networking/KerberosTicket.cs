@@ -257,7 +257,8 @@ namespace App.Networking
                 // The variable is set to empty rather than removed, and the lock is released only
                 // after the environment is reset.
                 KerberosNative.SetEnv("KRB5CCNAME", "", 1);
-                Monitor.Exit(EnvironmentLock);
+                if (Monitor.IsEntered(EnvironmentLock))
+                    Monitor.Exit(EnvironmentLock);
             }
         }
 
@@ -269,7 +270,7 @@ namespace App.Networking
 
         /// <summary>
         /// Release is idempotent: each handle is cleared after it is freed. It also runs from the
-        /// finalizer, where Unlock's Monitor.Exit can be on the wrong thread.
+        /// finalizer, where Unlock exits the monitor only if the current thread holds it.
         /// </summary>
         private void Release()
         {
