@@ -354,5 +354,23 @@ namespace Tests
 				Assert.Contains("\"writeLeaseValidity\": 5", File.ReadAllText(server.Facts));
 			}
 		}
+
+		/// <summary>
+		/// A database offline on a replica of a group with automatic failover (db_failover, a bit) is
+		/// level 3 on the primary too.
+		/// </summary>
+		[Fact]
+		public void AnOfflineDatabaseOfAnAutomaticFailoverGroupIsUnhealthy()
+		{
+			var events = new List<string>();
+			string facts = Facts.Replace("{\"name\": \"db1\"}", "{\"name\": \"db1\", \"state\": \"OFFLINE\"}").Replace("\"writeLease\": true", "\"dbFailover\": true")
+				.Replace("REPLICAS", "{\"server\": \"NODE1\", \"role\": \"PRIMARY\"}");
+			using (var server = new SqlServer(facts))
+			using (var session = new SqlSession(null, server.Target))
+			{
+				Assert.True(AgMonitor("AGS:AG1", events, null, "NODE1").CheckAgsHealth(session, 0, false));
+				Assert.Contains("NODE1|3|A database of Availability Group [AG1] is not healthy", events);
+			}
+		}
 	}
 }

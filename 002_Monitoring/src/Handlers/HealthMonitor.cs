@@ -1377,7 +1377,7 @@ namespace Handlers
                         string availabilityMode = reader[1].ToString();
                         string connectedState = reader[2].ToString();
                         string dbFailover = reader[4].ToString();
-                        bool automatic_failover = int.TryParse(dbFailover, out int fv) && fv != 0;
+                        bool automatic_failover = (bool.TryParse(dbFailover, out bool bfv) && bfv) || (int.TryParse(dbFailover, out int fv) && fv != 0);
 
                         // With a named instance, two rows can reduce to the same machine name;
                         // only the first is kept.
