@@ -132,8 +132,6 @@ namespace Handlers
       {
          if (!items.Any())
             return -1; // no timer needed
-         if (DelayMs == 0)
-            return 0; // run immediately
          MonotonicTime due = GetFirst().Value;
          MonotonicTime now = MonotonicTime.Now();
          if (now >= due)
