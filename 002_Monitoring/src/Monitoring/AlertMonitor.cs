@@ -1176,7 +1176,7 @@ namespace Monitoring
 					// alert already matched by an unchanged rule is not dispatched a second time.
 					foreach (FilterRule rule in newRules)
 						if (MatchesRule(tagSet, rule))
-							DispatchAlertDelta(alert, oldPolicy, newPolicy);
+							DispatchAlertRaised(alert, rule.policy);
 				}
 			}
 		}
