@@ -153,7 +153,7 @@ namespace Monitoring
             foreach (SampleWindow item in Windows)
             {  // each window is stored as a reference type
                 SampleWindow window = item;
-                if (!(population < window.WindowSize))
+                if (population > window.WindowSize)
                 {
                     // Accumulate the average as it moves along, by subtracting out the stale value.
 
