@@ -229,9 +229,9 @@ namespace Monitoring {
 
       try {
         // A throwing sample handler is routed to errorCallback instead of aborting the update.
-        this.sampleCallback(s, group.GetTarget(), group.GetName());
+        this.sampleCallback?.Invoke(s, group.GetTarget(), group.GetName());
       } catch (Exception ex) {
-        this.errorCallback(ex);
+        this.errorCallback?.Invoke(ex);
       }
     }
     private void PublishStates(List<ResourcePolicy> changed) {
