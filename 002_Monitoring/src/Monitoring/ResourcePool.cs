@@ -181,7 +181,8 @@ class ResourcePool<T>:IDisposable where T:class,IDisposable
     public async Task<bool> ProcessSecondAsync(Func<T,int,bool,bool> predicate)
     {
         int selected=-1;
-        // Retries every 100 ms until some connection succeeds, so this method only returns true.
+        // Retries every 100 ms until some connection succeeds. Returns false once the pool has no
+        // slots to walk.
         while (true) {
             List<Tuple<int,Task<bool>>> tasks=new List<Tuple<int,Task<bool>>>();
             Exception error=null;
@@ -195,6 +196,7 @@ class ResourcePool<T>:IDisposable where T:class,IDisposable
                 var task=Task.Run(()=>predicate(snapshot.item,snapshot.index,true));
                 tasks.Add(new Tuple<int,Task<bool>>(index,task));
             }
+            if (tasks.Count==0) return false;
             foreach (var entry in tasks) {
                 var task=entry.Item2;
                 bool result=false;
