@@ -618,7 +618,8 @@ namespace Policy
 				changed = true;
 
 			if (changed) {
-				parent.RemoveAll();
+				while (parent.HasChildNodes)
+					parent.RemoveChild(parent.FirstChild);
 				foreach (AccessRule rule in this.Rules) {
 					XmlElement child = parent.OwnerDocument.CreateElement(rule.IsDeny ? "deny" : "allow");
 					if (!rule.IsGroup || !String.IsNullOrEmpty(rule.PrincipalName))
