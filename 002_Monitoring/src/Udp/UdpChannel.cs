@@ -369,7 +369,7 @@ namespace Udp
 				args.SetBuffer(pendingData, 0, pendingData.Length);
 				args.Completed += OnSendCompleted;
 				if (pendingTarget != null) args.RemoteEndPoint = pendingTarget;
-				if (!socket.SendAsync(args)) OnSendCompleted(null, args);
+				if (!(pendingTarget != null ? socket.SendToAsync(args) : socket.SendAsync(args))) OnSendCompleted(null, args);
 				else { sendArgs = args; break; }
 			}
 		}
