@@ -198,7 +198,7 @@ namespace ClusterManagement
                 StopRegistryMonitor();
                 if (!isPassive)
                 {
-                    if (!VerifyNode() || !this.IsComponentReady("SVC")) return;
+                    if (!VerifyNode() || !this.IsComponentReady("SVC")) goto OperationComplete;
                     this.WriteOutput("*****StartService for [" + HostUtilities.GetComputerName() + "]*****");
                     CreateServiceConnection();
                     StopServiceProcess();
@@ -250,6 +250,7 @@ namespace ClusterManagement
                     base.LogException(ex);
                 }
             }
+            OperationComplete:
             this.CompleteProgress();
             this.LogEvent(4508, "[{0}] StartService {1} - {2} completed.", new object[] { ServiceName, virtualHostName, ServiceName });
             if (!isPassive)
