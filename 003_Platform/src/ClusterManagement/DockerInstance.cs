@@ -507,7 +507,15 @@ namespace ClusterManagement
             else
                 args.Add(arr[0]);
             LogDebug("docker args: {0}", string.Join(" ", args.Select((arg, i) => hidden.Contains(i) ? "****" : arg)));
-            RunProcess(sourceFile, string.Join(" ", args), -1);
+            RunProcess(sourceFile, string.Join(" ", args.Select(quoteArg)), -1);
+        }
+
+        private static string quoteArg(string arg)
+        {
+            if (arg.IndexOfAny(new[] { ' ', '\t' }) < 0 || arg.Contains("\""))
+                return arg;
+            int n = arg.Length - arg.TrimEnd('\\').Length;
+            return "\"" + arg + new string('\\', n) + "\"";
         }
 
         private int Down()
