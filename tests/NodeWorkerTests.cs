@@ -52,6 +52,8 @@ namespace Tests
 				Assert.Contains("Info: Vhost does not exist", run.Output);
 				Assert.Equal(1, run.Run(null, "vhost", "add-vhost", "v2", "10.0.0.8", "n1"));
 				Assert.Contains("Info: [V2] already exists.", run.Output);
+				Assert.Equal(1, run.Run(null, "vhost", "set-vhost-ilbports", "nope", "1433"));
+				Assert.Contains("Info: Vhost nope was not found in the configuration", run.Output);
 			}
 		}
 
@@ -72,6 +74,12 @@ namespace Tests
 					Assert.Contains("Configuration change: 0,4,N1,0,V1", run.Output);
 					Assert.Contains("Info: Task: V1 is started.", run.Output);
 
+					// A frozen vhost is not stopped, and the stop says so.
+					Assert.Equal(0, run.Run(null, "vhost", "freeze-vhost", "V1"));
+					Assert.Equal(1, run.Run(null, "vhost", "stop-node", "V1"));
+					Assert.Contains("Info: Vhost V1 is frozen", run.Output);
+					Assert.Contains("inet 10.77.0.50/24", Sh("ip netns exec " + ns + " ip -o addr show dev va"));
+					Assert.Equal(0, run.Run(null, "vhost", "unfreeze-vhost", "V1"));
 					Assert.Equal(0, run.Run(null, "vhost", "stop-node", "V1"));
 					Assert.DoesNotContain("10.77.0.50", Sh("ip netns exec " + ns + " ip -o addr show dev va"));
 					Assert.Equal("", ((XmlElement)Vhosts(run).SelectSingleNode("//node[@name='N1']")).GetAttribute("status"));

@@ -252,6 +252,8 @@ namespace ClusterManagement
 			catch (Exception ex)
 			{
 				base.A(ex);
+				this.bhj = 1;
+				this.a(1, new string[] { ex.Message });
 			}
 			finally
 			{
@@ -775,6 +777,8 @@ namespace ClusterManagement
 							}
 						}
 					}
+					else
+						throw new Exception("Vhost " + this.bhc + " was not found in the configuration");
 
 					if (changed)
 						this.A(file, doc, true);
@@ -1386,6 +1390,8 @@ namespace ClusterManagement
 			catch (Exception ex)
 			{
 				base.A(ex);
+				this.bhj = 1;
+				this.a(1, new string[] { ex.Message });
 			}
 			finally
 			{
@@ -1730,8 +1736,22 @@ namespace ClusterManagement
 					// and true sorts above false. Vhosts that fail over onto another vhost are
 					// frozen before the vhosts they depend on.
 					handles.Sort((x, y) => y.IsVhostTarget.CompareTo(x.IsVhostTarget));
+					var errors = new List<Exception>();
 					foreach (var handle in handles)
-						this.FreezeApplications(handle, isLocalNode);
+					{
+						var failures = this.FreezeApplications(handle, isLocalNode);
+						if (failures != null)
+							errors.AddRange(failures);
+					}
+
+					if (errors.Count > 0)
+					{
+						List<string> messages = new List<string>();
+						foreach (var error in errors)
+							messages.Add(ErrorFormatter.A(error));
+
+						this.a(1, new string[] { string.Join(", ", messages) });
+					}
 				}
 
 				this.A(4128, "Node: {0} is frozen.", this.startNodeName);
@@ -1908,7 +1928,17 @@ namespace ClusterManagement
 				}
 
 				if (handle != null)
-					this.FreezeApplications(handle, isLocalHost);
+				{
+					var failures = this.FreezeApplications(handle, isLocalHost);
+					if (failures != null)
+					{
+						List<string> messages = new List<string>();
+						foreach (var error in failures)
+							messages.Add(ErrorFormatter.A(error));
+
+						this.a(1, new string[] { string.Join(", ", messages) });
+					}
+				}
 
 				this.A(4133, "[{0}] Vhost freeze complete", this.bhc);
 			}
@@ -1991,7 +2021,17 @@ namespace ClusterManagement
 				}
 
 				if (handle != null)
-					this.UnfreezeApplications(handle, isLocalHost);
+				{
+					var failures = this.UnfreezeApplications(handle, isLocalHost);
+					if (failures != null)
+					{
+						List<string> messages = new List<string>();
+						foreach (var error in failures)
+							messages.Add(ErrorFormatter.A(error));
+
+						this.a(1, new string[] { string.Join(", ", messages) });
+					}
+				}
 
 				this.A(4136, "[{0}] Vhost unfreeze complete", this.bhc);
 			}
@@ -2342,7 +2382,10 @@ namespace ClusterManagement
 						var pings = new List<IDisposable>();
 						try
 						{
-							foreach (var address in pending)
+							List<IPAddress> snapshot;
+							lock (syncRoot)
+								snapshot = new List<IPAddress>(pending);
+							foreach (var address in snapshot)
 							{
 								Ping ping = new Ping();
 								pings.Add(ping);
@@ -2669,7 +2712,7 @@ namespace ClusterManagement
 
 				// Once retries run out, duplicates win over pending. If only pending leases
 				// remain, the whole expected set is reported unusable rather than trusted.
-				if (--retries == 0)
+				if (--retries <= 0)
 				{
 					if (duplicates.Any())
 					{
