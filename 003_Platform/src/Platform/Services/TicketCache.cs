@@ -242,6 +242,8 @@ namespace Platform.Services
 
 		~TicketCache ()
 		{
+			// The lock is owned by the activating thread and cannot be exited from here.
+			active = false;
 			Release ();
 		}
 	}
