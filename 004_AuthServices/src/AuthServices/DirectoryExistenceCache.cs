@@ -94,7 +94,15 @@ namespace AuthServices
                 {
                     Monitor.Wait(request, timeoutMs);
                     if (!request.Completed)
-                        lock (syncRoot) workerThread = null; // hopefully the frozen thread eventually completes after our response
+                        lock (syncRoot)
+                        {
+                            workerThread = null; // hopefully the frozen thread eventually completes after our response
+                            if (pendingRequests.Any())
+                            {
+                                workerThread = new Thread(WorkerLoop);
+                                workerThread.Start();
+                            }
+                        }
                 }
 
                 // When the check stopped early, either at a missing folder or at a timeout, the
