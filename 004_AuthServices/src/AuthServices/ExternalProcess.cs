@@ -244,12 +244,16 @@ namespace AuthServices
         }
 
         /// <summary>
-        /// Reports completion with no process. The caller must have set Exiting, or Complete's
-        /// assertion fails.
+        /// Reports completion with no process. The state is moved to Exiting before Complete runs.
         /// </summary>
         public void FinishWithoutProcess()
         {
             Trace.Assert(process == null);
+            lock (sync)
+            {
+                state = ProcessState.Exiting;
+                Monitor.PulseAll(sync);
+            }
             Complete();
             Close();
         }
@@ -440,12 +444,14 @@ namespace AuthServices
                 if (finished) Complete();
             }
 
-            if (LogOutput && !string.IsNullOrEmpty(line)) logger.A(1005, "{0}", line);
+            global::Cluster.ILogger lg = logger;
+            if (LogOutput && lg != null && !string.IsNullOrEmpty(line)) lg.A(1005, "{0}", line);
         }
 
         private void HandleErrorLine(string line)
         {
-            if (LogErrors && !string.IsNullOrEmpty(line)) logger.B(1005, "{0}", line);
+            global::Cluster.ILogger lg = logger;
+            if (LogErrors && lg != null && !string.IsNullOrEmpty(line)) lg.B(1005, "{0}", line);
         }
 
         private void HandleExit()
