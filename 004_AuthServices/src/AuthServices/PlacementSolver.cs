@@ -252,6 +252,7 @@ namespace AuthServices {
 		private bool TryRepair(List<Workload> pending, List<Assignment> result) {
 			SearchState state = default;
 			int count = pending.Count;
+			if (pending.Any(workload => workload.candidateHosts.Length == 0)) return false;
 			state.workloadList = pending;
 			// These arrays have one slot per workload and host pair, which is the most candidate
 			// moves one step can record.
@@ -298,15 +299,16 @@ namespace AuthServices {
 						while (hostIndex < hostCount) {
 							Host target = workload.candidateHosts[hostIndex];
 							if (!ReferenceEquals(target, current)) {
+								int moveDelta = delta;
 								if (target.isEmpty && !(target.capacity.Cpu >= target.load.Cpu + demand.Cpu && target.capacity.Memory >= target.load.Memory + demand.Memory && target.capacity.Storage >= target.load.Storage + demand.Storage
 									&& target.capacity.Bandwidth >= target.load.Bandwidth + demand.Bandwidth && target.capacity.Connections >= target.load.Connections + demand.Connections && target.capacity.Sessions >= target.load.Sessions + demand.Sessions)
-									) delta++;
-								if (delta < bestDelta) {
-									bestDelta = delta;
+									) moveDelta++;
+								if (moveDelta < bestDelta) {
+									bestDelta = moveDelta;
 									candidateCount = 0;
 								}
 
-								if (delta == bestDelta) {
+								if (moveDelta == bestDelta) {
 									state.candidateWorkloads[candidateCount] = workload;
 									state.candidateHosts[candidateCount++] = target;
 								}
@@ -439,7 +441,7 @@ namespace AuthServices {
 				if (this.TryReleasePinned(pending, result, 3)) return true;
 				// This rollback restores each evicted workload to the host it was taken from, so
 				// the next attempt starts from the same state.
-				foreach (Workload workload in pending) this.Unplace(workload);
+				foreach (Workload workload in pending) if (workload.currentHost != null) this.Unplace(workload);
 				foreach (KeyValuePair<Workload, Host> entry in evicted) {
 					if (entry.Key.currentHost != null)
 						this.Unplace(entry.Key);
