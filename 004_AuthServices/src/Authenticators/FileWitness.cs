@@ -53,10 +53,10 @@ namespace Authenticators
                 }
             }
 
-            if (abandoned != null)
-                abandoned.Join(250);
-
-            CloseStore();
+            // The worker closes the store itself when it stops; it is closed here only once the
+            // worker has ended.
+            if (abandoned != null && abandoned.Join(250))
+                CloseStore();
         }
 
         public override String ToString()
@@ -144,6 +144,7 @@ namespace Authenticators
                             }
                         }
 
+                        CloseStore();
                         return;
                     }
                 }
@@ -250,7 +251,8 @@ namespace Authenticators
                     }
 
                     // If the share root cannot be reached, store and stream are both closed so the
-                    // next pass reconnects; otherwise both are kept and the next pass tries again.
+                    // next pass reconnects; otherwise only the stream is closed, so the next pass
+                    // reopens the file and writes the marker again.
                     if (store != null)
                     {
                         Boolean failed = false;
@@ -266,6 +268,17 @@ namespace Authenticators
 
                         if (failed)
                             CloseStore();
+                        else if (stream != null)
+                        {
+                            try
+                            {
+                                stream.Dispose();
+                            }
+                            catch
+                            {
+                            }
+                            stream = null;
+                        }
                     }
 
                     // Retries after one second, shorter than the normal check interval.
