@@ -469,12 +469,13 @@ namespace Cluster
             try
             {
                 pkey = Private_Key(keyname, algo, keysize, createnew);
+                if (pkey == IntPtr.Zero) throw new NativeCryptoException("Failed to open private key " + keyname);
 
                 if (string.IsNullOrEmpty(subjectname))
                 {
-                    // With no subject name given, the first 8 Base64 characters of the public key
-                    // are used as the CN.
-                    subjectname = Convert.ToBase64String(ExportPublicKeyDer(pkey)).Substring(0, 8);
+                    // With no subject name given, the first 8 hex digits of the public key's
+                    // SHA-256 hash are used as the CN.
+                    subjectname = BytesToHex(SHA256.HashData(ExportPublicKeyDer(pkey))).Substring(0, 8);
                 }
 
                 // Create the certificate
@@ -879,7 +880,7 @@ namespace Cluster
 
                     if (string.IsNullOrEmpty(subjectname))
                     {
-                        subjectname = Convert.ToBase64String(ExportPublicKeyDer(privkey)).Substring(0, 8);
+                        subjectname = BytesToHex(SHA256.HashData(ExportPublicKeyDer(privkey))).Substring(0, 8);
                     }
 
                     // Create the certificate
