@@ -202,7 +202,7 @@ namespace Cluster.Clients
 
                             // Remember the configuration-only replica; it is left out of add-sqlag.
 
-                            if (transport.Equals("CONFIGURATION_ONLY"))
+                            if (transport.Equals("CONFIGURATION_ONLY") && agname.Equals(name_sqlag, StringComparison.OrdinalIgnoreCase))
                                 primary = node.ServerName;
                         }
                     }
