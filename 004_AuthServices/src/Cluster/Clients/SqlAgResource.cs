@@ -541,11 +541,11 @@ namespace Cluster.Clients
                 {
                     using (var reader = sqlCommand.ExecuteReader(CommandBehavior.SingleRow))
                     {
-                        if (reader.Read())
+                        if (reader.Read() && !reader.IsDBNull(reader.GetOrdinal("certenc")) && !reader.IsDBNull(reader.GetOrdinal("certpvk")))
                         {
                             reply.SetBlobs(new List<byte[]>());
-                            // These casts throw if a column is NULL, for example when the endpoint
-                            // has no certificate.
+                            // A row with a NULL column, for example when the endpoint has no
+                            // certificate, is skipped so the sys.certificates lookup runs.
                             reply.Blobs().Add((byte[])reader["certenc"]);
                             reply.Blobs().Add((byte[])reader["certpvk"]);
                         }
