@@ -140,19 +140,19 @@ namespace Cluster.Clients
 
 						return !firstNodes.Intersect(secondNodes).Any();
 					}
-					else
-					{
-						// Swapping puts the plain node name in first and the wildcard in second,
-						// so the code below handles only one ordering. If both names are
-						// wildcards, no swap happens and the else branch handles the pair.
-						var swapName = first;
-						first = second;
-						second = swapName;
+				}
+				else if(!second.StartsWith("."))
+				{
+					// Swapping puts the plain node name in first and the wildcard in second,
+					// so the code below handles only one ordering. If both names are
+					// wildcards, no swap happens and the else branch handles the pair.
+					var swapName = first;
+					first = second;
+					second = swapName;
 
-						var swapVhost = firstVhost;
-						firstVhost = secondVhost;
-						secondVhost = swapVhost;
-					}
+					var swapVhost = firstVhost;
+					firstVhost = secondVhost;
+					secondVhost = swapVhost;
 				}
 
 				if(!first.StartsWith("."))
@@ -1171,7 +1171,10 @@ namespace Cluster.Clients
 						tunnelElement.SetAttribute("status", update.Tunnel.IsEnabled() ? "" : "Disabled");
 
 						if(active != update.Tunnel.IsEnabled())
+						{
 							clear = true;
+							modified = true;
+						}
 					}
 
 					if(tunnelElement.HasAttribute("group") && update.Tunnel.Group == null)
