@@ -555,6 +555,7 @@ namespace Cluster
                             }
                         }
 
+                        reserved.UnionWith(subgroup.GetNodes().Keys);
                         break;
 
                     case ClusterManager.ObjectKind.Node:
@@ -585,6 +586,7 @@ namespace Cluster
                         // Only nodes are collected as candidates, and they are used for the
                         // application conflict check below.
                         candidates.Add(member); /* master candidate */
+                        direct.Add(((ClusterManager.HostEntry)entry).GetName());
 
                         break;
                     }
@@ -969,10 +971,17 @@ namespace Cluster
                 var updates = new List<string>();
                 // Both values are escaped, so quotes or angle brackets cannot break the select
                 // expression or the attribute.
-                updates.Add("<set-attribute select=\"vhosts/vhost[@name = &quot;" + System.Security.SecurityElement.Escape(vhostName) +
-                    "&quot;]\" name=\"vip_active\" value=\"" + System.Security.SecurityElement.Escape(vipActive) + "\" />");
+                updates.Add("<set-attribute select=\"vhosts/vhost[@name = " + System.Security.SecurityElement.Escape(ToXPathLiteral(vhostName)) +
+                    "]\" name=\"vip_active\" value=\"" + System.Security.SecurityElement.Escape(vipActive) + "\" />");
                 SubmitUpdate(job.Owner, updates);
             }
+        }
+
+        private static string ToXPathLiteral(string value)
+        {
+            if (!value.Contains("\"")) return "\"" + value + "\"";
+            if (!value.Contains("'")) return "'" + value + "'";
+            return "concat(\"" + value.Replace("\"", "\", '\"', \"") + "\")";
         }
 
         /// <summary>
