@@ -316,6 +316,7 @@ namespace Cluster
 					}
 					else
 					{
+						processed.Add(vhost.GetName());
 						// A vhost with no members on the removed nodes needs no command.
 						if (members.Count==0) continue;
 						CommandMessage message=new CommandMessage();
