@@ -150,7 +150,7 @@ namespace ClusterManagement
 								case "tunnel":
 									// Only a tunnel whose group is this very vhost is reachable
 									// under it.
-									if (this.TryGetInstance(parts[1], out Tunnel tunnel) && ReferenceEquals(tunnel.Group, vhost))
+									if (this.TryGetInstance(parts[1].ToUpper(), out Tunnel tunnel) && ReferenceEquals(tunnel.Group, vhost))
 										return tunnel;
 									break;
 								default:
@@ -404,6 +404,8 @@ namespace ClusterManagement
 									rules.Add(new AclRule { Value = "tunnels", IsValid = true });
 									rules.Add(new AclRule { Value = "tunnel", Parts = new[] { "name", parts[1].ToUpper() } });
 									break;
+								default:
+									throw new InvalidAclPathException();
 							}
 						}
 					}
