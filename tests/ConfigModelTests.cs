@@ -94,6 +94,12 @@ namespace Tests
 			Assert.Equal("2", model.NameMappings["quorum.size"]);
 			Assert.Equal(42UL, model.Revision);
 			Assert.Equal(1, model.Connector.B());
+
+			// A node without a name is left out (the reader stayed on it for ever).
+			var nameless = System.Threading.Tasks.Task.Run(() => ClusterManager.FromXmlString(Sample.Replace("<node name='n1'/>", "<node status='active'/><node name='n1'/>")));
+			Assert.True(nameless.Wait(10000));
+			Assert.True(nameless.Result.TryGetEntity("v1", out v1));
+			Assert.Equal(new[] { "N2", "N1", "VHOST:V2" }, v1.PostStopScript.Select(n => n.QualifiedName()));
 		}
 
 		[Fact]

@@ -1034,7 +1034,10 @@ namespace ClusterManagement
 							case "node":
 								var node_name = xr.GetAttribute("name");
 								if (string.IsNullOrEmpty(node_name))
+								{
+									xr.Skip();
 									break;
+								}
 								node_name = node_name.ToUpper();
 								HostEntry node;
 								// A "VHOST:" prefix makes a Complete node with the prefix removed;
