@@ -178,7 +178,7 @@ namespace Tests
 				Logged(runs, "Volume dck:web@0123456789ab: Docker feature not licensed");
 
 				Assert.Equal("db:1 image does not exist on all nodes.", Ask(a, 5, "vhost-set-docker-image", "V2", "web1", "db:1"));
-				Assert.Equal("Set docker image complete", Ask(a, 0, "vhost-set-docker-image", "V2", "web1", "bad:1"));
+				Assert.Equal("Set docker image failed", Ask(a, 1, "vhost-set-docker-image", "V2", "web1", "bad:1"));
 				Logged(runs, "Set image (bad:1) of docker WEB1 failed");
 				Assert.True(runs[1].WaitForOutput("docker set-docker-image V2 web1 web@0123456789ab started"), runs[1].Output);
 				Assert.All(Where(runs, "docker", "WEB1"), where => Assert.Contains("image=\"web@0123456789ab\"", where));

@@ -488,6 +488,9 @@ namespace DockerPlugin
                         LogWarningWithSource(3150, string.Format("vhost={0},docker={1}", v, w), "Coordinator: Set image ({0}) of docker {1} failed", ((ClusterManager.DockerContainer)ab).bsg, w);
                         r.A(1, "Undo set docker image failed");
                     }
+                    else
+                        r.A(1, "Set docker image failed");
+                    return;
                 }
                 r.A(0, "Set docker image complete");
             }
