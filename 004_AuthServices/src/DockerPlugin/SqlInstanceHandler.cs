@@ -960,10 +960,9 @@ namespace DockerPlugin
                         command.GetArguments().Add("");                // Credential user
                         command.GetArguments().Add("");                // Credential password
                         command.GetArguments().Add("");                // Active Directory
-                        // For upgrades, the query carries argument 0 of the whole message in upper
-                        // case, after "SQL:". Only the first group's application name is used for
-                        // every group.
-                        command.GetArguments().Add("SQL:" + p.Message.GetArguments()[0].ToUpper());  // Pass-through query with upgrade vhost parameter
+                        // For upgrades, the query carries the group's application name in upper
+                        // case, after "SQL:". Each group uses its own application name.
+                        command.GetArguments().Add("SQL:" + p.Message.GetArguments()[n].ToUpper());  // Pass-through query with upgrade vhost parameter
                         break;
                     case "cluster-upgrade-sql-cred":
                         command.GetArguments().Add(p.Message.GetArguments()[n + 1]);  // Pass-through targets
@@ -971,7 +970,7 @@ namespace DockerPlugin
                         command.GetArguments().Add(p.Message.GetArguments()[n + 3]);  // Pass-through credential user
                         command.GetArguments().Add(p.Message.GetArguments()[n + 4]);  // Pass-through credential password
                         command.GetArguments().Add("");                // Active Directory
-                        command.GetArguments().Add("SQL:" + p.Message.GetArguments()[0].ToUpper());  // Pass-through query with upgrade vhost parameter
+                        command.GetArguments().Add("SQL:" + p.Message.GetArguments()[n].ToUpper());  // Pass-through query with upgrade vhost parameter
                         break;
                     default:
                         throw new Exception("Unexpected command");
