@@ -851,7 +851,7 @@ namespace DockerPlugin
 				{
 					// The set is dropped to null when it empties, and GetPolicies relies on that
 					// null check.
-					if (suspendedApplications.Remove(rqInfo.Title))
+					if (suspendedApplications != null && suspendedApplications.Remove(rqInfo.Title))
 					{
 						if (suspendedApplications.Count == 0)
 							suspendedApplications = null;
@@ -1093,8 +1093,8 @@ namespace DockerPlugin
 			if (oldHost.IsSupergroup() != newHost.IsSupergroup())
 				throw new CommandException("Refusing to relocate application {0} to vhost {1} because that vhost is{2} an exvhost", resource.GetDisplayName(), newHost.GetName(), newHost.IsSupergroup() ? "" : " not");
 			ApplyRequest(manager, newHost, resource.GetUnitState(), resource.GetName(), oldHost.GetName());
-			// The old vhost and resource are passed for both the old and the new arguments.
-			OnApplicationMoved(manager, oldHost, resource, oldHost, resource);
+			// The same resource is passed for both the old and the new resource arguments.
+			OnApplicationMoved(manager, oldHost, resource, newHost, resource);
 		}
 
 		protected string[] BuildPolicyUpdates(ClusterManager manager, UnitState unitState, string appName, string oldVhostName, string newVhostName)
