@@ -1558,10 +1558,10 @@ namespace App.Net
             }
             string node = HandleUdevCheck("");
             // Keys are passed in hex, and a zero key omits its option entirely.
-            string args = string.Format("{0} -o -T {1}{2}{3} {4}", option, type,
+            string args = string.Format("{0} -o -T {1}{2}{3}{5} {4}", option, type,
                 key != 0 ? string.Format(" -K {0:X}", key) : "",
                 serviceKey != 0 ? string.Format(" -S {0:X}", serviceKey) : "",
-                node);
+                node, aptpl ? " --param-aptpl" : "");
             int rc = Devices.RunProcess("/sbin/mpathpersist", args, 15000, collect, collect, null, null);
             if (rc != 0)
                 throw new ScsiException(string.Format("Error executing mpathpersist for {0}: {1}", actionName, output.ToString()), 24, 0, 0, 0);
@@ -1823,8 +1823,12 @@ namespace App.Net
                 }
                 if (i_low == -1)
                 {
+                    int maxIndex = 0;
+                    foreach (GptPartition pi in Partitions)
+                        if (pi.Index > maxIndex)
+                            maxIndex = pi.Index;
                     Partitions.Add(p);
-                    p.Index = 1;
+                    p.Index = maxIndex + 1;
                     return;
                 }
                 if (i_low == 0)
