@@ -50,8 +50,8 @@ namespace App.Net
          // before the first read.
          if (lba >= bufferStart && lba + nsectors <= bufferStart + bufferSectors)
             return IntPtr.Add(buffer, (int)((lba - bufferStart) * sectorSize));
-         // The buffer only grows, to exactly the requested size; a smaller request reuses the
-         // larger buffer and overwrites what it held.
+         // The buffer is reallocated, to exactly the requested size, when the request exceeds the
+         // last loaded run; a smaller request reuses the buffer and overwrites what it held.
          if (nsectors > bufferSectors)
          {
             if (allocation != IntPtr.Zero)
@@ -72,6 +72,7 @@ namespace App.Net
             if (offset > 0)
                buffer = IntPtr.Add(buffer, Environment.SystemPageSize - offset);
          }
+         bufferSectors = 0;
          if (device != null)
          {
             device.ReadAt(lba * sectorSize, (int)(nsectors * sectorSize), buffer);
@@ -87,6 +88,7 @@ namespace App.Net
          // Recorded only after the read succeeds, so a failed read throws before the hit test can
          // see the new lba.
          bufferStart = lba;
+         bufferSectors = nsectors;
          return buffer;
       }
    }
