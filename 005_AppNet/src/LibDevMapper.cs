@@ -709,7 +709,7 @@ namespace App.Net
                 count--;
                 // sync and nosync are flags with no value. Every other parameter takes the next
                 // token as its value, so running out of count halfway through a pair returns null.
-                // A repeated key throws from Dictionary.Add.
+                // A repeated key keeps all its values, joined with single spaces.
                 switch (token)
                 {
                     case "sync":
@@ -724,7 +724,9 @@ namespace App.Net
                     return null;
                 if (target.Options == null)
                     target.Options = new global::System.Collections.Generic.Dictionary<string, string>();
-                target.Options.Add(token, value);
+                if (target.Options.TryGetValue(token, out string? existing))
+                    value = existing + " " + value;
+                target.Options[token] = value;
             }
             token = NextToken(ref text);
             if (!int.TryParse(token, out count))
