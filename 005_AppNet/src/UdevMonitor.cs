@@ -394,8 +394,12 @@ namespace App.Net
                             mapping.Secondaries = null;
                         mapping.Primary = next;
                     }
-                    else if (mapping.RefCount == 0)
-                        dmMap.Remove(mapping.Id);
+                    else
+                    {
+                        mapping.Primary = null;
+                        if (mapping.RefCount == 0)
+                            dmMap.Remove(mapping.Id);
+                    }
                 }
                 entry.Mapping = null;
 
@@ -681,9 +685,9 @@ namespace App.Net
                         wantChangeSubscription = true;
                         subscribeEventsNoLock();
                     }
-                    // Waits for any running dispatch to end before returning, so no handler runs
-                    // after Dispose has returned.
-                    while (thrIniting is not null)
+                    // Waits for any dispatch running on another thread to end before returning,
+                    // so no handler runs after Dispose has returned.
+                    while (thrIniting is not null && thrIniting != Thread.CurrentThread)
                         Monitor.Wait(mutex);
                     if (instance == this)
                         instance = null;
@@ -859,7 +863,9 @@ namespace App.Net
                         {
                             if (subscriptions.Count == 0)
                             {
-                                // Nothing is subscribed any more; leave the event loop.
+                                // Nothing is subscribed any more; leave the event loop. The
+                                // context is cleared under the lock so callers see the thread ending.
+                                udev = nint.Zero;
                                 break;
                             }
 
@@ -1261,17 +1267,18 @@ namespace App.Net
         }
         private void WaitForDispatch()
         {
-            while (thrIniting != null)
+            while (thrIniting != null && thrIniting != Thread.CurrentThread)
                 Monitor.Wait(mutex);
         }
         private void fireChange(IEnumerable<DeviceChange> events)
         {
             if (DeviceChanged is not null)
             {
-                Trace.Assert(thrIniting is null);
+                Trace.Assert(thrIniting is null || thrIniting == Thread.CurrentThread);
 
                 // Marks this thread as the one dispatching; ReleaseResources and WaitForDispatch
-                // block until it is cleared and PulseAll is sent.
+                // on other threads block until it is cleared and PulseAll is sent.
+                var outer = thrIniting;
                 thrIniting = Thread.CurrentThread;
                 // Releases the mutex while handlers run so they can call back into the monitor;
                 // thrIniting stays set meanwhile so any other dispatcher waits in WaitForDispatch
@@ -1296,7 +1303,7 @@ namespace App.Net
                     // Done; Notify any concurrent thread that the chain is sent
                     Monitor.Enter(mutex);
                     Trace.Assert(thrIniting == Thread.CurrentThread);
-                    thrIniting = null;
+                    thrIniting = outer;
                     Monitor.PulseAll(mutex);
                 }
             }
@@ -1312,6 +1319,9 @@ namespace App.Net
 
             lock (mutex)
             {
+                // A thread that is starting or leaving its loop has no context yet; wait for it.
+                while (thrEvents is not null && udev == nint.Zero)
+                    Monitor.Wait(mutex);
                 // Both classes share a single block subscription. Enabling either one subscribes
                 // to both, and each is then gated by its own flag in the table.
                 polled = enumType == DeviceClass.ScsiDisk || enumType == DeviceClass.Block;
@@ -1345,7 +1355,7 @@ namespace App.Net
 
                 // evtCache must be set before the thread starts receiving, so that no event slips
                 // between the scan and the replay.
-                if (InitNow && !subsumed)
+                if (!subsumed && (InitNow || polled))
                 {
                     enumEvent = enumType;
                     evtCache = new List<DeviceEvent>();
@@ -1364,7 +1374,7 @@ namespace App.Net
                 }
             }
             // Enumerate the devices already present
-            if (InitNow && !subsumed)
+            if (!subsumed && (InitNow || polled))
             {
                 DeviceCallback callback = null;
                 string subsystem = subsys;
@@ -1381,6 +1391,9 @@ namespace App.Net
                     Trace.Assert(evtCache != null);
                     // Events gathered during the scan are replayed on top of it, and then
                     // everything is sent as one batch.
+                    // Without an initial listing, the arrivals from the scan are not reported.
+                    if (!InitNow)
+                        evtState.DrainPendingChanges();
                     foreach (var evt in evtCache)
                         evtState.ApplyEvent(evt);
                     evtCache = null;
