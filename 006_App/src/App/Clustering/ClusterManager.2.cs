@@ -89,7 +89,7 @@ namespace App.Clustering
 					if (DisconnectTrace != null && !string.IsNullOrEmpty (DisconnectTrace.i ()))
 						JoinContextRef.Controller.A ("Disconnection stack: {0}", new object[] { DisconnectTrace.i () });
 					try {
-						JoinContextRef.ResponseChannel.A (0, new string[] { "Lost connection while requesting remote cluster add" });
+						JoinContextRef.ResponseChannel.A (1, new string[] { "Lost connection while requesting remote cluster add" });
 					} catch {
 					}
 				}
