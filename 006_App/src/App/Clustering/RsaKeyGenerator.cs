@@ -328,7 +328,7 @@ namespace App.Clustering {
 				// Little-endian byte array of at least the requested bits; adjust the top byte
 				int unneeded = rndBuf.Length * 8 - bits;
 				if (unneeded < 8)
-					rndBuf [rndBuf.Length - 1] &= (byte) ~((1 << 8-unneeded) - 1);
+					rndBuf [rndBuf.Length - 1] &= (byte) ((1 << 8-unneeded) - 1);
 				else
 					rndBuf [rndBuf.Length - 1] = 0; 
 				if (setMSB) {
