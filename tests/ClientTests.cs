@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Remote clients (issue 23) from the program's start: a client of an instance's client port
+	/// Remote clients from the program's start: a client of an instance's client port
 	/// logs in as the example client does (request-pap answered, attach), admin commands go to the
 	/// instance's TCP port.
 	/// </summary>

@@ -294,11 +294,6 @@ namespace D
 		}
 
 		/// <summary>
-		/// Opens (open) or closes the container's published port in the firewall. The firewall port
-		/// helper it hands on to (HostUtilities.A(bool, string, bool, int[]), 006's `i`) is not built
-		/// yet (issue 18): until then the step is only logged.
-		/// </summary>
-		/// <summary>
 		/// Opens or closes the application's TCP port in the firewall; without firewalld it is
 		/// left as it is, as the monitor does.
 		/// </summary>
