@@ -141,13 +141,13 @@ namespace AuthServices
                         try
                         {
                             // If Decipher throws, the stored value is used as it stands and only
-                            // StringUtility.Decrypt is applied.
+                            // StringUtility.Escape is applied.
                             pd = ArgumentParser.Decipher(pd);
                         }
                         catch { }
 
-                        parameters.Add($"Username = {StringUtility.Decrypt(arguments.Credential.Values[0])}");
-                        parameters.Add($"Password = {StringUtility.Decrypt(pd)}");
+                        parameters.Add($"Username = {StringUtility.Escape(arguments.Credential.Values[0])}");
+                        parameters.Add($"Password = {StringUtility.Escape(pd)}");
 
                         break;
 

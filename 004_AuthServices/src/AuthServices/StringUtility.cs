@@ -6,6 +6,6 @@ namespace AuthServices
     /// </summary>
     internal static class StringUtility
     {
-        public static string Decrypt(string value) => App.Networking.NameNormalizer.Escape(value);
+        public static string Escape(string value) => App.Networking.NameNormalizer.Escape(value);
     }
 }
