@@ -153,10 +153,10 @@ namespace Platform.Linux
 					string name = line.Substring(0,colon).TrimStart();
 					int column = 0;
 					
-					// Skips the colon and one character after it, then counts only non-empty
-					// fields, so runs of spaces do not shift the columns. Column 0 is received
-					// bytes and column 8 is transmitted bytes.
-					string[] fields = line.Substring(colon+2).Split(' ');
+					// Skips the colon, then counts only non-empty fields, so runs of spaces (or
+					// none, when the received bytes fill their column) do not shift the columns.
+					// Column 0 is received bytes and column 8 is transmitted bytes.
+					string[] fields = line.Substring(colon+1).Split(' ');
 					foreach (string field in fields)
 					{
 						if (String.IsNullOrEmpty(field))
@@ -250,7 +250,7 @@ namespace Platform.Linux
 				try
 				{
 					// Skips the major number and the padding after it. fields[1] is then the
-					// device name, and fields[2] and fields[8] are its reads and writes counts.
+					// device name, and fields[4] and fields[8] are its sectors read and written.
 					int space = line.IndexOf(' ');
 					int start = space+1;
 					while (line[start] == ' ')
@@ -265,7 +265,7 @@ namespace Platform.Linux
 					if (Char.IsDigit(device[device.Length-1]))
 						continue;
 					ulong reads,writes;
-					if (ulong.TryParse(fields[2],out reads) && ulong.TryParse(fields[8],out writes))
+					if (ulong.TryParse(fields[4],out reads) && ulong.TryParse(fields[8],out writes))
 						systemRecord.Snapshot.UserTime += 512 * (reads+writes);
 				}
 				catch
