@@ -666,7 +666,7 @@ namespace Cluster.Clients {
             // The session vanished or was replaced while the grant was in flight. A grant that
             // still succeeded is revoked so the cluster-wide session count does not leak.
             if (!sessions.TryGetValue(clientId, out current) || current != session) {
-              if (reply != null && reply.D() == 0) RevokeSession(session);
+              if (reply != null && reply.D() == 0) SendLogout(new uint[] { clientId });
             } else if (reply != null && reply.D() == 0) {
               session.IsAuthorized = true;
               session.UsedPorts.Add(7979);
