@@ -392,6 +392,41 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// The coordinator passes over an ack entry that names a node its command has no target on
+		/// (it threw, Error 6001).
+		/// </summary>
+		[Fact]
+		public void TheCoordinatorPassesOverAnAckForANodeThatIsNoTarget()
+		{
+			byte[] certificate = new ClusterKey(Encoding.UTF8.GetBytes("secret"), "c1").Certificate.RawData;
+			int port = FreePort();
+			using (FakePeer peer = new FakePeer("C", certificate))
+			using (ProgramRun run = Settings("B", port, "secret", "useDtls", "false"))
+			{
+				File.WriteAllText(Path.Combine(run.Folder, "DxCluster.xml"), string.Format(Cluster2, NodeXml("B", port, port + 1) + NodeXml("C", 1, peer.Port)));
+				peer.Target = new IPEndPoint(IPAddress.Loopback, port + 1);
+				run.Start(null, "run-service", "-f");
+				Assert.True(run.WaitForOutput("Cluster coordinator: B"), run.Output);
+				peer.Send(FakePeer.Message("join-group", "C", "test"));
+				peer.Next("join-group");
+				using (Udp.DisposableResource client = Udp.DisposableResource.Connect(new IPEndPoint(IPAddress.Loopback, port)))
+				{
+					CommandMessage relay = new CommandMessage();
+					relay.A("relay");
+					relay.A(Guid.NewGuid());
+					relay.d().AddRange(new[] { "test", "", "*", "", "0", "", "job" });
+					client.A(relay);
+					Thread.Sleep(1000);
+					CommandMessage ack = FakePeer.Message("ack", "Z,1");
+					ack.A(relay.G());
+					peer.Send(ack);
+					Thread.Sleep(1000);
+				}
+				Assert.DoesNotContain("Error [6001]", run.Output);
+			}
+		}
+
+		/// <summary>
 		/// The relay engine's ordering rules, fed directly by coordinators the test plays: after a
 		/// move to a new coordinator the node replays its commands in its order (with "ihave" for
 		/// the one it runs), takes their new sequence numbers and puts them in that order once the
