@@ -94,6 +94,9 @@ namespace Tests
 		{
 			Ask(0, "edit-acl", "credentials", "grant", "carol", "r,c");
 			Assert.Equal("r,c", Read(2, "test-acl", "credentials", "carol"));
+			// A second grant adds to the rights allowed before (it replaced them).
+			Ask(0, "edit-acl", "credentials", "grant", "carol", "e");
+			Assert.Equal("r,c,e", Read(2, "test-acl", "credentials", "carol"));
 			Ask(0, "edit-acl", "credentials", "grant", "g:ops", "f");
 			Ask(0, "edit-acl", "credentials", "deny", "g:ops");
 			Assert.Equal("", Read(0, "test-acl", "credentials", "g:ops"));

@@ -182,6 +182,7 @@ namespace Cluster.Clients
                     if (!AccessEntry.A(arguments[1], out privileges)) throw new CommandException("Invalid privileges parameter");
 
                     entries = new List<AccessEntry>();
+                    AccessFlags held = 0;
                     if (currentAcl != null)
                     {
                         foreach (var entry in currentAcl.wo)
@@ -196,9 +197,10 @@ namespace Cluster.Clients
                                 var remaining = (entry.wh & ~privileges);
                                 if (remaining != 0) entries.Add(new AccessEntry(entry.wg, entry.wi, remaining, true, entry.wk, entry.b));
                             }
+                            else held |= entry.wh; // rights already allowed stay in the new allow entry
                         }
                     }
-                    entries.Add(new AccessEntry(principal, isGroup, privileges, false, true, true));
+                    entries.Add(new AccessEntry(principal, isGroup, privileges | held, false, true, true));
                     newAcl = new AccessList(entries, true);
                     break;
 
