@@ -91,6 +91,20 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// A vhost listed twice, in two cases, counts as one in the repair pass (its Add threw, and
+		/// the service stopped).
+		/// </summary>
+		[Fact]
+		public void AVhostListedTwiceInTwoCasesCountsAsOneInTheRepairPass()
+		{
+			int a = ClusterMonitorTests.FreePort();
+			using (ProgramRun nodeA = Node("A", a, "<vhost name=\"V1\"><nodes><node name=\"GONE\" status=\"Active\"/></nodes></vhost><vhost name=\"v1\"><nodes><node name=\"A\"/></nodes></vhost>"))
+			{
+				Assert.False(nodeA.WaitForOutput("Unhandled exception", 5000), nodeA.Output);
+			}
+		}
+
 		[Fact]
 		public void AJobChainThatFailsOnOneNodeIsUndoneOnTheNodeWorkers()
 		{

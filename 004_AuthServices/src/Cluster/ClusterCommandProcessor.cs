@@ -560,9 +560,9 @@ namespace Cluster
             // Matches are collected first, because removing children while enumerating the
             // element's child list would disturb the enumeration.
             List<XmlElement> settingsToRemove = new();
-            foreach (XmlElement setting in globalSettingsSection)
+            foreach (XmlNode child in globalSettingsSection)
             {
-                if (setting.Name != "setting") continue; //ignore non-setting elements
+                if (child is not XmlElement setting || setting.Name != "setting") continue; //ignore comments and non-setting elements
                 if (!setting.HasAttribute("name")) continue; //Make sure we have a name
                 if (!allowedSettings.ContainsKey(setting.GetAttribute("name"))) continue; //If it isn't one of the settings we relocated, ignore it
 
@@ -754,10 +754,10 @@ namespace Cluster
                         vhostsChildNode.GetAttribute("name") is not String name)
                         continue;
 
-                    // Keys are upper-cased, so names that differ only in case count as one vhost.
+                    // Keys are upper-cased, so names that differ only in case count as one vhost (the first).
                     // The "VHOST:" parent lookup and the knownGood lookup both compare against
                     // upper-cased names.
-                    vhostsToProccess.Add(name.ToUpper(), vhostsChildNode);
+                    vhostsToProccess.TryAdd(name.ToUpper(), vhostsChildNode);
                 }
             }
 
