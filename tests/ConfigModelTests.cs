@@ -100,6 +100,8 @@ namespace Tests
 			Assert.True(nameless.Wait(10000));
 			Assert.True(nameless.Result.TryGetEntity("v1", out v1));
 			Assert.Equal(new[] { "N2", "N1", "VHOST:V2" }, v1.PostStopScript.Select(n => n.QualifiedName()));
+			// A policy with no id is left out (the whole load threw).
+			Assert.Equal(3, ClusterManager.FromXmlString(Sample.Replace("<policies>", "<policies><policy type='system'/>")).MetricCount());
 		}
 
 		[Fact]

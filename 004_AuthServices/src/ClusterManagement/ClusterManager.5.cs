@@ -1146,7 +1146,7 @@ namespace ClusterManagement
                 // Only Type is upper-cased here. When a policy is added to the policy map, the key
                 // upper-cases Id as well.
                 Type = reader.GetAttribute("type").ToUpper();
-                Id = reader.GetAttribute("id");
+                Id = reader.GetAttribute("id") ?? throw new XmlException("A policy needs an id");
             }
 
             /// <summary>比較メソッド</summary>
@@ -1357,8 +1357,8 @@ namespace ClusterManagement
                 CounterInfo info = null;
                 try
                 {
-                    // A missing type attribute throws here. The catch below then drops the whole
-                    // policy.
+                    // A missing type or id attribute throws here. The catch below then drops the
+                    // whole policy.
                     key = new PolicyKey(reader);
                     string objectNameText = reader.GetAttribute("objectname")?.ToUpper();
                     string counterName = reader.GetAttribute("counter")?.ToLower();
